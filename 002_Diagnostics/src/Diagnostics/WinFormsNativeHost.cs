@@ -1,0 +1,119 @@
+using System;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform;
+
+namespace Diagnostics;
+
+/// <summary>
+/// Nhúng một Control WinForms gốc trong Avalonia.
+/// </summary>
+internal sealed class WinFormsNativeHost : NativeControlHost
+{
+    private readonly System.Windows.Forms.Control _c;
+    /// <summary>
+    /// One hidden form shared by all hosts. It holds a control's window between destroy and a later
+    /// re-create.
+    /// </summary>
+    private static System.Windows.Forms.Form? _baiDo;
+    private bool _gocFocus;
+
+    [DllImport("user32.dll", EntryPoint = "GetFocus")]
+    private static extern nint GetFocus();
+
+    [DllImport("user32.dll", EntryPoint = "SetFocus")]
+    private static extern nint SetFocus(nint p0);
+
+    [DllImport("user32.dll", EntryPoint = "SetParent")]
+    private static extern nint SetParent(nint p0, nint p1);
+
+    [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
+    private static extern int GetWindowLong(nint p0, int p1);
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
+    private static extern int SetWindowLong(nint p0, int p1, int p2);
+
+    private const int GWL_STYLE = -16;
+    private const int WS_CHILD = 0x40000000;
+    private const int WS_POPUP = unchecked((int)0x80000000);
+    private const int WS_CLIPCHILDREN = 0x02000000;
+    private const int WS_CLIPSIBLINGS = 0x04000000;
+
+    public WinFormsNativeHost(System.Windows.Forms.Control c)
+    {
+        _c = c;
+        base.AttachedToVisualTree += this.OnAttachedToVisualTree;
+    }
+
+    internal System.Windows.Forms.Control HostedControl => _c;
+
+    private static nint GetParkingHandle()
+    {
+        if (_baiDo == null)
+        {
+            _baiDo = new System.Windows.Forms.Form
+            {
+                ShowInTaskbar = false,
+                FormBorderStyle = System.Windows.Forms.FormBorderStyle.None,
+                StartPosition = System.Windows.Forms.FormStartPosition.Manual,
+            };
+            // Far off-screen, so the parking form is never seen.
+            _baiDo.Bounds = new System.Drawing.Rectangle(-32000, -32000, 10, 10);
+        }
+        return _baiDo.Handle;
+    }
+
+    protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
+    {
+        if (_c.Parent == null && !_c.IsHandleCreated)
+        {
+            GetParkingHandle();
+        }
+
+        var hwnd = _c.Handle;
+        var style = GetWindowLong(hwnd, GWL_STYLE);
+        // WS_CHILD must be set before SetParent for a true child window. Masking with int.MaxValue
+        // clears the top bit, WS_POPUP, which cannot be combined with WS_CHILD.
+        _ = SetWindowLong(hwnd, GWL_STYLE, (style | WS_CHILD | WS_CLIPCHILDREN | WS_CLIPSIBLINGS) & int.MaxValue);
+        _ = SetParent(hwnd, parent.Handle);
+        _c.Visible = true;
+        // Install only acts once. Later hosts reuse the same hook.
+        KeyMessageHook.Install();
+        return new PlatformHandle(hwnd, Resources.UiText.HandleDescriptor());
+    }
+
+    protected override void DestroyNativeControlCore(IPlatformHandle control)
+    {
+        _c.Visible = false;
+        // The window is parked rather than destroyed, so the control survives detachment and can
+        // be parented again.
+        _ = SetParent(control.Handle, GetParkingHandle());
+    }
+
+    private void OnAttachedToVisualTree(object? c, VisualTreeAttachmentEventArgs d)
+    {
+        var top = TopLevel.GetTopLevel(this);
+        // _gocFocus keeps the focus handler to one per host across reattachments.
+        if (top == null || _gocFocus)
+        {
+            return;
+        }
+        _gocFocus = true;
+        // handledEventsToo makes this run even when a child has already marked the focus event
+        // handled.
+        top.AddHandler(InputElement.GotFocusEvent, (s, _) =>
+        {
+            var h = top.TryGetPlatformHandle();
+            var f = GetFocus();
+            // Avalonia has focus but Win32 focus is still in an embedded WinForms window. Moving
+            // native focus back to the top level sends keys to Avalonia.
+            if (h != null && f != 0 && f != h.Handle && System.Windows.Forms.Control.FromChildHandle(f) != null)
+            {
+                _ = SetFocus(h.Handle);
+            }
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
+    }
+}

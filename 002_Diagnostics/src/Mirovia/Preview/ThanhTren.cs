@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Layout;
+using Diagnostics;
+using UiText = Resources.UiText;
+
+namespace Mirovia.Preview
+{
+    // ---------------------------------------------------------------
+    // THANH TRÊN: tab nằm chung hàng khi đủ chỗ,
+    // nếu không thì xuống các hàng bên dưới.
+    // ---------------------------------------------------------------
+    public sealed class ThanhTren : Panel
+    {
+        public const double LE = 14, KHE = 8, HANG = 46, HANG_TAB = 38, NUT = 32;
+        private readonly RenderHostControl _nen;
+        private Rect _hieu, _xe, _tab, _kn, _gd, _ngat;
+        private double _cao = HANG;
+        public bool MotHang { get; private set; } = true;
+
+        public ThanhTren()
+        {
+            _nen = new RenderHostControl(DrawBackground);
+            Children.Add(_nen);
+        }
+
+        /// <summary>
+        /// Child 0 is always the background host added in the constructor, so index c maps to
+        /// Children[c + 1].
+        /// </summary>
+        private Control ChildAt(int c) => Children[c + 1];
+
+        private void ComputeLayout(double c)
+        {
+            // Needs the background plus five children. Child 5 is optional.
+            if (Children.Count < 6) return;
+            // Không rộng hơn cửa sổ chứa
+            var dinh = TopLevel.GetTopLevel(this);
+            if (dinh != null && dinh.ClientSize.Width > 0) c = Math.Min(c, dinh.ClientSize.Width);
+            // Unconstrained measure, so DesiredSize is each child's natural size.
+            foreach (Control con in Children) con.Measure(Size.Infinity);
+            // Square button at the right edge, centred in the first row: y = (46 - 32) / 2 = 7.
+            _gd = new Rect(c - LE - NUT, (HANG - NUT) / 2, NUT, NUT);
+            double trPhai = _gd.X - KHE;
+            _ngat = default;
+            if (Children.Count >= 7 && ChildAt(5).IsVisible)
+            {
+                double r = ChildAt(5).DesiredSize.Width;
+                _ngat = new Rect(trPhai - r, (HANG - NUT) / 2, r, NUT);
+                trPhai = _ngat.X - KHE;
+            }
+            double w2 = c * 0.30;
+            double w3 = Math.Min(w2, ChildAt(3).DesiredSize.Width);
+            _kn = new Rect(Math.Max(LE, trPhai - w3), (HANG - 30) / 2, w3, 30);
+            double wl = c * 0.30;
+            double wHieu = Math.Min(wl, ChildAt(0).DesiredSize.Width + 8);
+            _hieu = new Rect(LE, 0, wHieu, HANG);
+            double x0 = _hieu.Right + 18;
+            double x1 = _kn.X - KHE;
+            var mem = (HangTabPanel)ChildAt(2);
+            var rongTab = new List<double>();
+            double tongRongTab = 0;
+            foreach (Control tab in mem.Children)
+            {
+                double w = Math.Min(tab.DesiredSize.Width, Math.Max(1, c - LE * 2));
+                rongTab.Add(w);
+                tongRongTab += w + KHE;
+            }
+            // Tabs share the top row only if they plus a 150 gap fit between child 0 and child 3.
+            // Example: 700 free with 500 of tabs fits.
+            bool oMot = x1 - x0 >= tongRongTab + 150;
+            _xe = new Rect(x0, 0, Math.Max(0, (oMot ? x1 - tongRongTab : x1) - x0), HANG);
+            // On one row the tabs are right-aligned against child 3. Otherwise they start at LE
+            // below the first row.
+            double x = oMot ? x1 - tongRongTab : LE;
+            double y = oMot ? 0 : HANG;
+            var moi = new List<Rect>();
+            for (int i = 0; i < rongTab.Count; i++)
+            {
+                // A tab that is already first on its row never wraps, so an over-wide tab is still
+                // placed.
+                if (!oMot && x > LE && x + rongTab[i] > c - LE) { x = LE; y += HANG_TAB; }
+                moi.Add(new Rect(x, y, rongTab[i], oMot ? HANG : HANG_TAB));
+                x += rongTab[i] + KHE;
+            }
+            // Example: two wrapped tab rows leave y = 84, so the bar is 122 tall.
+            _cao = oMot || rongTab.Count == 0 ? HANG : y + HANG_TAB;
+            bool doi = moi.Count != mem.TabRects.Count;
+            for (int i = 0; !doi && i < moi.Count; i++) doi = moi[i] != mem.TabRects[i];
+            mem.TabRects = moi;
+            // Arrange is requested only when some tab rect changed.
+            if (doi) mem.InvalidateArrange();
+            // The tab panel spans the whole bar, so TabRects are in bar coordinates.
+            _tab = new Rect(0, 0, c, _cao);
+            MotHang = oMot;
+            // Measured again with the width it will actually get.
+            ChildAt(1).Measure(new Size(_xe.Width, HANG));
+        }
+
+        protected override Size MeasureOverride(Size s)
+        {
+            // An unbounded width falls back to 1366.
+            double c = double.IsInfinity(s.Width) ? 1366 : s.Width;
+            ComputeLayout(c);
+            return new Size(c, _cao);
+        }
+
+        protected override Size ArrangeOverride(Size s)
+        {
+            // Recomputed because the final width may differ from the measured one.
+            ComputeLayout(s.Width);
+            if (Children.Count < 6) return s;
+            _nen.Arrange(new Rect(0, 0, s.Width, _cao));
+            double hHieu = ChildAt(0).DesiredSize.Height;
+            ChildAt(0).Arrange(new Rect(_hieu.X, (HANG - hHieu) / 2, _hieu.Width, hHieu));
+            ChildAt(1).Arrange(new Rect(_xe.X, (HANG - ChildAt(1).DesiredSize.Height) / 2, _xe.Width, Math.Min(HANG, ChildAt(1).DesiredSize.Height)));
+            ChildAt(2).Arrange(_tab);
+            ChildAt(3).Arrange(_kn);
+            ChildAt(4).Arrange(_gd);
+            if (Children.Count >= 7) ChildAt(5).Arrange(_ngat);
+            return new Size(s.Width, _cao);
+        }
+
+        private void DrawBackground(DrawingContext c, Size d)
+        {
+            c.DrawRectangle(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcY())), null, new Rect(d));
+            // Drawn at height - 0.5 so the 1-pixel line covers exactly the bottom pixel row.
+            c.DrawLine(new Pen(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcZ())), 1), new Point(0, d.Height - 0.5), new Point(d.Width, d.Height - 0.5));
+        }
+    }
+
+    /// <summary>
+    /// Reports zero size. Tab positions come only from TabRects. Tabs beyond that list get an empty
+    /// rect.
+    /// </summary>
+    public sealed class HangTabPanel : Panel
+    {
+        internal List<Rect> TabRects = new List<Rect>();
+        protected override Size MeasureOverride(Size s)
+        {
+            foreach (Control c in Children) c.Measure(Size.Infinity);
+            return new Size(0, 0);
+        }
+        protected override Size ArrangeOverride(Size s)
+        {
+            for (int i = 0; i < Children.Count; i++) Children[i].Arrange(i < TabRects.Count ? TabRects[i] : new Rect(0, 0, 0, 0));
+            return s;
+        }
+    }
+}
