@@ -19,7 +19,7 @@ internal static class AppSetup
     /// </summary>
     internal static readonly Geometry Bolt = Geometry.Parse(Resources.UiText.BdV());
 
-    internal static void ApplyTheme(App app)
+    internal static void ApplyTheme(Mirovia.Preview.App app)
     {
         // Both variants are filled before the app asks for Dark, so switching to Light later finds
         // its brushes already present.
@@ -33,7 +33,7 @@ internal static class AppSetup
     /// before writing any colour. A colour string that does not parse throws, and existing entries
     /// are overwritten.
     /// </summary>
-    private static void ApplyThemeColors(App app, ThemeVariant variant, Dictionary<string, string> colors)
+    private static void ApplyThemeColors(Mirovia.Preview.App app, ThemeVariant variant, Dictionary<string, string> colors)
     {
         if (!(app.Resources.ThemeDictionaries[variant] is ResourceDictionary result))
         {

@@ -488,7 +488,7 @@ namespace Diagnostics
             RefreshView();
             // The stored token is verified at start unless the launch arguments include this
             // switch. VerifyStoredToken has its own argument and empty-token checks.
-            if (!Launcher.Args.A(UiText.BEv())) {
+            if (!Launcher.Args.HasOption(UiText.BEv())) {
                 VerifyStoredToken();
             }
         }
@@ -955,7 +955,7 @@ namespace Diagnostics
         /// variant stays.
         /// </summary>
         private void ApplySavedTheme() {
-            if (Launcher.Args.A(UiText.BcV()) || Launcher.Args.A(UiText.Bfl())) {
+            if (Launcher.Args.HasOption(UiText.BcV()) || Launcher.Args.HasOption(UiText.Bfl())) {
                 return;
             }
             ApplyTheme(SessionConfig.GiaoDien);
@@ -1056,7 +1056,7 @@ namespace Diagnostics
         /// before the call so activation is disabled until OnTokenChecked clears it.
         /// </summary>
         private void VerifyStoredToken() {
-            if (Launcher.Args.A(UiText.Bfl()) || Launcher.Args.A(UiText.BEL())) {
+            if (Launcher.Args.HasOption(UiText.Bfl()) || Launcher.Args.HasOption(UiText.BEL())) {
                 return;
             }
             if (SessionConfig.Token.Length == 0) {

@@ -59,7 +59,7 @@ namespace Diagnostics
                 try
                 {
                     // 0x00040010 is MB_TOPMOST | MB_ICONERROR.
-                    if (OperatingSystem.IsWindows())
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                         MessageBox(IntPtr.Zero, DescribeError(ex) + Resources.UiText.Bnj() + Localization.Translate(Resources.UiText.BnK(), Resources.UiText.Bnk()), Labels.ProductName, 0x00040010);
                 }
                 catch { }

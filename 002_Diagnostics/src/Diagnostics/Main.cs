@@ -34,7 +34,7 @@ namespace Diagnostics
             {
                 // This flag runs the render checks instead of the timing run and exits straight
                 // away.
-                if (Launcher.Args.A(UiText.Bnw()))
+                if (Launcher.Args.HasOption(UiText.Bnw()))
                 {
                     RenderChecks.RunChecks(w, dir);
                     Environment.Exit(0);
@@ -49,7 +49,7 @@ namespace Diagnostics
                 + UiText.Bny()
                 + w.Bounds.Size);
 
-                w.LoadSessionFile(Launcher.Args.A(UiText.axG(), UiText.X()), 1);
+                w.LoadSessionFile(Launcher.Args.GetOption(UiText.axG(), UiText.X()), 1);
                 // Gives the loaded session time to settle before the first tab is timed.
                 await Task.Delay(1500);
                 var listWaits = new List<object>();
@@ -69,7 +69,7 @@ namespace Diagnostics
                     Process proc = Process.GetCurrentProcess();
                     TimeSpan cpu0 = proc.TotalProcessorTime;
                     int gc0 = GC.CollectionCount(0);
-                    long alloc0 = GC.GetTotalAllocatedBytes();
+                    long alloc0 = GC.GetTotalMemory(false);
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     // Samples every 50 ms on a thread-pool thread, so a 7000 ms run gives at most
                     // about 140 samples.
@@ -96,7 +96,7 @@ namespace Diagnostics
                         worst = collector.waits.Count > 0 ? collector.waits.Last() : -1.0,
                         threadCpuMs = (proc.TotalProcessorTime - cpu0).TotalMilliseconds,
                         gc0 = GC.CollectionCount(0) - gc0,
-                        allocBytes = GC.GetTotalAllocatedBytes() - alloc0,
+                        allocBytes = GC.GetTotalMemory(false) - alloc0,
                         startup = RenderHelpers.CachedTextCount,
                         img = w.Phien.Reading?.SoKhung,
                         obd = w.Phien.Giay,

@@ -32,7 +32,7 @@ namespace Diagnostics
 
         public static string ThuMucPhien
         {
-            get { return Launcher.Args.A(Resources.UiText.BeM(), Path.Combine(AppContext.BaseDirectory, Resources.UiText.Bem())); }
+            get { return Launcher.Args.GetOption(Resources.UiText.BeM(), Path.Combine(AppContext.BaseDirectory, Resources.UiText.Bem())); }
         }
 
         public void SetStatusWithSpeed(string nguon, double toc) { SetStatus(Resources.UiText.Bel()); }

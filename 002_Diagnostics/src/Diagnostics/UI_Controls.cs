@@ -119,7 +119,7 @@ internal sealed class FeedbackWindow : Window
 {
     internal FeedbackWindow(string initialText = "")
     {
-        Title = Resources.UiText.FeedbackTitle();
+        Title = global::Resources.UiText.FeedbackTitle();
         Width = 560;
         Height = 470;
         MinWidth = 420;
@@ -130,7 +130,7 @@ internal sealed class FeedbackWindow : Window
         {
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
-            Watermark = Resources.UiText.FeedbackPlaceholder(),
+            Watermark = global::Resources.UiText.FeedbackPlaceholder(),
             Height = 150,
             MaxLength = 4000,
             Text = initialText.Length > 3000 ? initialText[..3000] : initialText
@@ -143,10 +143,10 @@ internal sealed class FeedbackWindow : Window
             AcceptsReturn = true,
             Height = 75
         };
-        var save = new Button { Content = Resources.UiText.Save() };
-        var close = new Button { Content = Resources.UiText.Close() };
+        var save = new Button { Content = global::Resources.UiText.Save() };
+        var close = new Button { Content = global::Resources.UiText.Close() };
         close.Click += (_, _) => Close();
-        var openLogs = new Button { Content = Resources.UiText.OpenLogFolder() };
+        var openLogs = new Button { Content = global::Resources.UiText.OpenLogFolder() };
         openLogs.Click += (_, _) =>
         {
             try
@@ -157,18 +157,18 @@ internal sealed class FeedbackWindow : Window
             }
             catch
             {
-                status.Text = Resources.UiText.LogFolderUnavailable();
+                status.Text = global::Resources.UiText.LogFolderUnavailable();
             }
         };
         save.Click += async (_, _) =>
         {
             if (string.IsNullOrWhiteSpace(description.Text))
             {
-                status.Text = Resources.UiText.FeedbackRequired();
+                status.Text = global::Resources.UiText.FeedbackRequired();
                 return;
             }
 
-            var id = CrashReporter.SaveErrorReport(Resources.UiText.FeedbackSource(), null, description.Text, false);
+            var id = CrashReporter.SaveErrorReport(global::Resources.UiText.FeedbackSource(), null, description.Text, false);
             status.Text = CrashReporter.GetReportStatus(id);
             // An empty id means nothing was saved; the form stays editable so the user can retry.
             if (id.Length <= 0) return;
@@ -180,10 +180,10 @@ internal sealed class FeedbackWindow : Window
         };
 
         var panel = new StackPanel { Margin = new Thickness(22), Spacing = 12 };
-        panel.Children.Add(new TextBlock { Text = Resources.UiText.FeedbackHeading(), FontSize = 20, FontWeight = FontWeight.SemiBold });
-        panel.Children.Add(new TextBlock { Text = Resources.UiText.FeedbackPrivacyNote(), TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = global::Resources.UiText.FeedbackHeading(), FontSize = 20, FontWeight = FontWeight.SemiBold });
+        panel.Children.Add(new TextBlock { Text = global::Resources.UiText.FeedbackPrivacyNote(), TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(description);
-        panel.Children.Add(new TextBlock { Text = Resources.UiText.LastReportStatus(), TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = global::Resources.UiText.LastReportStatus(), TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(status);
         panel.Children.Add(new StackPanel
         {

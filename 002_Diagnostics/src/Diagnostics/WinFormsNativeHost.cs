@@ -82,7 +82,7 @@ internal sealed class WinFormsNativeHost : NativeControlHost
         _c.Visible = true;
         // Install only acts once. Later hosts reuse the same hook.
         KeyMessageHook.Install();
-        return new PlatformHandle(hwnd, Resources.UiText.HandleDescriptor());
+        return new PlatformHandle(hwnd, global::Resources.UiText.HandleDescriptor());
     }
 
     protected override void DestroyNativeControlCore(IPlatformHandle control)

@@ -23,13 +23,13 @@ sealed class WrapPanel2 : Panel
         {
             Children[i].Measure(Size.Infinity);
             // Widths are rounded up and given 4 extra pixels of slack.
-            _can[i] = double.Ceiling(Children[i].DesiredSize.Width) + 4;
-            _cao = double.Max(_cao, Children[i].DesiredSize.Height);
+            _can[i] = Math.Ceiling(Children[i].DesiredSize.Width) + 4;
+            _cao = Math.Max(_cao, Children[i].DesiredSize.Height);
             total += _can[i];
         }
         // With unbounded width the panel asks for the sum of widths plus spacing, so it always
         // fits one row.
-        double width = double.IsInfinity(availableSize.Width) ? total + Spacing * int.Max(0, count - 1) : availableSize.Width;
+        double width = double.IsInfinity(availableSize.Width) ? total + Spacing * Math.Max(0, count - 1) : availableSize.Width;
         // Two per row: 5 children give 3 rows. With height 44 and spacing 10 that is 3*44 + 2*10 =
         // 152.
         int rows = FitsOneRow(width) ? 1 : (count + 1) / 2;
@@ -44,7 +44,7 @@ sealed class WrapPanel2 : Panel
         double sum = 0;
         foreach (double item in _can)
             sum += item;
-        return sum <= width - Spacing * int.Max(0, _can.Length - 1);
+        return sum <= width - Spacing * Math.Max(0, _can.Length - 1);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ sealed class WrapPanel2 : Panel
             foreach (double item in _can)
             {
                 sum += item;
-                widest = double.Max(widest, item);
+                widest = Math.Max(widest, item);
             }
             // If the widest child fits an equal share, all children get equal widths. Otherwise
             // each child grows by the same share of the leftover space.
@@ -73,8 +73,8 @@ sealed class WrapPanel2 : Panel
             {
                 // The last child takes whatever width remains, which absorbs the flooring of
                 // earlier children.
-                double itemWidth = i == count - 1 ? width - x : (equalWidths ? double.Floor(free / count) : double.Floor(_can[i] + extra));
-                Children[i].Arrange(new(x, 0, double.Max(0, itemWidth), _cao));
+                double itemWidth = i == count - 1 ? width - x : (equalWidths ? Math.Floor(free / count) : Math.Floor(_can[i] + extra));
+                Children[i].Arrange(new(x, 0, Math.Max(0, itemWidth), _cao));
                 x += itemWidth + Spacing;
             }
         }
@@ -82,7 +82,7 @@ sealed class WrapPanel2 : Panel
         {
             // Two columns. For width 300 and spacing 10, the left column is 145 wide and the right
             // starts at 155 with the remaining 145.
-            double half = double.Floor((width - Spacing) / 2);
+            double half = Math.Floor((width - Spacing) / 2);
             for (int i = 0; i < count; i++)
                 Children[i].Arrange(new((i % 2) * (half + Spacing), (i / 2) * (_cao + Spacing), i % 2 == 1 ? width - half - Spacing : half, _cao));
         }

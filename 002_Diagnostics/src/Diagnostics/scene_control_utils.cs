@@ -25,7 +25,7 @@ sealed class WindowHandle(nint handle) : System.Windows.Forms.IWin32Window
     {
 #pragma warning disable CS0618
         // The handle is zero when the control has no top-level or no platform handle.
-        return new(TopLevel.GetTopLevel(control)?.TryGetPlatformHandle()?.Handle ?? nint.Zero);
+        return new(TopLevel.GetTopLevel(control)?.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero);
 #pragma warning restore CS0618
     }
 }

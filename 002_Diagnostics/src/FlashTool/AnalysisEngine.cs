@@ -77,7 +77,7 @@ namespace FlashTool
         public int CheDoMomen = 15;
     }
 
-    internal static class ReportBuilder
+    internal static class AnalysisReportBuilder
     {
         public const int ShortTimeoutMs = 3000;
         public const int ReplyTimeoutMs = 8000;

@@ -59,7 +59,7 @@ namespace FlashTool
                     if (fatal && condition != UiText.Mf()) fatalCaptured = true;
                     Directory.CreateDirectory(Root);
                     var message = RedactSensitiveText(exception == null ? detail : exception.ToString()); var type = RedactSensitiveText(exception == null ? UiText.MG() : exception.GetType().FullName);
-                    var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(condition + type + message)));
+                    var key = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(condition + type + message))).Replace("-", "");
                     // Identical redacted reports within 10 minutes return no id. The Mg condition
                     // is never deduplicated.
                     if (condition != UiText.Mg() && Recent.TryGetValue(key, out var seen) && DateTime.UtcNow - seen < TimeSpan.FromMinutes(10)) return UiText.Empty2();
@@ -89,7 +89,7 @@ namespace FlashTool
                     var content = System.Text.Encoding.UTF8.GetBytes(Bn.A(report)); if (content.Length > 60000) { LastStatus = UiText.Mp(); return UiText.Empty2(); }
                     // Stores the SHA-256 hex of the token at write time, or empty when signed out.
                     // It is written before the report becomes visible.
-                    var id = (string)report[UiText.Mi()]!; var final = System.IO.Path.Combine(Root, id + UiText.MQ()); var binding = string.IsNullOrEmpty(SessionConfig.Token) ? UiText.Empty2() : Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token))); System.IO.File.WriteAllText(final + UiText.Mq(), binding);
+                    var id = (string)report[UiText.Mi()]!; var final = System.IO.Path.Combine(Root, id + UiText.MQ()); var binding = string.IsNullOrEmpty(SessionConfig.Token) ? UiText.Empty2() : BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token))).Replace("-", ""); System.IO.File.WriteAllText(final + UiText.Mq(), binding);
                     // Write to a temporary name, flush to disk, then rename. The uploader matches
                     // only final names, so it never reads a half-written report.
                     using (var f = new System.IO.FileStream(final + UiText.Ij(), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { f.Write(content); f.Flush(true); }
@@ -160,7 +160,7 @@ namespace FlashTool
                 {
                     // A report bound to another token is skipped and stays pending. An empty
                     // binding uploads under any token.
-                    if (Busy() || !CanBridge.DuocChay) return; var id = System.IO.Path.GetFileNameWithoutExtension(file); var body = System.IO.File.ReadAllBytes(file); if (body.Length > 60000) continue; var bindingFile = file + UiText.Mq(); var storedHash = System.IO.File.Exists(bindingFile) ? System.IO.File.ReadAllText(bindingFile) : UiText.Empty2(); var currentHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token!))); if (storedHash.Length > 0 && storedHash != currentHash) { LastStatus = UiText.Mw(); continue; }
+                    if (Busy() || !CanBridge.DuocChay) return; var id = System.IO.Path.GetFileNameWithoutExtension(file); var body = System.IO.File.ReadAllBytes(file); if (body.Length > 60000) continue; var bindingFile = file + UiText.Mq(); var storedHash = System.IO.File.Exists(bindingFile) ? System.IO.File.ReadAllText(bindingFile) : UiText.Empty2(); var currentHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token!))).Replace("-", ""); if (storedHash.Length > 0 && storedHash != currentHash) { LastStatus = UiText.Mw(); continue; }
                     using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, UiText.MX()); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(UiText.Mx(), SessionConfig.Token); request.Headers.TryAddWithoutValidation(UiText.BH(), BN.A()); request.Content = new System.Net.Http.ByteArrayContent(body); request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(UiText.MY());
                     // Any failure ends the pass. Redirects are not followed, so a 3xx also counts
                     // as failure.

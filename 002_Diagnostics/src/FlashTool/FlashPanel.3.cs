@@ -10,16 +10,6 @@ using MelviRo.Standalone;
 
 internal sealed partial class FlashPanel : UserControl, IFlashHost
 {
-    [System.Runtime.InteropServices.DllImport("uxtheme.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern int SetWindowTheme(IntPtr handle, string app, string list);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetDpiForWindow(IntPtr hwnd);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetSystemMetricsForDpi(int index, int dpi);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetWindowLong(IntPtr hwnd, int index);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ShowScrollBar(IntPtr hwnd, int bar, bool show);
 
     public bool ConfirmClose()
     {

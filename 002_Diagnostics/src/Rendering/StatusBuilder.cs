@@ -4,13 +4,13 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using App.Session;
+using Rendering;
 using FlashTool;
 using UiText = Resources.UiText;
 
-namespace Rendering;
+namespace App.Session;
 
-internal static class StatusBuilder
+internal static partial class StatusBuilder
 {
     /// <summary>
     /// Drops null and blank parts and trims the rest, so stray separators never appear between

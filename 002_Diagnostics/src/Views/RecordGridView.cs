@@ -892,7 +892,7 @@ namespace Views
             {
                 if (!ConHieuLuc) return;
                 bool dongY = await MessageDialog.ConfirmAsync(TopLevel.GetTopLevel(_v) as Window, Labels.ProductName, chu, _v.KhiMoHop);
-                if (LuonKhong || Launcher.Args.A(UiText.Bfl())) dongY = false;
+                if (LuonKhong || Launcher.Args.HasOption(UiText.Bfl())) dongY = false;
                 if (ConHieuLuc) tra(dongY);
             }
 

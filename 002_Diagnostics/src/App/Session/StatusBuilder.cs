@@ -7,7 +7,7 @@ namespace App.Session
     /// Bố cục báo lỗi + diễn giải theo giá trị trong từng frame.
     /// Mức: Đỏ=tác động, Vàng=cần kiểm tra, Xanh=hoạt động bt.
     /// </summary>
-    internal static class StatusBuilder
+    internal static partial class StatusBuilder
     {
         public static string GetSystemSummary(SystemKind c) => c switch
         {

@@ -1,6 +1,7 @@
 namespace MelviRo.FlashUi;
 
 using System.Drawing;
+using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 
@@ -22,7 +23,7 @@ public sealed class Workspace : IDisposable
         // Sizes snap to half pixels and never fall below 11 px at the current scale. For example,
         // 13 px at TextScale 1.1 and Scale 1.25 is 17.875, which doubles to 35.75, rounds to 36
         // and halves to 18.
-        var size = MathF.Round(px * TextScale * Scale * 2) / 2;
+        var size = (float)Math.Round(px * TextScale * Scale * 2) / 2;
         size = Math.Max(11 * Scale, size);
         // Fonts are cached by size (within 0.01), weight and face, and shared between controls.
         // The workspace owns them and disposes them, so callers must not.

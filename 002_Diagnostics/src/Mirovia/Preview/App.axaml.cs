@@ -14,7 +14,7 @@ namespace Mirovia.Preview
         {
             AvaloniaXamlLoader.Load(this);
             AppSetup.ApplyTheme(this);
-            string theme = Launcher.Args != null ? Launcher.Args.A(UiText.BcV(), UiText.Empty2()) : UiText.Empty2();
+            string theme = Launcher.Args != null ? Launcher.Args.GetOption(UiText.BcV(), UiText.Empty2()) : UiText.Empty2();
             // For any value other than the two matched here, the Light variant set in App.axaml
             // stays in effect.
             if (theme == UiText.aMd()) RequestedThemeVariant = ThemeVariant.Dark;

@@ -84,7 +84,7 @@ public class MainWindow : Window
         TraceLog.Write(UiText.TraceStartup());
         // A value such as "1280x800" gives a 1280 by 800 centred window. Any other value maximises
         // the window.
-        var kt = Launcher.Args.Get(UiText.WindowSizeArg(), UiText.Empty2()).Split('x');
+        var kt = Diagnostics.Launcher.Args.GetOption(UiText.WindowSizeArg(), UiText.Empty2()).Split('x');
         if (kt.Length == 2 && int.TryParse(kt[0], out int rong) && int.TryParse(kt[1], out int cao))
         {
             Width = rong;
@@ -558,7 +558,7 @@ public class MainWindow : Window
     {
         // Invariant culture makes "2.5" parse the same under any locale. Values below 1, and text
         // that does not parse, give 10. For example, "0.5" gives 10.
-        return double.TryParse(Launcher.Args.Get(UiText.IntervalArg(), UiText.IntervalDefault()), NumberStyles.Float, CultureInfo.InvariantCulture, out var b) && b >= 1 ? b : 10;
+        return double.TryParse(Diagnostics.Launcher.Args.GetOption(UiText.IntervalArg(), UiText.IntervalDefault()), NumberStyles.Float, CultureInfo.InvariantCulture, out var b) && b >= 1 ? b : 10;
     }
     // Tìm thư mục dữ liệu mẫu, đi ngược lên từ thư mục chương trình
     internal static string FindDataDirectory()
@@ -786,7 +786,7 @@ public class MainWindow : Window
     {
         try
         {
-            var duong = Launcher.Args.Get(UiText.TraceFileArg(), UiText.TraceFileDefault());
+            var duong = Diagnostics.Launcher.Args.GetOption(UiText.TraceFileArg(), UiText.TraceFileDefault());
             var tienTrinh = System.Diagnostics.Process.GetCurrentProcess();
             lock (TraceLog.Dong)
             {
@@ -854,22 +854,22 @@ public class MainWindow : Window
 
     private void MoiThu(object? s, EventArgs e)
     {
-        if (Launcher.Args.Has(UiText.BenchmarkArg()))
+        if (Diagnostics.Launcher.Args.HasOption(UiText.BenchmarkArg()))
         {
-            BenchmarkRunner.Run(this, Launcher.Args.Get(UiText.BenchmarkArg(), UiText.BenchmarkDefault()));
+            BenchmarkRunner.Run(this, Diagnostics.Launcher.Args.GetOption(UiText.BenchmarkArg(), UiText.BenchmarkDefault()));
             return;
         }
         TraceLog.Write(UiText.TraceOpened());
         RequestAnimationFrame(OnFirstFrame);
-        if (Launcher.Args.Has(UiText.SessionFileArg()))
-            LoadSessionFile(Launcher.Args.Get(UiText.SessionFileArg(), FindDataDirectory()), ReadIntervalSeconds());
+        if (Diagnostics.Launcher.Args.HasOption(UiText.SessionFileArg()))
+            LoadSessionFile(Diagnostics.Launcher.Args.GetOption(UiText.SessionFileArg(), FindDataDirectory()), ReadIntervalSeconds());
     }
 
     private void OnFirstFrame(TimeSpan t)
     {
         TraceLog.Write(UiText.TraceFirstFrame());
         // With a trace file argument, the app writes the trace and closes after the first frame.
-        if (Launcher.Args.Has(UiText.TraceFileArg())) WriteTraceAndClose();
+        if (Diagnostics.Launcher.Args.HasOption(UiText.TraceFileArg())) WriteTraceAndClose();
     }
 
     // Hỏi / chặn trước khi tắt cửa sổ chính

@@ -1,0 +1,5 @@
+internal static class Program
+{
+    [System.STAThread]
+    private static int Main(string[] args) => Diagnostics.Launcher.Run(args);
+}
