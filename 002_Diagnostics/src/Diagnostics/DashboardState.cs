@@ -74,7 +74,7 @@ internal sealed class DashboardState
     }
 
     /// <summary>Đèn theo hình — null nếu không có.</summary>
-    public StatusRow FindDial(Dial hinh)
+    public StatusRow FindDial(SystemKind hinh)
     {
         foreach (var d in Dials)
             if (d.Hinh == hinh)
@@ -97,7 +97,7 @@ internal sealed class DashboardState
             c.ApplyUpdate(_o.EvaluateResult(mon, c.Key, c.Format.UnitSymbol));
         var muc = MeasurementMapper.MapMeasurement(mon);
         // The Def dial must exist, because its status and blink are read into the key below.
-        var def = this.FindDial(Dial.Def);
+        var def = this.FindDial(SystemKind.Def);
         // The key joins the measurement fields with the Def dial's status and blink. A change in
         // either one replaces Section and bumps PhienBanMuc.
         var khoaMuc = muc.Nl + Resources.UiText.ah() + muc.CoNl + Resources.UiText.ah() + muc.Nguon + Resources.UiText.ah() + muc.Def + Resources.UiText.ah() + muc.CoDef + Resources.UiText.ah() + muc.NongDo + Resources.UiText.ah() + muc.CoNongDo + Resources.UiText.ah() + muc.NhietDef + Resources.UiText.ah() + muc.CoNhiet + Resources.UiText.ah() + def.Status + Resources.UiText.ah() + def.Nhay;

@@ -85,7 +85,7 @@ namespace Views
                 double y = f + (i - _dau) * cH;
                 // A row is highlighted only when it is the running index and its status is
                 // DangLam.
-                bool dh = i == _viTri && c.Trang == PageInfo.DangLam;
+                bool dh = i == _viTri && c.Trang == StepState.DangLam;
 
                 // Tô nền cho việc đang làm
                 if (dh)
@@ -98,9 +98,9 @@ namespace Views
                 Color cVong; string glyph; bool doNen = false;
                 switch (c.Trang)
                 {
-                    case PageInfo.Dat: cVong = ThemeColor(UiText.BDD()); glyph = UiText.aG(); doNen = true; break;
-                    case PageInfo.BoQua: cVong = ThemeColor(UiText.BDB()); glyph = UiText.Vi(); doNen = true; break;
-                    case PageInfo.DangLam: cVong = ThemeColor(UiText.BDC()); glyph = (i + 1).ToString(); break;
+                    case StepState.Dat: cVong = ThemeColor(UiText.BDD()); glyph = UiText.aG(); doNen = true; break;
+                    case StepState.BoQua: cVong = ThemeColor(UiText.BDB()); glyph = UiText.Vi(); doNen = true; break;
+                    case StepState.DangLam: cVong = ThemeColor(UiText.BDC()); glyph = (i + 1).ToString(); break;
                     default: cVong = ThemeColor(UiText.BcZ()); glyph = (i + 1).ToString(); break;
                 }
                 if (doNen) g.DrawEllipse(RenderHelpers.ToBrush(cVong), null, new Point(tamX, tamY), r, r);

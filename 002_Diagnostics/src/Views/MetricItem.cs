@@ -24,7 +24,7 @@ namespace Views
 
         public bool CanhBao { get { return _canhBao; } set { SetField(ref _canhBao, value, Resources.UiText.Bnp()); } }
 
-        public ItemKind Kind { get { return _kieu; } set { SetField(ref _kieu, value, Resources.UiText.BnQ()); } }
+        public ValueKind Kind { get { return _kieu; } set { SetField(ref _kieu, value, Resources.UiText.BnQ()); } }
 
         public bool Mono { get { return _mono; } set { SetField(ref _mono, value, Resources.UiText.Bnq()); } }
 
@@ -35,7 +35,7 @@ namespace Views
         private string _gt = Resources.UiText.aI();
         private string _dv = Resources.UiText.Empty2();
         private bool _mono = true;
-        private ItemKind _kieu = ItemKind.Khong;
+        private ValueKind _kieu = ValueKind.Khong;
 
         public MetricItem(string k, string t, DisplayParameter d = null)
         {
@@ -48,18 +48,18 @@ namespace Views
         public void ApplyUpdate(DisplayValue g)
         {
             Kind = g.Kind;
-            HasValue = g.Kind != ItemKind.Khong;
+            HasValue = g.Kind != ValueKind.Khong;
             CanhBao = g.CanhBao;
             // Mono is forced true for every kind except Chu, which takes g.Mono.
-            Mono = g.Kind != ItemKind.Chu || g.Mono;
-            if (g.Kind == ItemKind.So)
+            Mono = g.Kind != ValueKind.Chu || g.Mono;
+            if (g.Kind == ValueKind.So)
             {
                 // Invariant culture keeps the decimal separator independent of the OS locale. The
                 // format and unit come from Format when it is given.
                 Value = g.Number.ToString(Format != null ? Format.DinhDangHien : Resources.UiText.nP(), System.Globalization.CultureInfo.InvariantCulture);
                 Unit = Format != null ? Format.DonViHien : Resources.UiText.Empty2();
             }
-            else if (g.Kind == ItemKind.Chu)
+            else if (g.Kind == ValueKind.Chu)
             {
                 Value = g.Text ?? Resources.UiText.Empty2();
                 // Text values carry a unit only when g.HasUnit is set and Format exists.
@@ -76,7 +76,7 @@ namespace Views
         {
             // When mo is false, the kind is Trong and the value is empty, but Unit is still set to
             // dv.
-            Kind = mo ? ItemKind.So : ItemKind.Trong;
+            Kind = mo ? ValueKind.So : ValueKind.Trong;
             HasValue = mo;
             Mono = true;
             CanhBao = false;

@@ -34,8 +34,8 @@ internal sealed class SensorPanelControl : GaugeControlBase
     /// <summary>Vẽ lại để nháy khi cảnh báo DEF đang bật.</summary>
     public void InvalidateOnAlarm()
     {
-        var ngh = _mo != null ? _mo.FindDial(Dial.Def) : null;
-        if (ngh != null && ngh.Nhay && ngh.Status == ActiveState.Bat) InvalidateVisual();
+        var ngh = _mo != null ? _mo.FindDial(SystemKind.Def) : null;
+        if (ngh != null && ngh.Nhay && ngh.Status == ItemState.Bat) InvalidateVisual();
     }
 
     public override void Render(DrawingContext g)
@@ -74,10 +74,10 @@ internal sealed class SensorPanelControl : GaugeControlBase
         RenderHelpers.DrawAlignedText(g, AxisName, coc, RenderHelpers.ToBrush(ThemeColor(UiText.BDa())), new Rect(l, l2, wContent * 0.62, t2), RenderHelpers.HorizontalAlign.Trai, FontWeight.Bold, null);
         DrawMi(g, D, d2f, ThemeColor(bieu.CoDef ? UiText.BDA() : UiText.BDB()), new Rect(l + wContent * 0.55, l2, wContent * 0.45, t2));
         l2 += t2 + h * 0.02;
-        StatusRow ngh = _mo.FindDial(Dial.Def);
+        StatusRow ngh = _mo.FindDial(SystemKind.Def);
         // While flashing, the colour alternates with the GlowLamp phase. InvalidateOnAlarm has to
         // be called on each phase change for the flash to show.
-        Color fillf = ngh.Status == ActiveState.Bat ? (ngh.Nhay && !Mirovia.Preview.GlowLamp.PhaSang ? ThemeColor(UiText.BDc()) : ThemeColor(UiText.BDd())) : ThemeColor(UiText.BDD());
+        Color fillf = ngh.Status == ItemState.Bat ? (ngh.Nhay && !Mirovia.Preview.GlowLamp.PhaSang ? ThemeColor(UiText.BDc()) : ThemeColor(UiText.BDd())) : ThemeColor(UiText.BDD());
         DrawGroup(g, new Rect(l, l2, wContent, Math.Max(3, h * 0.1)), bieu.CoDef ? bieu.Def / 100.0 : 0, fillf, down: bieu.CoDef);
     }
 

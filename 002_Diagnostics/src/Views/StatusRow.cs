@@ -9,12 +9,12 @@ namespace Views
     /// </summary>
     internal sealed class StatusRow : NotifyPropertyChangedBase
     {
-        public Dial Hinh { get; }
+        public SystemKind Hinh { get; }
         public string Name { get; }
 
-        public ActiveState Status { get { return _tt; } }
+        public ItemState Status { get { return _tt; } }
 
-        public LampColor Level { get { return _muc; } }
+        public ItemColor Level { get { return _muc; } }
         public bool Nhay { get { return _nhay; } }
 
         /// <summary>
@@ -25,17 +25,17 @@ namespace Views
         public int PhienBan { get; private set; }
 
         private bool _nhay;
-        private ActiveState _tt = ActiveState.KhongCo;
-        private LampColor _muc = LampColor.Vang;
+        private ItemState _tt = ItemState.KhongCo;
+        private ItemColor _muc = ItemColor.Vang;
         private string _chu = Resources.UiText.Empty2();
 
-        public StatusRow(Dial o, string t)
+        public StatusRow(SystemKind o, string t)
         {
             Hinh = o;
             Name = t;
         }
 
-        public void Update(ActiveState tt, LampColor muc, string chu, bool nhay)
+        public void Update(ItemState tt, ItemColor muc, string chu, bool nhay)
         {
             // A single | makes all four setters run, and each one notifies. PhienBan rises at most
             // once per call, and only if something changed.

@@ -40,8 +40,8 @@ internal sealed class StepInfo : NotifyPropertyChangedBase
         set => this.SetField(ref _hien, value, "_hien");
     }
 
-    private PageInfo _trang;
-    public PageInfo Trang
+    private StepState _trang;
+    public StepState Trang
     {
         get => _trang;
         set => this.SetField(ref _trang, value, "_trang");

@@ -66,10 +66,10 @@ internal sealed class ValueTileControl : GaugeControlBase
         RenderHelpers.DrawFilledBorder(c, bg, ThemeColor(UiText.Bcx()), ThemeColor(UiText.BcZ()), _r);
         RenderHelpers.DrawAlignedText(c, (d.Name ?? UiText.X()).ToUpperInvariant(), FitFontSize(groupH * 0.135), RenderHelpers.ToBrush(ThemeColor(UiText.BDa())), rTop, RenderHelpers.HorizontalAlign.Trai, FontWeight.Bold, null);
         string txt = d.Value ?? UiText.X();
-        bool mono = d.Kind == ItemKind.So || d.Mono;
+        bool mono = d.Kind == ValueKind.So || d.Mono;
         // Numbers use 0.36 of the height and proportional text uses 0.19. Monospaced text uses
         // 0.36, or 0.27 when longer than nine characters.
-        double mulV = d.Kind == ItemKind.So ? 0.36 : !mono ? 0.19 : txt.Length > 9 ? 0.27 : 0.36;
+        double mulV = d.Kind == ValueKind.So ? 0.36 : !mono ? 0.19 : txt.Length > 9 ? 0.27 : 0.36;
         ArcFlow(c, txt, d.Unit, mono, mulV, e, f, pad, f * 0.4, f * 0.54, f * 0.14, f * 0.05, ThemeColor(d.CanhBao ? UiText.BDd() : UiText.BDA()));
     }
 
@@ -83,7 +83,7 @@ internal sealed class ValueTileControl : GaugeControlBase
         // The compact layout always measures as monospaced and shows the placeholder when there is
         // no value.
         string txt = d.HasValue ? d.Value ?? UiText.X() : UiText.aI();
-        double mul = d.HasValue ? (d.Kind == ItemKind.Chu && txt.Length > 9 ? 0.27 : 0.4) : 0.4;
+        double mul = d.HasValue ? (d.Kind == ValueKind.Chu && txt.Length > 9 ? 0.27 : 0.4) : 0.4;
         // The compact layout uses a narrower right margin (4.5% of the width) than its left
         // padding.
         ArcFlow(c, txt, d.Unit, true, mul, e, f, pad, f * 0.37, f * 0.6, f * 0.155, f * 0.055, ThemeColor(d.HasValue ? d.CanhBao ? UiText.BDd() : UiText.BDA() : UiText.BDB()), e * 0.045);

@@ -21,7 +21,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
     /// </summary>
     private static event Action NhayDoi = delegate { };
     internal static bool PhaSang = true;
-    private static readonly Dictionary<Dial, List<PathItem>> _hinh = new();
+    private static readonly Dictionary<SystemKind, List<PathItem>> _hinh = new();
     static GlowLamp()
     {
         // One shared phase flip per tick. This keeps all blinking lamps in step instead of each
@@ -47,7 +47,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
     /// Only blinking lamps with status Bat redraw on a tick. Off and missing lamps ignore the
     /// timer.
     /// </summary>
-    private void OnNhip() { if (_den != null && _den.Nhay && _den.Status == ActiveState.Bat) InvalidateVisual(); }
+    private void OnNhip() { if (_den != null && _den.Nhay && _den.Status == ItemState.Bat) InvalidateVisual(); }
     private StatusRow? _den;
     internal StatusRow? LampState { get => _den; set { _den = value; InvalidateVisual(); } }
     // Co chu nho nhat da dung o lan ve gan nhat.
@@ -59,11 +59,11 @@ public sealed class GlowLamp : Control, IDashboardSlot
     protected override Size MeasureOverride(Size s) =>
         new(double.IsInfinity(s.Width) ? 110 : s.Width, double.IsInfinity(s.Height) ? 72 : s.Height);
 
-    private static string Fill(LampColor c) => c switch
+    private static string Fill(ItemColor c) => c switch
     {
-        LampColor.Vang => UiText.LampYellow(),
-        LampColor.Cam => UiText.LampOrange(),
-        LampColor.Do => UiText.LampRed(),
+        ItemColor.Vang => UiText.LampYellow(),
+        ItemColor.Cam => UiText.LampOrange(),
+        ItemColor.Do => UiText.LampRed(),
         _ => UiText.LampDefault(),
     };
 
@@ -101,7 +101,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
         bool lightTheme = RenderHelpers.IsLightTheme(this);
         var rect = new Rect(0, 0, w, h);
         double r = Math.Min(h * 0.09, 6);
-        bool nhay = den.Status == ActiveState.Bat;
+        bool nhay = den.Status == ItemState.Bat;
         // A Bat lamp with Nhay false stays lit on every frame. A blinking lamp follows the shared
         // phase. Any other status is never lit.
         bool phaSang = nhay && (!den.Nhay || PhaSang);
@@ -125,19 +125,19 @@ public sealed class GlowLamp : Control, IDashboardSlot
         {
             if (nhay)
                 RenderHelpers.DrawFilledBorder(g, rect, RenderHelpers.BlendColors(xam, mau, phaSang ? 0.10 : 0.05), RenderHelpers.BlendColors(xamVien, mau, phaSang ? 0.55 : 0.35), r);
-            else if (den.Status == ActiveState.Tat)
+            else if (den.Status == ItemState.Tat)
                 RenderHelpers.DrawFilledBorder(g, rect, xam, xamChu, r);
             else
                 RenderHelpers.DrawDashedBorder(g, rect, xam, xamChu, r);
             pir = phaSang ? RenderHelpers.BlendColors(mau, Colors.White, 0.14)
                 : nhay ? RenderHelpers.BlendColors(vienMo, mau, 0.45)
-                : den.Status == ActiveState.Tat ? RenderHelpers.BlendColors(vienMo, nenVien, 0.4)
+                : den.Status == ItemState.Tat ? RenderHelpers.BlendColors(vienMo, nenVien, 0.4)
                 : RenderHelpers.WithAlpha(vienMo, 115);
             // Only the dark theme sets a glow. The light theme fills the whole lamp instead.
             if (phaSang) hao = mau;
             mauTen = phaSang ? mau
                 : nhay ? RenderHelpers.BlendColors(vienMo, mau, 0.45)
-                : den.Status == ActiveState.Tat ? RenderHelpers.BlendColors(nenVien, nen, 0.3)
+                : den.Status == ItemState.Tat ? RenderHelpers.BlendColors(nenVien, nen, 0.3)
                 : chuMo;
             mauChu = nhay ? RenderHelpers.BlendColors(mau, nen, 0.55) : chuMo;
         }
@@ -159,7 +159,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
                 pir = mauTen = mau;
                 mauChu = nenVien;
             }
-            else if (den.Status == ActiveState.Tat)
+            else if (den.Status == ItemState.Tat)
             {
                 RenderHelpers.DrawFilledBorder(g, rect, trang, xamVien, r);
                 pir = vienMo; mauTen = nenVien; mauChu = chuMo;
@@ -196,7 +196,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
         }
         var iconRect = new Rect((w - side) / 2, h * 0.06, side, chieuHinh);
         // Only KhongCo lamps get a dashed icon outline.
-        var pirStyle = den.Status == ActiveState.KhongCo ? new DashStyle([3, 2], 0) : null;
+        var pirStyle = den.Status == ItemState.KhongCo ? new DashStyle([3, 2], 0) : null;
         // The dark theme draws a tile for every icon. The light theme frames only text glyphs.
         if (!lightTheme)
         {
@@ -239,7 +239,7 @@ public sealed class GlowLamp : Control, IDashboardSlot
     }
 
     // Ve hinh vector tren luoi 64x64, co quang sang khi den dang sang.
-    private static void NgoaiHinh(DrawingContext g, Dial key, Rect inset, IBrush brush, Avalonia.Media.Color? glow)
+    private static void NgoaiHinh(DrawingContext g, SystemKind key, Rect inset, IBrush brush, Avalonia.Media.Color? glow)
     {
         // Maps the 64-unit grid to 1.04 times the inset height, so the art slightly overflows the
         // inset. For example, a 30 px inset gives z = 0.4875.
@@ -263,9 +263,9 @@ public sealed class GlowLamp : Control, IDashboardSlot
     }
 
     private sealed class PathItem { public Geometry Path = null!; public bool IsFilled; public double Day; public bool DauTron = true; }
-    private static List<PathItem> LayHinh(Dial key)
+    private static List<PathItem> LayHinh(SystemKind key)
     {
-        // Paths are cached per Dial in a static map and shared by every lamp. The map is never
+        // Paths are cached per SystemKind in a static map and shared by every lamp. The map is never
         // cleared.
         if (_hinh.TryGetValue(key, out var co)) return co;
         var ds = new List<PathItem>();
