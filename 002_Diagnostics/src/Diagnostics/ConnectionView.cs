@@ -1047,8 +1047,8 @@ namespace Diagnostics
         /// Failed uploads are requeued before the worker starts, so the worker sees them.
         /// </summary>
         private static void RestartUploads() {
-            UploadQueue.RequeueFailed();
-            UploadQueue.StartWorker();
+            MelviRo.Lic.MiroviaGui.RequeueFailed();
+            MelviRo.Lic.MiroviaGui.BatVongGui();
         }
 
         /// <summary>

@@ -211,7 +211,7 @@ namespace Diagnostics
                     var file = DuongFile;
                     var fi = new FileInfo(file);
                     // Vuot tran: doi ten file cu; dong hien tai duoc ghi vao file moi.
-                    if (fi.Exists && fi.Length >= TRAN_FILE) File.Move(file, file + Resources.UiText.Bek(), true);
+                    if (fi.Exists && fi.Length >= TRAN_FILE) { if (File.Exists(file + Resources.UiText.Bek())) File.Delete(file + Resources.UiText.Bek()); File.Move(file, file + Resources.UiText.Bek()); }
                     File.AppendAllText(file, dongFile);
                 }
                 catch { /* ghi log that bai cung khong lam sap app */ }

@@ -75,7 +75,7 @@ static class ErrorReporter2
             // Only the redacted exception text is shown. The raw exception stays in state.error
             // for saving.
             TextBox detailsBox = new() { Text = CrashReporter.RedactSensitiveText(state.error.ToString()), ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Top, Height = 140 };
-            TextBox descriptionBox = new() { Multiline = true, MaxLength = 2000, Dock = DockStyle.Top, Height = 75, PlaceholderText = UiText.BGO() };
+            TextBox descriptionBox = new() { Multiline = true, MaxLength = 2000, Dock = DockStyle.Top, Height = 75 };
             state.description = descriptionBox;
             state.status = new() { Text = CrashReporter.GetReportStatus(report), ReadOnly = true, Multiline = true, Dock = DockStyle.Top, Height = 65 };
             state.send = new() { Text = UiText.BGD(), AutoSize = true };

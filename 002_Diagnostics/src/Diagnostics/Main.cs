@@ -345,7 +345,7 @@ namespace Views
             // While self-test is active, the panel always shows the empty state, whatever the
             // session holds.
             ReportResult kq = TuKiemTrongBat ? null : s.Result;
-            string gui = ReportBuilder2.BuildNote(kq, UploadQueue.TrangThai, UploadQueue.CountPending());
+            string gui = ReportBuilder2.BuildNote(kq, MelviRo.Lic.MiroviaGui.TrangThai, MelviRo.Lic.MiroviaGui.SoDangCho);
             // Key covers result folder, report path, upload note and theme. Any change to these
             // triggers a full redraw.
             string khoa = (kq != null ? kq.ThuMuc + UiText.ah() + kq.BienBan : UiText.Be()) + UiText.ah() + gui + UiText.ah() + ActualThemeVariant;

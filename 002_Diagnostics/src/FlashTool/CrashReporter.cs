@@ -39,7 +39,7 @@ namespace FlashTool
             // Truncating first bounds the work of the replacements below.
             if (value.Length > 24000) value = value[..24000];
             var secret = SessionConfig.Token;
-            if (!string.IsNullOrEmpty(secret)) value = value.Replace(secret, UiText.lZ(), StringComparison.OrdinalIgnoreCase);
+            if (!string.IsNullOrEmpty(secret)) value = System.Text.RegularExpressions.Regex.Replace(value, System.Text.RegularExpressions.Regex.Escape(secret), UiText.lZ().Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             value = System.Text.RegularExpressions.Regex.Replace(value, UiText.lz(), UiText.MA());
             value = System.Text.RegularExpressions.Regex.Replace(value, UiText.Ma(), UiText.MB());
             value = System.Text.RegularExpressions.Regex.Replace(value, UiText.Mb(), UiText.MC());
@@ -65,7 +65,7 @@ namespace FlashTool
                     if (condition != UiText.Mg() && Recent.TryGetValue(key, out var seen) && DateTime.UtcNow - seen < TimeSpan.FromMinutes(10)) return UiText.Empty2();
                     // The 400 cap counts every file in Root, including binding, temporary and
                     // sentinel files.
-                    if (Directory.GetFiles(Root).Length >= 400 || Directory.GetFiles(Root, UiText.MH()).Length >= 100) { LastStatus = UiText.Mh(); return UiText.Empty2(); }
+                    if (Directory.GetFiles(Root).Length >= 400 || Directory.GetFiles(Root, "*" + UiText.MQ()).Length >= 100) { LastStatus = UiText.Mh(); return UiText.Empty2(); }
                     var report = new Dictionary<string, object?>
                     {
                         [UiText.MI()] = 1,
@@ -92,7 +92,7 @@ namespace FlashTool
                     var id = (string)report[UiText.Mi()]!; var final = System.IO.Path.Combine(Root, id + UiText.MQ()); var binding = string.IsNullOrEmpty(SessionConfig.Token) ? UiText.Empty2() : BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token))).Replace("-", ""); System.IO.File.WriteAllText(final + UiText.Mq(), binding);
                     // Write to a temporary name, flush to disk, then rename. The uploader matches
                     // only final names, so it never reads a half-written report.
-                    using (var f = new System.IO.FileStream(final + UiText.Ij(), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { f.Write(content); f.Flush(true); }
+                    using (var f = new System.IO.FileStream(final + UiText.Ij(), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { f.Write(content, 0, content.Length); f.Flush(true); }
                     // The whole cache is cleared at 64 entries, so duplicates may be saved again.
                     // Handler exceptions are swallowed inside the lock.
                     System.IO.File.Move(final + UiText.Ij(), final); if (Recent.Count >= 64) Recent.Clear(); Recent[key] = DateTime.UtcNow; LastStatus = UiText.MR() + id + UiText.Mr(); if (condition == UiText.MS() || condition == UiText.Ms() || condition == UiText.MT()) { try { WorkerErrorCaptured?.Invoke(condition, message, SessionGate2.FlashDangGhi, SessionGate2.RegenerationCritical, id); } catch { } } return id;
@@ -111,7 +111,7 @@ namespace FlashTool
                     // Sentinels from earlier runs. Opening one with FileShare.None succeeds only
                     // when no live process still holds it, so a leftover file means that run ended
                     // abnormally. A running instance's own sentinel throws and is skipped.
-                    foreach (var blocker in Directory.GetFiles(Root, UiText.MU())) try
+                    foreach (var blocker in Directory.GetFiles(Root, "*" + UiText.MV())) try
                     {
                         using (new System.IO.FileStream(blocker, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
                         RecoveryDetected = true;
@@ -156,25 +156,25 @@ namespace FlashTool
             try
             {
                 // Oldest reports first, at most 5 per pass.
-                if (Busy() || !CanBridge.DuocChay || string.IsNullOrEmpty(SessionConfig.Token)) return; foreach (var file in Directory.GetFiles(Root, UiText.MH()).OrderBy(File.GetCreationTimeUtc).Take(5))
+                if (Busy() || !CanBridge.DuocChay || string.IsNullOrEmpty(SessionConfig.Token)) return; foreach (var file in Directory.GetFiles(Root, "*" + UiText.MQ()).OrderBy(File.GetCreationTimeUtc).Take(5))
                 {
                     // A report bound to another token is skipped and stays pending. An empty
                     // binding uploads under any token.
                     if (Busy() || !CanBridge.DuocChay) return; var id = System.IO.Path.GetFileNameWithoutExtension(file); var body = System.IO.File.ReadAllBytes(file); if (body.Length > 60000) continue; var bindingFile = file + UiText.Mq(); var storedHash = System.IO.File.Exists(bindingFile) ? System.IO.File.ReadAllText(bindingFile) : UiText.Empty2(); var currentHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token!))).Replace("-", ""); if (storedHash.Length > 0 && storedHash != currentHash) { LastStatus = UiText.Mw(); continue; }
-                    using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, UiText.MX()); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(UiText.Mx(), SessionConfig.Token); request.Headers.TryAddWithoutValidation(UiText.BH(), BN.A()); request.Content = new System.Net.Http.ByteArrayContent(body); request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(UiText.MY());
+                    using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, SessionConfig.MayBaoLoi); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(UiText.Mx(), SessionConfig.Token); request.Headers.TryAddWithoutValidation(UiText.BH(), BN.A()); request.Content = new System.Net.Http.ByteArrayContent(body); request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(UiText.MY());
                     // Any failure ends the pass. Redirects are not followed, so a 3xx also counts
                     // as failure.
-                    using var response = Http.Send(request); if (!response.IsSuccessStatusCode) { LastStatus = UiText.My(); return; }
+                    using var response = Http.SendAsync(request).Result; if (!response.IsSuccessStatusCode) { LastStatus = UiText.My(); return; }
                     // Reads at most 4097 chars. Getting all of them means the reply exceeds 4096,
                     // so the pass is abandoned.
-                    using var raw = response.Content.ReadAsStream(); using var reader = new StreamReader(raw); var buffer = new char[4097]; var count = reader.ReadBlock(buffer, 0, buffer.Length); if (count > 4096) return;
+                    using var raw = response.Content.ReadAsStreamAsync().Result; using var reader = new StreamReader(raw); var buffer = new char[4097]; var count = reader.ReadBlock(buffer, 0, buffer.Length); if (count > 4096) return;
                     // The server must echo acceptance and this same id. Otherwise the file stays
                     // pending for a later pass.
                     var json = Bn.A(new string(buffer, 0, count), 4096, 4); if (json == null || !json.TryGetValue(UiText.MZ(), out var accepted) || accepted is not true || !json.TryGetValue(UiText.Mi(), out var acceptedId) || acceptedId as string != id) { LastStatus = UiText.Mz(); return; }
                     // Overwrites an existing sent copy, then drops the binding.
-                    var dir = System.IO.Path.Combine(Root, UiText.Mv()); Directory.CreateDirectory(dir); File.Move(file, System.IO.Path.Combine(dir, System.IO.Path.GetFileName(file)), true); if (File.Exists(bindingFile)) File.Delete(bindingFile);
+                    var dir = System.IO.Path.Combine(Root, UiText.Mv()); Directory.CreateDirectory(dir); var sentCopy = System.IO.Path.Combine(dir, System.IO.Path.GetFileName(file)); if (File.Exists(sentCopy)) File.Delete(sentCopy); File.Move(file, sentCopy); if (File.Exists(bindingFile)) File.Delete(bindingFile);
                     // Keeps only the newest 100 sent reports.
-                    foreach (var old in new DirectoryInfo(dir).GetFiles(UiText.MH()).OrderByDescending(f => f.LastWriteTimeUtc).Skip(100)) old.Delete();
+                    foreach (var old in new DirectoryInfo(dir).GetFiles("*" + UiText.MQ()).OrderByDescending(f => f.LastWriteTimeUtc).Skip(100)) old.Delete();
                     LastStatus = UiText.MW() + id;
                 }
             }

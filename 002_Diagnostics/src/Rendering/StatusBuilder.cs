@@ -402,15 +402,15 @@ internal static partial class StatusBuilder
         string archiveName = folderName + UiText.BP();
         // Done is checked before pending, so an archive in both places reads as uploaded; the
         // subfolder case is the only one that turns the row yellow.
-        if (File.Exists(Path.Combine(UploadQueue.ThuMucXong, archiveName)))
+        if (File.Exists(Path.Combine(MelviRo.Lic.MiroviaGui.ThuMucXong, archiveName)))
         {
             list.Add(Localization.Translate(UiText.axc(), UiText.axD()));
         }
-        else if (File.Exists(Path.Combine(UploadQueue.ThuMucCho, archiveName)))
+        else if (File.Exists(Path.Combine(MelviRo.Lic.MiroviaGui.PendingDirectory, archiveName)))
         {
             list.Add(Localization.Translate(UiText.axd(), UiText.axE()));
         }
-        else if (File.Exists(Path.Combine(Path.Combine(UploadQueue.ThuMucCho, UiText.BO()), archiveName)))
+        else if (File.Exists(Path.Combine(Path.Combine(MelviRo.Lic.MiroviaGui.PendingDirectory, UiText.BO()), archiveName)))
         {
             list.Add(Localization.Translate(UiText.axe(), UiText.axF()));
             b.Level = MessageLevel.Vang;
@@ -437,9 +437,9 @@ internal static partial class StatusBuilder
             return b;
         }
         b.Value = ExtractName(SessionConfig.Server);
-        int pending = UploadQueue.CountPending();
+        int pending = MelviRo.Lic.MiroviaGui.SoDangCho;
         // An upload in progress hides the pending count.
-        if (UploadQueue.DangGui)
+        if (MelviRo.Lic.MiroviaGui.DangGui)
         {
             b.ChiTiet = Localization.Translate(UiText.axj(), UiText.axK());
         }

@@ -142,7 +142,7 @@ internal static class UiText
     public static string BDx() => nameof(BDx);
     public static string BDy() => nameof(BDy);
     public static string BDz() => nameof(BDz);
-    public static string BE() => nameof(BE);
+    public static string BE() => "http://BE.invalid";
     public static string BEA() => nameof(BEA);
     public static string BEB() => nameof(BEB);
     public static string BEL() => nameof(BEL);
@@ -434,7 +434,7 @@ internal static class UiText
     public static string Bex() => nameof(Bex);
     public static string Bey() => nameof(Bey);
     public static string Bez() => nameof(Bez);
-    public static string Bf() => nameof(Bf);
+    public static string Bf() => "/Bf";
     public static string BfA() => nameof(BfA);
     public static string BfB() => nameof(BfB);
     public static string BfC() => nameof(BfC);
@@ -642,7 +642,7 @@ internal static class UiText
     public static string ChipTextName() => nameof(ChipTextName);
     public static string ChuaDanMaEn() => nameof(ChuaDanMaEn);
     public static string ChuaDanMaVi() => nameof(ChuaDanMaVi);
-    public static string Cj() => nameof(Cj);
+    public static string Cj() => "N";
     public static string Ck() => nameof(Ck);
     public static string ClipColumn() => nameof(ClipColumn);
     public static string ClipOpen() => nameof(ClipOpen);
@@ -1196,6 +1196,9 @@ internal static class UiText
     public static string LibraryTitle() => nameof(LibraryTitle);
     public static string LibraryTraceNote() => nameof(LibraryTraceNote);
     public static string LibraryVinPrefix() => nameof(LibraryVinPrefix);
+    public static string LicencePairPath() => nameof(LicencePairPath);
+    public static string LicenceRenewPath() => nameof(LicenceRenewPath);
+    public static string LicenceRevokePath() => nameof(LicenceRevokePath);
     public static string LineSeparator() => nameof(LineSeparator);
     public static string ListClose() => nameof(ListClose);
     public static string ListOpen() => nameof(ListOpen);
@@ -1228,8 +1231,8 @@ internal static class UiText
     public static string MU() => nameof(MU);
     public static string MV() => nameof(MV);
     public static string MW() => nameof(MW);
-    public static string MX() => nameof(MX);
-    public static string MY() => nameof(MY);
+    public static string MX() => "http://MX.invalid/";
+    public static string MY() => "MY/MY";
     public static string MZ() => nameof(MZ);
     public static string Ma() => nameof(Ma);
     public static string MainGaugeKey() => nameof(MainGaugeKey);
@@ -1607,10 +1610,12 @@ internal static class UiText
     public static string ServerKnNoneVi() => nameof(ServerKnNoneVi);
     public static string ServerKnStartEn() => nameof(ServerKnStartEn);
     public static string ServerKnStartVi() => nameof(ServerKnStartVi);
+    public static string ServerSettingsPath() => nameof(ServerSettingsPath);
     public static string SessionClosedOnStopText() => nameof(SessionClosedOnStopText);
     public static string SessionClosedText() => nameof(SessionClosedText);
     public static string SessionFileArg() => nameof(SessionFileArg);
     public static string SessionFolder() => nameof(SessionFolder);
+    public static string SettingsFileName() => nameof(SettingsFileName);
     public static string SevenBit() => nameof(SevenBit);
     public static string Sf() => nameof(Sf);
     public static string Sg() => nameof(Sg);
@@ -1780,6 +1785,7 @@ internal static class UiText
     public static string UnknownSourceSuffix() => nameof(UnknownSourceSuffix);
     public static string Uo() => nameof(Uo);
     public static string Up() => nameof(Up);
+    public static string UpdateListPath() => nameof(UpdateListPath);
     public static string Uq() => nameof(Uq);
     public static string Ur() => nameof(Ur);
     public static string Us() => nameof(Us);
@@ -3245,9 +3251,9 @@ internal static class UiText
     public static string al() => nameof(al);
     public static string alX() => nameof(alX);
     public static string alY() => nameof(alY);
-    public static string alZ() => nameof(alZ);
+    public static string alZ() => "https://";
     public static string alx() => nameof(alx);
-    public static string alz() => nameof(alz);
+    public static string alz() => "http://";
     public static string amO() => nameof(amO);
     public static string amY() => nameof(amY);
     public static string amZ() => nameof(amZ);

@@ -10,7 +10,7 @@ namespace MelviRo.Lic
     /// <summary>
     /// Hang doi zip gui len may chu, chay nen.
     /// </summary>
-    public static class MiroviaGui
+    public static partial class MiroviaGui
     {
         /// <summary>Thu muc goc: do UI gan.</summary>
         public static string RootDirectory = Resources.UiText.Empty2();
@@ -131,6 +131,8 @@ namespace MelviRo.Lic
             if (MiroviaLic.Server.Length == 0 || !MiroviaLic.CoToken) { return; } // chua co may chu: de y
             // This list is a snapshot; zips queued during the pass are picked up on the next one.
             string[] viec = Directory.GetFiles(PendingDirectory, Resources.UiText.Bo());
+            DangGui = viec.Length > 0;
+            try {
             for (int i = 0; i < viec.Length; i++)
             {
                 string zip = viec[i];
@@ -149,6 +151,7 @@ namespace MelviRo.Lic
                 // gui loi (mang/5xx) -> de yen, luot sau thu lai
                 CapNhatTrangThai();
             }
+            } finally { DangGui = false; }
         }
 
         /// <summary>
