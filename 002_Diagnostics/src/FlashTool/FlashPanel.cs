@@ -224,7 +224,7 @@ namespace FlashTool
         private TextBox mxBackupStart;
         private TextBox mxBackupEnd;
         private bool mxLegacy;
-        private MelviRo.Maxxforce.Navkal.MaxxFileInspection maxxInspection;
+        private MelviRo.Maxxforce.Renrimex.MaxxFileInspection maxxInspection;
         private string maxxInput;
         private string maxxPayloadHash;
         private string maxxContainerHash;

@@ -1,4 +1,4 @@
-using MelviRo.Maxxforce.Navkal;
+using MelviRo.Maxxforce.Renrimex;
 
 namespace FlashTool
 {
@@ -12,7 +12,7 @@ namespace FlashTool
             if (reason != null) throw new System.IO.InvalidDataException(reason);
         }
 
-        internal static string GetInspectionError(MelviRo.Maxxforce.Navkal.MaxxFileInspection inspection)
+        internal static string GetInspectionError(MelviRo.Maxxforce.Renrimex.MaxxFileInspection inspection)
                 {
                         // A null inspection, an identification-only result, a different standard
                         // module or the blocked status all reject; returning null means accepted.

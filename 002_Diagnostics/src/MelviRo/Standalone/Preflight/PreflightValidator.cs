@@ -157,7 +157,7 @@ public static class PreflightValidator
     {
         if (plan is null || string.IsNullOrWhiteSpace(plan.ProfileId) ||
             string.IsNullOrWhiteSpace(plan.MappingEvidence) || plan.Ranges.Count == 0 ||
-            !Enum.IsDefined(plan.Mode))
+            !Enum.IsDefined(typeof(FlashMode), plan.Mode))
         {
             throw new PreflightException("PRE-PLAN-INVALID", "profile plan is incomplete");
         }
