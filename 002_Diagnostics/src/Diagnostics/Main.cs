@@ -340,6 +340,7 @@ namespace Views
             _khoa = UiText.X();
         }
 
+        void IDashboardHost.Refresh(SpeedTestSession s) => ShowResult(s);
         public void ShowResult(SpeedTestSession s)
         {
             // While self-test is active, the panel always shows the empty state, whatever the

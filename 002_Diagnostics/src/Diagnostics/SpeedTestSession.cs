@@ -138,7 +138,7 @@ namespace Diagnostics
         /// <summary>
         /// Setting Hint updates the status and notifies. HintSet and Dismiss do nothing.
         /// </summary>
-        private sealed class SessionUiBridge : Bk
+        private sealed class SessionUiBridge : IScanView
         {
             private readonly SpeedTestSession _p;
             public SessionUiBridge(SpeedTestSession p) { _p = p; }

@@ -584,35 +584,35 @@ namespace Rendering
         /// </summary>
         public static void StartTest(SessionRecorder session, ISessionListener view, string folder, string api, int dev, string token)
         {
-            if (session != null && session.DangChay && session.ChayThu) { view.Tom = Localization.Translate(Resources.UiText.BAt(), Resources.UiText.BAU()); return; }
+            if (session != null && session.DangChay && session.ChayThu) { view.Summary = Localization.Translate(Resources.UiText.BAt(), Resources.UiText.BAU()); return; }
             string lyDo = GetStopError(session);
-            if (lyDo != null) { view.Tom = lyDo; return; }
+            if (lyDo != null) { view.Summary = lyDo; return; }
             // The duration shown is the snapshot metric only for a running session, otherwise 0.
-            view.A(FormatDuration(session != null && session.DangChay ? session.ReadSnapshotMetric() : 0), delegate(bool xacnhan)
+            view.ConfirmAsync(FormatDuration(session != null && session.DangChay ? session.ReadSnapshotMetric() : 0), delegate(bool xacnhan)
             {
                 if (!xacnhan) { return; }
                 // NutXoa stays off until a failure path or the final callback turns it back on. A
                 // successful send leaves it off.
-                view.NutXoa = false;
+                view.DeleteEnabled = false;
                 if (session != null && session.DangChay)
                 {
                     bool ok = session.RequestClear(delegate(bool daGui, string loi)
                     {
-                        view.A(delegate { view.Tom = daGui ? Localization.Translate(Resources.UiText.BKk(), Resources.UiText.BKL()) : Localization.Translate(Resources.UiText.BKj(), Resources.UiText.BKK()) + loi;
-                            if (daGui) { view.A(); } else { view.NutXoa = true; } });
+                        view.PostToUi(delegate { view.Summary = daGui ? Localization.Translate(Resources.UiText.BKk(), Resources.UiText.BKL()) : Localization.Translate(Resources.UiText.BKj(), Resources.UiText.BKK()) + loi;
+                            if (daGui) { view.StartTimer(); } else { view.DeleteEnabled = true; } });
                     }, delegate(string ketLuan, int conLai, bool tuChoi)
                     {
-                        view.A(delegate { view.NutXoa = true;
+                        view.PostToUi(delegate { view.DeleteEnabled = true;
                             // tuChoi takes precedence over the conLai == 0 prefix.
-                            view.Tom = (tuChoi ? Resources.UiText.PM() : conLai == 0 ? Resources.UiText.BKl() : Resources.UiText.Empty2()) + ketLuan; view.a(); });
+                            view.Summary = (tuChoi ? Resources.UiText.PM() : conLai == 0 ? Resources.UiText.BKl() : Resources.UiText.Empty2()) + ketLuan; view.RefreshIfVisible(); });
                     });
-                    if (!ok) { view.NutXoa = true; view.Tom = Localization.Translate(Resources.UiText.BKi(), Resources.UiText.BKJ()); }
+                    if (!ok) { view.DeleteEnabled = true; view.Summary = Localization.Translate(Resources.UiText.BKi(), Resources.UiText.BKJ()); }
                     return;
                 }
-                SessionRecorder.StartScanJob(folder, api, dev, token, delegate(string s) { view.A(delegate { view.Tom = s; }); },
+                SessionRecorder.StartScanJob(folder, api, dev, token, delegate(string s) { view.PostToUi(delegate { view.Summary = s; }); },
                     delegate(bool ok2, string loi, int conLai)
                     {
-                        view.A(delegate { view.NutXoa = true; view.Tom = ok2 ? (conLai == 0 ? Resources.UiText.BKl() : Resources.UiText.Empty2()) + loi : Localization.Translate(Resources.UiText.BKM(), Resources.UiText.BKm()) + loi; });
+                        view.PostToUi(delegate { view.DeleteEnabled = true; view.Summary = ok2 ? (conLai == 0 ? Resources.UiText.BKl() : Resources.UiText.Empty2()) + loi : Localization.Translate(Resources.UiText.BKM(), Resources.UiText.BKm()) + loi; });
                     });
             });
         }
@@ -622,16 +622,16 @@ namespace Rendering
         /// </summary>
         public static void ReportProgress(SessionRecorder session, SequenceRunner display, IScanView view)
         {
-            double soLan = view.A();
+            double soLan = view.CurrentSeconds();
             if (session == null || session.ChayThu || !session.DangChay) { display.CompleteClear(soLan, Localization.Translate(Resources.UiText.BAy(), Resources.UiText.BAZ())); return; }
             // A metric of 100 or more aborts without sending a clear request.
             if (session.ReadSnapshotMetric() >= 100) { display.AbortClear(soLan, Localization.Translate(Resources.UiText.BAz(), Resources.UiText.BaA())); return; }
             bool ok = session.RequestClear(delegate(bool daGui, string loi)
             {
-                view.A(delegate { view.GoiYDat = daGui; view.GoiY = daGui ? Localization.Translate(Resources.UiText.BKn(), Resources.UiText.BKO()) : Localization.Translate(Resources.UiText.BKj(), Resources.UiText.BKN()) + loi; });
+                view.PostToUi(delegate { view.HintSet = daGui; view.Hint = daGui ? Localization.Translate(Resources.UiText.BKn(), Resources.UiText.BKO()) : Localization.Translate(Resources.UiText.BKj(), Resources.UiText.BKN()) + loi; });
             }, delegate(string ketLuan, int conLai, bool tuChoi)
             {
-                view.A(delegate { display.CompleteClear(view.A(), ketLuan); view.a(); });
+                view.PostToUi(delegate { display.CompleteClear(view.CurrentSeconds(), ketLuan); view.Dismiss(); });
             });
             if (!ok) { display.AbortClear(soLan, Localization.Translate(Resources.UiText.Baa(), Resources.UiText.BaB())); }
         }
@@ -640,8 +640,8 @@ namespace Rendering
             // The refresh is requested before view.B runs, and only for a running non-ChayThu
             // session.
             if (session != null && session.DangChay && !session.ChayThu) { session.RequestRefresh(); }
-            view.B();
-            if (session != null && session.DangChay && !session.ChayThu) { view.Tom = Localization.Translate(Resources.UiText.Bab(), Resources.UiText.BaC()); view.A(); }
+            view.Refresh();
+            if (session != null && session.DangChay && !session.ChayThu) { view.Summary = Localization.Translate(Resources.UiText.Bab(), Resources.UiText.BaC()); view.StartTimer(); }
         }
     }
 }

@@ -287,7 +287,7 @@ internal static class UiText
     public static string BOx() => nameof(BOx);
     public static string BOy() => nameof(BOy);
     public static string BOz() => nameof(BOz);
-    public static string BP() => nameof(BP);
+    public static string BP() => ".bp";
     public static string BPA() => nameof(BPA);
     public static string BPB() => nameof(BPB);
     public static string BPa() => nameof(BPa);
@@ -642,7 +642,7 @@ internal static class UiText
     public static string ChipTextName() => nameof(ChipTextName);
     public static string ChuaDanMaEn() => nameof(ChuaDanMaEn);
     public static string ChuaDanMaVi() => nameof(ChuaDanMaVi);
-    public static string Cj() => nameof(Cj);
+    public static string Cj() => "N";
     public static string Ck() => nameof(Ck);
     public static string ClipColumn() => nameof(ClipColumn);
     public static string ClipOpen() => nameof(ClipOpen);

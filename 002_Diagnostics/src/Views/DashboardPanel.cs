@@ -215,6 +215,7 @@ namespace Views
         }
 
         /// <summary>Nạp ảnh đang chẩn đoán - làm mới đèn, kim và các ô</summary>
+        void IDashboardHost.Refresh(SpeedTestSession s) => RefreshFromModel(s);
         public void RefreshFromModel(SpeedTestSession ke)
         {
             // Without a reading nothing is applied, and every control keeps its last value.

@@ -554,6 +554,7 @@ namespace Views
             Grid.SetRowSpan(control, 1);
         }
 
+        void IDashboardHost.Refresh(SpeedTestSession s) => UpdateView(s);
         public void UpdateView(SpeedTestSession phien)
         {
             _p = phien;

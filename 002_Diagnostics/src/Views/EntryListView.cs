@@ -72,6 +72,7 @@ namespace Views
         // ------------------------------------------------------------------
         // Nạp dữ liệu từ phiên: mỗi mục trong báo cáo là một thẻ.
         // ------------------------------------------------------------------
+        void IDashboardHost.Refresh(SpeedTestSession s) => ShowEntries(s);
         public void ShowEntries(SpeedTestSession session)
         {
             _current = session;

@@ -54,6 +54,7 @@ internal sealed class MaxxforceHostView : UserControl, IDashboardHost
     /// </summary>
     private bool DangPil() => _panel != null && _panel.DangBan || _maxx != null && _maxx.Busy;
 
+    void IDashboardHost.Refresh(SpeedTestSession s) => OnRefresh(s);
     public void OnRefresh(SpeedTestSession model) { }
 
     internal async Task<bool> InitializeAsync()

@@ -395,6 +395,7 @@ namespace Views
 	        private static TextBlock MakeText(string chu, double co, Avalonia.Media.IBrush mau, Avalonia.Media.FontWeight dam = Avalonia.Media.FontWeight.Normal) =>
 	            new TextBlock { Text = chu ?? UiText.Empty2(), FontSize = co, Foreground = mau, FontWeight = dam, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
 
+        void IDashboardHost.Refresh(SpeedTestSession s) => ShowSession(s);
         public void ShowSession(SpeedTestSession p)
 		        {
 		            if (!_daGanPhien || _p != p || _bomDaVe != p.Runner)
