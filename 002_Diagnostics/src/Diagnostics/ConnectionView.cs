@@ -1595,7 +1595,7 @@ namespace Diagnostics
             get { return _ketThuc.IsEffectivelyVisible; }
         }
 
-        internal void RefreshAll() {
+        internal void Reload() {
             RefreshStatusItems();
             RefreshView();
         }
@@ -1669,7 +1669,7 @@ namespace Diagnostics
         }
 
         private void OnAboutReleased(object sender, PointerReleasedEventArgs e) {
-            _w.ShowScreen(UiText.BEc());
+            _w.ShowScreen(UiText.HelpTabKey());
         }
 
         private void OnAdvancedReleased(object sender, PointerReleasedEventArgs e) {
