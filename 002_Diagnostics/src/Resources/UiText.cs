@@ -287,7 +287,7 @@ internal static class UiText
     public static string BOx() => nameof(BOx);
     public static string BOy() => nameof(BOy);
     public static string BOz() => nameof(BOz);
-    public static string BP() => nameof(BP);
+    public static string BP() => ".bp";
     public static string BPA() => nameof(BPA);
     public static string BPB() => nameof(BPB);
     public static string BPa() => nameof(BPa);
