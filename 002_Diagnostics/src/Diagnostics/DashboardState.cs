@@ -14,7 +14,7 @@ namespace Diagnostics;
 internal sealed class DashboardState
 {
     public FaultSummary DongMa = new FaultSummary();
-    public ReadingItem Section;
+    public MeasurementSet Section;
     /// <summary>Đèn cache.</summary>
     public readonly List<StatusRow> Dials = new System.Collections.Generic.List<StatusRow>(14);
     public readonly List<MetricItem> PrimaryGauges = new List<MetricItem>();
@@ -83,7 +83,7 @@ internal sealed class DashboardState
     }
 
     /// <summary>Cập nhật toàn bộ trạng thái từ một snapshot.</summary>
-    public void Apply(Snapshot mon, SequenceRunner he = null)
+    public void Apply(BattleReport mon, SequenceRunner he = null)
     {
         // A null snapshot leaves every field and version unchanged.
         if (mon == null) return;
@@ -140,7 +140,7 @@ internal sealed class DashboardState
     }
 
     /// <summary>Cập nhật giá trị, báo động và vùng của từng kim.</summary>
-    public static void UpdateNeedles(Snapshot mon, IEnumerable<Needle> kims, SequenceRunner he)
+    public static void UpdateNeedles(BattleReport mon, IEnumerable<Needle> kims, SequenceRunner he)
     {
         foreach (var kim in kims)
         {
@@ -181,7 +181,7 @@ internal sealed class DashboardState
     }
 
     /// <summary>Tách tên xe thành dòng chính (hai phần đầu) và dòng phụ (phần còn lại).</summary>
-    public static void BuildTitle(Snapshot mon, out string tiTi, out string tenXeChiTiet)
+    public static void BuildTitle(BattleReport mon, out string tiTi, out string tenXeChiTiet)
     {
         var fullName = VehicleReport.BuildVehicleTitle(mon);
         // StringSplitOptions.None keeps empty parts, so positions stay fixed.

@@ -168,7 +168,7 @@ internal static class ReportBuilder2
                 // Only the first character is upper-cased, invariantly, and the rest of f is kept
                 // as given; an empty f adds no line.
                 char upper = char.ToUpperInvariant(f[0]);
-                b.AppendLine(string.Concat(new ReadOnlySpan<char>(in upper), f.AsSpan(1)));
+                b.AppendLine(upper + f.Substring(1));
             }
             b.AppendLine(UiText.aWV() + LevelCatalog.SoCap.ToString(UiText.HG(), CultureInfo.InvariantCulture) + UiText.aWv());
             b.AppendLine(UiText.aWW() + c + UiText.Ov() + d.ToString() + UiText.aWw());
@@ -228,7 +228,7 @@ internal static class ReportBuilder2
             if (f.Length > 0)
             {
                 char upper = char.ToUpperInvariant(f[0]);
-                b.AppendLine(string.Concat(new ReadOnlySpan<char>(in upper), f.AsSpan(1)));
+                b.AppendLine(upper + f.Substring(1));
             }
             b.AppendLine(UiText.awQ() + LevelCatalog.SoCap.ToString(UiText.HG(), CultureInfo.InvariantCulture) + UiText.awq());
             b.AppendLine(UiText.awR() + c + UiText.Ov() + d.ToString() + UiText.awr());

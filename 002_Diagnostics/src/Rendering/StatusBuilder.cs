@@ -342,7 +342,7 @@ internal static partial class StatusBuilder
         string partName = null;
         if (partText != null)
         {
-            string[] pieces = partText.Split('*', StringSplitOptions.None);
+            string[] pieces = partText.Split('*');
             // The part name is the second '*'-separated piece; with fewer pieces none is shown.
             if (pieces.Length >= 2)
             {

@@ -2258,8 +2258,8 @@ internal static class UiText
     public static string aEa() => nameof(aEa);
     public static string aEb() => nameof(aEb);
     public static string aEc() => nameof(aEc);
-    public static string aEd() => nameof(aEd);
-    public static string aEe() => nameof(aEe);
+    public static string aEd() => nameof(aEd) + "_";
+    public static string aEe() => nameof(aEe) + "_";
     public static string aEf() => nameof(aEf);
     public static string aEg() => nameof(aEg);
     public static string aEh() => nameof(aEh);
@@ -3020,11 +3020,11 @@ internal static class UiText
     public static string abo() => nameof(abo);
     public static string abp() => nameof(abp);
     public static string abq() => nameof(abq);
-    public static string abr() => nameof(abr);
-    public static string abs() => nameof(abs);
-    public static string abt() => nameof(abt);
+    public static string abr() => nameof(abr) + "_";
+    public static string abs() => nameof(abs) + "_";
+    public static string abt() => nameof(abt) + "_";
     public static string abu() => nameof(abu);
-    public static string abv() => nameof(abv);
+    public static string abv() => nameof(abv) + "_";
     public static string abw() => nameof(abw);
     public static string abx() => nameof(abx);
     public static string aby() => nameof(aby);

@@ -480,7 +480,7 @@ namespace Views
 		        {
 		            var k = new StringBuilder(bm.Summary).Append('|').Append(Sang).Append('|').Append(IsCompact).Append('|').Append(bm.FilterIndex);
 		            foreach (var d in bm.Dong)
-		                k.Append('|').Append(d.Key).Append(d.ResponseCode).Append(d.NoiDung).Append(d.Link.SoLan).Append(d.Footer != null).Append(d.Level).Append(d.BoxName);
+		                k.Append('|').Append(d.Key).Append(d.ResponseCode).Append(d.NoiDung).Append(d.Link.OccurrenceCount).Append(d.Footer != null).Append(d.Level).Append(d.BoxName);
 		            return k.ToString();
 		        }
 
@@ -492,7 +492,7 @@ namespace Views
 		        private void UpdateFilter(TableSummary bm)
 		        {
 		            var v = new SortedDictionary<int, string>();
-		            foreach (var d in bm.Dong) if (!v.ContainsKey(d.Link.Sa)) { DiagnosticReportBuilder.SplitRowName(d, out string maNoi, out string nghiaFmi); v[d.Link.Sa] = PacketCodec.DescribeSlot(d.Link.Sa) + UiText.nb() + maNoi; }
+		            foreach (var d in bm.Dong) if (!v.ContainsKey(d.Link.SourceAddress)) { DiagnosticReportBuilder.SplitRowName(d, out string maNoi, out string nghiaFmi); v[d.Link.SourceAddress] = PacketCodec.DescribeSlot(d.Link.SourceAddress) + UiText.nb() + maNoi; }
 		            if (_locSa >= 0 && !v.ContainsKey(_locSa)) { v[_locSa] = PacketCodec.DescribeSlot(_locSa); }
 		            string khoa = string.Join(UiText.BGB(), v.Select(q => q.Key + UiText.aLv() + q.Value));
 		            // The list is not replaced while the drop-down is open. Because _khoaLoc is
@@ -736,7 +736,7 @@ namespace Views
 	        private void UpdateDetail()
 	        {
 	            var dong = _chon >= 0 && _chon < _bm.Dong.Count ? _bm.Dong[_chon] : null;
-				            string khoa = (dong == null ? UiText.Be() : dong.Key + dong.ResponseCode + dong.Link.SoLan + (dong.Footer != null)) + UiText.ah() + Sang;
+				            string khoa = (dong == null ? UiText.Be() : dong.Key + dong.ResponseCode + dong.Link.OccurrenceCount + (dong.Footer != null)) + UiText.ah() + Sang;
 	            if (khoa == _khoaChiTiet) return;
 	            _khoaChiTiet = khoa;
 				            // The comparison cards appear only for a selected row without OemInfo.

@@ -44,7 +44,7 @@ internal sealed class SensorPanelControl : GaugeControlBase
         // Recorded before the size check, so an undersized panel does not repaint on every
         // refresh.
         _veLuc = _mo.PhienBanMuc;
-        ReadingItem bieu = _mo.Section;
+        MeasurementSet bieu = _mo.Section;
         // This writes into the shared ReadingItem, so later reads of Nguon.Length never see null.
         if (bieu.Nguon == null) { bieu.Nguon = UiText.X(); }
         double d = Bounds.Width, h = Bounds.Height;
