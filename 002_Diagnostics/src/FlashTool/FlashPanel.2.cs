@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using MelviRo.FlashEngine;
+using MelviRo.FlashUi;
 
 namespace FlashTool;
 

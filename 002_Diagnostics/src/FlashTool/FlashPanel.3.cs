@@ -226,7 +226,7 @@ if (working || session.Gate.Busy) { return 3; }
 return (!MelviRo.Lic.MiroviaLic.DuocChay || session.BootMode) ? 4 : (!session.Gate.QuerySucceeded ? (session.HasConnection ? 1 : 0) : 2);
     }
 
-    public void SelectFamily(string name)
+    public void SelectBrand(string name)
 {
 if (rClassic && name != Resources.UiText.ba() && !TryLeaveClassicMode()) { return; }
 // The value is assigned only when it is in the list and differs, so selection-change handlers

@@ -10,7 +10,6 @@ using MelviRo.FlashEngine;
 using MelviRo.Standalone;
 using MelviRo.Standalone.Preflight;
 using MelviRo.Lic;
-using Mirovia.MaxxCheck;
 using MelviRo.FlashUi;
 
 namespace FlashTool

@@ -40,6 +40,31 @@ namespace Rendering {
             catch(EntryPointNotFoundException){}
             using(Graphics f=c.CreateGraphics())return (int)Math.Round(f.DpiX);
         }
+        // The screen scale for code that sizes controls itself, read once from the screen device
+        // context (144 DPI gives 1.5); 1 where it cannot be read.
+        private static float screenScale;
+        private static readonly Dictionary<string,Font> shared=new Dictionary<string,Font>();
+        private static float ScreenScale(){
+            if(screenScale>0)return screenScale;
+            try{using(Graphics g=Graphics.FromHwnd(IntPtr.Zero))screenScale=g.DpiX>0?g.DpiX/96f:1f;}catch{screenScale=1f;}
+            return screenScale;
+        }
+        /// <summary>
+        /// A logical 96-DPI length in screen pixels, rounded: A(15) is 15 at 96 DPI and 23 at 144.
+        /// </summary>
+        public static int A(double c){return (int)Math.Round(c*ScreenScale());}
+        /// <summary>
+        /// The UI face (or the mono face) at a logical pixel size scaled to the screen. Fonts are
+        /// shared per size and style and live for the process, so callers must not dispose them.
+        /// </summary>
+        public static Font A(float c,FontStyle d,bool e){
+            float pixels=(float)Math.Round(c*ScreenScale()*4)/4;
+            string family=e?ThemeHelper.MonoFont:ThemeHelper.PrimaryFont;
+            string key=family+Resources.UiText.ah()+pixels.ToString(System.Globalization.CultureInfo.InvariantCulture)+Resources.UiText.ah()+((int)d).ToString();
+            Font f;
+            if(!shared.TryGetValue(key,out f)){f=new Font(family,Math.Max(1,pixels),d,GraphicsUnit.Pixel);shared.Add(key,f);}
+            return f;
+        }
         public DpiScaler(Form c,float d,Action<float>e,bool f,bool g=false){
             // Keeping authored at 0.5 or more bounds the divisions in Logical and Register.
             form=c;authored=Math.Max(0.5f,d);changed=e;virtualCanvas=f;

@@ -895,7 +895,7 @@ internal static class UiText
     public static string FoundResultMiddle() => nameof(FoundResultMiddle);
     public static string FoundResultPrefix() => nameof(FoundResultPrefix);
     public static string Fp() => nameof(Fp);
-    public static string Fq() => nameof(Fq);
+    public static string Fq() => "HH:mm:ss";
     public static string Fr() => nameof(Fr);
     public static string FrameCountFormat() => nameof(FrameCountFormat);
     public static string FramesSuffixEn() => nameof(FramesSuffixEn);

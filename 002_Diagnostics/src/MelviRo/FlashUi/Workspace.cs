@@ -18,7 +18,7 @@ public sealed class Workspace : IDisposable
     private readonly List<Action> sizing = [];
     public Workspace(Func<Palette> colors) { Colors = colors; }
 
-    public Font Font(float px, bool bold, bool mono)
+    public Font Font(float px, bool bold = false, bool mono = false)
     {
         // Sizes snap to half pixels and never fall below 11 px at the current scale. For example,
         // 13 px at TextScale 1.1 and Scale 1.25 is 17.875, which doubles to 35.75, rounds to 36
@@ -27,7 +27,7 @@ public sealed class Workspace : IDisposable
         size = Math.Max(11 * Scale, size);
         // Fonts are cached by size (within 0.01), weight and face, and shared between controls.
         // The workspace owns them and disposes them, so callers must not.
-        var found = fonts.Find(f => Math.Abs(f.Size - size) < 0.01 && f.Bold == bold && f.FontFamily.Name == (mono ? Resources.UiText.Mono() : Resources.UiText.UiName()));
+        var found = fonts.Find(f => Math.Abs(f.Size - size) < 0.01 && f.Bold == bold && (f.OriginalFontName ?? f.FontFamily.Name) == (mono ? Resources.UiText.Mono() : Resources.UiText.UiName()));
         if (found == null)
         {
             found = new Font(mono ? Resources.UiText.Mono() : Resources.UiText.UiName(), size, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
@@ -42,7 +42,7 @@ public sealed class Workspace : IDisposable
     {
         // Unlike Font, this ignores TextScale and applies neither rounding nor a minimum size.
         var size = px * Scale;
-        var found = fonts.Find(f => f.FontFamily.Name == Resources.UiText.Display() && Math.Abs(f.Size - size) < 0.01);
+        var found = fonts.Find(f => (f.OriginalFontName ?? f.FontFamily.Name) == Resources.UiText.Display() && Math.Abs(f.Size - size) < 0.01);
         if (found == null)
         {
             found = new Font(Resources.UiText.Display(), size, FontStyle.Regular, GraphicsUnit.Pixel);

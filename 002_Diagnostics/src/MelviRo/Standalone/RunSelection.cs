@@ -140,6 +140,11 @@ namespace MelviRo.Standalone
         }
         public override string ToString() { return Name; }
         /// <summary>
+        /// The text a list shows for this profile: the name, and with <paramref name="detailed"/>
+        /// the protocol after it, for a list that has no room of its own to measure yet.
+        /// </summary>
+        public string Text(bool detailed) { return detailed && !string.IsNullOrEmpty(Protocol) ? Name + " (" + Protocol + ")" : Name; }
+        /// <summary>
         /// Order: three PACCAR entries, then a non-ACM and an ACM entry per MCM enum name, then one
         /// entry per Maxx enum name. Every call builds new objects.
         /// </summary>
