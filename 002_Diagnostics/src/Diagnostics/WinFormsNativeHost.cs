@@ -104,7 +104,7 @@ internal sealed class WinFormsNativeHost : NativeControlHost
         _gocFocus = true;
         // handledEventsToo makes this run even when a child has already marked the focus event
         // handled.
-        top.AddHandler(InputElement.GotFocusEvent, (s, _) =>
+        top.AddHandler(InputElement.GotFocusEvent, (s, e) =>
         {
             var h = top.TryGetPlatformHandle();
             var f = GetFocus();

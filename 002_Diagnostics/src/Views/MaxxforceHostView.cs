@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using MelviRo.Maxxforce.Renrimex;
+using MelviRo.Maxxforce.Navkal;
 using MelviRo.FlashUi;
 using Mirovia.Preview;
 using FlashTool;
