@@ -20,6 +20,8 @@ internal sealed class WinFormsNativeHost : NativeControlHost
     /// </summary>
     private static System.Windows.Forms.Form? _baiDo;
     private bool _gocFocus;
+    /// <summary>Mono's WinForms maps and paints only while its own queue is pumped; Avalonia's loop pumps it.</summary>
+    private static Avalonia.Threading.DispatcherTimer? _bomWinForms;
 
     [DllImport("user32.dll", EntryPoint = "GetFocus")]
     private static extern nint GetFocus();
@@ -45,6 +47,7 @@ internal sealed class WinFormsNativeHost : NativeControlHost
     public WinFormsNativeHost(System.Windows.Forms.Control c)
     {
         _c = c;
+        _bomWinForms ??= new Avalonia.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(30), Avalonia.Threading.DispatcherPriority.Background, (s, e) => System.Windows.Forms.Application.DoEvents());
         base.AttachedToVisualTree += this.OnAttachedToVisualTree;
     }
 
