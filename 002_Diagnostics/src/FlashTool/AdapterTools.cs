@@ -17,9 +17,6 @@ internal static class AdapterTools
     /// <summary>Sends a request for one PGN to a destination (255 = all).</summary>
     public delegate bool FrameSender(uint pgn, byte destination);
 
-    /// <summary>Research mode: NetworkScanner sends its requests only while this is set.</summary>
-    public static bool NghienCuu;
-
     /// <summary>Periodic PGN requests (PgnRequestScheduler) run while this is set.</summary>
     public static bool HoiPgnDinhKy = true;
 

@@ -868,13 +868,13 @@ namespace FlashTool
         }
 
         /// <summary>
-        /// Looks up name followed by the UY suffix. No source address is formatted into this key,
-        /// unlike HasIdentity.
+        /// Looks up name under the engine's source address (0), the key StoreIdentity writes for it; HasIdentity
+        /// takes any source.
         /// </summary>
         private string GetIdentity(string name)
         {
             string value;
-            if (!_dinhDanh.TryGetValue(name + Resources.UiText.UY(), out value))
+            if (!_dinhDanh.TryGetValue(name + Resources.UiText.Up() + 0.ToString(Resources.UiText.ie()), out value))
             {
                 return null;
             }
@@ -1016,9 +1016,9 @@ namespace FlashTool
                 if (!activeKeys.Contains(key))
                 {
                     // The cleared-fault event takes the SPN and FMI back out of the key. This
-                    // requires FaultCode.Key to split on '/' with the SPN at index 1 and the FMI
+                    // requires FaultCode.Key to split on '-' with the SPN at index 1 and the FMI
                     // at index 2.
-                    string[] parts = key.Split('/');
+                    string[] parts = key.Split('-');
                     LogEvent(Resources.UiText.Ux(), sourceAddress, Resources.UiText.tU() + parts[1] + Resources.UiText.Uv() + parts[2], Resources.UiText.Empty2());
                 }
             }

@@ -359,8 +359,8 @@ namespace FlashTool
 
         public void TrySendRequest(double luc, AdapterTools.FrameSender gui, IList<int> dsSa)
         {
-            // Requests are sent only while AdapterTools.NghienCuu is set.
-            if (!AdapterTools.NghienCuu || gui == null)
+            // Requests are sent only while SessionConfig.NghienCuu is set.
+            if (!SessionConfig.NghienCuu || gui == null)
                 return;
 
             // A new round starts only once the queue has drained and the time has reached the next
@@ -438,7 +438,7 @@ namespace FlashTool
                     (maDelt > 0 ? UiText.nb() + maDelt + UiText.aar() : UiText.Empty2()) +
                     (!_nhieuKenh ? UiText.Empty2() : UiText.aaS() + SoKenh() + UiText.aas()));
                 w.WriteLine(UiText.aaT() + dest.ToString(UiText.ie()) +
-                    (AdapterTools.NghienCuu ? UiText.aaU() + _vong + UiText.pC() + _daGui + UiText.aau() : UiText.aat()));
+                    (SessionConfig.NghienCuu ? UiText.aaU() + _vong + UiText.pC() + _daGui + UiText.aau() : UiText.aat()));
                 if (!String.IsNullOrEmpty(ghiChu))
                     w.WriteLine(ghiChu);
                 w.WriteLine();
@@ -502,7 +502,7 @@ namespace FlashTool
 
             using (StreamWriter w = new StreamWriter(Path.Combine(thuMuc, UiText.aBJ()), false, new UTF8Encoding(false)))
             {
-                w.Write(UiText.aBj() + Json(luc) + UiText.aBK() + dest + UiText.aBk() + (AdapterTools.NghienCuu ? UiText.vh() : UiText.vH()) + UiText.aBL() + _vong + UiText.aBl() + _daGui + UiText.aBM());
+                w.Write(UiText.aBj() + Json(luc) + UiText.aBK() + dest + UiText.aBk() + (SessionConfig.NghienCuu ? UiText.vh() : UiText.vH()) + UiText.aBL() + _vong + UiText.aBl() + _daGui + UiText.aBM());
                 Boolean dau = true;
                 foreach (EcuRecord x in ds)
                 {

@@ -1784,7 +1784,7 @@ internal static class UiText
     public static string UnknownSourcePrefix() => nameof(UnknownSourcePrefix);
     public static string UnknownSourceSuffix() => nameof(UnknownSourceSuffix);
     public static string Uo() => nameof(Uo);
-    public static string Up() => nameof(Up);
+    public static string Up() => "@";
     public static string UpdateListPath() => nameof(UpdateListPath);
     public static string Uq() => nameof(Uq);
     public static string Ur() => nameof(Ur);
@@ -4151,7 +4151,7 @@ internal static class UiText
     public static string hy() => nameof(hy);
     public static string hz() => nameof(hz);
     public static string iA() => nameof(iA);
-    public static string ie() => nameof(ie);
+    public static string ie() => "X2";
     public static string jd() => nameof(jd);
     public static string jj() => nameof(jj);
     public static string lZ() => nameof(lZ);

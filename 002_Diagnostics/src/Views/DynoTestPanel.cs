@@ -483,7 +483,7 @@ namespace Views
             _dynoLuc = DateTime.Now;
             // A curve set by ShowDynoRecord wins over the running session's rig curve. With
             // neither, null is passed.
-            _dynoX.LoadCurve(_dynoThu ?? (_p != null && _p.Runner != null ? _p.Runner.DynoRig : null));
+            _dynoX.LoadCurve(_dynoThu ?? (_p != null && _p.Runner != null ? _p.Runner.Dyno : null));
         }
 
         /// <summary>Kết thúc phiên: bấm lần hai trong 4 giây mới dừng.</summary>
