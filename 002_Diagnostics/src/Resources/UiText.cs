@@ -380,7 +380,7 @@ internal static class UiText
     public static string Bdr() => nameof(Bdr);
     public static string Bds() => nameof(Bds);
     public static string Bdt() => nameof(Bdt);
-    public static string Bdu() => nameof(Bdu);
+    public static string Bdu() => "avares://Diagnostics/src/Assets/blank.png";
     public static string Bdw() => nameof(Bdw);
     public static string Bdz() => nameof(Bdz);
     public static string Be() => nameof(Be);
