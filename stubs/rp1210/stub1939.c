@@ -21,6 +21,9 @@
 
 #define EXPORT __attribute__((visibility("default")))
 
+int regen_build(uint8_t sa, uint32_t pgn, uint8_t *out, double t);   /* regen.c */
+int regen_request(uint8_t da, const uint8_t *data, int len, uint8_t *reply, double t);
+
 enum {
     ERR_INVALID_CLIENT_ID = 129, ERR_CLIENT_AREA_FULL = 131, ERR_INVALID_DEVICE = 134,
     ERR_INVALID_PROTOCOL = 136, ERR_MESSAGE_TOO_LONG = 141, ERR_COMMAND_NOT_SUPPORTED = 143,
@@ -118,6 +121,7 @@ static int build(ecu_t *e, uint32_t pgn, uint8_t *out)
 {
     double t = now_s();
     memset(out, 0xFF, 8);
+    int r = regen_build(e->sa, pgn, out, t); if (r >= 0) return r;
     switch (pgn) {
     case 60928: for (int i = 0; i < 8; i++) out[i] = (uint8_t)(e->name >> (8 * i)); return 8;
     case 65259: return put_text(out, e->component);
@@ -144,7 +148,7 @@ static int build(ecu_t *e, uint32_t pgn, uint8_t *out)
         out[0] = h; out[1] = h >> 8; out[2] = h >> 16; out[3] = h >> 24; memset(out + 4, 0, 4);
         return 8; }
     case 61445: out[0] = 125 + 1; out[3] = 125 + 1; return 8;   /* ETC2: gear 1 */
-    case 65265: out[1] = 0; out[2] = 0; return 8;               /* CCVS: standing, 0 km/h */
+    case 65265: out[0] = 0xF7; out[1] = 0; out[2] = 0; return 8;   /* CCVS: parked (brake set), 0 km/h */
     }
     return -1;
 }
@@ -230,6 +234,7 @@ EXPORT short RP1210_SendMessage(short client, const uint8_t *msg, short size, sh
             for (int i = 0; i < N_ECUS; i++)
                 if (da == 0xFF || da == ecus[i].sa) answer(&ecus[i], want, sa, da == 0xFF);
         }
+        uint8_t reply[8]; if (pgn == 0xDA00 && regen_request(da, data, len, reply, now_s())) deliver(-1, pgn, 6, da, sa, reply, 8);
     }
     pthread_mutex_unlock(&lock);
     return rc;
