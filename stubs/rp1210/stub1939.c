@@ -20,6 +20,9 @@
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
+/* Clients of the ISO 15765 (UDS) channel are served by uds.c. */
+short uds_connect(const char *protocol); int uds_owns(short client); short uds_disconnect(short client);
+short uds_send(short client, const uint8_t *msg, short size); short uds_read(short client, uint8_t *buf, short size, short block); short uds_command(short command, short client);
 
 enum {
     ERR_INVALID_CLIENT_ID = 129, ERR_CLIENT_AREA_FULL = 131, ERR_INVALID_DEVICE = 134,
@@ -190,6 +193,7 @@ EXPORT short RP1210_ClientConnect(void *hwnd, short device, const char *protocol
 {
     (void)hwnd; (void)tx; (void)rx; (void)packetizing;
     if (device != 1) return ERR_INVALID_DEVICE;
+    if (protocol != NULL && strncasecmp(protocol, "ISO15765", 8) == 0) return uds_connect(protocol);
     if (protocol == NULL || strncasecmp(protocol, "J1939", 5) != 0) return ERR_INVALID_PROTOCOL;
     const char *ch = strcasestr(protocol, "Channel=");
     if (ch != NULL && ch[8] != '1') return ERR_INVALID_PROTOCOL;   /* one J1939 channel only */
@@ -204,6 +208,7 @@ EXPORT short RP1210_ClientConnect(void *hwnd, short device, const char *protocol
 
 EXPORT short RP1210_ClientDisconnect(short client)
 {
+    if (uds_owns(client)) return uds_disconnect(client);
     pthread_mutex_lock(&lock);
     short rc = valid(client) ? 0 : ERR_INVALID_CLIENT_ID;
     if (rc == 0) clients[client].used = 0;
@@ -214,6 +219,7 @@ EXPORT short RP1210_ClientDisconnect(short client)
 EXPORT short RP1210_SendMessage(short client, const uint8_t *msg, short size, short notify, short block)
 {
     (void)notify; (void)block;
+    if (uds_owns(client)) return uds_send(client, msg, size);
     pthread_mutex_lock(&lock);
     short rc = 0;
     if (!valid(client)) rc = ERR_INVALID_CLIENT_ID;
@@ -237,6 +243,7 @@ EXPORT short RP1210_SendMessage(short client, const uint8_t *msg, short size, sh
 
 EXPORT short RP1210_ReadMessage(short client, uint8_t *buf, short size, short block)
 {
+    if (uds_owns(client)) return uds_read(client, buf, size, block);
     for (int waited = 0;; waited++) {
         pthread_mutex_lock(&lock);
         if (!valid(client)) { pthread_mutex_unlock(&lock); return -ERR_INVALID_CLIENT_ID; }
@@ -259,6 +266,7 @@ EXPORT short RP1210_ReadMessage(short client, uint8_t *buf, short size, short bl
 
 EXPORT short RP1210_SendCommand(short command, short client, uint8_t *data, short size)
 {
+    if (uds_owns(client)) return uds_command(command, client);
     (void)data; (void)size;
     pthread_mutex_lock(&lock);
     short rc = !valid(client) ? ERR_INVALID_CLIENT_ID : command == 3 ? 0 : ERR_COMMAND_NOT_SUPPORTED;

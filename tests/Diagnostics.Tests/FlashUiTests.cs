@@ -29,8 +29,6 @@ public class FlashUiTests
         Assert.Same(ui.Font(13f), ui.Font(13f));
     }
 
-#if FLASH_PANEL
-    // The panel needs the flash session types of issue 6; define FLASH_PANEL once they build.
     private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
     private static (Form, FlashTool.FlashPanel) OpenPanel()
@@ -84,5 +82,4 @@ public class FlashUiTests
             Assert.False(tile.Empty);
         }
     }
-#endif
 }

@@ -227,7 +227,7 @@ private void BuildLayout()
         AddLabeledRow(setup, Resources.UiText.Password(), password, 7, true);
         password.TextChanged += OnVariantChanged;
         password.KeyDown += OnEnterKeyDown;
-        prepare = CreateButton(Resources.UiText.Prepare(), RefreshSessionAsync);
+        prepare = CreateButton(Resources.UiText.Prepare(), RunPreparation);
         setup.Controls.Add(prepare, 0, 8);
         setup.SetColumnSpan(prepare, 3);
 
@@ -276,7 +276,7 @@ private void BuildLayout()
         buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
         permanentReset = CreateButton(Resources.UiText.PermanentReset(), RunPermanentReset);
         permanentReset.Visible = false;
-        query = CreateButton(Resources.UiText.Query(), OnRecoveryClickedAsync);
+        query = CreateButton(Resources.UiText.Query(), RunIdentification);
         backup = CreateButton(Resources.UiText.Backup(), StartFlashAsync);
         disconnect = CreateButton(Resources.UiText.Disconnect(), DisconnectSession);
         buttons.Controls.Add(query, 0, 0);

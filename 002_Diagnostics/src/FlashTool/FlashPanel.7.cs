@@ -619,7 +619,7 @@ namespace FlashTool
             {
                 // Keeps Enter from reaching the text box once it has triggered a refresh.
                 e.SuppressKeyPress = true;
-                RefreshSessionAsync();
+                RunPreparation();
             }
         }
 

@@ -144,9 +144,9 @@ namespace FlashTool
             rModeRow.Controls.Add(rPlanBtn, 2, 0);
             rForm.Controls.Add(rModeRow, 1, 8);
 
-            rMcmCap = rModern.Label("MCM", false);
+            rMcmCap = rModern.Label(Resources.UiText.McmCaption(), false);
             rMcmCap.TextAlign = ContentAlignment.MiddleLeft;
-            rMcmPause = new CheckBox { Text = "Pause MCM while the ACM is written", Dock = DockStyle.Fill, Margin = Padding.Empty };
+            rMcmPause = new CheckBox { Text = Resources.UiText.McmPauseNote(), Dock = DockStyle.Fill, Margin = Padding.Empty };
             rMcmPause.Paint += PaintCheckBox;
             rForm.Controls.Add(rMcmCap, 0, 9);
             rForm.Controls.Add(rMcmPause, 1, 9);
@@ -192,7 +192,7 @@ namespace FlashTool
             rSideBox.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
             rSideBox.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             rSideHead = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
-            rTabEcm = CreateTabButton("ECM", 0);
+            rTabEcm = CreateTabButton(Resources.UiText.EcmTab(), 0);
             rTabPlan = CreateTabButton(Resources.UiText.Plan(), 1);
             rSideHead.Controls.Add(rTabEcm);
             rSideHead.Controls.Add(rTabPlan);
@@ -224,7 +224,7 @@ namespace FlashTool
             mxBackupStart = new TextBox { Name = Resources.UiText.MonoName() };
             mxBackupEnd = new TextBox { Name = Resources.UiText.MonoName() };
             rBackupRange = AddressRow(mxBackupStart, mxBackupEnd, out rBkFrom, out rBkStartFrame, out rBkTo, out rBkEndFrame);
-            mxStopBackup = CreateButton("Stop", HandleStopClickAsync);
+            mxStopBackup = CreateButton(Resources.UiText.StopButton(), HandleStopClickAsync);
             mxStopBackup.Enabled = false;
             rToolBtns = rModern.Grid(5);
             for (int column = 0; column < 5; column++) rToolBtns.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 0));
@@ -282,9 +282,9 @@ namespace FlashTool
             bool read = session != null && session.Gate.QuerySucceeded;
             return new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("Model", read ? session.Model : null),
-                new KeyValuePair<string, string>("Serial", read ? session.Serial : null),
-                new KeyValuePair<string, string>("VIN", read ? session.Vin : null),
+                new KeyValuePair<string, string>(Resources.UiText.EcmModel(), read ? session.Model : null),
+                new KeyValuePair<string, string>(Resources.UiText.EcmSerial(), read ? session.Serial : null),
+                new KeyValuePair<string, string>(Resources.UiText.EcmVin(), read ? session.Vin : null),
                 new KeyValuePair<string, string>(Resources.UiText.cH(), read ? session.LiveCalibration : null)
             };
         }
@@ -560,9 +560,9 @@ namespace FlashTool
                 {
                     menu.Items.Add(new ToolStripSeparator());
                     Add(Resources.UiText.hD(), classic.CanCorrect != null && classic.CanCorrect(), classic.CorrectChecksum);
-                    Add("Export logs", classic.CanExport != null && classic.CanExport(), classic.ExportLogs);
-                    Add("Modules", classic.ShowModules != null, classic.ShowModules);
-                    Add("Code library", classic.ShowCodeLibrary != null, classic.ShowCodeLibrary);
+                    Add(Resources.UiText.ExportLogs(), classic.CanExport != null && classic.CanExport(), classic.ExportLogs);
+                    Add(Resources.UiText.ModulesMenu(), classic.ShowModules != null, classic.ShowModules);
+                    Add(Resources.UiText.CodeLibraryMenu(), classic.ShowCodeLibrary != null, classic.ShowCodeLibrary);
                 }
                 // An empty menu would open as a blank strip.
                 e.Cancel = menu.Items.Count == 0;

@@ -319,6 +319,11 @@ internal static class UiText
     public static string Bab() => nameof(Bab);
     public static string BackgroundColorKey() => nameof(BackgroundColorKey);
     public static string Backup() => nameof(Backup);
+    public static string BackupNeedsLicence() => nameof(BackupNeedsLicence);
+    public static string BackupRunning() => nameof(BackupRunning);
+    public static string BackupSaved() => nameof(BackupSaved);
+    public static string BackupStopped() => nameof(BackupStopped);
+    public static string BackupStopping() => nameof(BackupStopping);
     public static string BadgeBorderKey() => nameof(BadgeBorderKey);
     public static string Bb() => nameof(Bb);
     public static string BbT() => nameof(BbT);
@@ -633,6 +638,9 @@ internal static class UiText
     public static string ChannelLabelVi() => nameof(ChannelLabelVi);
     public static string Check() => nameof(Check);
     public static string CheckMark() => nameof(CheckMark);
+    public static string ChecksumCopySaved() => nameof(ChecksumCopySaved);
+    public static string ChecksumOffer() => nameof(ChecksumOffer);
+    public static string ChecksumOfferTitle() => nameof(ChecksumOfferTitle);
     public static string ChiDocEn() => nameof(ChiDocEn);
     public static string ChiDocVi() => nameof(ChiDocVi);
     public static string ChipBorderKey() => nameof(ChipBorderKey);
@@ -656,6 +664,7 @@ internal static class UiText
     public static string Cm() => nameof(Cm);
     public static string CodeCancelledEn() => nameof(CodeCancelledEn);
     public static string CodeCancelledVi() => nameof(CodeCancelledVi);
+    public static string CodeLibraryMenu() => nameof(CodeLibraryMenu);
     public static string CodeNumberFormat() => nameof(CodeNumberFormat);
     public static string CodesLabelName() => nameof(CodesLabelName);
     public static string CodesSuffix() => nameof(CodesSuffix);
@@ -791,6 +800,10 @@ internal static class UiText
     public static string Ea() => nameof(Ea);
     public static string Eb() => nameof(Eb);
     public static string Ec() => nameof(Ec);
+    public static string EcmModel() => nameof(EcmModel);
+    public static string EcmSerial() => nameof(EcmSerial);
+    public static string EcmTab() => nameof(EcmTab);
+    public static string EcmVin() => nameof(EcmVin);
     public static string EcuWaiting() => nameof(EcuWaiting);
     public static string Ed() => nameof(Ed);
     public static string Ee() => nameof(Ee);
@@ -818,6 +831,7 @@ internal static class UiText
     public static string ExpectedText() => nameof(ExpectedText);
     public static string ExplicitOnSourceName() => nameof(ExplicitOnSourceName);
     public static string Explorer() => nameof(Explorer);
+    public static string ExportLogs() => nameof(ExportLogs);
     public static string ExportTrace() => nameof(ExportTrace);
     public static string ExtendedAddressPrefix() => nameof(ExtendedAddressPrefix);
     public static string ExtendedNoAnswerNote() => nameof(ExtendedNoAnswerNote);
@@ -881,7 +895,14 @@ internal static class UiText
     public static string Fl() => nameof(Fl);
     public static string Flash() => nameof(Flash);
     public static string FlashBusyMessage() => nameof(FlashBusyMessage);
+    public static string FlashDone() => nameof(FlashDone);
     public static string FlashLabel() => nameof(FlashLabel);
+    public static string FlashNeedsLicence() => nameof(FlashNeedsLicence);
+    public static string FlashNeedsPreparedFile() => nameof(FlashNeedsPreparedFile);
+    public static string FlashRunning() => nameof(FlashRunning);
+    public static string FlashStopConfirm() => nameof(FlashStopConfirm);
+    public static string FlashStopped() => nameof(FlashStopped);
+    public static string FlashStopping() => nameof(FlashStopping);
     public static string FlashTabKey() => nameof(FlashTabKey);
     public static string FlashTabTip() => nameof(FlashTabTip);
     public static string FlowControlErrorText() => nameof(FlowControlErrorText);
@@ -1245,6 +1266,8 @@ internal static class UiText
     public static string MatchedSuffixEn() => nameof(MatchedSuffixEn);
     public static string Mb() => nameof(Mb);
     public static string Mc() => nameof(Mc);
+    public static string McmCaption() => nameof(McmCaption);
+    public static string McmPauseNote() => nameof(McmPauseNote);
     public static string Md() => nameof(Md);
     public static string Me() => nameof(Me);
     public static string Method() => nameof(Method);
@@ -1262,6 +1285,7 @@ internal static class UiText
     public static string Mn() => nameof(Mn);
     public static string Mo() => nameof(Mo);
     public static string Model() => nameof(Model);
+    public static string ModulesMenu() => nameof(ModulesMenu);
     public static string Mono() => nameof(Mono);
     public static string MonoName() => nameof(MonoName);
     public static string MoreEntriesEn() => nameof(MoreEntriesEn);
@@ -1357,6 +1381,7 @@ internal static class UiText
     public static string PV() => nameof(PV);
     public static string PacDefaultEnd() => nameof(PacDefaultEnd);
     public static string PacDefaultStart() => nameof(PacDefaultStart);
+    public static string PaccarInspectedOnly() => nameof(PaccarInspectedOnly);
     public static string ParamKeyNb() => nameof(ParamKeyNb);
     public static string ParamKeyNg() => nameof(ParamKeyNg);
     public static string ParamKeyTn() => nameof(ParamKeyTn);
@@ -1641,6 +1666,7 @@ internal static class UiText
     public static string Ss() => nameof(Ss);
     public static string St() => nameof(St);
     public static string StatusSeparator() => nameof(StatusSeparator);
+    public static string StopButton() => nameof(StopButton);
     public static string StoredCountVi() => nameof(StoredCountVi);
     public static string StoredFaultsEn() => nameof(StoredFaultsEn);
     public static string StoredFaultsVi() => nameof(StoredFaultsVi);

@@ -252,7 +252,11 @@ public sealed class FlashSession : IDisposable
         trace.RP1210_SendCommand(RP1210_Commands.Set_All_Filters_States_to_Pass, new byte[0], 0);
     }
 
-    void Report(int step, string text) => Progress?.Invoke(step, text);
+    // Progress reaches the panel on the thread that created the session (its UI thread), in order,
+    // once per step so a long transfer does not flood it.
+    readonly SynchronizationContext? ui = SynchronizationContext.Current;
+    int lastStep = -1;
+    void Report(int step, string text) { if (ui == null) Progress?.Invoke(step, text); else if (step != lastStep) ui.Post(_ => Progress?.Invoke(step, text), null); lastStep = step; }
 
     void Expect(byte[] request, byte positive, string what)
     {

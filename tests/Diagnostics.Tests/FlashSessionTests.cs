@@ -1,0 +1,197 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using FlashTool;
+using MelviRo.Standalone;
+using MelviRo.Standalone.Preflight;
+using Resources;
+using Xunit;
+
+namespace Diagnostics.Tests;
+
+/// <summary>
+/// The Flash panel's session jobs on the stand-in adapter (stubs/rp1210: STUB1939 with its ISO 15765
+/// ECUs, uds.c). The panel is built as the Flash tab builds it; message boxes are answered by a timer
+/// that records them. Identify, back up and flash start behind the licence check, from the code the
+/// panel runs right after it (the licence stays refused here, which the last test shows).
+/// </summary>
+public class FlashSessionTests : IDisposable
+{
+    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
+    readonly string cwd = Environment.CurrentDirectory, dir = Path.Combine(Path.GetTempPath(), "flashs-" + Guid.NewGuid().ToString("N"));
+    readonly List<string> dialogs = new List<string>();
+    readonly Form form = new Form { ClientSize = new Size(1400, 900) };
+    readonly FlashPanel panel;
+    readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 20 };
+
+    public FlashSessionTests()
+    {
+        Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        Directory.CreateDirectory(dir);
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        panel = new FlashPanel(Path.Combine(dir, "sessions")) { Dock = DockStyle.Fill, ShowLicenceBar = false };
+        panel.EnterEmbeddedMode();
+        form.Controls.Add(panel);
+        form.Show();
+        // The stand-in adapter as the driver catalogue lists it: the STUB1939 device from its ini file.
+        var driver = pro_tuning.rp1210.RP121032.LoadDeviceParameters("STUB1939.ini");
+        Get<ComboBox>("adapter").Items.Add(new DriverChoice { Api = "STUB1939", Vendor = driver.VendorName, Version = driver.DriverVersion, Device = driver.RP1210Devices[0] });
+        Get<ComboBox>("adapter").SelectedIndex = 0;
+        // Every message box is recorded as "caption|text" and answered Yes (OK).
+        answerer.Tick += (_, _) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                dialogs.Add(box.Text + "|" + box.GetType().GetField("msgbox_text", Any).GetValue(box));
+                box.DialogResult = DialogResult.Yes;
+            }
+        };
+        answerer.Start();
+        // Detroit (Bz) ECM profile, non-ACM: the partial plan writes file 0x100000-0x200000 at that address.
+        panel.SelectBrand(UiText.Bz());
+        var profile = Get<ComboBox>("profile");
+        profile.SelectedItem = profile.Items.Cast<ProfileChoice>().Single(p => p.Module == "ECM" && !p.IsAcm);
+    }
+
+    public void Dispose()
+    {
+        answerer.Dispose();
+        form.Dispose();
+        SynchronizationContext.SetSynchronizationContext(null);
+        Environment.CurrentDirectory = cwd;
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    T Get<T>(string field) => (T)typeof(FlashPanel).GetField(field, Any).GetValue(panel);
+    object Call(string method, params object[] args) => typeof(FlashPanel).GetMethod(method, Any).Invoke(panel, args);
+    FlashSession Session => Get<FlashSession>("session");
+
+    void Until(Func<bool> done, int seconds = 60)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done()) { Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out"); Application.DoEvents(); Thread.Sleep(2); }
+    }
+
+    T Run<T>(Task<T> task) { Until(() => task.IsCompleted); return task.GetAwaiter().GetResult(); }
+    void Run(string method) => Run(((Task)Call(method)).ContinueWith(t => 0));
+
+    /// <summary>A Detroit ECM image: identity record at 0x100, a pattern, the CRC trailer right or wrong.</summary>
+    static byte[] Image(int size, bool checksumRight)
+    {
+        var image = new byte[size];
+        for (int i = 0; i < size; i++) image[i] = (byte)(i * 7 + (i >> 11));
+        Encoding.ASCII.GetBytes("ECUID:TYPE=ECM;HW=MCM21T-HW01;SW=SW-2;\0").CopyTo(image, 0x100);
+        Encoding.ASCII.GetBytes("CRC:\0\0\0\0").CopyTo(image, size - 8);
+        return checksumRight ? EngineImage.Corrected(image) : image;
+    }
+
+    string Write(string name, byte[] data) { string path = Path.Combine(dir, name); File.WriteAllBytes(path, data); return path; }
+
+    /// <summary>The Prepare button with this file chosen.</summary>
+    PreparedSession Prepare(string path)
+    {
+        Get<TextBox>("file").Text = path;
+        Call("RunPreparation");
+        Until(() => !Get<bool>("working"));
+        return Get<PreparedSession>("prepared");
+    }
+
+    /// <summary>RunIdentification after its licence check: the panel's selection, the session's query.</summary>
+    string Identify() => Run(Session.Query((RunSelection)Call("BuildRunSelection", true, false, true)));
+
+    [Fact]
+    public void PrepareAcceptsPlainAndPasswordZipFiles_AndRefusesWrongSizeOrType()
+    {
+        var image = Image(0x200000, true);
+        Assert.Equal(image.Length, Prepare(Write("ecm.bin", image)).Length);
+        Assert.StartsWith("ecm.bin", Get<Label>("summary").Text);
+        Assert.Empty(dialogs);
+
+        Assert.Null(Prepare(Write("short.bin", new byte[0x1FFFFF])));
+        Assert.Null(Prepare(Write("ecm.txt", image)));
+        string zip = Path.Combine(dir, "ecm.zip");
+        using (var z = new Ionic.Zip.ZipFile()) { z.Password = "pw"; z.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256; z.AddEntry("ecm.bin", image); z.Save(zip); }
+        Assert.Null(Prepare(zip));
+        Assert.Equal(3, dialogs.Count);
+        Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
+        Assert.Contains("Tr82 detroit-calibration", dialogs[0]);   // the range that does not fit
+        Assert.Contains("input must be", dialogs[1]);
+        Assert.Contains("password is required", dialogs[2]);
+
+        Get<TextBox>("password").Text = "pw";
+        Assert.Equal(image.Length, Prepare(zip).Length);
+    }
+
+    [Fact]
+    public void IdentifyFlashAndBackUpOnTheStandInAdapter()
+    {
+        var image = Image(0x200000, true);
+        Prepare(Write("ecm.bin", image));
+        Identify();
+        var fields = (IList<KeyValuePair<string, string>>)Call("BuildEcmItems");
+        Assert.Contains(new KeyValuePair<string, string>(UiText.EcmSerial(), "MCM-0042117"), fields);
+        Assert.Contains(new KeyValuePair<string, string>(UiText.EcmModel(), "MCM21T-HW01"), fields);
+        Assert.Contains("MCM-0042117", Session.ConnectionIdentityText);
+
+        Get<CheckBox>("confirmed").Checked = true;
+        Run("FlashPreparedAsync");
+        Assert.Equal(UiText.FlashDone(), Get<Label>("status").Text);
+
+        // A flash uses up the identity; identify again, then read the written range back.
+        Identify();
+        Run("BackUpAsync");
+        Assert.Equal(UiText.BackupSaved(), Get<Label>("status").Text);
+        string saved = Path.Combine(Session.Log.DirectoryPath, Get<Label>("operation").Text);
+        Assert.Equal(image.Skip(0x100000).ToArray(), File.ReadAllBytes(saved));
+        Assert.Empty(dialogs);
+    }
+
+    [Fact]
+    public void StopDuringTheFlashIsHonoured()
+    {
+        Get<CheckBox>("full").Checked = true;   // full ECM plan: 0x20000-0x400000, 3968 blocks
+        Prepare(Write("ecm.bin", Image(0x400000, true)));
+        Identify();
+        Get<CheckBox>("confirmed").Checked = true;
+        var flash = (Task)Call("FlashPreparedAsync");
+        Until(() => Session.CanStopFlash && Get<ProgressBar>("progress").Value is > 0 and < 100 || flash.IsCompleted);
+        Call("HandleStopClickAsync");
+        Run(flash.ContinueWith(t => 0));
+        Assert.Equal(UiText.Flash() + "|" + UiText.FlashStopConfirm(), Assert.Single(dialogs));
+        Assert.Equal(UiText.FlashStopped(), Get<Label>("status").Text);
+        Assert.True(Get<ProgressBar>("progress").Value < 100);
+        Assert.True(Session.Gate.RecoveryRequired);
+        Assert.True(Get<CheckBox>("recovery").Checked);
+    }
+
+    [Fact]
+    public void WrongChecksumIsOfferedACorrectedCopyThatInspectsClean()
+    {
+        Prepare(Write("ecm.bin", Image(0x200000, false)));
+        Until(() => !Get<bool>("working") && Get<TextBox>("file").Text != Path.Combine(dir, "ecm.bin"));
+        Assert.Equal(UiText.ChecksumOfferTitle() + "|" + UiText.ChecksumOffer(), Assert.Single(dialogs));
+        string copy = Get<TextBox>("file").Text;
+        Assert.Equal(Path.Combine(dir, "ecm" + UiText.IC() + ".bin"), copy);
+        Assert.NotNull(Prepare(copy));
+        Assert.False((bool)Call("NeedsCorrection"));
+        Assert.True(DetroitFileIdentity.Read(copy).Checksum.Verified);
+        Assert.Single(dialogs);
+    }
+
+    [Fact]
+    public void TheLicenceGateRefusesWithThePanelsOwnMessages()
+    {
+        Prepare(Write("ecm.bin", Image(0x200000, true)));
+        Get<CheckBox>("confirmed").Checked = true;
+        Call("HandleStopClickAsync");
+        Call("StartFlashAsync");
+        Call("RunIdentification");
+        Until(() => dialogs.Count == 3);
+        Assert.StartsWith(UiText.Flash() + "|" + UiText.FlashNeedsLicence(), dialogs[0]);
+        Assert.StartsWith(UiText.hh() + "|" + UiText.BackupNeedsLicence(), dialogs[1]);
+        Assert.StartsWith(UiText.z() + "|" + UiText.BIW(), dialogs[2]);
+        Assert.False(Session.HasConnection);
+    }
+}
