@@ -132,7 +132,7 @@ internal static class RenderChecks
             // opacity alternates between 1 and 0.65.
             for (int dong = 0; dong < 12; dong++)
             {
-                string chu = dong % 2 == 0 ? Resources.UiText.BnW() : Resources.UiText.Bnv();
+                string chu = dong % 2 == 0 ? global::Resources.UiText.BnW() : global::Resources.UiText.Bnv();
                 double co = 11 + dong;
                 double rong = dong % 3 == 0 ? 70 : 480;
                 IBrush mau = new SolidColorBrush(Dark ? Colors.White : Colors.Black, dong % 2 == 0 ? 1d : 0.65);

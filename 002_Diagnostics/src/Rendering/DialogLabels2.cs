@@ -1,4 +1,5 @@
 using FlashTool;
+using App.Session;
 using Resources;
 
 namespace Rendering
