@@ -88,6 +88,14 @@ internal sealed class WinFormsNativeHost : NativeControlHost
         return new PlatformHandle(hwnd, global::Resources.UiText.HandleDescriptor());
     }
 
+    /// <summary>The hosted control follows the host's size (the windowing system does not tell Mono's WinForms).</summary>
+    protected override Size ArrangeOverride(Size finalSize)
+    {
+        var scale = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
+        _c.Size = new System.Drawing.Size((int)(finalSize.Width * scale), (int)(finalSize.Height * scale));
+        return base.ArrangeOverride(finalSize);
+    }
+
     protected override void DestroyNativeControlCore(IPlatformHandle control)
     {
         _c.Visible = false;
