@@ -35,10 +35,6 @@ public class FlashSessionTests : IDisposable
         panel.EnterEmbeddedMode();
         form.Controls.Add(panel);
         form.Show();
-        // The stand-in adapter as the driver catalogue lists it: the STUB1939 device from its ini file.
-        var driver = pro_tuning.rp1210.RP121032.LoadDeviceParameters("STUB1939.ini");
-        Get<ComboBox>("adapter").Items.Add(new DriverChoice { Api = "STUB1939", Vendor = driver.VendorName, Version = driver.DriverVersion, Device = driver.RP1210Devices[0] });
-        Get<ComboBox>("adapter").SelectedIndex = 0;
         // Every message box is recorded as "caption|text" and answered Yes (OK).
         answerer.Tick += (_, _) =>
         {
@@ -113,15 +109,43 @@ public class FlashSessionTests : IDisposable
         Assert.Null(Prepare(Write("ecm.txt", image)));
         string zip = Path.Combine(dir, "ecm.zip");
         using (var z = new Ionic.Zip.ZipFile()) { z.Password = "pw"; z.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256; z.AddEntry("ecm.bin", image); z.Save(zip); }
-        Assert.Null(Prepare(zip));
-        Assert.Equal(3, dialogs.Count);
+        Assert.Equal(2, dialogs.Count);
         Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
         Assert.Contains("Tr82 detroit-calibration", dialogs[0]);   // the range that does not fit
         Assert.Contains("input must be", dialogs[1]);
-        Assert.Contains("password is required", dialogs[2]);
 
+        // The zip prompt: no password, then a wrong one, sends the user to the password box.
+        Assert.Null(Prepare(zip));
+        Assert.Equal((UiText.BIU(), UiText.BIV()), (Get<Label>("status").Text, Get<Label>("operation").Text));
+        Get<TextBox>("password").Text = "wrong";
+        Assert.Null(Prepare(zip));
+        Assert.Equal((UiText.BIU(), UiText.BIu()), (Get<Label>("status").Text, Get<Label>("operation").Text));
+        Assert.Equal(2, dialogs.Count);
         Get<TextBox>("password").Text = "pw";
         Assert.Equal(image.Length, Prepare(zip).Length);
+    }
+
+    [Fact]
+    public void TheAdapterListHoldsTheStandInDriverFromTheCatalogue()
+    {
+        var driver = Assert.IsType<DriverChoice>(Assert.Single(Get<ComboBox>("adapter").Items));
+        Assert.Equal(("STUB1939", (short)1), (driver.Api, driver.Device.DeviceId));
+        Assert.True(driver.Supports("ISO15765"));
+        Assert.Same(driver, Get<ComboBox>("adapter").SelectedItem);
+    }
+
+    [Fact]
+    public void PaccarPlanIsBuiltFromTheAddressesIdentificationFills()
+    {
+        panel.SelectBrand(UiText.BY());
+        var profile = Get<ComboBox>("profile");
+        profile.SelectedItem = profile.Items.Cast<ProfileChoice>().Single(p => p.PaccarVariant == UiText.By());
+        Identify();
+        Call("ApplyProfileAddresses", Session.Model);   // as RunIdentification does after the query
+        Assert.Equal(("240000", "300000"), (Get<TextBox>("startAddr").Text, Get<TextBox>("endAddr").Text));
+        var prepared = Prepare(Write("mx.bin", new byte[0xC0000]));
+        Assert.Equal("paccar:EN3:0x240000-300000", prepared.Profile.ProfileId);
+        Assert.Empty(dialogs);
     }
 
     [Fact]

@@ -35,10 +35,10 @@ namespace FlashTool {
           if (RecoveryRequested) operation.Text = RecoveryAdvisory;
           else if (request.selection.Profile.FlashAdvisory.Length > 0) operation.Text = request.selection.Profile.FlashAdvisory;
         } catch (MelviRo.Standalone.Preflight.PreflightException ex) {
-          // For a zip file, codes Fc and FD send the user to the password box instead of an error
+          // For a zip file, the validator's password codes send the user to the password box instead of an error
           // dialog.
-          if (file.Text.EndsWith(Resources.UiText.BP(), System.StringComparison.OrdinalIgnoreCase) && (ex.Code == Resources.UiText.Fc() || ex.Code == Resources.UiText.FD())) {
-            passwordPrompted = true; status.Text = Resources.UiText.BIU(); operation.Text = ex.Code == Resources.UiText.Fc() ? Resources.UiText.BIV() : Resources.UiText.BIu(); AppendLog(Resources.UiText.ab(), operation.Text);
+          if (file.Text.EndsWith(".zip", System.StringComparison.OrdinalIgnoreCase) && (ex.Code == "PRE-ZIP-PASSWORD" || ex.Code == "PRE-ZIP-INVALID")) {
+            passwordPrompted = true; status.Text = Resources.UiText.BIU(); operation.Text = ex.Code == "PRE-ZIP-PASSWORD" ? Resources.UiText.BIV() : Resources.UiText.BIu(); AppendLog(Resources.UiText.ab(), operation.Text);
           } else ShowError(Resources.UiText.BIv(), TranslatePreflightError(ex));
         } catch (System.Exception ex) {
           ShowError(Resources.UiText.BIv(), ex);
@@ -127,10 +127,10 @@ namespace FlashTool {
             // Full paths let the equality checks catch relative forms of the same file.
             sourcePath = System.IO.Path.GetFullPath(sourcePath); imagePath = System.IO.Path.GetFullPath(imagePath); targetPath = System.IO.Path.GetFullPath(targetPath);
             if (string.Equals(sourcePath, targetPath, System.StringComparison.OrdinalIgnoreCase) || string.Equals(imagePath, targetPath, System.StringComparison.OrdinalIgnoreCase) || System.IO.File.Exists(targetPath)) throw new System.InvalidOperationException(Resources.UiText.In());
-            bool isZip = sourcePath.EndsWith(Resources.UiText.BP(), System.StringComparison.OrdinalIgnoreCase);
+            bool isZip = sourcePath.EndsWith(".zip", System.StringComparison.OrdinalIgnoreCase);
             // The target must be a zip exactly when the source is one.
-            if (!isZip && targetPath.EndsWith(Resources.UiText.BP(), System.StringComparison.OrdinalIgnoreCase)) throw new System.InvalidOperationException(Resources.UiText.IO());
-            if (isZip && !targetPath.EndsWith(Resources.UiText.BP(), System.StringComparison.OrdinalIgnoreCase)) throw new System.InvalidOperationException(Resources.UiText.Io());
+            if (!isZip && targetPath.EndsWith(".zip", System.StringComparison.OrdinalIgnoreCase)) throw new System.InvalidOperationException(Resources.UiText.IO());
+            if (isZip && !targetPath.EndsWith(".zip", System.StringComparison.OrdinalIgnoreCase)) throw new System.InvalidOperationException(Resources.UiText.Io());
             // The temp file sits beside the target so the final Move stays in one directory. The
             // Guid keeps the name unique.
             var tempPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(targetPath), Resources.UiText.u() + System.IO.Path.GetFileName(targetPath) + Resources.UiText.u() + System.Guid.NewGuid().ToString(Resources.UiText.Cj()) + (isZip ? Resources.UiText.Ip() : Resources.UiText.IP()));

@@ -254,7 +254,7 @@ namespace FlashTool
                 // the cache below untouched.
                 FileInfo info = new FileInfo(input);
                 if (!info.Exists || info.Length > 67108864L) return null;
-                bool zip = input.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase);
+                bool zip = input.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
                 string identityPassword = zip ? password.Text : Resources.UiText.Empty2();
                 // The identity is cached per path, password, length and last-write ticks. A change
                 // to any of them forces a re-read. For non-zip input the password part is always
@@ -356,11 +356,11 @@ namespace FlashTool
             // Inputs are copied before the save dialog opens, so the export uses the values that
             // were inspected.
             string checkedInput = mxCheckedInput, checkedPayloadHash = mxCheckedPayloadHash, checkedContainerHash = mxCheckedContainerHash, filePassword = password.Text;
-            bool zip = checkedInput.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase);
+            bool zip = checkedInput.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
             SaveFileDialog save = new SaveFileDialog();
             save.Title = Resources.UiText.Ia();
             save.Filter = zip ? Resources.UiText.Ib() : Resources.UiText.IB();
-            save.FileName = Path.GetFileNameWithoutExtension(checkedInput) + Resources.UiText.IC() + (zip ? Resources.UiText.BP() : Resources.UiText.en());
+            save.FileName = Path.GetFileNameWithoutExtension(checkedInput) + Resources.UiText.IC() + (zip ? ".zip" : Resources.UiText.en());
             save.OverwritePrompt = false;
             using (save)
             if (save.ShowDialog(ChuHopThoai) == DialogResult.OK)
@@ -520,7 +520,7 @@ namespace FlashTool
             {
                 // Zip payloads are capped at 33554432 bytes (32 MiB) here, half the limit used
                 // elsewhere.
-                byte[] payload = maxxInput.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase)
+                byte[] payload = maxxInput.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                     ? MelviRo.Standalone.Preflight.PreflightValidator.ReadSingleZipImage(maxxInput, password.Text, 33554432L).Bytes
                     : MelviRo.Maxxforce.Renrimex.MaxxFileInspection.ReadRaw(maxxInput);
                 if (MelviRo.Maxxforce.Renrimex.MaxxFileInspection.Hash(payload) != maxxPayloadHash) throw new InvalidDataException(Resources.UiText.IK());
@@ -545,11 +545,11 @@ namespace FlashTool
             if (!manual && maxxOffered == key) return;
             maxxOffered = key;
             if (MessageBox.Show(ChuHopThoai, Resources.UiText.Ik(), Resources.UiText.IL(), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-            bool zip = maxxInput.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase);
+            bool zip = maxxInput.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
             SaveFileDialog save = new SaveFileDialog();
             save.Title = Resources.UiText.Ia();
             save.Filter = zip ? Resources.UiText.Ib() : Resources.UiText.IB();
-            save.FileName = Path.GetFileNameWithoutExtension(maxxInput) + Resources.UiText.IC() + (zip ? Resources.UiText.BP() : Resources.UiText.en());
+            save.FileName = Path.GetFileNameWithoutExtension(maxxInput) + Resources.UiText.IC() + (zip ? ".zip" : Resources.UiText.en());
             save.OverwritePrompt = false;
             using (save)
             if (save.ShowDialog(ChuHopThoai) == DialogResult.OK)

@@ -135,7 +135,7 @@ namespace FlashTool
         /// </summary>
         private async Task OpenFileAsync(string input, string filePassword)
         {
-            byte[] payload = await Task.Run(() => input.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase)
+            byte[] payload = await Task.Run(() => input.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                 ? PreflightValidator.ReadSingleZipImage(input, filePassword, PreflightValidator.DefaultMaxInputBytes).Bytes
                 : MelviRo.Maxxforce.Renrimex.MaxxFileInspection.ReadRaw(input));
             maxxInspection = MelviRo.Maxxforce.Renrimex.MaxxFileInspection.Analyze(payload);
@@ -155,7 +155,7 @@ namespace FlashTool
             if (ParseHexAddress(startAddr.Text) < ParseHexAddress(endAddr.Text)) return false;
             string input = file.Text, filePassword = password.Text;
             working = true; UpdateControlStates();
-            byte[] payload = await Task.Run(() => input.EndsWith(Resources.UiText.BP(), StringComparison.OrdinalIgnoreCase)
+            byte[] payload = await Task.Run(() => input.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
                 ? PreflightValidator.ReadSingleZipImage(input, filePassword, PreflightValidator.DefaultMaxInputBytes).Bytes
                 : File.ReadAllBytes(input));
             mxFileInspection = MxInspection.Analyze(payload);

@@ -692,7 +692,7 @@ internal static class UiText
     public static string CustomScreenKey() => nameof(CustomScreenKey);
     public static string Cx() => nameof(Cx);
     public static string CycleStartMessage() => nameof(CycleStartMessage);
-    public static string DB() => nameof(DB);
+    public static string DB() => "X";
     public static string DG() => nameof(DG);
     public static string DH() => nameof(DH);
     public static string DK() => nameof(DK);
@@ -822,7 +822,7 @@ internal static class UiText
     public static string Er() => nameof(Er);
     public static string ErrorBrushKey() => nameof(ErrorBrushKey);
     public static string ErrorSeparator() => nameof(ErrorSeparator);
-    public static string Es() => nameof(Es);
+    public static string Es() => "300000";
     public static string Et() => nameof(Et);
     public static string Eu() => nameof(Eu);
     public static string Ev() => nameof(Ev);
@@ -1081,7 +1081,7 @@ internal static class UiText
     public static string IE() => nameof(IE);
     public static string IF() => nameof(IF);
     public static string IG() => nameof(IG);
-    public static string IH() => nameof(IH);
+    public static string IH() => "300000";
     public static string II() => nameof(II);
     public static string IJ() => nameof(IJ);
     public static string IK() => nameof(IK);
@@ -3953,7 +3953,7 @@ internal static class UiText
     public static string bt() => nameof(bt);
     public static string bu() => nameof(bu);
     public static string bv() => nameof(bv);
-    public static string bw() => nameof(bw);
+    public static string bw() => "(?#bw)";
     public static string bx() => nameof(bx);
     public static string by() => nameof(by);
     public static string bz() => nameof(bz);

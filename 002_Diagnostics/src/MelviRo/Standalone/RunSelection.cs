@@ -133,10 +133,11 @@ namespace MelviRo.Standalone
                 return UsesDetroitMtLegacy ? Resources.UiText.bl()
                     : (IsAcm ? Resources.UiText.bL() : Resources.UiText.bk());
             }
-            return PaccarVariant == Resources.UiText.BZ() ? Resources.UiText.bM()
-                : PaccarVariant == Resources.UiText.be() ? Resources.UiText.bm()
-                : PaccarVariant == Resources.UiText.bN() ? Resources.UiText.bn()
-                : (full ? Resources.UiText.bo() : Resources.UiText.bO());
+            // PACCAR: the routes KnownPlans.ForPaccar reads.
+            return PaccarVariant == Resources.UiText.BZ() ? "PM2"
+                : PaccarVariant == Resources.UiText.be() ? "PM3"
+                : PaccarVariant == Resources.UiText.bN() ? "PMA"
+                : (full ? "EN1" : "EN3");
         }
         public override string ToString() { return Name; }
         /// <summary>
