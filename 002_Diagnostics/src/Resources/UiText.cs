@@ -4197,7 +4197,7 @@ internal static class UiText
     public static string mA() => nameof(mA);
     public static string mL() => nameof(mL);
     public static string ma() => nameof(ma);
-    public static string nP() => nameof(nP);
+    public static string nP() => "G";
     public static string nS() => nameof(nS);
     public static string nb() => nameof(nb);
     public static string nd() => nameof(nd);

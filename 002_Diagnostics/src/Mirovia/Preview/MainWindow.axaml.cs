@@ -551,7 +551,7 @@ public class MainWindow : Window
             UpdateStatus();
             return;
         }
-        SelectTab(string.IsNullOrEmpty(truoc) || truoc == UiText.FlashTabKey() ? UiText.HomeTabKey() : truoc);
+        Dispatcher.UIThread.Post(() => SelectTab(string.IsNullOrEmpty(truoc) || truoc == UiText.FlashTabKey() ? UiText.HomeTabKey() : truoc));
     }
 
     internal static double ReadIntervalSeconds()
