@@ -64,6 +64,16 @@ internal static class AppHost
         Ui(() => Dispatcher.UIThread.RunJobs());
     }
 
+    /// <summary>
+    /// Turns the WinForms pump of the embedded panels on or off. Off after a test, so it does not
+    /// pump WinForms on this thread while other tests run WinForms on theirs.
+    /// </summary>
+    internal static void WinFormsPump(bool on) => Ui(() =>
+    {
+        var pump = (DispatcherTimer?)typeof(WinFormsNativeHost).GetField("_bomWinForms", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null);
+        if (pump != null) pump.IsEnabled = on;
+    });
+
     /// <summary>What MainWindow does once a tab's checks pass (private OpenScreen).</summary>
     internal static void OpenScreen(MainWindow w, string key) =>
         typeof(MainWindow).GetMethod("OpenScreen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, new object[] { key });

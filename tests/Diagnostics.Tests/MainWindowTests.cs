@@ -84,18 +84,26 @@ public class MainWindowTests
         MainWindow w = Main;
         IntPtr top = Ui(() => w.TryGetPlatformHandle()!.Handle);
         Ui(() => ShowFlash(w));
-        var view = Ui(() => Assert.IsType<MaxxforceHostView>(w.Than.Content));
-        IntPtr panel = Ui(() => view.HostPanel.Handle);
-        Assert.True(WaitFor(() => InsideOf(panel, top) && view.Panel.Visible && view.HostPanel.Width > 400));
+        WinFormsPump(true);
+        try
+        {
+            var view = Ui(() => Assert.IsType<MaxxforceHostView>(w.Than.Content));
+            IntPtr panel = Ui(() => view.HostPanel.Handle);
+            Assert.True(WaitFor(() => InsideOf(panel, top) && view.Panel.Visible && view.HostPanel.Width > 400));
 
-        Ui(() => w.SelectTab(UiText.HomeTabKey()));
-        Ui(() => Assert.IsType<ConnectionView>(w.Than.Content));
-        Assert.True(WaitFor(() => !InsideOf(panel, top)));
-        Ui(() => ShowFlash(w));
-        Ui(() => Assert.Same(view, w.Than.Content));
-        Ui(() => Assert.Equal(panel, view.HostPanel.Handle));
-        Assert.True(WaitFor(() => InsideOf(panel, top)));
-        Ui(() => w.SelectTab(UiText.HomeTabKey()));
+            Ui(() => w.SelectTab(UiText.HomeTabKey()));
+            Ui(() => Assert.IsType<ConnectionView>(w.Than.Content));
+            Assert.True(WaitFor(() => !InsideOf(panel, top)));
+            Ui(() => ShowFlash(w));
+            Ui(() => Assert.Same(view, w.Than.Content));
+            Ui(() => Assert.Equal(panel, view.HostPanel.Handle));
+            Assert.True(WaitFor(() => InsideOf(panel, top)));
+        }
+        finally
+        {
+            Ui(() => w.SelectTab(UiText.HomeTabKey()));
+            WinFormsPump(false);
+        }
     }
 
     [Fact]
@@ -190,6 +198,7 @@ public class MainWindowTests
             SessionGate2.EndSession();
             MainWindow.LogWriter = null;
             MaxxforceHostView.OnAlert = null;
+            WinFormsPump(false);
         }
     }
 
@@ -208,6 +217,10 @@ public class MainWindowTests
         finally { Ui(() => Main.ActionButton.Click -= boom); }
         Assert.True(ErrorReporter.SoLan > before);
         Assert.Contains(marker, File.ReadAllText(ErrorReporter.DuongFile));
+        // The posted call's task also reports the error once collected; let that happen here.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Settle();
         Ui(() => { foreach (var d in OpenWindows.OfType<MessageDialog>().ToList()) d.Close(); });
     }
 
