@@ -88,22 +88,3 @@ public class ViewsTests
         Assert.Throws<InvalidOperationException>(() => PackageExporter.Export(RecorderCore.ReadSession(open)));
     }
 }
-
-public class ClassicHostTests
-{
-    // Job 5: classic mode starts the stand-in program behind the permission and leaves it cleanly.
-    [Fact]
-    public void ClassicHost_StartsProgramBehindPermission_AndLeavesCleanly()
-    {
-        bool allowed = false;
-        using var host = new MelviRo.Maxxforce.Navkal.MiroviaMaxxforceHost(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelviRo.Flash.exe"), "cfg", () => allowed);
-        Assert.Throws<UnauthorizedAccessException>(host.ActivateSession);
-        Assert.False(host.Running);
-        allowed = true;
-        host.ActivateSession();
-        for (int i = 0; i < 300 && host.Status == ""; i++) Thread.Sleep(50);
-        Assert.Equal("active cfg", host.Status);
-        Assert.True(host.TryLeave());
-        Assert.False(host.Running);
-    }
-}

@@ -14,26 +14,30 @@ namespace Views;
 internal static class DeviceLocator
 {
     /// <summary>
-    /// Opens and closes one J1939 client on the device, so a missing driver or device fails here.
+    /// Opens and closes one ISO 15765 client on the device, so a missing driver or device fails here.
     /// Returns the driver name as the NUL-terminated bytes DriverLibrary.BytesToString reads back.
     /// </summary>
     public static byte[] GetDeviceOrThrow(string api, int deviceId)
     {
         using var lib = new DriverLibrary(api);
-        short client = lib.ClientConnect(IntPtr.Zero, (short)deviceId, UiText.bi(), 0, 0, 0);
+        short client = lib.ClientConnect(IntPtr.Zero, (short)deviceId, Protocol(api), 0, 0, 0);
         if (DriverLibrary.IsOutOfRange(client)) throw new InvalidOperationException(lib.GetErrorText(client));
         lib.ClientDisconnect(client);
         return Encoding.ASCII.GetBytes(api + "\0");
     }
+
+    /// <summary>The driver's own ISO 15765 ProtocolString, as its ini lists it (the Detroit flash session's channel).</summary>
+    internal static string Protocol(string api) => AdapterTools.FindDriver(DriverLibrary.LoadDriverConfigs(out _, out _), api)?.Protocols
+        .Find(p => p.Str.StartsWith("ISO15765", StringComparison.OrdinalIgnoreCase))?.Str ?? "ISO15765";
 }
 
 /// <summary>
-/// Sends the ECU reset (UDS 0x11, hard reset) to the chosen module over the diagnostic PGN 0xDA00
-/// and shows the module's answer: 0x51 accepted, 0x7F refused with its code.
+/// Sends the ECU reset (UDS 0x11, hard reset) to the chosen module (01 MCM, 3D ACM) over ISO 15765,
+/// as the Detroit flash session talks to it, and shows the module's answer: 0x51 accepted, 0x7F
+/// refused with its code.
 /// </summary>
 internal sealed class PermanentResetDialog : Form
 {
-    internal const int DiagnosticPgn = 0xDA00;
     private readonly string api;
     private readonly int deviceId;
     private readonly byte target;
@@ -54,34 +58,35 @@ internal sealed class PermanentResetDialog : Form
         log.Text = api + " / " + deviceId + " -> 0x" + target.ToString("X2") + Environment.NewLine;
     }
 
-    /// <summary>The single frame of the request: length 2, service 0x11, sub-function 0x01.</summary>
-    internal static byte[] BuildRequest() => RecordFormatter.BuildPacket(0x11, 0x01);
+    /// <summary>The request in the RP1210 ISO 15765 send format: extended CAN, id 18 DA target F1, no
+    /// extended address, then UDS 11 01.</summary>
+    internal static byte[] BuildRequest(byte target) => new byte[] { 0x01, 0x18, 0xDA, target, 0xF1, 0x00, 0x11, 0x01 };
 
     /// <summary>
-    /// Sends the request and waits up to two seconds for the target's answer on the same PGN.
-    /// Returns the answer bytes in hex; throws when the adapter refuses or nothing answers.
+    /// Sends the request and waits up to two seconds (renewed by a "response pending") for the
+    /// target's answer. Returns the answer bytes in hex; throws when the adapter refuses or nothing answers.
     /// </summary>
     internal string Send()
     {
         using var lib = new DriverLibrary(api);
-        short client = lib.ClientConnect(IntPtr.Zero, (short)deviceId, UiText.bi(), 0, 0, 0);
+        short client = lib.ClientConnect(IntPtr.Zero, (short)deviceId, DeviceLocator.Protocol(api), 0, 0, 0);
         if (DriverLibrary.IsOutOfRange(client)) throw new InvalidOperationException(lib.GetErrorText(client));
         try
         {
-            byte source = AdapterTools.FindFreeAddress(lib, client, Text);
-            if (!AdapterTools.SendFrameData(lib, client, DiagnosticPgn, target, source, BuildRequest())) throw new InvalidOperationException(UiText.PermanentReset());
+            lib.SendCommand(3, client, new byte[0], 0);   // Set_All_Filters_States_to_Pass
+            byte[] request = BuildRequest(target);
+            short sent = lib.SendMessage(client, request, (short)request.Length, 0, 1);
+            if (DriverLibrary.IsOutOfRange(sent)) throw new InvalidOperationException(lib.GetErrorText(sent));
             var buffer = new byte[2048];
-            var clock = new TimestampUnwrapper();
             var until = DateTime.UtcNow.AddSeconds(2);
             while (DateTime.UtcNow < until)
             {
+                // Read format: timestamp(4), echo(1), type(1), CAN id(4), extended address(1), data.
                 short n = lib.ReadMessage(client, buffer, (short)buffer.Length, 0);
-                if (n <= 0) { System.Threading.Thread.Sleep(10); continue; }
-                var frame = AdapterTools.ParseFrameWithClock(buffer, n, false, true, 1, clock);
-                if (!frame.IsValid || frame.ParameterGroupNumber != DiagnosticPgn || frame.SourceAddress != target || frame.Len < 2) continue;
-                int service = buffer[frame.Off + 1];
-                if (service != 0x51 && service != 0x7F) continue;
-                return BitConverter.ToString(buffer, frame.Off, frame.Len);
+                if (n < 13) { System.Threading.Thread.Sleep(10); continue; }
+                if (buffer[6] != 0x18 || buffer[7] != 0xDA || buffer[8] != 0xF1 || buffer[9] != target) continue;
+                if (buffer[11] == 0x7F && n >= 14 && buffer[12] == 0x11 && buffer[13] == 0x78) { until = DateTime.UtcNow.AddSeconds(2); continue; }
+                if (buffer[11] == 0x51 || buffer[11] == 0x7F && buffer[12] == 0x11) return BitConverter.ToString(buffer, 11, n - 11);
             }
             throw new TimeoutException(UiText.PermanentReset());
         }
