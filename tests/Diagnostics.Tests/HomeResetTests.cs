@@ -209,6 +209,12 @@ public sealed class HomeResetTests : IDisposable
                 w.Close();
             });
         }
-        finally { MaxxforceHostView.OnAlert = null; }
+        finally
+        {
+            MaxxforceHostView.OnAlert = null;
+            // The view's WinForms pump (one static timer on this UI thread) ends with the test, so that
+            // WinForms tests on other threads do not race it for Mono's X queue.
+            Ui(() => { var pump = typeof(WinFormsNativeHost).GetField("_bomWinForms", BindingFlags.NonPublic | BindingFlags.Static); ((DispatcherTimer)pump.GetValue(null))?.Stop(); pump.SetValue(null, null); });
+        }
     }
 }
