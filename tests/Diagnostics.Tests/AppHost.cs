@@ -7,7 +7,19 @@ using Avalonia.Threading;
 using Mirovia.Preview;
 using Resources;
 
+[assembly: Xunit.TestCollectionOrderer("Diagnostics.Tests.WindowTestsLast", "Diagnostics.Tests")]
+
 namespace Diagnostics.Tests;
+
+/// <summary>
+/// Runs the classes that drive the Avalonia main window last: its UI thread pumps Mono's WinForms
+/// queue, which must not run beside the WinForms tests' own threads.
+/// </summary>
+public sealed class WindowTestsLast : Xunit.ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains(nameof(MainWindowTests)) || c.DisplayName.Contains(nameof(HomeResetTests))).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
+}
 
 /// <summary>
 /// One Avalonia UI thread for the whole test run: Launcher.Run's work after the signature check

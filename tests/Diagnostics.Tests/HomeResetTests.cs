@@ -31,7 +31,6 @@ public sealed class HomeResetTests : IDisposable
     {
         Directory.CreateDirectory(_tmp);
         SessionConfig.DuongFile = Path.Combine(_tmp, "settings.json");
-        Launcher.Args ??= new CommandLineArgs(new string[0]);
     }
 
     public void Dispose()
@@ -41,33 +40,7 @@ public sealed class HomeResetTests : IDisposable
         try { Directory.Delete(_tmp, true); } catch { }
     }
 
-    private static bool _setUp;
-
-    /// <summary>Runs on the Avalonia UI thread; the first call sets the application up on a thread
-    /// that then runs the dispatcher loop, unless another fixture already did (Setup refuses a
-    /// second call). Application.Current is not read first: that would make the UI dispatcher
-    /// before any platform is there.</summary>
-    private static T Ui<T>(Func<T> work)
-    {
-        lock (typeof(HomeResetTests))
-        {
-            if (!_setUp)
-            {
-                _setUp = true;
-                Exception error = null;
-                var ready = new ManualResetEventSlim();
-                new Thread(() =>
-                {
-                    try { Launcher.BuildAvaloniaApp().SetupWithoutStarting(); } catch (Exception e) { error = e; }
-                    ready.Set();
-                    if (error == null) Dispatcher.UIThread.MainLoop(CancellationToken.None);
-                }) { IsBackground = true }.Start();
-                ready.Wait();
-                if (error != null && !error.Message.Contains("already")) throw error;
-            }
-        }
-        return Dispatcher.UIThread.InvokeAsync(work).GetAwaiter().GetResult();
-    }
+    private static T Ui<T>(Func<T> work) => AppHost.Ui(work);
 
     private static void Ui(Action work) => Ui(() => { work(); return 0; });
 
@@ -138,6 +111,8 @@ public sealed class HomeResetTests : IDisposable
     [Fact]
     public void HomeThemeAndResearchMode_SavedAndReadBackAtNextStart()
     {
+        CommandLineArgs args = Launcher.Args;
+        Launcher.Args = new CommandLineArgs(new string[0]);   // a theme option would override the saved choice
         try
         {
             Ui(() =>
@@ -162,7 +137,7 @@ public sealed class HomeResetTests : IDisposable
                 w.Close();
             });
         }
-        finally { Ui(() => Application.Current.RequestedThemeVariant = ThemeVariant.Light); SessionConfig.NghienCuu = false; }
+        finally { Ui(() => Application.Current.RequestedThemeVariant = ThemeVariant.Light); SessionConfig.NghienCuu = false; Launcher.Args = args; }
     }
 
     // Issue 7 job 4: permanent reset reads the device from the stand-in adapter and sends the
