@@ -98,7 +98,7 @@ public class FlashSessionTests : IDisposable
     string Identify() => Run(Session.Query((RunSelection)Call("BuildRunSelection", true, false, true)));
 
     [Fact]
-    public void PrepareAcceptsPlainAndPasswordZipFiles_AndRefusesWrongSizeOrType()
+    public void PrepareAcceptsPlainAndPasswordZipFiles_AndRefusesWrongSizeTypeEmptyOrMissing()
     {
         var image = Image(0x200000, true);
         Assert.Equal(image.Length, Prepare(Write("ecm.bin", image)).Length);
@@ -113,6 +113,11 @@ public class FlashSessionTests : IDisposable
         Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
         Assert.Contains("Tr82 detroit-calibration", dialogs[0]);   // the range that does not fit
         Assert.Contains("input must be", dialogs[1]);
+        // An empty file and a missing one are refused with the same dialog.
+        Assert.Null(Prepare(Write("empty.bin", new byte[0])));
+        Assert.Null(Prepare(Path.Combine(dir, "missing.bin")));
+        Assert.Equal(4, dialogs.Count);
+        Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
 
         // The zip prompt: no password, then a wrong one, sends the user to the password box.
         Assert.Null(Prepare(zip));
@@ -120,7 +125,7 @@ public class FlashSessionTests : IDisposable
         Get<TextBox>("password").Text = "wrong";
         Assert.Null(Prepare(zip));
         Assert.Equal((UiText.BIU(), UiText.BIu()), (Get<Label>("status").Text, Get<Label>("operation").Text));
-        Assert.Equal(2, dialogs.Count);
+        Assert.Equal(4, dialogs.Count);
         Get<TextBox>("password").Text = "pw";
         Assert.Equal(image.Length, Prepare(zip).Length);
     }
