@@ -6,8 +6,9 @@ No key, token or licence is made or accepted. Each request is appended to <dir>/
 (method and path) so a test can see that a request reached it.
 Usage: licence_server.py [--port N] [--dir D]   (prints "PORT <n>" once listening on 127.0.0.1)
 """
-import argparse, json, os, sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import json, os
+from http.server import BaseHTTPRequestHandler
+from serve import answer, serve
 
 
 class Refuse(BaseHTTPRequestHandler):
@@ -22,28 +23,11 @@ class Refuse(BaseHTTPRequestHandler):
             self.rfile.read(n)
         with open(os.path.join(self.server.folder, "requests.log"), "a") as f:
             f.write(f"{self.command} {self.path}\n")
-        body = json.dumps({"loi": "refused"}).encode()
-        self.send_response(401)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
+        answer(self, 401, "application/json", json.dumps({"loi": "refused"}).encode())
 
     def log_message(self, *a):
         pass
 
 
-def main():
-    p = argparse.ArgumentParser()
-    p.add_argument("--port", type=int, default=0)
-    p.add_argument("--dir", default=".")
-    a = p.parse_args()
-    s = ThreadingHTTPServer(("127.0.0.1", a.port), Refuse)
-    s.folder = a.dir
-    os.makedirs(a.dir, exist_ok=True)
-    print("PORT", s.server_address[1], flush=True)
-    s.serve_forever()
-
-
 if __name__ == "__main__":
-    main()
+    serve(Refuse)

@@ -6,8 +6,9 @@ itself plus "accepted": true under the key given by --accept-key (the reporter c
 carries its own report id back and an acceptance flag).
 Usage: report_server.py [--port N] [--dir D] [--accept-key K]   (prints "PORT <n>" on 127.0.0.1)
 """
-import argparse, json, os
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import json, os
+from http.server import BaseHTTPRequestHandler
+from serve import answer as reply, serve
 
 
 class Store(BaseHTTPRequestHandler):
@@ -26,29 +27,11 @@ class Store(BaseHTTPRequestHandler):
             answer = {}
         answer = {k: v for k, v in answer.items() if isinstance(v, (str, bool))}
         answer[self.server.accept_key] = True
-        body = json.dumps(answer).encode()
-        self.send_response(200)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
+        reply(self, 200, "application/json", json.dumps(answer).encode())
 
     def log_message(self, *a):
         pass
 
 
-def main():
-    p = argparse.ArgumentParser()
-    p.add_argument("--port", type=int, default=0)
-    p.add_argument("--dir", default=".")
-    p.add_argument("--accept-key", default="accepted")
-    a = p.parse_args()
-    os.makedirs(a.dir, exist_ok=True)
-    s = ThreadingHTTPServer(("127.0.0.1", a.port), Store)
-    s.folder, s.accept_key = a.dir, a.accept_key
-    print("PORT", s.server_address[1], flush=True)
-    s.serve_forever()
-
-
 if __name__ == "__main__":
-    main()
+    serve(Store, extra=[("--accept-key", "accepted")])

@@ -6,9 +6,10 @@ A GET of a file name the folder holds sends that file; any other GET answers wit
 as JSON {"PhienBanMoi": "<version>", "TepTai": "<file name>"}, or {} when the folder has none.
 Usage: update_server.py [--port N] [--dir D]   (prints "PORT <n>" once listening on 127.0.0.1)
 """
-import argparse, json, os, re
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import json, os, re
+from http.server import BaseHTTPRequestHandler
 from urllib.parse import unquote, urlparse
+from serve import answer, serve
 
 RELEASE = re.compile(r"^.+-(\d+(?:\.\d+){1,3})\.zip$")
 
@@ -21,7 +22,7 @@ class Releases(BaseHTTPRequestHandler):
         if name and os.path.isfile(path):
             with open(path, "rb") as f:
                 data = f.read()
-            return self.answer(200, "application/zip", data)
+            return answer(self, 200, "application/zip", data)
         found = []
         for f in os.listdir(folder):
             m = RELEASE.match(f)
@@ -29,29 +30,11 @@ class Releases(BaseHTTPRequestHandler):
                 found.append((tuple(int(x) for x in m.group(1).split(".")), m.group(1), f))
         newest = max(found) if found else None
         body = {"PhienBanMoi": newest[1], "TepTai": newest[2]} if newest else {}
-        self.answer(200, "application/json", json.dumps(body).encode())
-
-    def answer(self, code, kind, data):
-        self.send_response(code)
-        self.send_header("Content-Type", kind)
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        answer(self, 200, "application/json", json.dumps(body).encode())
 
     def log_message(self, *a):
         pass
 
 
-def main():
-    p = argparse.ArgumentParser()
-    p.add_argument("--port", type=int, default=0)
-    p.add_argument("--dir", default=".")
-    a = p.parse_args()
-    s = ThreadingHTTPServer(("127.0.0.1", a.port), Releases)
-    s.folder = a.dir
-    print("PORT", s.server_address[1], flush=True)
-    s.serve_forever()
-
-
 if __name__ == "__main__":
-    main()
+    serve(Releases, make_dir=False)

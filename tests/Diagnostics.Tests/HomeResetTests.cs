@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Styling;
-using Avalonia.Threading;
 using Diagnostics;
 using FlashTool;
 using Mirovia.Preview;
@@ -189,7 +188,7 @@ public sealed class HomeResetTests : IDisposable
             MaxxforceHostView.OnAlert = null;
             // The view's WinForms pump (one static timer on this UI thread) ends with the test, so that
             // WinForms tests on other threads do not race it for Mono's X queue.
-            Ui(() => { var pump = typeof(WinFormsNativeHost).GetField("_bomWinForms", BindingFlags.NonPublic | BindingFlags.Static); ((DispatcherTimer)pump.GetValue(null))?.Stop(); pump.SetValue(null, null); });
+            AppHost.WinFormsPump(false);
         }
     }
 }
