@@ -204,7 +204,7 @@ internal sealed partial class SessionRecorder
         int id = dev;
         DeviceInfo device = driver.Devices.Find(d => d.Id == id);
         // The protocol is the driver's own J1939 ProtocolString, as its ini lists it.
-        string protocol = driver.Protocols.Find(p => p.Str.StartsWith("J1939", StringComparison.OrdinalIgnoreCase))?.Str ?? "J1939";
+        string protocol = driver.ProtocolString("J1939");
         Log(Localization.Translate("Mở ", "Opening ") + driver.Api + " " + dev.ToString(CultureInfo.InvariantCulture) + " (" + protocol + ")");
         lib = new DriverLibrary(driver.Api);
         if (lib.ClientConnect == null || lib.SendMessage == null || lib.ReadMessage == null)

@@ -27,8 +27,7 @@ internal static class DeviceLocator
     }
 
     /// <summary>The driver's own ISO 15765 ProtocolString, as its ini lists it (the Detroit flash session's channel).</summary>
-    internal static string Protocol(string api) => AdapterTools.FindDriver(DriverLibrary.LoadDriverConfigs(out _, out _), api)?.Protocols
-        .Find(p => p.Str.StartsWith("ISO15765", StringComparison.OrdinalIgnoreCase))?.Str ?? "ISO15765";
+    internal static string Protocol(string api) => AdapterTools.FindDriver(DriverLibrary.LoadDriverConfigs(out _, out _), api)?.ProtocolString("ISO15765") ?? "ISO15765";
 }
 
 /// <summary>

@@ -21,6 +21,13 @@ internal sealed class ConnectionSettings
         return Protocols.Exists(p => string.Equals(p.Str, protocol, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>The driver's own ProtocolString of a protocol family ("J1939", "ISO15765"), as its ini
+    /// lists it; the family name itself when the ini lists none.</summary>
+    public string ProtocolString(string family)
+    {
+        return Protocols.Find(p => p.Str.StartsWith(family, StringComparison.OrdinalIgnoreCase))?.Str ?? family;
+    }
+
     public static ConnectionSettings Load(string api, string iniPath)
     {
         var ini = ReadIni(iniPath);

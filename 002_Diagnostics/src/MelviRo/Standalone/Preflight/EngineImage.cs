@@ -57,11 +57,7 @@ internal static class EngineImage
         return ~crc;
     }
 
-    internal static string Hash(byte[] data)
-    {
-        using var sha = System.Security.Cryptography.SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-    }
+    internal static string Hash(byte[] data) => PreflightValidator.ComputeSha256Hex(new MemoryStream(data)).ToLowerInvariant();
 
     /// <summary>
     /// Writes a checksum-corrected copy of an inspected file to destination (never over an existing
