@@ -14,7 +14,7 @@ namespace Diagnostics.Tests;
 /// <summary>
 /// The Flash panel's session jobs on the stand-in adapter (stubs/rp1210: STUB1939 with its ISO 15765
 /// ECUs, uds.c). The panel is built as the Flash tab builds it; message boxes are answered by a timer
-/// that records them. Identify, back up and flash start behind the licence check, from the code the
+/// that records them, and file dialogs by the same timer with the file the test chooses. Identify, back up and flash start behind the licence check, from the code the
 /// panel runs right after it (the licence stays refused here, which the last test shows).
 /// </summary>
 public class FlashSessionTests : IDisposable
@@ -25,6 +25,7 @@ public class FlashSessionTests : IDisposable
     readonly Form form = new Form { ClientSize = new Size(1400, 900) };
     readonly FlashPanel panel;
     readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 20 };
+    string chosen;
 
     public FlashSessionTests()
     {
@@ -42,6 +43,13 @@ public class FlashSessionTests : IDisposable
             {
                 dialogs.Add(box.Text + "|" + box.GetType().GetField("msgbox_text", Any).GetValue(box));
                 box.DialogResult = DialogResult.Yes;
+            }
+            // A file dialog (Mono's form of it) is given the chosen file, then its Open/Save button.
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "DialogForm").ToList())
+            {
+                var dialog = box.GetType().GetField("owner", Any).GetValue(box);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(dialog)).Text = chosen;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", Any).GetValue(dialog)).PerformClick();
             }
         };
         answerer.Start();
@@ -85,10 +93,18 @@ public class FlashSessionTests : IDisposable
 
     string Write(string name, byte[] data) { string path = Path.Combine(dir, name); File.WriteAllBytes(path, data); return path; }
 
-    /// <summary>The Prepare button with this file chosen.</summary>
+    /// <summary>Browse, its dialog answered with this file.</summary>
+    void Choose(string path)
+    {
+        chosen = path;
+        Get<Button>("browse").PerformClick();
+        Assert.Equal(path, Get<TextBox>("file").Text);
+    }
+
+    /// <summary>The Prepare button with this file chosen through Browse.</summary>
     PreparedSession Prepare(string path)
     {
-        Get<TextBox>("file").Text = path;
+        if (Get<TextBox>("file").Text != path) Choose(path);
         Call("RunPreparation");
         Until(() => !Get<bool>("working"));
         return Get<PreparedSession>("prepared");
@@ -113,9 +129,12 @@ public class FlashSessionTests : IDisposable
         Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
         Assert.Contains("Tr82 detroit-calibration", dialogs[0]);   // the range that does not fit
         Assert.Contains("input must be", dialogs[1]);
-        // An empty file and a missing one are refused with the same dialog.
+        // An empty file and one gone since it was chosen are refused with the same dialog.
         Assert.Null(Prepare(Write("empty.bin", new byte[0])));
-        Assert.Null(Prepare(Path.Combine(dir, "missing.bin")));
+        string gone = Write("gone.bin", image);
+        Choose(gone);
+        File.Delete(gone);
+        Assert.Null(Prepare(gone));
         Assert.Equal(4, dialogs.Count);
         Assert.All(dialogs, d => Assert.StartsWith(UiText.BIv() + "|", d));
 

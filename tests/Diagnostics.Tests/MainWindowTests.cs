@@ -225,6 +225,48 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void ErrorInAWinFormsHandlerOpensTheErrorDialogAndSavesItsReport()
+    {
+        // Letters that the report's redaction must leave as they are.
+        string marker = "MainWindow Message lz Mb Mc Md Me " + Guid.NewGuid().ToString("N");
+        MainWindow w = Main;
+        System.Windows.Forms.Button boom = null!;
+        Ui(() =>
+        {
+            ShowFlash(w);
+            boom = new System.Windows.Forms.Button();
+            bool thrown = false;
+            boom.Paint += (s, e) => { if (!thrown) { thrown = true; throw new InvalidOperationException(marker); } };
+            ((MaxxforceHostView)w.Than.Content!).Panel.Controls.Add(boom);
+        });
+        WinFormsPump(true);
+        try
+        {
+            // The button paints from the WinForms queue that the window pumps; ErrorReporter2.Start ran in
+            // AppHost. While the modal dialog is open the UI thread is inside it, so the test waits
+            // here and reaches the dialog through its own queue.
+            System.Windows.Forms.Form dialog = null!;
+            Assert.True(SpinWait.SpinUntil(() => (dialog = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == UiText.BGn())!) != null, 15000));
+            string[] Reports() => Directory.GetFiles(FlashTool.CrashReporter.Root).Where(f => File.ReadAllText(f).Contains(marker)).ToArray();
+            Assert.Single(Reports());
+            var controls = new List<System.Windows.Forms.Control> { dialog };
+            for (int i = 0; i < controls.Count; i++) controls.AddRange(controls[i].Controls.Cast<System.Windows.Forms.Control>());
+            System.Windows.Forms.Button Button(string text) => controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == text);
+            dialog.Invoke(new Action(() => { controls.OfType<System.Windows.Forms.TextBox>().Single(b => !b.ReadOnly).Text = "note"; Button(UiText.BGD()).PerformClick(); }));
+            Assert.True(SpinWait.SpinUntil(() => Reports().Count(f => File.ReadAllText(f).Contains("note")) == 1, 15000));
+            dialog.Invoke(new Action(Button(UiText.BGd()).PerformClick));
+            Assert.True(SpinWait.SpinUntil(() => dialog.IsDisposed, 15000));
+        }
+        finally
+        {
+            // A box left open (the dialog or its fallback) is closed through its own queue first.
+            foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal).ToList()) f.Invoke(new Action(f.Close));
+            Ui(() => { boom.Dispose(); w.SelectTab(UiText.HomeTabKey()); });
+            WinFormsPump(false);
+        }
+    }
+
+    [Fact]
     public void TabSelectionGuards()
     {
         MainWindow w = Main;

@@ -65,7 +65,7 @@ static class ErrorReporter2
 
         try
         {
-            float scale = form.DeviceDpi / 96f;
+            float scale = Rendering.DpiScaler.GetDpi(form) / 96f;
             // The font is given in pixels, so it is scaled here by hand: 12px at 96 DPI, 18px at
             // 144 DPI.
             form.Font = new(UiText.aT(), 12f * scale, FontStyle.Regular, GraphicsUnit.Pixel);

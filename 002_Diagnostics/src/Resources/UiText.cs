@@ -845,7 +845,7 @@ internal static class UiText
     public static string Ez() => nameof(Ez);
     public static string FA() => nameof(FA);
     public static string FB() => nameof(FB);
-    public static string FC() => nameof(FC);
+    public static string FC() => "FC|*.*";
     public static string FD() => nameof(FD);
     public static string FE() => nameof(FE);
     public static string FF() => nameof(FF);
@@ -1075,7 +1075,7 @@ internal static class UiText
     public static string Hy() => nameof(Hy);
     public static string Hz() => nameof(Hz);
     public static string IA() => nameof(IA);
-    public static string IB() => nameof(IB);
+    public static string IB() => "IB|*.*";
     public static string IC() => nameof(IC);
     public static string ID() => nameof(ID);
     public static string IE() => nameof(IE);
@@ -1098,7 +1098,7 @@ internal static class UiText
     public static string IV() => nameof(IV);
     public static string IW() => nameof(IW);
     public static string Ia() => nameof(Ia);
-    public static string Ib() => nameof(Ib);
+    public static string Ib() => "Ib|*.*";
     public static string Ic() => nameof(Ic);
     public static string IconBackgroundKey() => nameof(IconBackgroundKey);
     public static string IconButtonClass() => nameof(IconButtonClass);
@@ -1208,10 +1208,10 @@ internal static class UiText
     public static string LibraryModelPrefix() => nameof(LibraryModelPrefix);
     public static string LibraryNoTraceNote() => nameof(LibraryNoTraceNote);
     public static string LibraryNote() => nameof(LibraryNote);
-    public static string LibraryOpenFilter() => nameof(LibraryOpenFilter);
+    public static string LibraryOpenFilter() => "LibraryOpenFilter|*.*";
     public static string LibraryOperationTitle() => nameof(LibraryOperationTitle);
     public static string LibraryResult() => nameof(LibraryResult);
-    public static string LibrarySaveFilter() => nameof(LibrarySaveFilter);
+    public static string LibrarySaveFilter() => "LibrarySaveFilter|*.*";
     public static string LibrarySerialPrefix() => nameof(LibrarySerialPrefix);
     public static string LibrarySoftwarePrefix() => nameof(LibrarySoftwarePrefix);
     public static string LibraryTitle() => nameof(LibraryTitle);
@@ -1255,7 +1255,7 @@ internal static class UiText
     public static string MX() => "http://MX.invalid/";
     public static string MY() => "MY/MY";
     public static string MZ() => nameof(MZ);
-    public static string Ma() => nameof(Ma);
+    public static string Ma() => "(?#Ma)(?!)";
     public static string MainGaugeKey() => nameof(MainGaugeKey);
     public static string ManualStatusPrefix() => nameof(ManualStatusPrefix);
     public static string MarkAccentText() => nameof(MarkAccentText);
@@ -1264,12 +1264,12 @@ internal static class UiText
     public static string MatchedSeparatorEn() => nameof(MatchedSeparatorEn);
     public static string MatchedSeparatorVi() => nameof(MatchedSeparatorVi);
     public static string MatchedSuffixEn() => nameof(MatchedSuffixEn);
-    public static string Mb() => nameof(Mb);
-    public static string Mc() => nameof(Mc);
+    public static string Mb() => "(?#Mb)(?!)";
+    public static string Mc() => "(?#Mc)(?!)";
     public static string McmCaption() => nameof(McmCaption);
     public static string McmPauseNote() => nameof(McmPauseNote);
-    public static string Md() => nameof(Md);
-    public static string Me() => nameof(Me);
+    public static string Md() => "(?#Md)(?!)";
+    public static string Me() => "(?#Me)(?!)";
     public static string Method() => nameof(Method);
     public static string Mf() => nameof(Mf);
     public static string Mg() => nameof(Mg);
@@ -4193,7 +4193,7 @@ internal static class UiText
     public static string jd() => nameof(jd);
     public static string jj() => nameof(jj);
     public static string lZ() => nameof(lZ);
-    public static string lz() => nameof(lz);
+    public static string lz() => "(?#lz)(?!)";
     public static string mA() => nameof(mA);
     public static string mL() => nameof(mL);
     public static string ma() => nameof(ma);
@@ -4497,7 +4497,7 @@ internal static class UiText
     public static string uo() => nameof(uo);
     public static string up() => nameof(up);
     public static string uq() => nameof(uq);
-    public static string ur() => nameof(ur);
+    public static string ur() => "(?#ur)(?!)";
     public static string us() => nameof(us);
     public static string ut() => nameof(ut);
     public static string uu() => nameof(uu);
