@@ -223,4 +223,22 @@ public class FlashSessionTests : IDisposable
         Assert.StartsWith(UiText.z() + "|" + UiText.BIW(), dialogs[2]);
         Assert.False(Session.HasConnection);
     }
+
+    [Fact]
+    public void AnIdentifiedSessionIsALibraryRowWhoseNoteIsKeptAndWhichExports()
+    {
+        Identify();
+        Call("DisconnectSession");
+        using var library = new ResearchForm(Path.Combine(dir, "sessions"));
+        T Field<T>(string name) => (T)typeof(ResearchForm).GetField(name, Any).GetValue(library);
+        Field<TextBox>("notes").Text = "seen\r\nok";
+        typeof(ResearchForm).GetMethod("SaveMetadata", Any).Invoke(library, null);
+        var entry = (ResearchEntry)Assert.Single(Field<DataGridView>("grid").Rows.Cast<DataGridViewRow>()).Tag;
+        Assert.Equal("seen\r\nok", entry.Annotation.Notes);
+        string package = Path.Combine(dir, "s" + UiText.BP());
+        Field<ResearchStore>("store").Export(entry, package);
+        using var zip = Ionic.Zip.ZipFile.Read(package);
+        Assert.True(zip.ContainsEntry(UiText.Cm()) && zip.ContainsEntry(UiText.CK()));
+        Assert.Empty(dialogs);
+    }
 }

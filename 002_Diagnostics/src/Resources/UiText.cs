@@ -613,7 +613,7 @@ internal static class UiText
     public static string CH() => nameof(CH);
     public static string CI() => nameof(CI);
     public static string CJ() => nameof(CJ);
-    public static string CK() => nameof(CK);
+    public static string CK() => "offline_events.jsonl";
     public static string CL() => nameof(CL);
     public static string Ca() => nameof(Ca);
     public static string CalibrationLabel() => nameof(CalibrationLabel);
@@ -651,7 +651,7 @@ internal static class UiText
     public static string ChuaDanMaEn() => nameof(ChuaDanMaEn);
     public static string ChuaDanMaVi() => nameof(ChuaDanMaVi);
     public static string Cj() => "N";
-    public static string Ck() => nameof(Ck);
+    public static string Ck() => ".active";
     public static string ClipColumn() => nameof(ClipColumn);
     public static string ClipOpen() => nameof(ClipOpen);
     public static string ClipWidth() => nameof(ClipWidth);
@@ -661,7 +661,7 @@ internal static class UiText
     public static string CloseNoAnswerText() => nameof(CloseNoAnswerText);
     public static string CloseParen() => nameof(CloseParen);
     public static string ClosingSuffix() => nameof(ClosingSuffix);
-    public static string Cm() => nameof(Cm);
+    public static string Cm() => "session.json";
     public static string CodeCancelledEn() => nameof(CodeCancelledEn);
     public static string CodeCancelledVi() => nameof(CodeCancelledVi);
     public static string CodeLibraryMenu() => nameof(CodeLibraryMenu);
