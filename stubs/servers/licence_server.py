@@ -3,7 +3,7 @@
 
 It refuses every request, always: any method, any path, with 401 and a JSON body naming the refusal.
 No key, token or licence is made or accepted. Each request is appended to <dir>/requests.log
-(method and path) so a test can see that a request reached it.
+(method, path and headers, one line) so a test can see that a request reached it.
 Usage: licence_server.py [--port N] [--dir D]   (prints "PORT <n>" once listening on 127.0.0.1)
 """
 import json, os
@@ -22,7 +22,7 @@ class Refuse(BaseHTTPRequestHandler):
         if n:
             self.rfile.read(n)
         with open(os.path.join(self.server.folder, "requests.log"), "a") as f:
-            f.write(f"{self.command} {self.path}\n")
+            f.write(f"{self.command} {self.path} {json.dumps(dict(self.headers))}\n")
         answer(self, 401, "application/json", json.dumps({"loi": "refused"}).encode())
 
     def log_message(self, *a):

@@ -187,4 +187,24 @@ public sealed class SettingsLicenceTests : IDisposable
         finally { SessionGate2.RegenerationSession = false; }
         Assert.True(SessionGate2.CheckIdle(out _));
     }
+
+    [Fact]
+    public void SessionPackage_QueuedAtClose_IsPostedWithItsHeaders_AndStaysPendingWhenRefused()
+    {
+        string dir = Path.Combine(_tmp, "lic"), name = "session_20240101_000000_abcdef", pack = Path.Combine(_tmp, name + Resources.UiText.BP());
+        SessionConfig.StartSession(Start("licence_server.py", dir), "abc", "", "");   // a token stored, the settings' server
+        MelviRo.Lic.MiroviaGui.RootDirectory = _tmp;
+        File.WriteAllText(pack, "pk");
+        try
+        {
+            Assert.True(MelviRo.Lic.MiroviaGui.XepHang(pack, "1XKYD49X0RJ123456", name));   // as the panel's close handler queues it
+            MelviRo.Lic.MiroviaGui.MotLuot();
+            string request = Assert.Single(File.ReadAllLines(Path.Combine(dir, "requests.log")));
+            Assert.StartsWith(Resources.UiText.BU() + " " + Resources.UiText.Bt() + " ", request);
+            foreach (var (header, value) in new[] { (Resources.UiText.BV(), "1XKYD49X0RJ123456"), (Resources.UiText.Bv(), name), (Resources.UiText.BW(), Environment.MachineName) })
+                Assert.Contains("\"" + header + "\": \"" + value + "\"", request);
+            Assert.Equal(1, MelviRo.Lic.MiroviaGui.SoDangCho);   // refused with 401: it stays pending
+        }
+        finally { SessionConfig.SignOut(); }
+    }
 }

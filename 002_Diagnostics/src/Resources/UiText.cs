@@ -291,7 +291,7 @@ internal static class UiText
     public static string BPA() => nameof(BPA);
     public static string BPB() => nameof(BPB);
     public static string BPa() => nameof(BPa);
-    public static string BQ() => nameof(BQ);
+    public static string BQ() => "BQ__";
     public static string BQK() => nameof(BQK);
     public static string BQL() => nameof(BQL);
     public static string BQX() => nameof(BQX);
@@ -304,7 +304,7 @@ internal static class UiText
     public static string BQz() => nameof(BQz);
     public static string BR() => nameof(BR);
     public static string BS() => nameof(BS);
-    public static string BT() => nameof(BT);
+    public static string BT() => "BT__";
     public static string BU() => nameof(BU);
     public static string BV() => nameof(BV);
     public static string BW() => nameof(BW);
@@ -538,7 +538,7 @@ internal static class UiText
     public static string Bnx() => nameof(Bnx);
     public static string Bny() => nameof(Bny);
     public static string Bnz() => nameof(Bnz);
-    public static string Bo() => nameof(Bo);
+    public static string Bo() => "*.bp";
     public static string BoA() => nameof(BoA);
     public static string BoB() => nameof(BoB);
     public static string BoC() => nameof(BoC);
@@ -591,12 +591,12 @@ internal static class UiText
     public static string Brand() => nameof(Brand);
     public static string BrandSub() => nameof(BrandSub);
     public static string Browse() => nameof(Browse);
-    public static string Bs() => nameof(Bs);
-    public static string Bt() => nameof(Bt);
+    public static string Bs() => "Bs____";
+    public static string Bt() => "/Bt";
     public static string Bu() => nameof(Bu);
     public static string BufferCountLabel() => nameof(BufferCountLabel);
     public static string BufferScreen() => nameof(BufferScreen);
-    public static string Bv() => nameof(Bv);
+    public static string Bv() => "Bv_";
     public static string Bw() => nameof(Bw);
     public static string Bx() => nameof(Bx);
     public static string By() => nameof(By);

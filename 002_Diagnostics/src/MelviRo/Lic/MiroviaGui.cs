@@ -78,7 +78,7 @@ namespace MelviRo.Lic
                 // If another file takes the name between the check and the copy, the copy throws
                 // and the call returns false.
                 File.Copy(zip, duongDan, false);
-                string noiDung = Resources.UiText.BQ() + vin + Resources.UiText.Bq() + tenPhien + Resources.UiText.BR() + GetMachineName() + Resources.UiText.Br();
+                string noiDung = Resources.UiText.BQ() + vin + Environment.NewLine + Resources.UiText.Bs() + tenPhien + Environment.NewLine + Resources.UiText.BT() + GetMachineName();
                 // If this write fails, the copied zip stays queued and is still uploaded, with the
                 // session name falling back to the file name.
                 System.IO.File.WriteAllText(duongDan + Resources.UiText.Bp(), noiDung, new UTF8Encoding(false));

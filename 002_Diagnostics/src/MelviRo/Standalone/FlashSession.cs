@@ -24,7 +24,7 @@ public sealed class FlashSession : IDisposable
     public SessionGate Gate { get; } = new SessionGate();
     public SessionLog? Log { get; private set; }
     public event Action<int, string>? Progress;
-    /// <summary>Gets the packed session folder (path, connection key, folder name) when the session closes.</summary>
+    /// <summary>Gets the packed session folder (path, VIN, folder name) when the session closes.</summary>
     public Action<string, string, string>? OnSessionClosed;
     public bool HasConnection => trace != null;
     public bool BootMode { get; private set; }
@@ -212,11 +212,11 @@ public sealed class FlashSession : IDisposable
             if (log != null)
             {
                 log.Dispose();
-                string pack = Path.Combine(Path.GetTempPath(), Path.GetFileName(log.DirectoryPath) + ".zip");
+                string pack = Path.Combine(Path.GetTempPath(), Path.GetFileName(log.DirectoryPath) + Resources.UiText.BP());
                 try
                 {
                     System.IO.Compression.ZipFile.CreateFromDirectory(log.DirectoryPath, pack);
-                    OnSessionClosed?.Invoke(pack, key ?? "", Path.GetFileName(log.DirectoryPath));
+                    OnSessionClosed?.Invoke(pack, Vin, Path.GetFileName(log.DirectoryPath));
                 }
                 catch (IOException) { }
             }
