@@ -254,9 +254,10 @@ public class FlashSessionTests : IDisposable
         typeof(ResearchForm).GetMethod("SaveMetadata", Any).Invoke(library, null);
         var entry = (ResearchEntry)Assert.Single(Field<DataGridView>("grid").Rows.Cast<DataGridViewRow>()).Tag;
         Assert.Equal("seen\r\nok", entry.Annotation.Notes);
-        string package = Path.Combine(dir, "s" + UiText.BP());
-        Field<ResearchStore>("store").Export(entry, package);
-        using var zip = Ionic.Zip.ZipFile.Read(package);
+        chosen = Path.Combine(dir, "s" + UiText.BP());   // ExportTrace's save dialog is answered with it
+        typeof(ResearchForm).GetMethod("ExportTrace", Any).Invoke(library, null);
+        Until(() => File.Exists(chosen) && !Field<bool>("busy"));
+        using var zip = Ionic.Zip.ZipFile.Read(chosen);
         Assert.True(zip.ContainsEntry(UiText.Cm()) && zip.ContainsEntry(UiText.CK()));
         Assert.Empty(dialogs);
     }
