@@ -169,6 +169,35 @@ public class FlashSessionTests : IDisposable
         Assert.Equal(("240000", "300000"), (Get<TextBox>("startAddr").Text, Get<TextBox>("endAddr").Text));
         var prepared = Prepare(Write("mx.bin", new byte[0xC0000]));
         Assert.Equal("paccar:EN3:0x240000-300000", prepared.Profile.ProfileId);
+        // Two backups of this ECU (each after an identify): each under a name of its own, each an
+        // engine file Prepare takes.
+        var saved = new List<string>();
+        for (int i = 0; i < 2; i++) { Identify(); Run("BackUpAsync"); saved.Add(Path.Combine(Session.Log.DirectoryPath, Get<Label>("operation").Text)); }
+        Assert.True(saved[0] != saved[1] && saved.All(f => File.Exists(f) && Path.GetFileName(f).StartsWith(UiText.eM())));
+        Assert.Equal(prepared.Profile.ProfileId, Prepare(saved[1]).Profile.ProfileId);
+        Assert.Empty(dialogs);
+    }
+
+    [Fact]
+    public void PaccarRoutesThatNeedFullPrepareWithIt_TheLegacyOneFromTheSecondMethodEntry()
+    {
+        panel.SelectBrand(UiText.BY());
+        var profile = Get<ComboBox>("profile");
+        var method = Get<ComboBox>("rMethod");
+        ProfilePlan PrepareFor(string variant, string end)
+        {
+            profile.SelectedItem = profile.Items.Cast<ProfileChoice>().Single(p => p.PaccarVariant == variant);
+            Assert.Equal((variant, true, false), (variant, Get<CheckBox>("full").Checked, Get<CheckBox>("full").Enabled));
+            Get<TextBox>("startAddr").Text = "240000";
+            Get<TextBox>("endAddr").Text = end;
+            return Prepare(Write(variant + ".bin", new byte[Convert.ToInt32(end, 16) - 0x240000])).Profile;
+        }
+        Assert.Equal(("paccar:PMA:0x240000-2FF000", FlashMode.Full), (PrepareFor(UiText.bN(), "2FF000") is var pma ? (pma.ProfileId, pma.Mode) : default));
+        // The second method entry (legacy) stays chosen and lists the legacy profile alone.
+        method.SelectedIndex = 1;
+        Assert.Equal(new[] { UiText.BZ() }, profile.Items.Cast<ProfileChoice>().Select(p => p.PaccarVariant));
+        Assert.Equal(("paccar:PM2:0x240000-300000", FlashMode.Full), (PrepareFor(UiText.BZ(), "300000") is var pm2 ? (pm2.ProfileId, pm2.Mode) : default));
+        Assert.Equal(1, method.SelectedIndex);
         Assert.Empty(dialogs);
     }
 
@@ -226,6 +255,18 @@ public class FlashSessionTests : IDisposable
         Assert.False((bool)Call("NeedsCorrection"));
         Assert.True(DetroitFileIdentity.Read(copy).Checksum.Verified);
         Assert.Single(dialogs);
+        // A zip image: the copy is a zip whose engine file inspects clean.
+        string zip = Path.Combine(dir, "ecm.zip");
+        var other = Image(0x200000, false);
+        other[0x1000] ^= 1;   // another payload: the offer comes once per payload
+        using (var z = new Ionic.Zip.ZipFile()) { z.Password = "pw"; z.Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256; z.AddEntry("ecm.bin", other); z.Save(zip); }
+        Get<TextBox>("password").Text = "pw";
+        Prepare(zip);
+        Until(() => !Get<bool>("working") && Get<TextBox>("file").Text != zip);
+        Assert.Equal(Path.Combine(dir, "ecm" + UiText.IC() + ".zip"), Get<TextBox>("file").Text);
+        Assert.NotNull(Prepare(Get<TextBox>("file").Text));
+        Assert.False((bool)Call("NeedsCorrection"));
+        Assert.Equal(2, dialogs.Count);
     }
 
     [Fact]

@@ -497,7 +497,8 @@ private void BuildLayout()
     /// <summary>
     /// Evaluated on every access, so each use within one method calls WithLegacy again. DetroitSp
     /// choices come back untouched whatever legacyMode shows. Other families get the legacy flag
-    /// only when the switch is on, the choice allows it, and the family is not DirectC4. The null
+    /// only when the switch is on (for PACCAR also when the method list's legacy entry is chosen),
+    /// the choice allows it, and the family is not DirectC4. The null
     /// check lets this run before the switch exists.
     /// </summary>
     private MelviRo.Standalone.ProfileChoice? Selected
@@ -507,7 +508,7 @@ private void BuildLayout()
             MelviRo.Standalone.ProfileChoice? choice = profile.SelectedItem as MelviRo.Standalone.ProfileChoice;
             return choice == null || choice.Family == Resources.UiText.DetroitSp()
                 ? choice
-                : choice.WithLegacy(legacyMode != null && legacyMode.Checked
+                : choice.WithLegacy((legacyMode != null && legacyMode.Checked || mxLegacy && choice.Family == Resources.UiText.BY())
                     && choice.CanUseLegacy
                     && choice.Family != Resources.UiText.DirectC4());
         }
@@ -550,8 +551,8 @@ private void BuildLayout()
         }
         // Recomputed on each profile change. It is ticked for ForceFull profiles and the three
         // listed PaccarVariant values, and cleared for all others, which drops a manual tick.
-        full.Checked = Selected.ForceFull || Selected.PaccarVariant == Resources.UiText.EngineDpf()
-            || Selected.PaccarVariant == Resources.UiText.VariantBg()
+        full.Checked = Selected.ForceFull || Selected.PaccarVariant == Resources.UiText.bN()
+            || Selected.PaccarVariant == Resources.UiText.BZ()
             || Selected.PaccarVariant == Resources.UiText.TrucksSra();
         // Index 2 is the Low entry of the rate list, and DirectC4 forces it. Any other profile
         // moves a Low choice back to index 0, the keep-current entry, even when the user picked

@@ -979,7 +979,7 @@ internal static class UiText
     public static string GoiYKichHoatEn() => nameof(GoiYKichHoatEn);
     public static string GoiYKichHoatVi() => nameof(GoiYKichHoatVi);
     public static string Gy() => nameof(Gy);
-    public static string HA() => nameof(HA);
+    public static string HA() => "ErHA";
     public static string HB() => nameof(HB);
     public static string HC() => nameof(HC);
     public static string HD() => nameof(HD);
@@ -1005,7 +1005,7 @@ internal static class UiText
     public static string HX() => nameof(HX);
     public static string HY() => nameof(HY);
     public static string HZ() => nameof(HZ);
-    public static string Ha() => nameof(Ha);
+    public static string Ha() => "ErHa";
     public static string HandleDescriptor() => nameof(HandleDescriptor);
     public static string Hb() => nameof(Hb);
     public static string Hc() => nameof(Hc);
@@ -1123,7 +1123,7 @@ internal static class UiText
     public static string IntervalArg() => nameof(IntervalArg);
     public static string IntervalDefault() => nameof(IntervalDefault);
     public static string Io() => nameof(Io);
-    public static string Ip() => nameof(Ip);
+    public static string Ip() => ".zip";
     public static string Iq() => nameof(Iq);
     public static string Ir() => nameof(Ir);
     public static string Is() => nameof(Is);
@@ -4025,7 +4025,7 @@ internal static class UiText
     public static string eK() => nameof(eK);
     public static string eL() => nameof(eL);
     public static string eM() => nameof(eM);
-    public static string eN() => nameof(eN);
+    public static string eN() => "yyyyMMdd_HHmmss_fff";
     public static string eO() => nameof(eO);
     public static string eP() => nameof(eP);
     public static string eQ() => nameof(eQ);
@@ -4047,7 +4047,7 @@ internal static class UiText
     public static string ek() => nameof(ek);
     public static string el() => nameof(el);
     public static string em() => nameof(em);
-    public static string en() => nameof(en);
+    public static string en() => ".bin";
     public static string eo() => nameof(eo);
     public static string ep() => nameof(ep);
     public static string eq() => nameof(eq);
