@@ -14,8 +14,9 @@ namespace Diagnostics.Tests;
 /// <summary>
 /// The Flash panel's session jobs on the stand-in adapter (stubs/rp1210: STUB1939 with its ISO 15765
 /// ECUs, uds.c). The panel is built as the Flash tab builds it; message boxes are answered by a timer
-/// that records them, and file dialogs by the same timer with the file the test chooses. Identify, back up and flash start behind the licence check, from the code the
-/// panel runs right after it (the licence stays refused here, which the last test shows).
+/// that records them, and file dialogs by the same timer with the file the test chooses. Identify, back
+/// up and flash start behind the licence check, from the code the panel runs right after it (the
+/// licence stays refused here, which the last test shows).
 /// </summary>
 public class FlashSessionTests : IDisposable
 {
@@ -187,16 +188,18 @@ public class FlashSessionTests : IDisposable
         ProfilePlan PrepareFor(string variant, string end)
         {
             profile.SelectedItem = profile.Items.Cast<ProfileChoice>().Single(p => p.PaccarVariant == variant);
-            Assert.Equal((variant, true, false), (variant, Get<CheckBox>("full").Checked, Get<CheckBox>("full").Enabled));
+            Assert.True(Get<CheckBox>("full").Checked && !Get<CheckBox>("full").Enabled, variant);
             Get<TextBox>("startAddr").Text = "240000";
             Get<TextBox>("endAddr").Text = end;
             return Prepare(Write(variant + ".bin", new byte[Convert.ToInt32(end, 16) - 0x240000])).Profile;
         }
-        Assert.Equal(("paccar:PMA:0x240000-2FF000", FlashMode.Full), (PrepareFor(UiText.bN(), "2FF000") is var pma ? (pma.ProfileId, pma.Mode) : default));
+        var pma = PrepareFor(UiText.bN(), "2FF000");
+        Assert.Equal(("paccar:PMA:0x240000-2FF000", FlashMode.Full), (pma.ProfileId, pma.Mode));
         // The second method entry (legacy) stays chosen and lists the legacy profile alone.
         method.SelectedIndex = 1;
         Assert.Equal(new[] { UiText.BZ() }, profile.Items.Cast<ProfileChoice>().Select(p => p.PaccarVariant));
-        Assert.Equal(("paccar:PM2:0x240000-300000", FlashMode.Full), (PrepareFor(UiText.BZ(), "300000") is var pm2 ? (pm2.ProfileId, pm2.Mode) : default));
+        var pm2 = PrepareFor(UiText.BZ(), "300000");
+        Assert.Equal(("paccar:PM2:0x240000-300000", FlashMode.Full), (pm2.ProfileId, pm2.Mode));
         Assert.Equal(1, method.SelectedIndex);
         Assert.Empty(dialogs);
     }
