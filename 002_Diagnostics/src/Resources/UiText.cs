@@ -302,7 +302,6 @@ internal static class UiText
     public static string BQx() => nameof(BQx);
     public static string BQy() => nameof(BQy);
     public static string BQz() => nameof(BQz);
-    public static string BR() => nameof(BR);
     public static string BS() => nameof(BS);
     public static string BT() => "BT__";
     public static string BU() => nameof(BU);
@@ -580,7 +579,6 @@ internal static class UiText
     public static string Bou() => nameof(Bou);
     public static string Bov() => nameof(Bov);
     public static string Bp() => nameof(Bp);
-    public static string Bq() => nameof(Bq);
     public static string BqA() => nameof(BqA);
     public static string BqB() => nameof(BqB);
     public static string BqC() => nameof(BqC);
@@ -815,7 +813,6 @@ internal static class UiText
     public static string Ek() => nameof(Ek);
     public static string El() => nameof(El);
     public static string Empty2() => "";
-    public static string EngineDpf() => nameof(EngineDpf);
     public static string EntriesTabKey() => nameof(EntriesTabKey);
     public static string EntriesTabText() => nameof(EntriesTabText);
     public static string Eq() => nameof(Eq);
@@ -1864,7 +1861,6 @@ internal static class UiText
     public static string Va() => nameof(Va);
     public static string ValuePluralEn() => nameof(ValuePluralEn);
     public static string ValueSingularEn() => nameof(ValueSingularEn);
-    public static string VariantBg() => nameof(VariantBg);
     public static string Vb() => nameof(Vb);
     public static string Vc() => nameof(Vc);
     public static string Vd() => nameof(Vd);
