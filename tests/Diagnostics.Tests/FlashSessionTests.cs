@@ -196,6 +196,7 @@ public class FlashSessionTests : IDisposable
         var pma = PrepareFor(UiText.bN(), "2FF000");
         Assert.Equal(("paccar:PMA:0x240000-2FF000", FlashMode.Full), (pma.ProfileId, pma.Mode));
         // The second method entry (legacy) stays chosen and lists the legacy profile alone.
+        Until(() => method.Items.Count == 2); // the panel's tick fills the list
         method.SelectedIndex = 1;
         Assert.Equal(new[] { UiText.BZ() }, profile.Items.Cast<ProfileChoice>().Select(p => p.PaccarVariant));
         var pm2 = PrepareFor(UiText.BZ(), "300000");
