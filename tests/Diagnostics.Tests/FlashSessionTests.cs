@@ -297,8 +297,13 @@ public class FlashSessionTests : IDisposable
         T Field<T>(string name) => (T)typeof(ResearchForm).GetField(name, Any).GetValue(library);
         Field<TextBox>("notes").Text = "seen\r\nok";
         typeof(ResearchForm).GetMethod("SaveMetadata", Any).Invoke(library, null);
-        var entry = (ResearchEntry)Assert.Single(Field<DataGridView>("grid").Rows.Cast<DataGridViewRow>()).Tag;
+        var row = Assert.Single(Field<DataGridView>("grid").Rows.Cast<DataGridViewRow>());
+        var entry = (ResearchEntry)row.Tag;
         Assert.Equal("seen\r\nok", entry.Annotation.Notes);
+        // The stand-in engine's identity (stubs/rp1210/uds.c) and the chosen profile.
+        Assert.Equal(UiText.Bz() + UiText.Space() + "MCM21T-HW01", row.Cells[2].Value);
+        Assert.Equal(((ProfileChoice)Get<ComboBox>("profile").SelectedItem).Name, row.Cells[3].Value);
+        Assert.Contains(UiText.LibrarySerialPrefix() + "MCM-0042117" + UiText.LibraryVinPrefix() + "1XKYD49X8NJ401736", Field<Control>("detail").Text);
         chosen = Path.Combine(dir, "s" + UiText.BP());   // ExportTrace's save dialog is answered with it
         typeof(ResearchForm).GetMethod("ExportTrace", Any).Invoke(library, null);
         Until(() => File.Exists(chosen) && !Field<bool>("busy"));

@@ -4002,7 +4002,7 @@ internal static class UiText
     public static string dp() => nameof(dp);
     public static string dq() => nameof(dq);
     public static string dr() => nameof(dr);
-    public static string ds() => nameof(ds);
+    public static string ds() => nameof(ds) + BP();
     public static string dt() => nameof(dt);
     public static string du() => nameof(du);
     public static string dv() => nameof(dv);

@@ -24,7 +24,7 @@ public sealed class FlashSession : IDisposable
     public SessionGate Gate { get; } = new SessionGate();
     public SessionLog? Log { get; private set; }
     public event Action<int, string>? Progress;
-    /// <summary>Gets the packed session folder (path, VIN, folder name) when the session closes.</summary>
+    /// <summary>Gets the session's package from SessionSummary (path, VIN, folder name) when the session closes.</summary>
     public Action<string, string, string>? OnSessionClosed;
     public bool HasConnection => trace != null;
     public bool BootMode { get; private set; }
@@ -104,7 +104,12 @@ public sealed class FlashSession : IDisposable
                 : fields + Resources.UiText.Ca();
             ConnectionIdentityText = result ?? "";
             Gate.FinishQuery(key, family, result, HasConnection);
-            Log.UpdateMetadata(_ => { });
+            Log.UpdateMetadata(r =>
+            {
+                r.Family = family; r.Profile = selection.Profile.Name; r.Adapter = selection.Driver.ToString();
+                r.Model = Model; r.Serial = Serial; r.Vin = Vin; r.Software = LiveCalibration;
+                r.ForeignFrames = Iso15765ForeignFrames; r.LastForeignFrame = Iso15765LastForeign;
+            });
             Log.Record("identified", new { family, serial = Serial.Length > 0 });
             Report(100, "identified");
             return result!;
@@ -123,6 +128,8 @@ public sealed class FlashSession : IDisposable
     {
         Gate.BeginBackup(selection.ConnectionKey);
         backingUp = true; backupStop = false;
+        bool ok = false;
+        string? sha256 = null;
         try
         {
             var plan = selection.MakePlan();
@@ -141,10 +148,12 @@ public sealed class FlashSession : IDisposable
             }
             string path = Path.Combine(Log!.DirectoryPath, "backup_" + start.ToString("X") + "-" + end.ToString("X") + ".bin");
             File.WriteAllBytes(path, image);
-            Log.Record("backup_saved", new { start, end, sha256 = EngineImage.Hash(image) });
+            sha256 = EngineImage.Hash(image);
+            Log.Record("backup_saved", new { start, end, sha256 });
+            ok = true;
             return path;
         }
-        finally { backingUp = false; Gate.FinishBackup(); }
+        finally { backingUp = false; Gate.FinishBackup(); RecordStep("backup", sha256, ok ? "backup_saved" : "backup_failed", ok); }
     });
 
     /// <summary>Writes each range of the prepared image at its own address; a stop or error leaves RecoveryRequired set.</summary>
@@ -188,7 +197,15 @@ public sealed class FlashSession : IDisposable
             flashing = false;
             Gate.FinishFlash(ok);
             if (!ok) { Log?.Record("flash_failed", null); host?.SetRecoveryMode(true); }
+            RecordStep("flash", prepared.Sha256, ok ? "flash_done" : "flash_failed", ok);
         }
+    });
+
+    /// <summary>A backup's or flash's outcome in the session record; a failure keeps the session marked failed.</summary>
+    void RecordStep(string operation, string? sha256, string result, bool ok) => Log?.UpdateMetadata(r =>
+    {
+        r.Operation = operation; r.FileSha256 = sha256; r.EngineResult = result; r.Failed |= !ok;
+        r.ForeignFrames = Iso15765ForeignFrames; r.LastForeignFrame = Iso15765LastForeign;
     });
 
     public void Disconnect()
@@ -212,13 +229,8 @@ public sealed class FlashSession : IDisposable
             if (log != null)
             {
                 log.Dispose();
-                string pack = Path.Combine(Path.GetTempPath(), Path.GetFileName(log.DirectoryPath) + Resources.UiText.BP());
-                try
-                {
-                    System.IO.Compression.ZipFile.CreateFromDirectory(log.DirectoryPath, pack);
-                    OnSessionClosed?.Invoke(pack, Vin, Path.GetFileName(log.DirectoryPath));
-                }
-                catch (IOException) { }
+                var package = SessionSummary.Write(log.DirectoryPath);
+                if (package != null) OnSessionClosed?.Invoke(package.ZipPath, package.Vin, package.Name);
             }
         }
     }
