@@ -111,6 +111,9 @@ public class FlashSessionTests : IDisposable
         return Get<PreparedSession>("prepared");
     }
 
+    /// <summary>The file tile's second line (size, folder), as its paint computes it.</summary>
+    string Tile() { var tile = Get<MelviRo.FlashUi.FileTile>("rFileTile"); tile.UpdateText(); return tile.DetailText; }
+
     /// <summary>RunIdentification after its licence check: the panel's selection, the session's query.</summary>
     string Identify() => Run(Session.Query((RunSelection)Call("BuildRunSelection", true, false, true)));
 
@@ -118,7 +121,10 @@ public class FlashSessionTests : IDisposable
     public void PrepareAcceptsPlainAndPasswordZipFiles_AndRefusesWrongSizeTypeEmptyOrMissing()
     {
         var image = Image(0x200000, true);
-        Assert.Equal(image.Length, Prepare(Write("ecm.bin", image)).Length);
+        Choose(Write("ecm.bin", image));
+        Assert.StartsWith("2", Tile());                            // the file tile: 2 MiB after Browse
+        Assert.Equal(image.Length, Prepare(Path.Combine(dir, "ecm.bin")).Length);
+        Assert.StartsWith(image.Length.ToString(), Tile());        // and its bytes once prepared
         Assert.StartsWith("ecm.bin", Get<Label>("summary").Text);
         Assert.Empty(dialogs);
 
@@ -299,6 +305,7 @@ public class FlashSessionTests : IDisposable
         typeof(ResearchForm).GetMethod("SaveMetadata", Any).Invoke(library, null);
         var entry = (ResearchEntry)Assert.Single(Field<DataGridView>("grid").Rows.Cast<DataGridViewRow>()).Tag;
         Assert.Equal("seen\r\nok", entry.Annotation.Notes);
+        Assert.True(DateTime.TryParse(entry.Annotation.UpdatedUtc, out _) && char.IsDigit(Field<DataGridView>("grid").Rows[0].Cells[5].Value.ToString()[0]));   // note's time, row's size
         chosen = Path.Combine(dir, "s" + UiText.BP());   // ExportTrace's save dialog is answered with it
         typeof(ResearchForm).GetMethod("ExportTrace", Any).Invoke(library, null);
         Until(() => File.Exists(chosen) && !Field<bool>("busy"));

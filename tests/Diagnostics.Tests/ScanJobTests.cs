@@ -43,6 +43,13 @@ public class ScanJobTests : IDisposable
         Assert.InRange(s.Gt[Resources.UiText.Ni()], 640, 760);          // engine speed, per source too
         Assert.InRange(s.GtHop[0][Resources.UiText.Ni()], 640, 760);
         Assert.True(File.Exists(Path.Combine(_dir, "job", Resources.UiText.Un())));   // time series of the session
+        // The written files show what the stand-in sent: fault numbers, the modules' addresses, engine speed.
+        string faults = File.ReadAllText(Path.Combine(_dir, "job", Resources.UiText.yx()));
+        Assert.All(new[] { "110", "100", "191" }, spn => Assert.Contains(spn, faults));
+        Assert.Contains(PacketCodec.DescribeSlot(3), File.ReadAllText(Path.Combine(_dir, "job", Resources.UiText.aaO())));
+        string[] series = File.ReadAllLines(Path.Combine(_dir, "job", Resources.UiText.Un()));
+        string speed = series.Last().Split(',')[Array.IndexOf(series[0].Split(','), Resources.UiText.Ni())];
+        Assert.InRange(double.Parse(speed, System.Globalization.CultureInfo.InvariantCulture), 640, 760);
         Assert.True(AdapterTools.TryReadLastAdapter(out string api, out int dev, out _));
         Assert.Equal(("STUB1939", 1), (api, dev));
     }

@@ -44,7 +44,7 @@ internal static class UiText
     public static string AdapterTayThieuVi() => nameof(AdapterTayThieuVi);
     public static string AdapterTuDongEn() => nameof(AdapterTuDongEn);
     public static string AdapterTuDongVi() => nameof(AdapterTuDongVi);
-    public static string AddressFormat() => nameof(AddressFormat);
+    public static string AddressFormat() => "X2";
     public static string AddressOkEn() => nameof(AddressOkEn);
     public static string AddressPrefix() => nameof(AddressPrefix);
     public static string AllAddressesOkEn() => nameof(AllAddressesOkEn);
@@ -328,7 +328,7 @@ internal static class UiText
     public static string BbT() => nameof(BbT);
     public static string BbU() => nameof(BbU);
     public static string BbV() => nameof(BbV);
-    public static string Bbs() => nameof(Bbs);
+    public static string Bbs() => "G";
     public static string Bbt() => nameof(Bbt);
     public static string Bbu() => nameof(Bbu);
     public static string Bbv() => nameof(Bbv);
@@ -390,7 +390,7 @@ internal static class UiText
     public static string Be() => nameof(Be);
     public static string BeC() => nameof(BeC);
     public static string BeD() => nameof(BeD);
-    public static string BeE() => nameof(BeE);
+    public static string BeE() => "yyyy-MM-dd HH:mm:ss";
     public static string BeF() => nameof(BeF);
     public static string BeG() => nameof(BeG);
     public static string BeH() => nameof(BeH);
@@ -610,9 +610,9 @@ internal static class UiText
     public static string CG() => nameof(CG);
     public static string CH() => nameof(CH);
     public static string CI() => nameof(CI);
-    public static string CJ() => nameof(CJ);
+    public static string CJ() => "yyyyMMdd_HHmmss";
     public static string CK() => "offline_events.jsonl";
-    public static string CL() => nameof(CL);
+    public static string CL() => "yyyy-MM-dd HH:mm:ss";
     public static string Ca() => nameof(Ca);
     public static string CalibrationLabel() => nameof(CalibrationLabel);
     public static string CalibrationToken() => nameof(CalibrationToken);
@@ -663,7 +663,7 @@ internal static class UiText
     public static string CodeCancelledEn() => nameof(CodeCancelledEn);
     public static string CodeCancelledVi() => nameof(CodeCancelledVi);
     public static string CodeLibraryMenu() => nameof(CodeLibraryMenu);
-    public static string CodeNumberFormat() => nameof(CodeNumberFormat);
+    public static string CodeNumberFormat() => "D";
     public static string CodesLabelName() => nameof(CodesLabelName);
     public static string CodesSuffix() => nameof(CodesSuffix);
     public static string CodesTabKey() => nameof(CodesTabKey);
@@ -915,7 +915,7 @@ internal static class UiText
     public static string Fp() => nameof(Fp);
     public static string Fq() => "HH:mm:ss";
     public static string Fr() => nameof(Fr);
-    public static string FrameCountFormat() => nameof(FrameCountFormat);
+    public static string FrameCountFormat() => "G";
     public static string FramesSuffixEn() => nameof(FramesSuffixEn);
     public static string FramesSuffixVi() => nameof(FramesSuffixVi);
     public static string From() => nameof(From);
@@ -982,7 +982,7 @@ internal static class UiText
     public static string HD() => nameof(HD);
     public static string HE() => nameof(HE);
     public static string HF() => nameof(HF);
-    public static string HG() => nameof(HG);
+    public static string HG() => "G";
     public static string HH() => nameof(HH);
     public static string HI() => nameof(HI);
     public static string HJ() => nameof(HJ);
@@ -990,7 +990,7 @@ internal static class UiText
     public static string HL() => nameof(HL);
     public static string HM() => nameof(HM);
     public static string HN() => nameof(HN);
-    public static string HO() => nameof(HO);
+    public static string HO() => "0.0";
     public static string HP() => nameof(HP);
     public static string HQ() => nameof(HQ);
     public static string HR() => nameof(HR);
@@ -1012,7 +1012,7 @@ internal static class UiText
     public static string Help() => nameof(Help);
     public static string HelpTabKey() => nameof(HelpTabKey);
     public static string HelpText() => nameof(HelpText);
-    public static string HexFormat() => nameof(HexFormat);
+    public static string HexFormat() => "X2";
     public static string Hf() => nameof(Hf);
     public static string Hg() => nameof(Hg);
     public static string Hh() => nameof(Hh);
@@ -1145,7 +1145,7 @@ internal static class UiText
     public static string Jx() => nameof(Jx);
     public static string KB() => nameof(KB);
     public static string KL() => nameof(KL);
-    public static string KM() => nameof(KM);
+    public static string KM() => "yyyyMMdd_HHmmss";
     public static string KN() => nameof(KN);
     public static string KO() => nameof(KO);
     public static string KP() => nameof(KP);
@@ -1656,7 +1656,7 @@ internal static class UiText
     public static string Sh() => nameof(Sh);
     public static string Si() => nameof(Si);
     public static string SidKeyMarker() => nameof(SidKeyMarker);
-    public static string SizeFormat() => nameof(SizeFormat);
+    public static string SizeFormat() => "0.0";
     public static string Sj() => nameof(Sj);
     public static string Sk() => nameof(Sk);
     public static string Sl() => nameof(Sl);
@@ -1746,7 +1746,7 @@ internal static class UiText
     public static string ThuKhoChungEn() => nameof(ThuKhoChungEn);
     public static string ThuKhoChungVi() => nameof(ThuKhoChungVi);
     public static string Ti() => nameof(Ti);
-    public static string TickNumberFormat() => nameof(TickNumberFormat);
+    public static string TickNumberFormat() => "G";
     public static string TickerContext() => nameof(TickerContext);
     public static string TieuDeCheDoEn() => nameof(TieuDeCheDoEn);
     public static string TieuDeCheDoVi() => nameof(TieuDeCheDoVi);
@@ -1890,7 +1890,7 @@ internal static class UiText
     public static string Vx() => nameof(Vx);
     public static string Vy() => nameof(Vy);
     public static string Vz() => nameof(Vz);
-    public static string W() => nameof(W);
+    public static string W() => "yyyy-MM-dd HH:mm:ss";
     public static string WA() => nameof(WA);
     public static string WB() => nameof(WB);
     public static string WC() => nameof(WC);
@@ -2083,7 +2083,7 @@ internal static class UiText
     public static string ZY() => nameof(ZY);
     public static string Za() => nameof(Za);
     public static string Zb() => nameof(Zb);
-    public static string Zc() => nameof(Zc);
+    public static string Zc() => "Zc{0},{1},{2},{3},{4}";
     public static string Zd() => nameof(Zd);
     public static string Ze() => nameof(Ze);
     public static string ZeroResultEn() => nameof(ZeroResultEn);
@@ -2099,10 +2099,10 @@ internal static class UiText
     public static string Zn() => nameof(Zn);
     public static string Zo() => nameof(Zo);
     public static string Zp() => nameof(Zp);
-    public static string Zq() => nameof(Zq);
+    public static string Zq() => "Zq{0},{1},{2},{3},{4},{5},{6},{7},{8},{9}";
     public static string Zr() => nameof(Zr);
     public static string Zs() => nameof(Zs);
-    public static string Zt() => nameof(Zt);
+    public static string Zt() => "Zt{0},{1},{2},{3},{4},{5},{6},{7},{8},{9}";
     public static string Zu() => nameof(Zu);
     public static string Zw() => nameof(Zw);
     public static string Zx() => nameof(Zx);
@@ -2157,7 +2157,7 @@ internal static class UiText
     public static string aBq() => nameof(aBq);
     public static string aBr() => nameof(aBr);
     public static string aBs() => nameof(aBs);
-    public static string aBt() => nameof(aBt);
+    public static string aBt() => "X16";
     public static string aBu() => nameof(aBu);
     public static string aBv() => nameof(aBv);
     public static string aBw() => nameof(aBw);
@@ -2679,7 +2679,7 @@ internal static class UiText
     public static string aRv() => nameof(aRv);
     public static string aRw() => nameof(aRw);
     public static string aRx() => nameof(aRx);
-    public static string aRy() => nameof(aRy);
+    public static string aRy() => "G";
     public static string aRz() => nameof(aRz);
     public static string aS() => nameof(aS);
     public static string aSA() => nameof(aSA);
@@ -2921,8 +2921,8 @@ internal static class UiText
     public static string aXV() => nameof(aXV);
     public static string aXW() => nameof(aXW);
     public static string aXX() => nameof(aXX);
-    public static string aXY() => nameof(aXY);
-    public static string aXZ() => nameof(aXZ);
+    public static string aXY() => "yyyy-MM-dd HH:mm:ss";
+    public static string aXZ() => "MM-dd HH:mm:ss";
     public static string aXa() => nameof(aXa);
     public static string aXb() => nameof(aXb);
     public static string aXc() => nameof(aXc);
@@ -2947,8 +2947,8 @@ internal static class UiText
     public static string aXv() => nameof(aXv);
     public static string aXw() => nameof(aXw);
     public static string aXx() => nameof(aXx);
-    public static string aXy() => nameof(aXy);
-    public static string aXz() => nameof(aXz);
+    public static string aXy() => "yyyy-MM-dd HH:mm:ss";
+    public static string aXz() => "MM-dd HH:mm:ss";
     public static string aY() => nameof(aY);
     public static string aYA() => nameof(aYA);
     public static string aYB() => nameof(aYB);
@@ -2994,7 +2994,7 @@ internal static class UiText
     public static string aaT() => nameof(aaT);
     public static string aaU() => nameof(aaU);
     public static string aaV() => nameof(aaV);
-    public static string aaW() => nameof(aaW);
+    public static string aaW() => "aaW{0},{1},{2},{3},{4},{5}";
     public static string aaX() => nameof(aaX);
     public static string aaY() => nameof(aaY);
     public static string aaZ() => nameof(aaZ);
@@ -3015,7 +3015,7 @@ internal static class UiText
     public static string aaw() => nameof(aaw);
     public static string aax() => nameof(aax);
     public static string aay() => nameof(aay);
-    public static string aaz() => nameof(aaz);
+    public static string aaz() => "aaz{0},{1},{2},{3},{4},{5},{6},{7}";
     public static string ab() => nameof(ab);
     public static string abA() => nameof(abA);
     public static string abB() => nameof(abB);
@@ -3026,7 +3026,7 @@ internal static class UiText
     public static string abG() => nameof(abG);
     public static string abH() => nameof(abH);
     public static string abI() => nameof(abI);
-    public static string abJ() => nameof(abJ);
+    public static string abJ() => "X4";
     public static string abK() => nameof(abK);
     public static string abL() => nameof(abL);
     public static string abM() => nameof(abM);
@@ -3247,7 +3247,7 @@ internal static class UiText
     public static string afT() => nameof(afT);
     public static string afU() => nameof(afU);
     public static string afV() => nameof(afV);
-    public static string afW() => nameof(afW);
+    public static string afW() => "X";
     public static string afX() => nameof(afX);
     public static string afY() => nameof(afY);
     public static string afZ() => nameof(afZ);
@@ -3408,7 +3408,7 @@ internal static class UiText
     public static string apH() => nameof(apH);
     public static string apI() => nameof(apI);
     public static string apJ() => nameof(apJ);
-    public static string apK() => nameof(apK);
+    public static string apK() => "G";
     public static string apL() => nameof(apL);
     public static string apM() => nameof(apM);
     public static string apN() => nameof(apN);
@@ -3787,7 +3787,7 @@ internal static class UiText
     public static string awp() => nameof(awp);
     public static string awq() => nameof(awq);
     public static string awr() => nameof(awr);
-    public static string aws() => nameof(aws);
+    public static string aws() => "yyyy-MM-dd HH:mm:ss";
     public static string awt() => nameof(awt);
     public static string awu() => nameof(awu);
     public static string awv() => nameof(awv);
@@ -4199,7 +4199,7 @@ internal static class UiText
     public static string nd() => nameof(nd);
     public static string nh() => nameof(nh);
     public static string oB() => nameof(oB);
-    public static string oF() => nameof(oF);
+    public static string oF() => "G";
     public static string oS() => nameof(oS);
     public static string oc() => nameof(oc);
     public static string og() => nameof(og);
@@ -4450,8 +4450,8 @@ internal static class UiText
     public static string tt() => nameof(tt);
     public static string tu() => nameof(tu);
     public static string u() => nameof(u);
-    public static string uA() => nameof(uA);
-    public static string uB() => nameof(uB);
+    public static string uA() => "uA{0},{1},{2},{3},{4},{5}";
+    public static string uB() => "uB{0},{1}";
     public static string uC() => nameof(uC);
     public static string uD() => nameof(uD);
     public static string uE() => nameof(uE);
@@ -4461,7 +4461,7 @@ internal static class UiText
     public static string uI() => nameof(uI);
     public static string uJ() => ",";
     public static string uK() => nameof(uK);
-    public static string uL() => nameof(uL);
+    public static string uL() => "G";
     public static string uM() => nameof(uM);
     public static string uN() => nameof(uN);
     public static string uO() => nameof(uO);
@@ -4495,7 +4495,7 @@ internal static class UiText
     public static string uq() => nameof(uq);
     public static string ur() => "(?#ur)(?!)";
     public static string us() => nameof(us);
-    public static string ut() => nameof(ut);
+    public static string ut() => "#00";
     public static string uu() => nameof(uu);
     public static string uv() => nameof(uv);
     public static string uw() => nameof(uw);
@@ -4617,7 +4617,7 @@ internal static class UiText
     public static string xH() => nameof(xH);
     public static string xI() => nameof(xI);
     public static string xJ() => nameof(xJ);
-    public static string xK() => nameof(xK);
+    public static string xK() => "G";
     public static string xL() => nameof(xL);
     public static string xM() => nameof(xM);
     public static string xN() => nameof(xN);
@@ -4665,13 +4665,13 @@ internal static class UiText
     public static string yC() => nameof(yC);
     public static string yD() => nameof(yD);
     public static string yE() => nameof(yE);
-    public static string yF() => nameof(yF);
+    public static string yF() => "yF{0},{1},{2},{3},{4},{5},{6}";
     public static string yG() => nameof(yG);
     public static string yH() => nameof(yH);
-    public static string yI() => nameof(yI);
+    public static string yI() => "G";
     public static string yJ() => nameof(yJ);
-    public static string yK() => nameof(yK);
-    public static string yL() => nameof(yL);
+    public static string yK() => "yK{0},{1},{2}";
+    public static string yL() => "yL{0},{1},{2}";
     public static string yM() => nameof(yM);
     public static string yN() => nameof(yN);
     public static string yO() => nameof(yO);
@@ -4681,7 +4681,7 @@ internal static class UiText
     public static string yS() => nameof(yS);
     public static string yT() => nameof(yT);
     public static string yU() => nameof(yU);
-    public static string yV() => nameof(yV);
+    public static string yV() => "yV{0},{1},{2}";
     public static string yW() => nameof(yW);
     public static string yX() => nameof(yX);
     public static string yY() => nameof(yY);
@@ -4696,14 +4696,14 @@ internal static class UiText
     public static string yh() => nameof(yh);
     public static string yi() => nameof(yi);
     public static string yj() => nameof(yj);
-    public static string yk() => nameof(yk);
+    public static string yk() => "yk{0},{1}";
     public static string yl() => nameof(yl);
     public static string ym() => nameof(ym);
     public static string yn() => nameof(yn);
     public static string yo() => nameof(yo);
     public static string yp() => nameof(yp);
     public static string yq() => nameof(yq);
-    public static string yr() => nameof(yr);
+    public static string yr() => "yr{0},{1}";
     public static string ys() => nameof(ys);
     public static string yt() => nameof(yt);
     public static string yu() => nameof(yu);
@@ -4711,7 +4711,7 @@ internal static class UiText
     public static string yw() => nameof(yw);
     public static string yx() => nameof(yx);
     public static string yy() => nameof(yy);
-    public static string yz() => nameof(yz);
+    public static string yz() => "yz{0},{1},{2},{3},{4}";
     public static string z() => nameof(z);
     public static string zT() => nameof(zT);
 }
