@@ -4,9 +4,9 @@
  * bus with two ECUs, an engine (address 00) and a transmission (address 03), which answer from
  * their own small tables. Every reply is built when it is asked for: address claim, component,
  * software and vehicle identity, DM1 active and DM2 previously active faults (cleared by DM11 and
- * DM3 requests), and a few parameter values that move with time. Frames use the RP1210 J1939
- * formats: sent = PGN(3, LSB first), how/priority, SA, DA, data; read = timestamp(4, MSB first),
- * PGN(3), how/priority, SA, DA, data. Built by 002_Diagnostics/Diagnostics.csproj with gcc into the
+ * DM3 requests), a few parameter values that move with time, and the engine's time and date from
+ * the machine's clock. Frames use the RP1210 J1939 formats: sent = PGN(3, LSB first),
+ * how/priority, SA, DA, data; read = timestamp(4, MSB first), PGN(3), how/priority, SA, DA, data. Built by 002_Diagnostics/Diagnostics.csproj with gcc into the
  * output folder as STUB1939.dll (an ELF shared object under the name Windows would load).
  */
 #define _GNU_SOURCE
@@ -57,12 +57,12 @@ typedef struct {
     double next_dm1, next_fast, next_slow;     /* broadcast schedule, seconds */
 } ecu_t;
 
-static const uint32_t ENGINE_PGNS[] = { 61444, 65262, 65263, 65253 };
+static const uint32_t ENGINE_PGNS[] = { 61444, 65262, 65263, 65253, 65254 };
 static const uint32_t TRANS_PGNS[] = { 61445, 65265 };
 
 static ecu_t ecus[] = {
     { 0x00, 0x9000000000100001ULL /* function 0 engine */, "STANDIN*ENG-1000*SN100001*ENGINE*", "ENG 1.0.2*",
-      "1XKYD49X8NJ401736*", { { 110, 0, 3 }, { 100, 1, 1 } }, 2, { { 94, 18, 5 } }, 1, ENGINE_PGNS, 4, 0, 0, 0 },
+      "1XKYD49X8NJ401736*", { { 110, 0, 3 }, { 100, 1, 1 } }, 2, { { 94, 18, 5 } }, 1, ENGINE_PGNS, 5, 0, 0, 0 },
     { 0x03, 0x9000030000100002ULL /* function 3 transmission */, "STANDIN*TRN-200*SN300002*TRANS*", "TRN 2.1*",
       "1XKYD49X8NJ401736*", { { 191, 2, 2 } }, 1, { { 177, 0, 1 } }, 1, TRANS_PGNS, 2, 0, 0, 0 },
 };
@@ -149,6 +149,11 @@ static int build(ecu_t *e, uint32_t pgn, uint8_t *out)
     case 65253: {                                  /* engine hours, 0.05 h per bit */
         uint32_t h = (uint32_t)((12345.6 + t / 3600.0) / 0.05);
         out[0] = h; out[1] = h >> 8; out[2] = h >> 16; out[3] = h >> 24; memset(out + 4, 0, 4);
+        return 8; }
+    case 65254: {                                  /* time/date from the machine's clock (UTC) */
+        time_t now = time(NULL); struct tm u; gmtime_r(&now, &u);
+        out[0] = (uint8_t)(u.tm_sec * 4); out[1] = (uint8_t)u.tm_min; out[2] = (uint8_t)u.tm_hour;
+        out[3] = (uint8_t)(u.tm_mon + 1); out[4] = (uint8_t)(u.tm_mday * 4); out[5] = (uint8_t)(u.tm_year + 1900 - 1985);
         return 8; }
     case 61445: out[0] = 125 + 1; out[3] = 125 + 1; return 8;   /* ETC2: gear 1 */
     case 65265: out[0] = 0xF7; out[1] = 0; out[2] = 0; return 8;   /* CCVS: parked (brake set), 0 km/h */

@@ -47,6 +47,8 @@ public class ScanJobTests : IDisposable
         string faults = File.ReadAllText(Path.Combine(_dir, "job", Resources.UiText.yx()));
         Assert.All(new[] { "110", "100", "191" }, spn => Assert.Contains(spn, faults));
         Assert.Contains(PacketCodec.DescribeSlot(3), File.ReadAllText(Path.Combine(_dir, "job", Resources.UiText.aaO())));
+        Assert.Contains(File.ReadAllLines(Path.Combine(_dir, "job", Resources.UiText.yp())),   // engine time/date, source 00
+            line => line.StartsWith(string.Format(Resources.UiText.yV(), "00", "Uz", "uA" + DateTime.UtcNow.Year)));
         string[] series = File.ReadAllLines(Path.Combine(_dir, "job", Resources.UiText.Un()));
         string speed = series.Last().Split(',')[Array.IndexOf(series[0].Split(','), Resources.UiText.Ni())];
         Assert.InRange(double.Parse(speed, System.Globalization.CultureInfo.InvariantCulture), 640, 760);

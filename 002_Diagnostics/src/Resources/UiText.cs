@@ -1794,7 +1794,7 @@ internal static class UiText
     public static string UP() => nameof(UP);
     public static string UQ() => nameof(UQ);
     public static string UR() => nameof(UR);
-    public static string US() => nameof(US);
+    public static string US() => nameof(US) + Up();
     public static string UT() => nameof(UT);
     public static string UU() => nameof(UU);
     public static string UV() => nameof(UV);
@@ -1830,7 +1830,7 @@ internal static class UiText
     public static string Uw() => nameof(Uw);
     public static string Ux() => nameof(Ux);
     public static string Uy() => nameof(Uy);
-    public static string Uz() => nameof(Uz);
+    public static string Uz() => nameof(Uz) + Up();
     public static string V() => nameof(V);
     public static string VA() => nameof(VA);
     public static string VB() => nameof(VB);
@@ -4476,7 +4476,7 @@ internal static class UiText
     public static string uX() => nameof(uX);
     public static string uY() => nameof(uY);
     public static string uZ() => nameof(uZ);
-    public static string ua() => nameof(ua);
+    public static string ua() => nameof(ua) + Up();
     public static string ub() => nameof(ub);
     public static string uc() => nameof(uc);
     public static string ud() => nameof(ud);
