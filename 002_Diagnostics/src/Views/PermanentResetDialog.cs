@@ -57,9 +57,8 @@ internal sealed class PermanentResetDialog : Form
         log.Text = api + " / " + deviceId + " -> 0x" + target.ToString("X2") + Environment.NewLine;
     }
 
-    /// <summary>The request in the RP1210 ISO 15765 send format: extended CAN, id 18 DA target F1, no
-    /// extended address, then UDS 11 01.</summary>
-    internal static byte[] BuildRequest(byte target) => new byte[] { 0x01, 0x18, 0xDA, target, 0xF1, 0x00, 0x11, 0x01 };
+    /// <summary>The request in the RP1210 ISO 15765 send format, as the flash session sends it: UDS 11 01.</summary>
+    internal static byte[] BuildRequest(byte target) => MelviRo.Standalone.FlashSession.Iso15765Message(target, new byte[] { 0x11, 0x01 });
 
     /// <summary>
     /// Sends the request and waits up to two seconds (renewed by a "response pending") for the
@@ -80,10 +79,9 @@ internal sealed class PermanentResetDialog : Form
             var until = DateTime.UtcNow.AddSeconds(2);
             while (DateTime.UtcNow < until)
             {
-                // Read format: timestamp(4), echo(1), type(1), CAN id(4), extended address(1), data.
                 short n = lib.ReadMessage(client, buffer, (short)buffer.Length, 0);
                 if (n < 13) { System.Threading.Thread.Sleep(10); continue; }
-                if (buffer[6] != 0x18 || buffer[7] != 0xDA || buffer[8] != 0xF1 || buffer[9] != target) continue;
+                if (!MelviRo.Standalone.FlashSession.IsFromTarget(buffer, target)) continue;
                 if (buffer[11] == 0x7F && n >= 14 && buffer[12] == 0x11 && buffer[13] == 0x78) { until = DateTime.UtcNow.AddSeconds(2); continue; }
                 if (buffer[11] == 0x51 || buffer[11] == 0x7F && buffer[12] == 0x11) return BitConverter.ToString(buffer, 11, n - 11);
             }

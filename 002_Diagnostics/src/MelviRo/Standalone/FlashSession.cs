@@ -283,9 +283,7 @@ public sealed class FlashSession : IDisposable
     {
         nrc = 0;
         if (trace == null) throw new InvalidOperationException("not connected");
-        var message = new byte[6 + uds.Length];
-        message[0] = 0x01; message[1] = 0x18; message[2] = 0xDA; message[3] = target; message[4] = 0xF1; message[5] = 0x00;
-        uds.CopyTo(message, 6);
+        var message = Iso15765Message(target, uds);
         var result = trace.RP1210_SendMessage(message, (short)message.Length, 0, 1);
         if (result != RP1210_Returns.NO_ERRORS) throw new IOException("adapter refused the message: " + result);
         var deadline = DateTime.UtcNow.AddSeconds(5);
@@ -293,7 +291,7 @@ public sealed class FlashSession : IDisposable
         {
             var frame = trace.RP1210_ReadMessage(0);
             if (frame == null || frame.Length < 12) { Thread.Sleep(2); continue; }
-            if (frame[6] != 0x18 || frame[7] != 0xDA || frame[8] != 0xF1 || frame[9] != target)
+            if (!IsFromTarget(frame, target))
             {
                 Iso15765ForeignFrames++;
                 Iso15765LastForeign = BitConverter.ToString(frame, 6, 4).Replace("-", "");
@@ -310,4 +308,17 @@ public sealed class FlashSession : IDisposable
         }
         throw new TimeoutException("no reply from ECU 0x" + target.ToString("X2") + " to service 0x" + uds[0].ToString("X2"));
     }
+
+    /// <summary>A UDS request in the RP1210 ISO 15765 send format: extended CAN, id 18 DA target F1, no extended address.</summary>
+    internal static byte[] Iso15765Message(byte target, byte[] uds)
+    {
+        var message = new byte[6 + uds.Length];
+        message[0] = 0x01; message[1] = 0x18; message[2] = 0xDA; message[3] = target; message[4] = 0xF1; message[5] = 0x00;
+        uds.CopyTo(message, 6);
+        return message;
+    }
+
+    /// <summary>Whether a frame read in the ISO 15765 format (timestamp 4, echo, type, CAN id 4, extended
+    /// address, data) comes from the target to the tester: id 18 DA F1 target.</summary>
+    internal static bool IsFromTarget(byte[] frame, byte target) => frame[6] == 0x18 && frame[7] == 0xDA && frame[8] == 0xF1 && frame[9] == target;
 }
