@@ -13,6 +13,7 @@ using Rendering;
 using Views;
 using Xunit;
 using UiText = Resources.UiText;
+using static Diagnostics.Tests.AppHost;
 
 namespace Diagnostics.Tests;
 
@@ -38,10 +39,6 @@ public sealed class HomeResetTests : IDisposable
         if (_server != null) { try { _server.Kill(); _server.WaitForExit(); } catch { } }
         try { Directory.Delete(_tmp, true); } catch { }
     }
-
-    private static T Ui<T>(Func<T> work) => AppHost.Ui(work);
-
-    private static void Ui(Action work) => Ui(() => { work(); return 0; });
 
     private static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
@@ -75,10 +72,8 @@ public sealed class HomeResetTests : IDisposable
     public void HomeActivation_EmptyCodeRefusedLocally_TypedCodeRefusedByServer()
     {
         string log = Path.Combine(_tmp, "requests.log");
-        string d = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "stubs", "servers"))) d = Path.GetDirectoryName(d);
-        _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(d, "stubs", "servers", "licence_server.py")}\" --dir \"{_tmp}\"") { RedirectStandardOutput = true, UseShellExecute = false });
-        File.WriteAllText(SessionConfig.DuongFile, "{\"Server\":\"http://127.0.0.1:" + _server.StandardOutput.ReadLine().Split(' ')[1] + "\"}");
+        _server = SettingsLicenceTests.StartServer("licence_server.py", _tmp, "", out string url);
+        File.WriteAllText(SessionConfig.DuongFile, "{\"Server\":\"" + url + "\"}");
 
         MainWindow w = null; ConnectionView home = null;
         string empty = Ui(() =>
@@ -188,7 +183,7 @@ public sealed class HomeResetTests : IDisposable
             MaxxforceHostView.OnAlert = null;
             // The view's WinForms pump (one static timer on this UI thread) ends with the test, so that
             // WinForms tests on other threads do not race it for Mono's X queue.
-            AppHost.WinFormsPump(false);
+            WinFormsPump(false);
         }
     }
 }

@@ -28,12 +28,19 @@ public sealed class SettingsLicenceTests : IDisposable
     /// <summary>Starts a stand-in server and returns its address.</summary>
     private string Start(string script, string dir, string extra = "")
     {
+        _servers.Add(StartServer(script, dir, extra, out string url));
+        return url;
+    }
+
+    /// <summary>Starts a stand-in server of stubs/servers on a free port of this machine; url is its address.</summary>
+    internal static Process StartServer(string script, string dir, string extra, out string url)
+    {
         string d = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(d, "stubs", "servers"))) d = Path.GetDirectoryName(d)!;
         Directory.CreateDirectory(dir);
         var p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(d, "stubs", "servers", script)}\" --dir \"{dir}\" {extra}") { RedirectStandardOutput = true, UseShellExecute = false })!;
-        _servers.Add(p);
-        return "http://127.0.0.1:" + p.StandardOutput.ReadLine()!.Split(' ')[1];
+        url = "http://127.0.0.1:" + p.StandardOutput.ReadLine()!.Split(' ')[1];
+        return p;
     }
 
     private void WriteSettings(string json) { File.WriteAllText(SessionConfig.DuongFile, json); SessionConfig.LoadSettings(); }
