@@ -202,6 +202,7 @@ namespace Diagnostics
             model.Text = entry.Annotation.Model;
             software.Text = entry.Annotation.Software;
             notes.Text = entry.Annotation.Notes;
+            outcome.SelectedIndex = -1;
             outcome.SelectedItem = entry.Annotation.OperatorResult;
             detail.Text = UiText.LibraryResult() + entry.Record.EngineResult + UiText.LibraryModelPrefix() + entry.Record.Model + UiText.LibrarySerialPrefix() + entry.Record.Serial + UiText.LibraryVinPrefix() + entry.Record.Vin + UiText.LibrarySoftwarePrefix() + entry.Record.Software + UiText.NewLine() +
                 (entry.Record.Source == UiText.ExplicitOnSourceName() ? UiText.LibraryExplicitClosedNote() : entry.TraceBytes == 0 ? UiText.LibraryNoTraceNote() : UiText.LibraryTraceNote()) + UiText.Separator() + (entry.Record.TraceError ?? entry.Record.MetadataWarning ?? UiText.Empty2());
