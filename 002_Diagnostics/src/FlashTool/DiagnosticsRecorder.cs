@@ -1922,7 +1922,7 @@ namespace FlashTool
 
         public string BuildOldFaultList()
         {
-            return BuildFaultJson(_loiVv.Values);
+            return BuildFaultJson(_loiCu.Values);
         }
 
         private string BuildFaultJson(IEnumerable<FaultCode> faults)
