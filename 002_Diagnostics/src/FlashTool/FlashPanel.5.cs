@@ -287,7 +287,7 @@ namespace FlashTool {
                 LayoutPlanArea();
                 LayoutMethodBar();
             } finally {
-                if (redrawSuspended) ControlRedraw.SetRedraw(rPage, false);
+                if (redrawSuspended) ControlRedraw.SetRedraw(rPage, true);
                 rLayoutBusy = false;
             }
         }
