@@ -135,7 +135,7 @@ namespace FlashTool
             { 65245, new Bit[] { new Bit(1665,UiText.tj(),3,6,2,new string[]{UiText.tK(), UiText.tk(), UiText.Bk(), UiText.Sj()}) } },
             { 65279, new Bit[] { new Bit(97,UiText.tL(),0,0,2,new string[]{UiText.sf(), UiText.tl(), UiText.Bk(), UiText.Sj()}), new Bit(5825,UiText.tM(),1,0,3,new string[]{UiText.Si(), UiText.sg(), UiText.sH(), UiText.sh(), UiText.sI(), UiText.si(), UiText.sJ(), UiText.Sj()}) } },
             { 57344, new Bit[] { new Bit(3695,UiText.tm(),5,0,2,TAT_BAT), new Bit(3696,UiText.tN(),5,2,2,TAT_BAT) } },
-            { 64914, new Bit[] { new Bit(0,UiText.NG(),0,2,2,TAT_BAT), new Bit(3543,UiText.tn(),0,0,4,new string[]{UiText.tO(), UiText.to(), UiText.tP(), UiText.tp(), UiText.sn(), UiText.tQ(), UiText.tq(), UiText.tR(), UiText.tr(), UiText.tS(), UiText.ts(), UiText.Tz(), UiText.Sp(), UiText.SQ(), UiText.Bk(), UiText.Sj()}) } }
+            { 64914, new Bit[] { new Bit(0,UiText.NG(),0,4,2,TAT_BAT), new Bit(3543,UiText.tn(),0,0,4,new string[]{UiText.tO(), UiText.to(), UiText.tP(), UiText.tp(), UiText.sn(), UiText.tQ(), UiText.tq(), UiText.tR(), UiText.tr(), UiText.tS(), UiText.ts(), UiText.Tz(), UiText.Sp(), UiText.SQ(), UiText.Bk(), UiText.Sj()}) } }
         };
 
         /// <summary>
