@@ -19,6 +19,7 @@ namespace MelviRo.FlashUi
         public AreaTile(Workspace workspace, CheckBox original, string caption)
         {
             DoubleBuffered = true;
+            ResizeRedraw = true;
             ui = workspace;
             check = original;
             Dock = DockStyle.Fill;
@@ -89,6 +90,7 @@ namespace MelviRo.FlashUi
         {
             ui = workspace;
             DoubleBuffered = true;
+            ResizeRedraw = true;
             Dock = DockStyle.Fill;
             Margin = Padding.Empty;
         }

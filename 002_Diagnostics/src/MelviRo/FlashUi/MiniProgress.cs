@@ -21,6 +21,7 @@ public sealed class MiniProgress : Control
         ui = workspace;
         value = progress;
         DoubleBuffered = true;
+        ResizeRedraw = true;
         Margin = Padding.Empty;
         Dock = DockStyle.Fill;
     }

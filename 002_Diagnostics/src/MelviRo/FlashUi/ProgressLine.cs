@@ -18,6 +18,7 @@ public sealed class ProgressLine : Control
         ui = workspace;
         value = progress;
         DoubleBuffered = true;
+        ResizeRedraw = true;
         Dock = DockStyle.Fill;
         Margin = Padding.Empty;
     }
