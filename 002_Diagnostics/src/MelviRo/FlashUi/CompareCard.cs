@@ -29,10 +29,11 @@ public sealed class CompareCard : Panel
     private float capScale;
     private bool capCompact;
     /// <summary>
-    /// A value of -1 means not measured yet. The cached width is recomputed only when the scale or
-    /// the compact mode changes, not when rows or captions change.
+    /// A value of -1 means not measured yet. The cached width is recomputed when the scale, the
+    /// compact mode or the row captions change.
     /// </summary>
     private int capCache = -1;
+    private string capKey;
     private readonly List<string> clipped = new List<string>();
 
     public CompareCard(Workspace workspace)
@@ -71,7 +72,8 @@ public sealed class CompareCard : Panel
         get
         {
             bool compact = Compact;
-            if (capCache >= 0 && capScale == S && capCompact == compact)
+            string key = string.Join("\n", Rows.ConvertAll(r => r.Caption));
+            if (capCache >= 0 && capScale == S && capCompact == compact && key == capKey)
             {
                 return capCache;
             }
@@ -98,6 +100,7 @@ public sealed class CompareCard : Panel
             capCache = width;
             capScale = S;
             capCompact = compact;
+            capKey = key;
             return width;
         }
     }
