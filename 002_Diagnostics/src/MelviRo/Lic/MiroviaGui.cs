@@ -251,6 +251,7 @@ namespace MelviRo.Lic
                 if (phanHoi != null)
                 {
                     int ma = (int)phanHoi.StatusCode;
+                    phanHoi.Close();
                     motaLoi = Resources.UiText.BK() + ma.ToString();
                     chungTuChoi = PassTuChoi(ma);
                     return false;
