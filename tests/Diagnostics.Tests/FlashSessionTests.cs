@@ -199,8 +199,8 @@ public class FlashSessionTests : IDisposable
             Get<TextBox>("endAddr").Text = end;
             return Prepare(Write(variant + ".bin", new byte[Convert.ToInt32(end, 16) - 0x240000])).Profile;
         }
-        var pma = PrepareFor(UiText.bN(), "2FF000");
-        Assert.Equal(("paccar:PMA:0x240000-2FF000", FlashMode.Full), (pma.ProfileId, pma.Mode));
+        var pma = PrepareFor(UiText.bN(), "300000");
+        Assert.Equal(("paccar:PMA:0x240000-300000", FlashMode.Full), (pma.ProfileId, pma.Mode));
         // The second method entry (legacy) stays chosen and lists the legacy profile alone.
         Until(() => method.Items.Count == 2); // the panel's tick fills the list
         method.SelectedIndex = 1;

@@ -26,7 +26,7 @@ public static class KnownPlans
                 throw new PreflightException("PRE-PLAN-TYPE",
                     "PMA application is only supported with Full");
             }
-            if ((start != 0x200000 && start != 0x240000) || end != 0x2FF000)
+            if ((start != 0x200000 && start != 0x240000) || end != 0x300000)
             {
                 throw new PreflightException("PRE-PLAN-RANGE",
                     "PMA Full requires PLD 0x200000-0x300000 or embedded PMA image 0x240000-0x300000");
@@ -42,7 +42,7 @@ public static class KnownPlans
         }
         else if (route == "PM3")
         {
-            if (full)
+            if (!full)
             {
                 throw new PreflightException("PRE-PLAN-TYPE",
                     "PM3 application is only supported with Full in v1");
