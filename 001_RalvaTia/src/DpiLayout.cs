@@ -90,7 +90,7 @@ namespace RalvaTia {
                 Capture(form);
                 foreach (Item item in items) item.Control.Font = PixelFont(item, authored);
                 form.PerformLayout();
-                form.ClientSize = form.GetPreferredSize(Size.Empty);
+                form.Size = form.GetPreferredSize(Size.Empty);
                 form.AutoSize = false;
                 items.Clear();
             }

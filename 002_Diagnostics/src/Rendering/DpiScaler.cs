@@ -75,7 +75,7 @@ namespace Rendering {
                 Register(c);
                 foreach(ControlSnapshot item in items)item.Control.Font=Fit(item,authored);
                 c.PerformLayout();
-                c.ClientSize=c.GetPreferredSize(Size.Empty);
+                c.Size=c.GetPreferredSize(Size.Empty);
                 c.AutoSize=false;items.Clear();
             }
             logicalClient=Logical(c.ClientSize);
