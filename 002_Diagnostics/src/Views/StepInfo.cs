@@ -51,7 +51,7 @@ internal sealed class StepInfo : NotifyPropertyChangedBase
     public double TichGiay
     {
         get => _tich;
-        set => this.SetField(ref _tich, value, "_tas");
+        set => this.SetField(ref _tich, value, "_tich");
     }
 
     private double _giu;
