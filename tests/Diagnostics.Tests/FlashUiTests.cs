@@ -74,11 +74,11 @@ public class FlashUiTests
         var (form, panel) = OpenPanel();
         using (form)
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "engine-h4.bin");
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "engine.bin");
             System.IO.File.WriteAllBytes(path, new byte[64]);
             Field<TextBox>(panel, "file").Text = path;
             var tile = Field<FileTile>(panel, "rFileTile");
-            Assert.Equal("engine-h4.bin", tile.NameText);
+            Assert.Equal("engine.bin", tile.NameText);
             Assert.False(tile.Empty);
         }
     }

@@ -18,12 +18,12 @@ using static Diagnostics.Tests.AppHost;
 namespace Diagnostics.Tests;
 
 /// <summary>
-/// Issue 7 (About, permanent reset) and issue 4 (Home licence card, saved settings), through the
+/// About, permanent reset, the Home licence card and saved settings, through the
 /// program's own MainWindow and ConnectionView on an Avalonia UI thread of this file's own.
 /// </summary>
 public sealed class HomeResetTests : IDisposable
 {
-    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "h12-" + Guid.NewGuid().ToString("N"));
+    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid().ToString("N"));
     private readonly string _cwd = Environment.CurrentDirectory;
     private Process _server;
 
@@ -48,7 +48,7 @@ public sealed class HomeResetTests : IDisposable
 
     private static MainWindow Start() { var w = new MainWindow { WindowState = WindowState.Normal, Width = 900, Height = 700 }; w.Show(); return w; }
 
-    // Issue 7 job 1: About on Home opens HelpView; its back button returns to Home.
+    // About on Home opens HelpView; its back button returns to Home.
     [Fact]
     public void About_OpensHelpView_AndBackReturnsHome()
     {
@@ -66,7 +66,7 @@ public sealed class HomeResetTests : IDisposable
         });
     }
 
-    // Issue 4 job 1: an empty code is refused before any request; a typed code reaches the licence
+    // An empty code is refused before any request; a typed code reaches the licence
     // stand-in, is refused, and the Home card shows the refusal.
     [Fact]
     public void HomeActivation_EmptyCodeRefusedLocally_TypedCodeRefusedByServer()
@@ -101,7 +101,7 @@ public sealed class HomeResetTests : IDisposable
         Assert.False(CanBridge.DuocChay);
     }
 
-    // Issue 4 job 4: theme and research mode chosen on Home are saved and read back at the next start.
+    // Theme and research mode chosen on Home are saved and read back at the next start.
     [Fact]
     public void HomeThemeAndResearchMode_SavedAndReadBackAtNextStart()
     {
@@ -134,7 +134,7 @@ public sealed class HomeResetTests : IDisposable
         finally { Ui(() => Application.Current.RequestedThemeVariant = ThemeVariant.Light); SessionConfig.NghienCuu = false; Launcher.Args = args; }
     }
 
-    // Issue 7 job 4: permanent reset reads the device from the stand-in adapter and sends the
+    // Permanent reset reads the device from the stand-in adapter and sends the
     // hard reset to the chosen module over the driver's ISO 15765 channel.
     [Fact]
     public void PermanentReset_ReadsDevice_SendsHardResetAndShowsTheAnswer()
@@ -147,7 +147,7 @@ public sealed class HomeResetTests : IDisposable
         Assert.Equal("51-01", dialog.Send());
     }
 
-    // Issue 7 job 5: classic mode through the Flash view. Behind the licence the view refuses and
+    // Classic mode through the Flash view. Behind the licence the view refuses and
     // undoes classic mode; past the check (the host's permission taken as passed) the view starts
     // the stand-in program, shows its status in the classic parts, and leaves it cleanly.
     [Fact]

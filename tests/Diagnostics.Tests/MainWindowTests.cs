@@ -12,7 +12,7 @@ using static Diagnostics.Tests.AppHost;
 
 namespace Diagnostics.Tests;
 
-/// <summary>Issue 8: the main window as App builds it (AppHost), behind the signature check.</summary>
+/// <summary>The main window as App builds it (AppHost), behind the signature check.</summary>
 public class MainWindowTests
 {
     private static string Opt(string key) => UiText.BFe() + key;

@@ -6,11 +6,11 @@ using Xunit;
 
 namespace Diagnostics.Tests;
 
-/// <summary>Issue 4: settings, licence, update and crash reporting, against the stand-in servers in
+/// <summary>Settings, licence, update and crash reporting, against the stand-in servers in
 /// stubs/servers on 127.0.0.1. No token or licence is made: the licence stand-in refuses everything.</summary>
 public sealed class SettingsLicenceTests : IDisposable
 {
-    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "h3-" + Guid.NewGuid().ToString("N"));
+    private readonly string _tmp = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
     private readonly List<Process> _servers = new();
 
     public SettingsLicenceTests()

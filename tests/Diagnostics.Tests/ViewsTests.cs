@@ -11,7 +11,7 @@ public class ViewsTests
 {
     private static string NewDir()
     {
-        var d = Path.Combine(Path.GetTempPath(), "h6-" + Guid.NewGuid().ToString("N"));
+        var d = Path.Combine(Path.GetTempPath(), "views-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }
@@ -26,7 +26,7 @@ public class ViewsTests
         return s.ToArray();
     }
 
-    // Job 2: the session library over the sessions folder (ResearchForm's store).
+    // The session library over the sessions folder (ResearchForm's store).
     [Fact]
     public void ResearchStore_NoteIsReadBack_AndExportedTraceImportsUnchanged()
     {
@@ -56,7 +56,7 @@ public class ViewsTests
         Assert.Equal(2, store.Load(out _).Count);
     }
 
-    // Job 3: the capture archive lists a session folder and exports it as a package.
+    // The capture archive lists a session folder and exports it as a package.
     [Fact]
     public void RecorderForm_ListsCaptureFolder_AndExportsPackage()
     {
