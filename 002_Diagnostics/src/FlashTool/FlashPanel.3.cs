@@ -193,7 +193,7 @@ this.headerTitle.ForeColor = rText; this.headerSubtitle.ForeColor = rMuted; this
 this.recovery.ForeColor = rWarn; this.footerInfo.ForeColor = rMuted; this.protocol.ForeColor = this.operation.ForeColor = this.summary.ForeColor = rMuted;
 // Localization runs after the sections are built so the controls they create are translated too.
 this.BuildLayout2(); this.BuildLogSection(); this.ApplyLocalization();
-this.Resize += new System.EventHandler(this.OnCancelClicked);
+this.Resize += new System.EventHandler(this.OnPanelResize);
 this.ApplyLayout();
 this.UpdateControlStates();
 }

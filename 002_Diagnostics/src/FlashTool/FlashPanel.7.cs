@@ -671,7 +671,7 @@ namespace FlashTool
             ShowRecoveryOptionsDialog();
         }
 
-        private void OnCancelClicked(object sender, EventArgs e)
+        private void OnPanelResize(object sender, EventArgs e)
         {
             QueueLayoutUpdate();
         }
