@@ -9,7 +9,7 @@ using MelviRo.Standalone.Preflight;
 namespace FlashTool
 {
     /// <summary>
-    /// The session handlers the buttons call (FlashPanel.2.cs, FlashPanel.8.cs): backup, flash and its
+    /// The session handlers the buttons call (FlashPanel.Build.cs, FlashPanel.Embedded.cs): backup, flash and its
     /// stop, the Detroit corrected copy, and the steps RunPreparation (the Prepare button) awaits for
     /// PACCAR and MaxxForce files. Identification is RunIdentification (the Identify button). Like
     /// those, each is async void and handles its own errors; backup and flash refuse without the licence.
