@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace FlashTool {
     internal sealed partial class FlashPanel : UserControl, MelviRo.FlashEngine.IFlashHost {
 
-        private void BuildLayout3() {
+        private void BuildClassicLayout() {
             ToolTipBinder binder = new ToolTipBinder();
             binder.owner = this;
             binder.panel = classicEngine;
@@ -145,13 +145,13 @@ namespace FlashTool {
             bool compact = rCompact;
             float inputRow = compact ? 34f : 42f;
             // Returns exactly 14 heights, one per form row, so it must keep step with RowCount in
-            // BuildLayout3. A zero hides a row: index 1 (subtitle) in compact mode and index 10
+            // BuildClassicLayout. A zero hides a row: index 1 (subtitle) in compact mode and index 10
             // (recovery) while rClRec is false. The last entry is never used as a height, because
             // ApplyScale turns that row into the 100% filler.
             return new float[] { compact ? 30f : 36f, compact ? 0f : 24f, inputRow, inputRow, inputRow, GetFileTileHeight(), inputRow, inputRow, inputRow, compact ? 24f : 26f, rClRec ? (compact ? 30f : 34f) : 0f, compact ? 30f : 34f, compact ? 44f : 52f, 0f };
         }
 
-        private float[] GetRowHeights2() {
+        private float[] GetActiveRowHeights() {
             // Falls back to the other layout's heights outside classic mode or before the classic
             // form exists.
             if (!rClassic || rFormCl == null) {
@@ -161,7 +161,7 @@ namespace FlashTool {
         }
 
         private void ApplyScale(float scale, MelviRo.FlashUi.Palette palette) {
-            // Does nothing until BuildLayout3 has created the classic form.
+            // Does nothing until BuildClassicLayout has created the classic form.
             if (rFormCl == null) {
                 return;
             }
@@ -178,7 +178,7 @@ namespace FlashTool {
             }
             int captionWidth = 0;
             Size measured;
-            // Starts at 2 to match the caption loop in BuildLayout3, which leaves the first two
+            // Starts at 2 to match the caption loop in BuildClassicLayout, which leaves the first two
             // entries null.
             for (int i = 2; i < rClCaps.Length; i++) {
                 measured = MelviRo.FlashUi.TextMeasure.Measure(rClCaps[i].Text, rClCaps[i].Font, Size.Empty, measureFlags);

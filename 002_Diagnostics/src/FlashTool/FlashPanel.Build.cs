@@ -218,7 +218,7 @@ private void BuildLayout()
         range.Controls.Add(endAddr, 3, 0);
         AddLabeledRow(setup, Resources.UiText.Range(), range, 5, true);
         startAddr.TextChanged += OnBackupRefresh;
-        endAddr.TextChanged += OnProfileChanged2;
+        endAddr.TextChanged += OnEndAddressChanged;
         file = new TextBox { Dock = DockStyle.Fill, ReadOnly = true };
         AddLabeledRow(setup, Resources.UiText.File(), file, 6, false);
         browse = CreateButton(Resources.UiText.Browse(), BrowseForEngineFile);

@@ -25,7 +25,7 @@ namespace FlashTool
         /// Builds every part ApplyLayout and the refresh methods read, moving the classic controls
         /// into it. The old shell is hidden, not removed, because its rows are still written to.
         /// </summary>
-        private void BuildLayout2()
+        private void BuildEmbeddedLayout()
         {
             rModern = new Workspace(CreatePalette);
             toolTip = new ToolTip();

@@ -603,7 +603,7 @@ namespace FlashTool
             ResetState();
         }
 
-        private void OnProfileChanged2(object sender, EventArgs e)
+        private void OnEndAddressChanged(object sender, EventArgs e)
         {
             ResetState();
         }

@@ -192,7 +192,7 @@ this.headerPanel.BackColor = headerTitle.BackColor = headerSubtitle.BackColor = 
 this.headerTitle.ForeColor = rText; this.headerSubtitle.ForeColor = rMuted; this.status.ForeColor = rAccent;
 this.recovery.ForeColor = rWarn; this.footerInfo.ForeColor = rMuted; this.protocol.ForeColor = this.operation.ForeColor = this.summary.ForeColor = rMuted;
 // Localization runs after the sections are built so the controls they create are translated too.
-this.BuildLayout2(); this.BuildLogSection(); this.ApplyLocalization();
+this.BuildEmbeddedLayout(); this.BuildLogSection(); this.ApplyLocalization();
 this.Resize += new System.EventHandler(this.OnPanelResize);
 this.ApplyLayout();
 this.UpdateControlStates();

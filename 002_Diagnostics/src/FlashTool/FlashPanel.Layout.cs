@@ -322,7 +322,7 @@ namespace FlashTool {
         /// The classic view is built once with the first view model. Later calls keep that one and
         /// ignore the argument for building.
         /// </summary>
-        public void SetClassicMode(FlashViewModel viewModel) { if (!embeddedCompact || viewModel == null) return; if (classicEngine == null) { classicEngine = viewModel; BuildLayout3(); } rClassic = true; RefreshModeVisibility(); }
+        public void SetClassicMode(FlashViewModel viewModel) { if (!embeddedCompact || viewModel == null) return; if (classicEngine == null) { classicEngine = viewModel; BuildClassicLayout(); } rClassic = true; RefreshModeVisibility(); }
         public void DisableClassicMode() { if (!rClassic) return; rClassic = false; RefreshModeVisibility(); }
         bool TryLeaveClassicMode() {
             if (!rClassic) return true;

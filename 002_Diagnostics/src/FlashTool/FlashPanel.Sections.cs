@@ -534,7 +534,7 @@ internal sealed partial class FlashPanel : UserControl, MelviRo.FlashEngine.IFla
     int GetContentHeight(float scale)
     {
         float top = rCompact ? 28f : 30f;
-        foreach (float value in GetRowHeights2()) top += value;
+        foreach (float value in GetActiveRowHeights()) top += value;
         return (int)(top * scale);
     }
 
