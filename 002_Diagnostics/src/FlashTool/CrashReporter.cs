@@ -86,7 +86,7 @@ namespace FlashTool
                         [UiText.MP()] = RedactSensitiveText(SessionGate2.TenDangGiu)
                     };
                     // Same 60000-byte limit the uploader enforces.
-                    var content = System.Text.Encoding.UTF8.GetBytes(Bn.A(report)); if (content.Length > 60000) { LastStatus = UiText.Mp(); return UiText.Empty2(); }
+                    var content = System.Text.Encoding.UTF8.GetBytes(CrashJson.Serialize(report)); if (content.Length > 60000) { LastStatus = UiText.Mp(); return UiText.Empty2(); }
                     // Stores the SHA-256 hex of the token at write time, or empty when signed out.
                     // It is written before the report becomes visible.
                     var id = (string)report[UiText.Mi()]!; var final = System.IO.Path.Combine(Root, id + UiText.MQ()); var binding = string.IsNullOrEmpty(SessionConfig.Token) ? UiText.Empty2() : BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token))).Replace("-", ""); System.IO.File.WriteAllText(final + UiText.Mq(), binding);
@@ -161,7 +161,7 @@ namespace FlashTool
                     // A report bound to another token is skipped and stays pending. An empty
                     // binding uploads under any token.
                     if (Busy() || !CanBridge.DuocChay) return; var id = System.IO.Path.GetFileNameWithoutExtension(file); var body = System.IO.File.ReadAllBytes(file); if (body.Length > 60000) continue; var bindingFile = file + UiText.Mq(); var storedHash = System.IO.File.Exists(bindingFile) ? System.IO.File.ReadAllText(bindingFile) : UiText.Empty2(); var currentHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(SessionConfig.Token!))).Replace("-", ""); if (storedHash.Length > 0 && storedHash != currentHash) { LastStatus = UiText.Mw(); continue; }
-                    using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, SessionConfig.MayBaoLoi); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(UiText.Mx(), SessionConfig.Token); request.Headers.TryAddWithoutValidation(UiText.BH(), BN.A()); request.Content = new System.Net.Http.ByteArrayContent(body); request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(UiText.MY());
+                    using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, SessionConfig.MayBaoLoi); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(UiText.Mx(), SessionConfig.Token); request.Headers.TryAddWithoutValidation(UiText.BH(), MachineHeader.Value()); request.Content = new System.Net.Http.ByteArrayContent(body); request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(UiText.MY());
                     // Any failure ends the pass. Redirects are not followed, so a 3xx also counts
                     // as failure.
                     using var response = Http.SendAsync(request).Result; if (!response.IsSuccessStatusCode) { LastStatus = UiText.My(); return; }
@@ -170,7 +170,7 @@ namespace FlashTool
                     using var raw = response.Content.ReadAsStreamAsync().Result; using var reader = new StreamReader(raw); var buffer = new char[4097]; var count = reader.ReadBlock(buffer, 0, buffer.Length); if (count > 4096) return;
                     // The server must echo acceptance and this same id. Otherwise the file stays
                     // pending for a later pass.
-                    var json = Bn.A(new string(buffer, 0, count), 4096, 4); if (json == null || !json.TryGetValue(UiText.MZ(), out var accepted) || accepted is not true || !json.TryGetValue(UiText.Mi(), out var acceptedId) || acceptedId as string != id) { LastStatus = UiText.Mz(); return; }
+                    var json = CrashJson.Parse(new string(buffer, 0, count), 4096, 4); if (json == null || !json.TryGetValue(UiText.MZ(), out var accepted) || accepted is not true || !json.TryGetValue(UiText.Mi(), out var acceptedId) || acceptedId as string != id) { LastStatus = UiText.Mz(); return; }
                     // Overwrites an existing sent copy, then drops the binding.
                     var dir = System.IO.Path.Combine(Root, UiText.Mv()); Directory.CreateDirectory(dir); var sentCopy = System.IO.Path.Combine(dir, System.IO.Path.GetFileName(file)); if (File.Exists(sentCopy)) File.Delete(sentCopy); File.Move(file, sentCopy); if (File.Exists(bindingFile)) File.Delete(bindingFile);
                     // Keeps only the newest 100 sent reports.

@@ -3,13 +3,13 @@ using System.Text.Json;
 namespace FlashTool
 {
     /// <summary>JSON helpers of the crash reporter: write a report, read the server's bounded answer.</summary>
-    internal static class Bn
+    internal static class CrashJson
     {
-        internal static string A(Dictionary<string, object?> report) => JsonSerializer.Serialize(report);
+        internal static string Serialize(Dictionary<string, object?> report) => JsonSerializer.Serialize(report);
 
         /// <summary>Parses a JSON object of at most maxLength characters and maxDepth levels into plain
         /// values (string, bool, double, null, nested dictionaries and lists); null when it is not one.</summary>
-        internal static Dictionary<string, object?>? A(string json, int maxLength, int maxDepth)
+        internal static Dictionary<string, object?>? Parse(string json, int maxLength, int maxDepth)
         {
             if (json == null || json.Length > maxLength) return null;
             try
@@ -36,8 +36,8 @@ namespace FlashTool
     }
 
     /// <summary>The machine header the crash reporter sends with an upload: this machine's name.</summary>
-    internal static class BN
+    internal static class MachineHeader
     {
-        internal static string A() => MelviRo.Lic.MiroviaGui.GetMachineName();
+        internal static string Value() => MelviRo.Lic.MiroviaGui.GetMachineName();
     }
 }
