@@ -118,7 +118,7 @@ namespace Diagnostics
 
         private void ReleaseGate()
         {
-            bus?.A();
+            bus?.Close();
             bus = null;
             SessionGate2.RegenerationCritical = false;
             SessionGate2.RegenerationSession = false;

@@ -48,13 +48,13 @@ namespace Views
             }
             catch
             {
-                A();
+                Close();
                 throw;
             }
         }
 
         /// <summary>Waits up to timeoutMs for the next J1939 message; false when none came.</summary>
-        public bool A(out CanFrame frame, int timeoutMs)
+        public bool TryReceive(out CanFrame frame, int timeoutMs)
         {
             frame = null;
             if (client < 0) return false;
@@ -81,20 +81,20 @@ namespace Views
         }
 
         /// <summary>Sends one message from the tool's address; throws when the adapter does not take it.</summary>
-        public void A(int pgn, int destination, byte[] data)
+        public void Send(int pgn, int destination, byte[] data)
         {
             if (!AdapterTools.SendFrameData(api, client, pgn, (byte)destination, Source, data))
                 throw new InvalidOperationException(UiText.RegenNotSent() + pgn.ToString("X4"));
         }
 
         /// <summary>Releases the bus: the client is closed and the driver freed. Safe to call again.</summary>
-        public void A()
+        public void Close()
         {
             if (client >= 0 && api.ClientDisconnect != null) api.ClientDisconnect(client);
             client = -1;
             api.Dispose();
         }
 
-        public void Dispose() => A();
+        public void Dispose() => Close();
     }
 }

@@ -22,14 +22,14 @@ namespace Views
     }
 
     /// <summary>
-    /// A J1939 bus as a session uses it: A(out frame, ms) waits up to ms for the next message,
-    /// A(pgn, destination, data) sends one, A() releases the bus.
+    /// A J1939 bus as a session uses it: TryReceive(out frame, ms) waits up to ms for the next message,
+    /// Send(pgn, destination, data) sends one, Close() releases the bus.
     /// </summary>
     internal interface ICanBus
     {
-        bool A(out CanFrame frame, int timeoutMs);
-        void A(int pgn, int destination, byte[] data);
-        void A();
+        bool TryReceive(out CanFrame frame, int timeoutMs);
+        void Send(int pgn, int destination, byte[] data);
+        void Close();
     }
 
     /// <summary>
@@ -68,11 +68,11 @@ namespace Views
             if (request.Length <= 7)
             {
                 byte[] sf = Pad(new byte[] { (byte)request.Length }, request, 0, request.Length);
-                bus.A(Pgn, target, sf);
+                bus.Send(Pgn, target, sf);
             }
             else
             {
-                bus.A(Pgn, target, Pad(new byte[] { (byte)(0x10 | (request.Length >> 8)), (byte)request.Length }, request, 0, 6));
+                bus.Send(Pgn, target, Pad(new byte[] { (byte)(0x10 | (request.Length >> 8)), (byte)request.Length }, request, 0, 6));
                 CanFrame fc = WaitFor(f => (f.Data[0] & 0xF0) == 0x30, clock, limit, what);
                 int blockSize = fc.Data.Length > 1 ? fc.Data[1] : 0;
                 int sep = fc.Data.Length > 2 && fc.Data[2] <= 127 ? fc.Data[2] : 0;
@@ -80,7 +80,7 @@ namespace Views
                 while (sent < request.Length)
                 {
                     int n = Math.Min(7, request.Length - sent);
-                    bus.A(Pgn, target, Pad(new byte[] { (byte)(0x20 | (seq & 0x0F)) }, request, sent, n));
+                    bus.Send(Pgn, target, Pad(new byte[] { (byte)(0x20 | (seq & 0x0F)) }, request, sent, n));
                     sent += n; seq++; inBlock++;
                     if (sep > 0) System.Threading.Thread.Sleep(sep);
                     if (blockSize > 0 && inBlock == blockSize && sent < request.Length)
@@ -126,7 +126,7 @@ namespace Views
             int total = ((first.Data[0] & 0x0F) << 8) | first.Data[1];
             var buf = new List<byte>(total);
             for (int i = 2; i < first.Data.Length && buf.Count < total; i++) buf.Add(first.Data[i]);
-            bus.A(Pgn, target, new byte[] { 0x30, 0x00, 0x00, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA });
+            bus.Send(Pgn, target, new byte[] { 0x30, 0x00, 0x00, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA });
             int expect = 1;
             while (buf.Count < total)
             {
@@ -143,7 +143,7 @@ namespace Views
             while (clock.ElapsedMilliseconds < limit)
             {
                 int left = (int)Math.Max(1, Math.Min(50, limit - clock.ElapsedMilliseconds));
-                if (!bus.A(out CanFrame f, left) || f == null) continue;
+                if (!bus.TryReceive(out CanFrame f, left) || f == null) continue;
                 if (f.Pgn == Pgn && f.Source == target && f.Data != null && f.Data.Length > 0 && match(f)) return f;
                 onFrame(f);
             }

@@ -78,11 +78,11 @@ namespace Views
                 Set(stopRequested ? SessionState.Stopping : SessionState.Engine, stopRequested ? "stopping; regeneration still active" : "regeneration active");
             }
         }
-        public void ReadFrame(int t) { if (bus.A(out CanFrame r, t)) HandleFrame(r); }
+        public void ReadFrame(int t) { if (bus.TryReceive(out CanFrame r, t)) HandleFrame(r); }
         public void RequestIdentity()
         {
             foreach (int p in new int[] { 0xFEEB, 0xFEDA, 0xF004, 0xFEF1, 0xFD7C, 0xFDB4, 0xFD20, 0xFDB3, 0xFDB2, 0xFD7B, 0xFEEE })
-                bus.A(0xEA00, 0, new[] { (byte)p, (byte)(p >> 8), (byte)(p >> 16) });
+                bus.Send(0xEA00, 0, new[] { (byte)p, (byte)(p >> 8), (byte)(p >> 16) });
         }
         private static void Eq(byte[] q, byte[] r, string m)
         {
@@ -219,7 +219,7 @@ namespace Views
                 // Frames handled during that exchange may have raised potential again.
                 if (potential) throw new InvalidOperationException("engine/regen indicated active after default session; keeping bus");
             }
-            bus.A();
+            bus.Close();
             session = false;
             Set(SessionState.Disconnected, "supported-family scope; BLOCK LOAD unchanged");
         }

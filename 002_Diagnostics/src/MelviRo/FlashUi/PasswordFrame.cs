@@ -14,21 +14,21 @@ public sealed class PasswordFrame : InputFrame
     readonly TextBox box;
     readonly Button reveal;
     
-    static Size A(string c, Font d)
+    static Size Measure(string text, Font font)
     {
-        return TextRenderer.MeasureText(c, d);
+        return TextRenderer.MeasureText(text, font);
     }
     
-    static Size A(string c, Font d, Size e, TextFormatFlags f)
+    static Size Measure(string text, Font font, Size proposedSize, TextFormatFlags flags)
     {
         // On runtime major version 5 or later, NoPadding is cleared from the flags before
         // measuring, so this overload can measure differently there.
         if (NetMoi)
         {
-            f &= ~TextFormatFlags.NoPadding;
+            flags &= ~TextFormatFlags.NoPadding;
         }
         
-        return TextRenderer.MeasureText(c, d, e, f);
+        return TextRenderer.MeasureText(text, font, proposedSize, flags);
     }
     
     public PasswordFrame(TextBox input, Func<Palette> colors) : base(input, colors)
@@ -132,11 +132,11 @@ public sealed class PasswordFrame : InputFrame
         var pad = Math.Max(8, (int)(10 * Scale));
         var barWidth = (int)(34 * Scale);
         // At Scale 1.5, pad is 15 and the button is at least 90 wide, or the text width plus 30.
-        var revealWidth = Math.Max((int)(60 * Scale), A(UiText.BGq(), box.Font).Width + pad * 2);
+        var revealWidth = Math.Max((int)(60 * Scale), Measure(UiText.BGq(), box.Font).Width + pad * 2);
         var inset = Math.Max(2, (int)Math.Ceiling(2.0 * Scale));
         // The box is one text line tall plus at least one pixel, capped at the frame height minus
         // both insets.
-        var height = Math.Min(Math.Max(1, Height - 2 * inset), A(UiText.y(), box.Font, Size.Empty, TextFormatFlags.NoPadding).Height + Math.Max(1, (int)Math.Ceiling(Scale)));
+        var height = Math.Min(Math.Max(1, Height - 2 * inset), Measure(UiText.y(), box.Font, Size.Empty, TextFormatFlags.NoPadding).Height + Math.Max(1, (int)Math.Ceiling(Scale)));
         box.Bounds = new Rectangle(barWidth, Math.Max(inset, (Height - height) / 2), Math.Max(1, Width - barWidth - revealWidth - pad), height);
         // The button is pinned to the right edge and never starts left of the icon bar.
         reveal.Bounds = new Rectangle(Math.Max(barWidth, Width - revealWidth - inset), inset, Math.Max(1, revealWidth), Math.Max(1, Height - 2 * inset));
