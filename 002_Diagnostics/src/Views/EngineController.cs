@@ -27,15 +27,15 @@ namespace Views
         public DateTime StatusAt { get; private set; }
         public VehicleData Data { get; } = new VehicleData();
 
-        public EngineController(ICanBus d, Action<string> e, Action<bool> f, Func<DateTime> h = null)
+        public EngineController(ICanBus bus, Action<string> log, Action<bool> critical, Func<DateTime> now = null)
         {
-            bus = d;
-            log = e ?? (_ => { });
-            critical = f ?? (_ => { });
-            now = h ?? (() => DateTime.UtcNow);
+            this.bus = bus;
+            this.log = log ?? (_ => { });
+            this.critical = critical ?? (_ => { });
+            this.now = now ?? (() => DateTime.UtcNow);
             // Frames the channel hands to HandleFrame update Data, Identity and the
             // active-regeneration state.
-            iso = new IsoTpChannel(bus, HandleFrame, log, 0);
+            iso = new IsoTpChannel(this.bus, HandleFrame, this.log, 0);
         }
         private void Set(SessionState s, string d)
         {
@@ -78,18 +78,18 @@ namespace Views
                 Set(stopRequested ? SessionState.Stopping : SessionState.Engine, stopRequested ? "stopping; regeneration still active" : "regeneration active");
             }
         }
-        public void ReadFrame(int t) { if (bus.TryReceive(out CanFrame r, t)) HandleFrame(r); }
+        public void ReadFrame(int timeoutMs) { if (bus.TryReceive(out CanFrame r, timeoutMs)) HandleFrame(r); }
         public void RequestIdentity()
         {
             foreach (int p in new int[] { 0xFEEB, 0xFEDA, 0xF004, 0xFEF1, 0xFD7C, 0xFDB4, 0xFD20, 0xFDB3, 0xFDB2, 0xFD7B, 0xFEEE })
                 bus.Send(0xEA00, 0, new[] { (byte)p, (byte)(p >> 8), (byte)(p >> 16) });
         }
-        private static void Eq(byte[] q, byte[] r, string m)
+        private static void RequireResponse(byte[] response, byte[] expected, string command)
         {
             // Requires an exact byte-for-byte match. Any difference is treated as a failed
             // command.
-            if (q.Length != r.Length) throw new InvalidOperationException(m + " response length changed");
-            for (int i = 0; i < q.Length; i++) if (q[i] != r[i]) throw new InvalidOperationException(m + " response changed");
+            if (response.Length != expected.Length) throw new InvalidOperationException(command + " response length changed");
+            for (int i = 0; i < response.Length; i++) if (response[i] != expected[i]) throw new InvalidOperationException(command + " response changed");
         }
         public void Connect()
         {
@@ -124,7 +124,7 @@ namespace Views
             {
                 // The callback repeats the blocker and identity checks, and startTransmitted is
                 // set only when they pass.
-                Eq(iso.ExchangeMessage(new byte[] { 0x31, 0x01, 0x04, 0x00, 0x02 }, "start manual regeneration",
+                RequireResponse(iso.ExchangeMessage(new byte[] { 0x31, 0x01, 0x04, 0x00, 0x02 }, "start manual regeneration",
                     5, () => { string reason = Data.GetStartBlocker(now()); if (reason != null || !IsCompatibleIdentity(Identity)) throw new InvalidOperationException(reason ?? "OEM identity no longer present"); startTransmitted = true; }), new byte[] { 0x71, 0x01, 0x04, 0x00, 0x02, 0x00 }, "manual start");
             }
             catch
@@ -140,7 +140,7 @@ namespace Views
             if (!session || !potential) throw new InvalidOperationException("stop available while upstream-supported DPF status is active");
             // Resets controlAt so that only DPF samples taken after the stop can confirm it.
             stopRequested = true; controlAt = now(); Set(SessionState.Stopping, "soft-stopping regeneration");
-            try { Eq(iso.ExchangeMessage(new byte[] { 0x31, 0x02, 0x04, 0x00 }, "stop regeneration", 4, null), new byte[] { 0x71, 0x02, 0x04, 0x00 }, "manual stop"); }
+            try { RequireResponse(iso.ExchangeMessage(new byte[] { 0x31, 0x02, 0x04, 0x00 }, "stop regeneration", 4, null), new byte[] { 0x71, 0x02, 0x04, 0x00 }, "manual stop"); }
             catch
             {
                 Set(SessionState.Unknown, "stop state unknown");
