@@ -25,7 +25,7 @@ public class AdapterTests : IDisposable
         ConnectionSettings d = Assert.Single(drivers);
         Assert.Equal("STUB1939", d.Api);
         Assert.Equal(1, Assert.Single(d.Devices).Id);
-        Assert.True(d.A("j1939"));
+        Assert.True(d.ListsProtocol("j1939"));
         using var api = new DriverLibrary(d.Api);
         Assert.Empty(api.Missing);
         var v = new[] { new byte[32], new byte[32], new byte[32], new byte[32] };

@@ -39,7 +39,7 @@ namespace Diagnostics.Tests
             Assert.False(runner.Xong);
             runner.CompleteClear(9, "ok");
             Assert.True(runner.Xong);
-            Assert.Equal(2, runner.A());
+            Assert.Equal(2, runner.PassedCount());
         }
 
         private static string WriteTwoSteps()

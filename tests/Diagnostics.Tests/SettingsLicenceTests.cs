@@ -113,7 +113,7 @@ public sealed class SettingsLicenceTests : IDisposable
         Assert.Equal(100, InstallGate.TienDo);
 
         InstallGate.ThuMucCai = app;
-        InstallGate.b();
+        InstallGate.InstallDownloaded();
         Assert.Equal(200000, File.ReadAllText(Path.Combine(app, "readme.txt")).Length);
         Assert.Equal(InstallGate.Ket.ChuaKiem, InstallGate.TrangThai);
     }

@@ -40,7 +40,7 @@ internal static class Launcher
                 hat = hat.With(new Win32PlatformOptions { DpiAwareness = Win32DpiAwareness.Unaware });
             var ketQua = hat.StartWithClassicDesktopLifetime(A0);
             // Runs only after the desktop lifetime returns without throwing.
-            InstallGate.b();
+            InstallGate.InstallDownloaded();
             return ketQua;
         }
         catch (Exception ex)

@@ -398,7 +398,7 @@ namespace Views
             Dong(Localization.Translate(UiText.BOf(), UiText.BOG()), ((long)kq.GiayGhi).ToString() + Localization.Translate(UiText.avS(), UiText.avs()) + kq.SoKhung.ToString(UiText.HG(), System.Globalization.CultureInfo.InvariantCulture)
                 + Localization.Translate(UiText.avT(), UiText.avt()) + kq.SoLoi + Localization.Translate(UiText.avU(), UiText.avu()));
             // Falls back to 0 for a missing meter or settings, so the row is always present.
-            Dong(Localization.Translate(UiText.BOg(), UiText.BOH()), (s.Meter != null ? s.Meter.A() : 0) + UiText.bG() + (s.Settings != null ? s.Settings.Buoc.Count : 0));
+            Dong(Localization.Translate(UiText.BOg(), UiText.BOH()), (s.Meter != null ? s.Meter.PassedCount() : 0) + UiText.bG() + (s.Settings != null ? s.Settings.Buoc.Count : 0));
             var d = s.Runner != null ? s.Runner.Dyno : null;
             var pk = d != null ? d.FindPeak() : null;
             if (pk != null)

@@ -164,7 +164,7 @@ namespace FlashTool
             // Returns null when the main protocol already starts with bi, or when Vendor.A(bi) is
             // false.
             if (aa.ProtocolUsed.StartsWith(UiText.bi(), System.StringComparison.OrdinalIgnoreCase)) return null;
-            if (!aa.Vendor.A(UiText.bi())) return null;
+            if (!aa.Vendor.ListsProtocol(UiText.bi())) return null;
             SimpleChannel ac = new SimpleChannel { _api = aa.Api, _weight = aa.Vendor.TimestampWeightUs };
             string[] ad = { UiText.bi(), UiText.aEs() };
             foreach (string af in ad)

@@ -16,7 +16,7 @@ internal sealed class ConnectionSettings
     public List<ProtocolInfo> Protocols = new List<ProtocolInfo>();
 
     /// <summary>True when the driver lists the protocol (its ProtocolString, any case).</summary>
-    public bool A(string protocol)
+    public bool ListsProtocol(string protocol)
     {
         return Protocols.Exists(p => string.Equals(p.Str, protocol, StringComparison.OrdinalIgnoreCase));
     }

@@ -90,7 +90,7 @@ namespace App.Session
 
         /// <summary>After exit: installs a downloaded release into the program folder. A file in use is
         /// renamed aside first. Starts the program again when MoLaiSauKhiThoat is set.</summary>
-        internal static void b()
+        internal static void InstallDownloaded()
         {
             if (TrangThai != Ket.SanSang || !File.Exists(TepTai)) return;
             try
@@ -129,7 +129,7 @@ namespace App.Session
         internal static void EndDiagnostics()
         {
             SessionGate2.EndSession();
-            b();
+            InstallDownloaded();
         }
     }
 }

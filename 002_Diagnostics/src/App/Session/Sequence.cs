@@ -312,7 +312,7 @@ namespace App.Session
         public Step BuocHienTai => Xong ? null : Script.Buoc[Index];
 
         /// <summary>Number of steps passed.</summary>
-        public int A()
+        public int PassedCount()
         {
             int n = 0;
             foreach (Step s in Script.Buoc) if (s.State == StepState.Dat) n++;
