@@ -209,9 +209,9 @@ namespace FlashTool
                     break;
                 // Ghep keeps the longest text seen, so a shorter or truncated later reply does not
                 // overwrite a fuller one.
-                case 65259: d.Comp = Ghep(d.Comp, Ct(data, off, len)); break;
-                case 65242: d.Soft = Ghep(d.Soft, Ct(data, off, len)); break;
-                case 65260: d.Vin = Ghep(d.Vin, Ct(data, off, len)); break;
+                case 65259: d.Comp = Ghep(d.Comp, PrintableText(data, off, len)); break;
+                case 65242: d.Soft = Ghep(d.Soft, PrintableText(data, off, len)); break;
+                case 65260: d.Vin = Ghep(d.Vin, PrintableText(data, off, len)); break;
                 // At most 24 bytes of DM19 are kept as hex.
                 case 54016: d.Dm19 = Ghep(d.Dm19, AdapterTools.ToHexString(data, off, Math.Min(len, 24))); break;
                 case 65229: d.Dm4Khung++; break;
@@ -292,14 +292,14 @@ namespace FlashTool
                             XuLyPid(mid, d, pidGhep, mayGhep, 0, mayGhep.Length);
                         break;
                     }
-                case 237: d.Vin = Ghep(d.Vin, Ct(data, off, len)); break;
-                case 234: d.Soft = Ghep(d.Soft, Ct(data, off, len)); break;
-                case 240: d.Cal = Ghep(d.Cal, Ct(data, off, len)); break;
+                case 237: d.Vin = Ghep(d.Vin, PrintableText(data, off, len)); break;
+                case 234: d.Soft = Ghep(d.Soft, PrintableText(data, off, len)); break;
+                case 240: d.Cal = Ghep(d.Cal, PrintableText(data, off, len)); break;
                 case 243:
                     // The first byte is skipped, so at least 2 bytes are needed for any text to
                     // remain.
                     if (len >= 2)
-                        d.Comp = Ghep(d.Comp, Ct(data, off + 1, len - 1));
+                        d.Comp = Ghep(d.Comp, PrintableText(data, off + 1, len - 1));
                     break;
             }
         }
@@ -335,7 +335,7 @@ namespace FlashTool
             !string.IsNullOrEmpty(moi) && (cu == null || moi.Length > cu.Length) ? moi : cu;
 
         /// <summary>Chỉ giữ ký tự in được.</summary>
-        private static string Ct(byte[] b, Int32 off, Int32 len)
+        private static string PrintableText(byte[] b, Int32 off, Int32 len)
         {
             StringBuilder s = new StringBuilder();
             // The loop is bounded by the array length as well as by len, so a len that runs past
