@@ -13,7 +13,7 @@ namespace FlashTool
         /// step after it waits for the reply or the deadline. Steps 0-7 read codes, reread in the
         /// extended session and close it, 10-15 do the legacy read, and 8 and 16 end the session.
         /// </summary>
-        private class Session2
+        private class ModuleSession
         {
             public int Address;
             public string Hang;
@@ -61,8 +61,8 @@ namespace FlashTool
         /// </summary>
         private const double CHO_78_S = 6;
 
-        private readonly Queue<Session2> _hang = new Queue<Session2>();
-        private Session2 _v;
+        private readonly Queue<ModuleSession> _hang = new Queue<ModuleSession>();
+        private ModuleSession _v;
         private double _lucToi = StartDelaySeconds;
         /// <summary>
         /// Starts at -10 so the send gap never holds back the first request.
@@ -136,7 +136,7 @@ namespace FlashTool
                         byte? mat = RecordFormatter.GetSpecialCode(hang, sa);
                         // Modules for which GetSpecialCode gives no value are not scanned.
                         if (!mat.HasValue) continue;
-                        var newSession = new Session2 { Address = sa, Hang = hang, MatchId = mat.Value };
+                        var newSession = new ModuleSession { Address = sa, Hang = hang, MatchId = mat.Value };
                         // Old codes are dropped and the result is set to pending before queueing,
                         // so reports show pending rather than the previous cycle's codes.
                         lock (_khoa) { _ma.Remove(sa); _ket[sa] = Resources.UiText.PendingResult(); _hangCua[sa] = hang; }
@@ -195,7 +195,7 @@ namespace FlashTool
         /// Sends one request and moves to the waiting step. If the send gap has not passed, nothing
         /// changes and the same step retries on the next Poll.
         /// </summary>
-        private void SendRequest(Session2 session, double now, TextSink send, byte[] payload, string label)
+        private void SendRequest(ModuleSession session, double now, TextSink send, byte[] payload, string label)
         {
             if (now - _guiCuoi < CACH_GUI_S) return;
             _guiCuoi = now;
@@ -219,7 +219,7 @@ namespace FlashTool
         /// the first read ends the session, no answer to the active read keeps the first read's
         /// list, and no answer to a detail read skips that entry.
         /// </summary>
-        private void HandleTimeout(Session2 session, double now)
+        private void HandleTimeout(ModuleSession session, double now)
         {
             string tien = Resources.UiText.ScanLogPrefix() + session.Address.ToString(Resources.UiText.HexFormat()) + Resources.UiText.Separator();
             if (session.Buoc == 11)
@@ -276,7 +276,7 @@ namespace FlashTool
         public void ProcessResponse(FrameRecord frame, byte[] data, Func<int, int> getOwnAddress, TextSink send, double now)
         {
             if ((!Enabled && !AutoMx) || _v == null || frame == null || frame.ParameterGroupNumber != 0xDA00 || frame.Len < 1) return;
-            Session2 st = _v;
+            ModuleSession st = _v;
             if (frame.SourceAddress != st.Address) return;
             if (getOwnAddress != null && frame.DestinationAddress != getOwnAddress(frame.Kenh)) return;
             if (st.Buoc != 1 && st.Buoc != 3 && st.Buoc != 5 && st.Buoc != 7 && st.Buoc != 11 && st.Buoc != 13 && st.Buoc != 15) return;
@@ -334,7 +334,7 @@ namespace FlashTool
             }
         }
 
-        private void HandleMessage(Session2 session, byte[] payload, int channel, double now)
+        private void HandleMessage(ModuleSession session, byte[] payload, int channel, double now)
         {
             string prefix = Resources.UiText.ScanLogPrefix() + session.Address.ToString(Resources.UiText.HexFormat()) + Resources.UiText.Separator();
             // Any complete reply locks the channel, so later requests and timeouts stay on it.
@@ -439,13 +439,13 @@ namespace FlashTool
             return ds;
         }
 
-        private void StoreLegacyEntries(Session2 session)
+        private void StoreLegacyEntries(ModuleSession session)
         {
             // Stores a copy, so later merges into session.Legacy do not change the stored list.
             lock (_khoa) { _ma[session.Address] = new List<DeviceRecord>(session.Legacy); _hangCua[session.Address] = session.Hang; }
         }
 
-        private void HandleLegacyMessage(Session2 session, byte[] payload, double now)
+        private void HandleLegacyMessage(ModuleSession session, byte[] payload, double now)
         {
             // A negative reply counts only if it names this step's service: 0x22 for detail reads,
             // 0x17 otherwise.
@@ -538,7 +538,7 @@ namespace FlashTool
             }
         }
 
-        private void SetResult(Session2 session, string result)
+        private void SetResult(ModuleSession session, string result)
         {
             lock (_khoa) { _ket[session.Address] = result; _hangCua[session.Address] = session.Hang; }
         }
@@ -547,7 +547,7 @@ namespace FlashTool
         /// Frees the scanner for the next queued module on the next Poll. Only the running session
         /// is cleared.
         /// </summary>
-        private void FinishSession(Session2 session)
+        private void FinishSession(ModuleSession session)
         {
             if (ReferenceEquals(_v, session)) _v = null;
             if (session.LogLines.Count > 0) Log(Resources.UiText.ScanLogPrefix() + session.Address.ToString(Resources.UiText.HexFormat()) + Resources.UiText.NotesText() + string.Join(Resources.UiText.DetailSeparator(), session.LogLines.ToArray()));
@@ -559,7 +559,7 @@ namespace FlashTool
         /// </summary>
         public void StopExtendedSession(TextSink send)
         {
-            Session2 st = _v;
+            ModuleSession st = _v;
             if (st == null || !st.MoRong || send == null) return;
             try { send((byte)st.Address, st.KenhDung, RecordFormatter.BuildPacket(new byte[] { 0x10, 0x01 })); Log(Resources.UiText.ScanLogPrefix() + st.Address.ToString(Resources.UiText.HexFormat()) + Resources.UiText.SessionClosedOnStopText()); }
             catch { }
