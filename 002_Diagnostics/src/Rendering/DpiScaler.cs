@@ -19,12 +19,12 @@ namespace Rendering {
         private readonly bool virtualCanvas;
         private bool applying;
         [DllImport("user32.dll",EntryPoint="GetDpiForWindow")]private static extern uint GetDpiForWindow(IntPtr hwnd);
-        public static void Attach(Form c,float d){
-            Form form=c;
+        public static void Attach(Form formToAttach,float authoredScale){
+            Form form=formToAttach;
             if(form is DpiAwareForm||attached.ContainsKey(form))return;
             // This stops WinForms from applying its own scaling on top of this one.
             form.AutoScaleMode=AutoScaleMode.None;
-            FormScaleWatcher binding=new FormScaleWatcher(form,d);attached.Add(form,binding);
+            FormScaleWatcher binding=new FormScaleWatcher(form,authoredScale);attached.Add(form,binding);
             // Removing the form from the static map lets the form be collected. Disposing the
             // binding releases the handle and the cached fonts.
             form.Disposed+=delegate{binding.Dispose();attached.Remove(form);};
@@ -32,13 +32,13 @@ namespace Rendering {
         /// <summary>
         /// This throws KeyNotFoundException for a form that was never attached.
         /// </summary>
-        public static void ApplyDpi(Form c,int d){attached[c].Layout.ApplyScale(d,true);}
-        public static int GetDpi(Control c){
+        public static void ApplyDpi(Form attachedForm,int dpi){attached[attachedForm].Layout.ApplyScale(dpi,true);}
+        public static int GetDpi(Control control){
             // A return of 0 means failure. If user32 lacks the export, the code falls back to the
             // Graphics DPI.
-            try{if(c.IsHandleCreated){uint d=GetDpiForWindow(c.Handle);if(d>0)return (int)d;}}
+            try{if(control.IsHandleCreated){uint dpi=GetDpiForWindow(control.Handle);if(dpi>0)return (int)dpi;}}
             catch(EntryPointNotFoundException){}
-            using(Graphics f=c.CreateGraphics())return (int)Math.Round(f.DpiX);
+            using(Graphics graphics=control.CreateGraphics())return (int)Math.Round(graphics.DpiX);
         }
         // The screen scale for code that sizes controls itself, read once from the screen device
         // context (144 DPI gives 1.5); 1 where it cannot be read.
@@ -46,87 +46,87 @@ namespace Rendering {
         private static readonly Dictionary<string,Font> shared=new Dictionary<string,Font>();
         private static float ScreenScale(){
             if(screenScale>0)return screenScale;
-            try{using(Graphics g=Graphics.FromHwnd(IntPtr.Zero))screenScale=g.DpiX>0?g.DpiX/96f:1f;}catch{screenScale=1f;}
+            try{using(Graphics graphics=Graphics.FromHwnd(IntPtr.Zero))screenScale=graphics.DpiX>0?graphics.DpiX/96f:1f;}catch{screenScale=1f;}
             return screenScale;
         }
         /// <summary>
-        /// A logical 96-DPI length in screen pixels, rounded: A(15) is 15 at 96 DPI and 23 at 144.
+        /// A logical 96-DPI length in screen pixels, rounded: Scale(15) is 15 at 96 DPI and 23 at 144.
         /// </summary>
-        public static int A(double c){return (int)Math.Round(c*ScreenScale());}
+        public static int Scale(double length){return (int)Math.Round(length*ScreenScale());}
         /// <summary>
         /// The UI face (or the mono face) at a logical pixel size scaled to the screen. Fonts are
         /// shared per size and style and live for the process, so callers must not dispose them.
         /// </summary>
-        public static Font A(float c,FontStyle d,bool e){
-            float pixels=(float)Math.Round(c*ScreenScale()*4)/4;
-            string family=e?ThemeHelper.MonoFont:ThemeHelper.PrimaryFont;
-            string key=family+Resources.UiText.ah()+pixels.ToString(System.Globalization.CultureInfo.InvariantCulture)+Resources.UiText.ah()+((int)d).ToString();
-            Font f;
-            if(!shared.TryGetValue(key,out f)){f=new Font(family,Math.Max(1,pixels),d,GraphicsUnit.Pixel);shared.Add(key,f);}
-            return f;
+        public static Font UiFont(float logicalPixels,FontStyle style,bool mono){
+            float pixels=(float)Math.Round(logicalPixels*ScreenScale()*4)/4;
+            string family=mono?ThemeHelper.MonoFont:ThemeHelper.PrimaryFont;
+            string key=family+Resources.UiText.ah()+pixels.ToString(System.Globalization.CultureInfo.InvariantCulture)+Resources.UiText.ah()+((int)style).ToString();
+            Font font;
+            if(!shared.TryGetValue(key,out font)){font=new Font(family,Math.Max(1,pixels),style,GraphicsUnit.Pixel);shared.Add(key,font);}
+            return font;
         }
-        public DpiScaler(Form c,float d,Action<float>e,bool f,bool g=false){
+        public DpiScaler(Form owner,float authoredScale,Action<float>onScaleChanged,bool useVirtualCanvas,bool measureAutoSize=false){
             // Keeping authored at 0.5 or more bounds the divisions in Logical and Register.
-            form=c;authored=Math.Max(0.5f,d);changed=e;virtualCanvas=f;
-            // With g set, fonts are applied at the authored scale and the auto-sized client size
+            form=owner;authored=Math.Max(0.5f,authoredScale);changed=onScaleChanged;virtualCanvas=useVirtualCanvas;
+            // With measureAutoSize set, fonts are applied at the authored scale and the auto-sized client size
             // is measured and fixed. The snapshots are then cleared so the Register call below
             // does not add duplicates.
-            if(g){
-                Register(c);
+            if(measureAutoSize){
+                Register(owner);
                 foreach(ControlSnapshot item in items)item.Control.Font=Fit(item,authored);
-                c.PerformLayout();
-                c.Size=c.GetPreferredSize(Size.Empty);
-                c.AutoSize=false;items.Clear();
+                owner.PerformLayout();
+                owner.Size=owner.GetPreferredSize(Size.Empty);
+                owner.AutoSize=false;items.Clear();
             }
-            logicalClient=Logical(c.ClientSize);
-            Size frame=c.Size-c.ClientSize;
+            logicalClient=Logical(owner.ClientSize);
+            Size frame=owner.Size-owner.ClientSize;
             // If no minimum is set, the logical client size serves as the minimum. Otherwise the
             // frame is removed and each side is kept at 1 or more.
-            logicalMinimum=c.MinimumSize.IsEmpty?logicalClient
-                :Logical(new Size(Math.Max(1,c.MinimumSize.Width-frame.Width),Math.Max(1,c.MinimumSize.Height-frame.Height)));
-            Register(c);
+            logicalMinimum=owner.MinimumSize.IsEmpty?logicalClient
+                :Logical(new Size(Math.Max(1,owner.MinimumSize.Width-frame.Width),Math.Max(1,owner.MinimumSize.Height-frame.Height)));
+            Register(owner);
         }
-        private Size Logical(Size c){return new Size((int)Math.Round(c.Width/authored),(int)Math.Round(c.Height/authored));}
-        private void Register(Control c){
-            if(c is ContainerControl d)d.AutoScaleMode=AutoScaleMode.None;
-            ControlSnapshot item=new ControlSnapshot{Control=c,Bounds=new RectangleF(c.Left/authored,c.Top/authored,c.Width/authored,c.Height/authored),Padding=c.Padding,Margin=c.Margin,
-                Minimum=c.MinimumSize,Maximum=c.MaximumSize,Family=c.Font.FontFamily.Name,Style=c.Font.Style,Pixels=c.Font.Unit==GraphicsUnit.Pixel?c.Font.Size/authored:c.Font.SizeInPoints*96f/72f};
-            if(c is TableLayoutPanel t){
-                item.Rows=new float[t.RowStyles.Count];
+        private Size Logical(Size authoredSize){return new Size((int)Math.Round(authoredSize.Width/authored),(int)Math.Round(authoredSize.Height/authored));}
+        private void Register(Control control){
+            if(control is ContainerControl container)container.AutoScaleMode=AutoScaleMode.None;
+            ControlSnapshot item=new ControlSnapshot{Control=control,Bounds=new RectangleF(control.Left/authored,control.Top/authored,control.Width/authored,control.Height/authored),Padding=control.Padding,Margin=control.Margin,
+                Minimum=control.MinimumSize,Maximum=control.MaximumSize,Family=control.Font.FontFamily.Name,Style=control.Font.Style,Pixels=control.Font.Unit==GraphicsUnit.Pixel?control.Font.Size/authored:control.Font.SizeInPoints*96f/72f};
+            if(control is TableLayoutPanel table){
+                item.Rows=new float[table.RowStyles.Count];
                 // A value of -1 marks non-absolute styles, which are never rewritten.
-                for(int i=0;i<item.Rows.Length;i++)item.Rows[i]=t.RowStyles[i].SizeType==SizeType.Absolute?t.RowStyles[i].Height/authored:-1;
-                item.Columns=new float[t.ColumnStyles.Count];
-                for(int i=0;i<item.Columns.Length;i++)item.Columns[i]=t.ColumnStyles[i].SizeType==SizeType.Absolute?t.ColumnStyles[i].Width/authored:-1;
+                for(int i=0;i<item.Rows.Length;i++)item.Rows[i]=table.RowStyles[i].SizeType==SizeType.Absolute?table.RowStyles[i].Height/authored:-1;
+                item.Columns=new float[table.ColumnStyles.Count];
+                for(int i=0;i<item.Columns.Length;i++)item.Columns[i]=table.ColumnStyles[i].SizeType==SizeType.Absolute?table.ColumnStyles[i].Width/authored:-1;
             }
-            if(c is ListView lv){
+            if(control is ListView lv){
                 item.ListColumns=new int[lv.Columns.Count];
                 for(int i=0;i<item.ListColumns.Length;i++)item.ListColumns[i]=(int)Math.Round(lv.Columns[i].Width/authored);
             }
             items.Add(item);
-            foreach(Control child in c.Controls)Register(child);
+            foreach(Control child in control.Controls)Register(child);
         }
-        private Font Fit(ControlSnapshot c,float d){
+        private Font Fit(ControlSnapshot snapshot,float scale){
             // Rounding to a quarter pixel keeps the cache small. A 9pt font is recorded as 12
             // logical pixels, so at target 1.25 it becomes 15px.
-            float pixels=(float)Math.Round(c.Pixels*d*4)/4;
-            string key=c.Family+Resources.UiText.ah()+pixels.ToString(Resources.UiText.Bbs())+Resources.UiText.ah()+((int)c.Style).ToString();
-            Font f;
+            float pixels=(float)Math.Round(snapshot.Pixels*scale*4)/4;
+            string key=snapshot.Family+Resources.UiText.ah()+pixels.ToString(Resources.UiText.Bbs())+Resources.UiText.ah()+((int)snapshot.Style).ToString();
+            Font font;
             // Cached fonts are shared across controls and owned by this scaler until Dispose. The
             // size is kept at 1 or more because a zero size is rejected.
-            if(!fonts.TryGetValue(key,out f)){f=new Font(c.Family,Math.Max(1,pixels),c.Style,GraphicsUnit.Pixel);fonts.Add(key,f);}
-            return f;
+            if(!fonts.TryGetValue(key,out font)){font=new Font(snapshot.Family,Math.Max(1,pixels),snapshot.Style,GraphicsUnit.Pixel);fonts.Add(key,font);}
+            return font;
         }
-        private Padding Fit(Padding c,float d){return new Padding((int)Math.Round(c.Left*d),(int)Math.Round(c.Top*d),(int)Math.Round(c.Right*d),(int)Math.Round(c.Bottom*d));}
-        public void ApplyScale(int c,bool d){
+        private Padding Fit(Padding padding,float ratio){return new Padding((int)Math.Round(padding.Left*ratio),(int)Math.Round(padding.Top*ratio),(int)Math.Round(padding.Right*ratio),(int)Math.Round(padding.Bottom*ratio));}
+        public void ApplyScale(int dpi,bool rebuildClientSize){
             // Re-entrant calls are ignored, because the font and size changes below can trigger a
             // nested rescale. A DPI outside 72..480 is also ignored without error.
-            if(applying||form.IsDisposed||c<72||c>480)return;
+            if(applying||form.IsDisposed||dpi<72||dpi>480)return;
             applying=true;
             // Bounds and table sizes are stored logically and scale by target. Padding, margin and
             // min/max sizes are stored at the authored scale and scale by ratio. For example,
             // authored 1.25 at 144 DPI gives target 1.5 and ratio 1.2, so a 10px margin becomes
             // 12.
-            float target=c/96f,ratio=target/authored;
+            float target=dpi/96f,ratio=target/authored;
             Point scroll=form.AutoScrollPosition;
             bool rendered=false;
             form.SuspendLayout();
@@ -143,12 +143,12 @@ namespace Rendering {
                     if(!ReferenceEquals(control,form)){
                         control.MinimumSize=new Size((int)Math.Round(item.Minimum.Width*ratio),(int)Math.Round(item.Minimum.Height*ratio));
                         control.MaximumSize=new Size((int)Math.Round(item.Maximum.Width*ratio),(int)Math.Round(item.Maximum.Height*ratio));
-                        RectangleF b=item.Bounds;
+                        RectangleF bounds=item.Bounds;
                         // Only undocked, non-AutoSize controls get full bounds. Docked edges get
                         // only their thickness. Fill and AutoSize controls are left to layout.
-                        if(control.Dock==DockStyle.None&&!control.AutoSize)control.SetBounds((int)Math.Round(b.X*target),(int)Math.Round(b.Y*target),(int)Math.Round(b.Width*target),(int)Math.Round(b.Height*target));
-                        else if((control.Dock==DockStyle.Top||control.Dock==DockStyle.Bottom)&&!control.AutoSize)control.Height=(int)Math.Round(b.Height*target);
-                        else if((control.Dock==DockStyle.Left||control.Dock==DockStyle.Right)&&!control.AutoSize)control.Width=(int)Math.Round(b.Width*target);
+                        if(control.Dock==DockStyle.None&&!control.AutoSize)control.SetBounds((int)Math.Round(bounds.X*target),(int)Math.Round(bounds.Y*target),(int)Math.Round(bounds.Width*target),(int)Math.Round(bounds.Height*target));
+                        else if((control.Dock==DockStyle.Top||control.Dock==DockStyle.Bottom)&&!control.AutoSize)control.Height=(int)Math.Round(bounds.Height*target);
+                        else if((control.Dock==DockStyle.Left||control.Dock==DockStyle.Right)&&!control.AutoSize)control.Width=(int)Math.Round(bounds.Width*target);
                     }
                     if(control is TableLayoutPanel table){
                         for(int i=0;i<item.Rows.Length;i++)if(item.Rows[i]>=0)table.RowStyles[i].Height=item.Rows[i]*target;
@@ -161,10 +161,10 @@ namespace Rendering {
                 // The cap is the working area minus the frame and a 16px gap, but never below
                 // 200x160.
                 Size maximum=new Size(Math.Max(200,screen.Width-frame.Width-16),Math.Max(160,screen.Height-frame.Height-16));
-                // With d set, the client size is rebuilt from the logical size. Otherwise the
+                // With rebuildClientSize set, the client size is rebuilt from the logical size. Otherwise the
                 // current size, already set from the suggested rectangle, is kept and only capped
                 // to the screen.
-                if(form.TopLevel&&form.WindowState!=FormWindowState.Maximized)form.ClientSize=d
+                if(form.TopLevel&&form.WindowState!=FormWindowState.Maximized)form.ClientSize=rebuildClientSize
                     ?new Size(Math.Min(maximum.Width,(int)Math.Round(logicalClient.Width*target)),Math.Min(maximum.Height,(int)Math.Round(logicalClient.Height*target)))
                     :new Size(Math.Min(maximum.Width,form.ClientSize.Width),Math.Min(maximum.Height,form.ClientSize.Height));
                 form.AutoScroll=virtualCanvas;
@@ -237,27 +237,27 @@ namespace Rendering {
         // Listens for DPI change messages on the form's handle and rescales the form to the new DPI.
         sealed class FormScaleWatcher:NativeWindow,IDisposable{
             readonly Form form;internal readonly DpiScaler Layout;
-            public FormScaleWatcher(Form c,float d){
-                form=c;Layout=new DpiScaler(c,d,null,true,c.AutoSize);
+            public FormScaleWatcher(Form owner,float authoredScale){
+                form=owner;Layout=new DpiScaler(owner,authoredScale,null,true,owner.AutoSize);
                 // Reassigning the handle lets the watcher follow handle recreation.
-                c.HandleCreated+=delegate{AssignHandle(c.Handle);};c.HandleDestroyed+=delegate{ReleaseHandle();};
-                c.Shown+=delegate{Layout.ApplyScale(DpiScaler.GetDpi(c),true);};
-                if(c.IsHandleCreated)AssignHandle(c.Handle);
+                owner.HandleCreated+=delegate{AssignHandle(owner.Handle);};owner.HandleDestroyed+=delegate{ReleaseHandle();};
+                owner.Shown+=delegate{Layout.ApplyScale(DpiScaler.GetDpi(owner),true);};
+                if(owner.IsHandleCreated)AssignHandle(owner.Handle);
             }
             [StructLayout(LayoutKind.Sequential)]struct NativeRect{public int Left,Top,Right,Bottom;}
             protected override void WndProc(ref Message m){
                 if(m.Msg!=0x2E0||m.LParam==IntPtr.Zero){base.WndProc(ref m);return;}
                 // The low word of wParam is taken as the new DPI, and lParam is read as the
                 // suggested window rectangle.
-                int d=(int)(m.WParam.ToInt64()&0xFFFF);NativeRect s=(NativeRect)Marshal.PtrToStructure(m.LParam,typeof(NativeRect));
+                int dpi=(int)(m.WParam.ToInt64()&0xFFFF);NativeRect suggested=(NativeRect)Marshal.PtrToStructure(m.LParam,typeof(NativeRect));
                 // The old minimum is cleared so the suggested rectangle is not enlarged by it.
                 form.MinimumSize=Size.Empty;
                 base.WndProc(ref m);
                 // An empty rectangle is ignored.
-                if(s.Right>s.Left&&s.Bottom>s.Top)form.Bounds=Rectangle.FromLTRB(s.Left,s.Top,s.Right,s.Bottom);
+                if(suggested.Right>suggested.Left&&suggested.Bottom>suggested.Top)form.Bounds=Rectangle.FromLTRB(suggested.Left,suggested.Top,suggested.Right,suggested.Bottom);
                 // Passing false keeps the suggested size instead of recomputing it from the
                 // logical size.
-                Layout.ApplyScale(d,false);
+                Layout.ApplyScale(dpi,false);
             }
             public void Dispose(){ReleaseHandle();Layout.Dispose();}
         }

@@ -646,9 +646,9 @@ internal static class ThemeHelper
 
   public static void StyleButton(Button button, float fontSize, bool bold = false)
   {
-    button.Font = DpiScaler.A(fontSize, bold ? FontStyle.Bold : FontStyle.Regular, false);
-    button.Padding = new Padding(DpiScaler.A(15.0), DpiScaler.A(8.0), DpiScaler.A(15.0), DpiScaler.A(8.0));
-    button.Margin = new Padding(DpiScaler.A(3.0), DpiScaler.A(3.0), DpiScaler.A(3.0), DpiScaler.A(3.0));
+    button.Font = DpiScaler.UiFont(fontSize, bold ? FontStyle.Bold : FontStyle.Regular, false);
+    button.Padding = new Padding(DpiScaler.Scale(15.0), DpiScaler.Scale(8.0), DpiScaler.Scale(15.0), DpiScaler.Scale(8.0));
+    button.Margin = new Padding(DpiScaler.Scale(3.0), DpiScaler.Scale(3.0), DpiScaler.Scale(3.0), DpiScaler.Scale(3.0));
   }
 
   /// <summary>
