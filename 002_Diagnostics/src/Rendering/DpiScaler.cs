@@ -19,8 +19,7 @@ namespace Rendering {
         private readonly bool virtualCanvas;
         private bool applying;
         [DllImport("user32.dll",EntryPoint="GetDpiForWindow")]private static extern uint GetDpiForWindow(IntPtr hwnd);
-        public static void Attach(Form formToAttach,float authoredScale){
-            Form form=formToAttach;
+        public static void Attach(Form form,float authoredScale){
             if(form is DpiAwareForm||attached.ContainsKey(form))return;
             // This stops WinForms from applying its own scaling on top of this one.
             form.AutoScaleMode=AutoScaleMode.None;
