@@ -14,25 +14,25 @@ namespace App.Session
         /// <summary>
         /// Text stays null and HasUnit and Mono stay false.
         /// </summary>
-        public static DisplayValue FromNumber(double c)
+        public static DisplayValue FromNumber(double number)
         {
             return new DisplayValue()
             {
                 Kind = ValueKind.So,
-                Number = c
+                Number = number
             };
         }
 
         /// <summary>
         /// Text values are always monospaced; the caller decides whether a unit follows.
         /// </summary>
-        public static DisplayValue FromText(string c, bool d)
+        public static DisplayValue FromText(string text, bool hasUnit)
         {
             return new DisplayValue()
             {
                 Kind = ValueKind.Chu,
-                Text = c,
-                HasUnit = d,
+                Text = text,
+                HasUnit = hasUnit,
                 Mono = true
             };
         }
@@ -40,12 +40,12 @@ namespace App.Session
         /// <summary>
         /// Kind Khong with HasUnit and Mono false.
         /// </summary>
-        public static DisplayValue FromPlain(string c)
+        public static DisplayValue FromPlain(string text)
         {
             return new DisplayValue()
             {
                 Kind = ValueKind.Khong,
-                Text = c
+                Text = text
             };
         }
     }

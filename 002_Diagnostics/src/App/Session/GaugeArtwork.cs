@@ -17,7 +17,7 @@ namespace App.Session
         /// <summary>
         /// Only these three kinds have a named icon. Every other kind returns null.
         /// </summary>
-        public static string GetIconName(SystemKind c) => c switch
+        public static string GetIconName(SystemKind kind) => kind switch
         {
             SystemKind.DungMay => Resources.UiText.aOi(),
             SystemKind.CanhBao => Resources.UiText.aNb(),
@@ -25,45 +25,45 @@ namespace App.Session
             _ => null,
         };
 
-        public static bool IsAbsCategory(SystemKind c) => c == SystemKind.Abs;
+        public static bool IsAbsCategory(SystemKind kind) => kind == SystemKind.Abs;
 
-        private static GaugeLabel Label(string c, float d, bool e = true) => new() { Text = c, Day = d, DauTron = e };
-        private static GaugeLabel Title(string c) => new() { Text = c, IsTitle = true };
+        private static GaugeLabel Label(string text, float width, bool roundEnd = true) => new() { Text = text, Day = width, DauTron = roundEnd };
+        private static GaugeLabel Title(string text) => new() { Text = text, IsTitle = true };
 
         /// <summary>
-        /// Goes from (c+e, d) to (c-e, d) and back, radius e on both axes: two halves of a circle
-        /// around (c, d). Example: (32, 41.3, 2.7) passes x 34.7 and 29.3.
+        /// Goes from (centerX+radius, centerY) to (centerX-radius, centerY) and back, radius on both axes: two halves of a circle
+        /// around (centerX, centerY). Example: (32, 41.3, 2.7) passes x 34.7 and 29.3.
         /// </summary>
-        private static string ArcPath(float c, float d, float e) => Resources.UiText.aOj() + FormatNumber(c + e) + Resources.UiText.aL() + FormatNumber(d) + Resources.UiText.aOK() + FormatNumber(e) + Resources.UiText.aL() + FormatNumber(e) + Resources.UiText.aOk()
-            + FormatNumber(c - e) + Resources.UiText.aL() + FormatNumber(d) + Resources.UiText.aOK() + FormatNumber(e) + Resources.UiText.aL() + FormatNumber(e) + Resources.UiText.aOk() + FormatNumber(c + e) + Resources.UiText.aL() + FormatNumber(d) + Resources.UiText.aOL();
+        private static string ArcPath(float centerX, float centerY, float radius) => Resources.UiText.aOj() + FormatNumber(centerX + radius) + Resources.UiText.aL() + FormatNumber(centerY) + Resources.UiText.aOK() + FormatNumber(radius) + Resources.UiText.aL() + FormatNumber(radius) + Resources.UiText.aOk()
+            + FormatNumber(centerX - radius) + Resources.UiText.aL() + FormatNumber(centerY) + Resources.UiText.aOK() + FormatNumber(radius) + Resources.UiText.aL() + FormatNumber(radius) + Resources.UiText.aOk() + FormatNumber(centerX + radius) + Resources.UiText.aL() + FormatNumber(centerY) + Resources.UiText.aOL();
         /// <summary>
         /// Invariant culture keeps '.' as the decimal separator in path numbers whatever the user
         /// locale is.
         /// </summary>
-        private static string FormatNumber(float c) => c.ToString(Resources.UiText.uL(), System.Globalization.CultureInfo.InvariantCulture);
+        private static string FormatNumber(float value) => value.ToString(Resources.UiText.uL(), System.Globalization.CultureInfo.InvariantCulture);
 
-        private static void AddBase(List<GaugeLabel> c)
+        private static void AddBase(List<GaugeLabel> labels)
         {
-            c.Add(Label(Resources.UiText.aOl(), 4.2f, true));
-            c.Add(Label(Resources.UiText.aOM(), 4.2f, true));
-            c.Add(Label(Resources.UiText.aOm(), 4.2f, true));
+            labels.Add(Label(Resources.UiText.aOl(), 4.2f, true));
+            labels.Add(Label(Resources.UiText.aOM(), 4.2f, true));
+            labels.Add(Label(Resources.UiText.aOm(), 4.2f, true));
         }
 
         /// <summary>
         /// Adds the same three strings, each with the given width, scale and offset.
         /// </summary>
-        private static void AddRows(List<GaugeLabel> c, float d, float e, float f)
+        private static void AddRows(List<GaugeLabel> labels, float width, float scale, float offset)
         {
-            foreach (string b in new[] { Resources.UiText.aON(), Resources.UiText.aOn(), Resources.UiText.aOO() })
-            { var t = Label(b, d, true); t.Scale = e; t.Offset = f; c.Add(t); }
+            foreach (string text in new[] { Resources.UiText.aON(), Resources.UiText.aOn(), Resources.UiText.aOO() })
+            { var label = Label(text, width, true); label.Scale = scale; label.Offset = offset; labels.Add(label); }
         }
 
-        public static List<GaugeLabel> BuildLabels(SystemKind c)
+        public static List<GaugeLabel> BuildLabels(SystemKind kind)
         {
             var ds = new List<GaugeLabel>();
             // Kinds without a case get an empty list. The stop, warning and protection lamps are
             // the ones GetIconName names.
-            switch (c)
+            switch (kind)
             {
                 case SystemKind.KiemTraMay:
                     AddRows(ds, 4.4f, 1f, 0f);
@@ -89,9 +89,9 @@ namespace App.Session
                     ds.Add(Label(Resources.UiText.aOq(), 4.2f, true));
                     ds.Add(Label(Resources.UiText.aOR(), 4.2f, true));
                     // Circles of radius 2.25 at rows y 25, 32, 39 and columns x 25.5, 32, 38.5.
-                    foreach (float s in new[] { 25f, 32f, 39f })   // 9 đoạn = 3 nút × 3 phần
-                        foreach (float u in new[] { 25.5f, 32f, 38.5f })
-                            ds.Add(Title(ArcPath(u, s, 2.25f)));
+                    foreach (float y in new[] { 25f, 32f, 39f })   // 9 đoạn = 3 nút × 3 phần
+                        foreach (float x in new[] { 25.5f, 32f, 38.5f })
+                            ds.Add(Title(ArcPath(x, y, 2.25f)));
                     break;
                 case SystemKind.Hest:
                     ds.Add(Label(Resources.UiText.aOr(), 5f, true));
@@ -99,9 +99,9 @@ namespace App.Session
                     ds.Add(Label(Resources.UiText.aOS(), 3.6f, true));
                     ds.Add(Label(Resources.UiText.aOs(), 4.8f, true));
                     // Three marks centred at x 41, 48.5 and 56, each spanning 3.5 to either side.
-                    foreach (float s in new[] { 41f, 48.5f, 56f })
-                        ds.Add(Label(Resources.UiText.aOj() + FormatNumber(s) + Resources.UiText.aOT() + FormatNumber(s - 3.5f) + Resources.UiText.aOt() + FormatNumber(s + 3.5f) + Resources.UiText.aOU()
-                            + FormatNumber(s) + Resources.UiText.aOu() + FormatNumber(s - 3.5f) + Resources.UiText.aOV() + FormatNumber(s + 3.5f) + Resources.UiText.aOv() + FormatNumber(s) + Resources.UiText.aOW(), 4f, true));
+                    foreach (float x in new[] { 41f, 48.5f, 56f })
+                        ds.Add(Label(Resources.UiText.aOj() + FormatNumber(x) + Resources.UiText.aOT() + FormatNumber(x - 3.5f) + Resources.UiText.aOt() + FormatNumber(x + 3.5f) + Resources.UiText.aOU()
+                            + FormatNumber(x) + Resources.UiText.aOu() + FormatNumber(x - 3.5f) + Resources.UiText.aOV() + FormatNumber(x + 3.5f) + Resources.UiText.aOv() + FormatNumber(x) + Resources.UiText.aOW(), 4f, true));
                     break;
                 case SystemKind.Def:
                     ds.Add(Label(Resources.UiText.aOw(), 4.4f, true));

@@ -14,154 +14,154 @@ namespace App.Session {
         /// GetModelYear. All three arrays there must hold exactly this many entries.
         /// </summary>
         public const int SO_DONG = 10;
-        public static string GetCalibrationText(BattleReport c) {
+        public static string GetCalibrationText(BattleReport report) {
             // The placeholder is used only when the description is empty and the read status is
             // one of the two listed values. Otherwise the description, even if empty, goes through
             // GetStatusMessage.
-            if (string.IsNullOrEmpty(c.CalibrationDescription) &&
-                (c.CalibrationReadStatus == Resources.UiText.eJ() || c.CalibrationReadStatus == Resources.UiText.amO())) {
+            if (string.IsNullOrEmpty(report.CalibrationDescription) &&
+                (report.CalibrationReadStatus == Resources.UiText.eJ() || report.CalibrationReadStatus == Resources.UiText.amO())) {
                 return Resources.UiText.aPA();
             }
 
-            return DiagnosticTextReader.GetStatusMessage(c.CalibrationDescription);
+            return DiagnosticTextReader.GetStatusMessage(report.CalibrationDescription);
         }
         /// <summary>
         /// Returns null only when both the software version and the calibration code are null. If
         /// only one is present, it is returned, with a suffix when it is the calibration code.
         /// </summary>
-        public static string GetSoftwareCalibrationId(BattleReport c) {
-            if (c.PhienBanPm == null) {
-                return c.MaCal == null ? null : c.MaCal + Resources.UiText.aPa();
+        public static string GetSoftwareCalibrationId(BattleReport report) {
+            if (report.PhienBanPm == null) {
+                return report.MaCal == null ? null : report.MaCal + Resources.UiText.aPa();
             }
 
-            return c.MaCal == null ? c.PhienBanPm : c.PhienBanPm + Resources.UiText.aPB() + c.MaCal;
+            return report.MaCal == null ? report.PhienBanPm : report.PhienBanPm + Resources.UiText.aPB() + report.MaCal;
         }
         /// <summary>
-        /// d is the source address to look for in Hop, e the number checked in PgnSet and
-        /// Acknowledgements, f a name inserted into the text, and g a mode flag.
+        /// sourceAddress is the source address to look for in Hop, pgn the number checked in PgnSet and
+        /// Acknowledgements, name a name inserted into the text, and runnerActive a mode flag.
         /// </summary>
-        public static string GetStatusMessage(BattleReport c, int d, int e, string f, bool g) {
-            EcuSummary h = null;
-            if (c.Hop != null) {
-                foreach (EcuSummary l in c.Hop) {
-                    if (l.SourceAddress == d) {
-                        h = l;
+        public static string GetStatusMessage(BattleReport report, int sourceAddress, int pgn, string name, bool runnerActive) {
+            EcuSummary ecu = null;
+            if (report.Hop != null) {
+                foreach (EcuSummary candidate in report.Hop) {
+                    if (candidate.SourceAddress == sourceAddress) {
+                        ecu = candidate;
                         break;
                     }
                 }
             }
 
-            // With no matching ECU and g set, a separate message is shown during the first 10
+            // With no matching ECU and runnerActive set, a separate message is shown during the first 10
             // session seconds.
-            if (h == null) {
-                return g && c.GiayPhien < 10
+            if (ecu == null) {
+                return runnerActive && report.GiayPhien < 10
                     ? Localization.Translate(Resources.UiText.aPd(), Resources.UiText.aPE())
-                    : Localization.Translate(Resources.UiText.aPb() + f + Resources.UiText.aPC(), Resources.UiText.aPc() + f + Resources.UiText.aPD());
+                    : Localization.Translate(Resources.UiText.aPb() + name + Resources.UiText.aPC(), Resources.UiText.aPc() + name + Resources.UiText.aPD());
             }
 
             // Presence in PgnSet is checked before acknowledgements, so it takes precedence.
-            if (h.PgnSet.Contains(e)) {
-                return Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPF(), Resources.UiText.aPf() + f);
+            if (ecu.PgnSet.Contains(pgn)) {
+                return Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPF(), Resources.UiText.aPf() + name);
             }
 
-            if (h.Acknowledgements.TryGetValue(e, out int l1)) {
+            if (ecu.Acknowledgements.TryGetValue(pgn, out int ackCode)) {
                 // Only codes 3, 1 and 2 have their own text. Any other code falls through to the
                 // final message.
-                switch (l1) {
+                switch (ackCode) {
                     case 3:
-                        return g ? Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPH(), Resources.UiText.aPe() + f + Resources.UiText.aPh()) : Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPG(), Resources.UiText.aPe() + f + Resources.UiText.aPg());
+                        return runnerActive ? Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPH(), Resources.UiText.aPe() + name + Resources.UiText.aPh()) : Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPG(), Resources.UiText.aPe() + name + Resources.UiText.aPg());
                     case 1:
-                        return Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPI(), Resources.UiText.aPi() + f + Resources.UiText.aPJ());
+                        return Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPI(), Resources.UiText.aPi() + name + Resources.UiText.aPJ());
                     case 2:
-                        return Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPj(), Resources.UiText.aPe() + f + Resources.UiText.aPK());
+                        return Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPj(), Resources.UiText.aPe() + name + Resources.UiText.aPK());
                 }
             }
 
-            return g ? Localization.Translate(Resources.UiText.aPl() + f + Resources.UiText.El(), Resources.UiText.aPM() + f + Resources.UiText.El()) : Localization.Translate(Resources.UiText.aPe() + f + Resources.UiText.aPk(), Resources.UiText.aPL() + f);
+            return runnerActive ? Localization.Translate(Resources.UiText.aPl() + name + Resources.UiText.El(), Resources.UiText.aPM() + name + Resources.UiText.El()) : Localization.Translate(Resources.UiText.aPe() + name + Resources.UiText.aPk(), Resources.UiText.aPL() + name);
         }
-        public static string GetVinDescription(string c) {
-            string l1 = TextCatalog.GetPrefixCode(c);
+        public static string GetVinDescription(string vin) {
+            string maker = TextCatalog.GetPrefixCode(vin);
             // Returns null when the VIN prefix is not recognized; the series name is appended only
             // when known.
-            if (l1 == null) {
+            if (maker == null) {
                 return null;
             }
 
-            string l2 = VinDecoder.GetSeriesName(c);
-            return l2 == null ? l1 : l1 + Resources.UiText.aL() + l2;
+            string series = VinDecoder.GetSeriesName(vin);
+            return series == null ? maker : maker + Resources.UiText.aL() + series;
         }
         /// <summary>
         /// Joins the VIN description and model year, the category with the ECM code, the VIN, and
         /// the ECU count. A separator is added only when the builder already holds text, so none
         /// leads the title.
         /// </summary>
-        public static string BuildVehicleTitle(BattleReport c) {
-            StringBuilder l1 = new StringBuilder();
-            string l2 = GetVinDescription(c.Vin);
-            if (l2 != null) {
-                int l3 = GetModelYear(c.Vin);
-                l1.Append(l2);
-                if (l3 > 0) {
-                    l1.Append(' ').Append(l3);
+        public static string BuildVehicleTitle(BattleReport report) {
+            StringBuilder title = new StringBuilder();
+            string vinDescription = GetVinDescription(report.Vin);
+            if (vinDescription != null) {
+                int modelYear = GetModelYear(report.Vin);
+                title.Append(vinDescription);
+                if (modelYear > 0) {
+                    title.Append(' ').Append(modelYear);
                 }
             }
 
-            string l4 = GetVehicleCategory(c.DauXuong);
-            if (l4 != null) {
-                if (l1.Length > 0) {
-                    l1.Append(Resources.UiText.nb());
+            string category = GetVehicleCategory(report.DauXuong);
+            if (category != null) {
+                if (title.Length > 0) {
+                    title.Append(Resources.UiText.nb());
                 }
 
-                l1.Append(l4);
+                title.Append(category);
                 // The ECM code is appended only when a category was found.
-                if (!string.IsNullOrEmpty(c.MaEcm)) {
-                    l1.Append(' ').Append(c.MaEcm);
+                if (!string.IsNullOrEmpty(report.MaEcm)) {
+                    title.Append(' ').Append(report.MaEcm);
                 }
             }
 
-            if (c.Vin != null) {
-                if (l1.Length > 0) {
-                    l1.Append(Resources.UiText.nb());
+            if (report.Vin != null) {
+                if (title.Length > 0) {
+                    title.Append(Resources.UiText.nb());
                 }
 
-                l1.Append(c.Vin);
+                title.Append(report.Vin);
             }
 
-            int l5 = 0;
-            foreach (EcuSummary l6 in c.Hop) {
+            int ecuCount = 0;
+            foreach (EcuSummary ecu in report.Hop) {
                 // Only ECUs with a source address below 248 are counted.
-                if (l6.SourceAddress < 248) {
-                    l5++;
+                if (ecu.SourceAddress < 248) {
+                    ecuCount++;
                 }
             }
 
-            if (l5 > 0) {
-                if (l1.Length > 0) {
-                    l1.Append(Resources.UiText.nb());
+            if (ecuCount > 0) {
+                if (title.Length > 0) {
+                    title.Append(Resources.UiText.nb());
                 }
 
                 // The second translation is chosen by count so that 1 gets its own wording.
-                l1.Append(l5).Append(Localization.Translate(Resources.UiText.aPm(), l5 == 1 ? Resources.UiText.aPn() : Resources.UiText.aPN()));
+                title.Append(ecuCount).Append(Localization.Translate(Resources.UiText.aPm(), ecuCount == 1 ? Resources.UiText.aPn() : Resources.UiText.aPN()));
             }
 
-            return l1.ToString();
+            return title.ToString();
         }
         public static string TieuDeXeNho => Localization.Translate(Resources.UiText.aPO(), Resources.UiText.aPo());
         /// <summary>
-        /// Fills two parallel seven-entry arrays, labels in d and values in e, matched by index.
+        /// Fills two parallel seven-entry arrays, labels and values, matched by index.
         /// Values may be null.
         /// </summary>
-        public static void BuildReportRows(BattleReport c, out string[] d, out string[] e) {
-            string l1 = null;
-            string l2 = GetVinDescription(c.Vin);
-            if (l2 != null) {
-                int l3 = GetModelYear(c.Vin);
-                l1 = l2 + (l3 > 0
-                    ? Resources.UiText.aL() + l3
+        public static void BuildReportRows(BattleReport report, out string[] labels, out string[] values) {
+            string vehicleText = null;
+            string vinDescription = GetVinDescription(report.Vin);
+            if (vinDescription != null) {
+                int modelYear = GetModelYear(report.Vin);
+                vehicleText = vinDescription + (modelYear > 0
+                    ? Resources.UiText.aL() + modelYear
                     : Resources.UiText.Empty2());
             }
 
-            d = new[] {
+            labels = new[] {
                 Localization.Translate(Resources.UiText.aPP(), Resources.UiText.aPp()),
                 Resources.UiText.Cx(),
                 Localization.Translate(Resources.UiText.aPQ(), Resources.UiText.aPq()),
@@ -170,78 +170,78 @@ namespace App.Session {
                 Localization.Translate(Resources.UiText.aPT(), Resources.UiText.aPt()),
                 Localization.Translate(Resources.UiText.aPU(), Resources.UiText.cH())
             };
-            e = new[] {
-                l1,
-                c.Vin,
-                c.SoMay,
-                c.MaEcm,
-                GetSoftwareCalibrationId(c),
-                c.HopSo,
-                GetCalibrationText(c)
+            values = new[] {
+                vehicleText,
+                report.Vin,
+                report.SoMay,
+                report.MaEcm,
+                GetSoftwareCalibrationId(report),
+                report.HopSo,
+                GetCalibrationText(report)
             };
         }
         /// <summary>
-        /// Checks run in a fixed order and the first match wins. c false gives Mo. d false gives
-        /// Mo, with the text depending on e. When e is false, 3 or more seconds without frames
+        /// Checks run in a fixed order and the first match wins. hasRunner false gives Mo. running false gives
+        /// Mo, with the text depending on testRun. When testRun is false, 3 or more seconds without frames
         /// gives Vang. An Ni reading of 100 or more with 3 or more seconds without RPM gives Vang.
-        /// Then e gives Diem, an Ni reading of 100 or more gives Xanh, and anything else gives
+        /// Then testRun gives Diem, an Ni reading of 100 or more gives Xanh, and anything else gives
         /// Vang.
         /// </summary>
-        public static string GetStatusText(bool c, bool d, bool e, BattleReport f, out ChipState g) {
-            if (!c) {
-                g = ChipState.Mo;
+        public static string GetStatusText(bool hasRunner, bool running, bool testRun, BattleReport report, out ChipState state) {
+            if (!hasRunner) {
+                state = ChipState.Mo;
                 return Localization.Translate(Resources.UiText.aPu(), Resources.UiText.Ge());
             }
 
-            if (!d) {
-                g = ChipState.Mo;
-                return e ? Localization.Translate(Resources.UiText.aPW(), Resources.UiText.aPw()) : Localization.Translate(Resources.UiText.aPV(), Resources.UiText.aPv());
+            if (!running) {
+                state = ChipState.Mo;
+                return testRun ? Localization.Translate(Resources.UiText.aPW(), Resources.UiText.aPw()) : Localization.Translate(Resources.UiText.aPV(), Resources.UiText.aPv());
             }
 
-            if (!e
-                && f != null
-                && f.GiayKhongKhung >= 3) {
-                g = ChipState.Vang;
+            if (!testRun
+                && report != null
+                && report.GiayKhongKhung >= 3) {
+                state = ChipState.Vang;
                 return Localization.Translate(Resources.UiText.aPX(), Resources.UiText.aPx()) +
-                    f.GiayKhongKhung.ToString(Resources.UiText.nP()) +
+                    report.GiayKhongKhung.ToString(Resources.UiText.nP()) +
                     Localization.Translate(Resources.UiText.aPY(), Resources.UiText.aPy()) +
-                    (f.LoiDoc != 0
-                        ? Localization.Translate(Resources.UiText.aPZ(), Resources.UiText.aPz()) + f.LoiDoc.ToString()
+                    (report.LoiDoc != 0
+                        ? Localization.Translate(Resources.UiText.aPZ(), Resources.UiText.aPz()) + report.LoiDoc.ToString()
                         : Resources.UiText.Empty2()) +
                     Localization.Translate(Resources.UiText.apA(), Resources.UiText.apa());
             }
 
-            // Starts at 0 because f may be null. l2 is formatted only when l1 holds.
-            double l2 = 0;
-            bool l1 = f != null && f.Gt.TryGetValue(Resources.UiText.Ni(), out l2) && l2 >= 100;
-            if (!e & l1 && f.GiayKhongRpm >= 3) {
-                g = ChipState.Vang;
+            // Starts at 0 because report may be null. niReading is formatted only when niHigh holds.
+            double niReading = 0;
+            bool niHigh = report != null && report.Gt.TryGetValue(Resources.UiText.Ni(), out niReading) && niReading >= 100;
+            if (!testRun & niHigh && report.GiayKhongRpm >= 3) {
+                state = ChipState.Vang;
                 return Localization.Translate(Resources.UiText.apB(), Resources.UiText.apb()) +
-                    f.GiayKhongRpm.ToString(Resources.UiText.nP()) +
+                    report.GiayKhongRpm.ToString(Resources.UiText.nP()) +
                     Localization.Translate(Resources.UiText.apC(), Resources.UiText.apc());
             }
 
-            string l3 = l1 ? Resources.UiText.nb() + l2.ToString(Resources.UiText.nP()) + Localization.Translate(Resources.UiText.Ok(), Resources.UiText.uF()) : Resources.UiText.Empty2();
-            if (e) {
-                g = ChipState.Diem;
-                return Localization.Translate(Resources.UiText.apD(), Resources.UiText.apd()) + l3;
+            string readingSuffix = niHigh ? Resources.UiText.nb() + niReading.ToString(Resources.UiText.nP()) + Localization.Translate(Resources.UiText.Ok(), Resources.UiText.uF()) : Resources.UiText.Empty2();
+            if (testRun) {
+                state = ChipState.Diem;
+                return Localization.Translate(Resources.UiText.apD(), Resources.UiText.apd()) + readingSuffix;
             }
 
-            if (l1) {
-                g = ChipState.Xanh;
-                return Localization.Translate(Resources.UiText.apE(), Resources.UiText.ape()) + l3;
+            if (niHigh) {
+                state = ChipState.Xanh;
+                return Localization.Translate(Resources.UiText.apE(), Resources.UiText.ape()) + readingSuffix;
             }
 
-            g = ChipState.Vang;
+            state = ChipState.Vang;
             return Localization.Translate(Resources.UiText.apF(), Resources.UiText.apf());
         }
-        public static string GetEngineDescription(string c) {
-            VehicleInfo l = VinDecoder.Decode(c);
+        public static string GetEngineDescription(string vin) {
+            VehicleInfo info = VinDecoder.Decode(vin);
             // Returns null when the VIN cannot be decoded or has no engine name. The displacement
             // part is added only when present.
-            return l == null || l.DongCo == null ? null : l.DongCo +
-                (l.DungTich != null
-                    ? Resources.UiText.nb() + l.DungTich + Resources.UiText.apG()
+            return info == null || info.DongCo == null ? null : info.DongCo +
+                (info.DungTich != null
+                    ? Resources.UiText.nb() + info.DungTich + Resources.UiText.apG()
                     : Resources.UiText.Empty2()) +
                 Localization.Translate(Resources.UiText.apg(), Resources.UiText.apH());
         }
@@ -252,71 +252,71 @@ namespace App.Session {
         /// year is moved back 30, so 2030 becomes 2000. An unknown character or a short or null VIN
         /// gives 0.
         /// </summary>
-        public static int GetModelYear(string c) {
-            if (c == null || c.Length < SO_DONG) {
+        public static int GetModelYear(string vin) {
+            if (vin == null || vin.Length < SO_DONG) {
                 return 0;
             }
 
-            int l = Resources.UiText.aph().IndexOf(char.ToUpperInvariant(c[9]));
-            if (l < 0) {
+            int position = Resources.UiText.aph().IndexOf(char.ToUpperInvariant(vin[9]));
+            if (position < 0) {
                 return 0;
             }
 
-            int l1 = l < 21 ? 2010 + l : 2001 + (l - 21);
-            if (l1 > DateTime.Now.Year + 1) {
-                l1 -= 30;
+            int year = position < 21 ? 2010 + position : 2001 + (position - 21);
+            if (year > DateTime.Now.Year + 1) {
+                year -= 30;
             }
 
-            return l1;
+            return year;
         }
         /// <summary>
         /// Matches trimmed, upper-cased prefixes in order, and the first match wins. An unmatched
         /// value returns the trimmed input with its original case. Null returns null.
         /// </summary>
-        public static string GetVehicleCategory(string c) {
-            if (c == null) {
+        public static string GetVehicleCategory(string text) {
+            if (text == null) {
                 return null;
             }
 
-            string l = c.Trim().ToUpperInvariant();
-            return l.StartsWith(Resources.UiText.Uy()) || l.StartsWith(Resources.UiText.UZ())
+            string upper = text.Trim().ToUpperInvariant();
+            return upper.StartsWith(Resources.UiText.Uy()) || upper.StartsWith(Resources.UiText.UZ())
                 ? Resources.UiText.Zw()
-                : l.StartsWith(Resources.UiText.abp()) ? Resources.UiText.apI() : l.StartsWith(Resources.UiText.abt()) || l.StartsWith(Resources.UiText.abS()) ? Resources.UiText.acG() : l.StartsWith(Resources.UiText.abK()) || l.StartsWith(Resources.UiText.adz()) ? Resources.UiText.acl() : l.StartsWith(Resources.UiText.aEc()) || l.StartsWith(Resources.UiText.api()) ? Resources.UiText.aCz() : l.StartsWith(Resources.UiText.aED()) ? Resources.UiText.acA() : l.StartsWith(Resources.UiText.ZY()) ? Resources.UiText.Zy() : c.Trim();
+                : upper.StartsWith(Resources.UiText.abp()) ? Resources.UiText.apI() : upper.StartsWith(Resources.UiText.abt()) || upper.StartsWith(Resources.UiText.abS()) ? Resources.UiText.acG() : upper.StartsWith(Resources.UiText.abK()) || upper.StartsWith(Resources.UiText.adz()) ? Resources.UiText.acl() : upper.StartsWith(Resources.UiText.aEc()) || upper.StartsWith(Resources.UiText.api()) ? Resources.UiText.aCz() : upper.StartsWith(Resources.UiText.aED()) ? Resources.UiText.acA() : upper.StartsWith(Resources.UiText.ZY()) ? Resources.UiText.Zy() : text.Trim();
         }
-        public static ReportRow[] BuildReportLines(BattleReport c, bool d) {
-            string l1 = null;
-            string l2 = GetVinDescription(c.Vin);
-            if (l2 != null) {
-                int l3 = GetModelYear(c.Vin);
-                VehicleInfo l4 = VinDecoder.Decode(c.Vin);
+        public static ReportRow[] BuildReportLines(BattleReport report, bool runnerActive) {
+            string vehicleText = null;
+            string vinDescription = GetVinDescription(report.Vin);
+            if (vinDescription != null) {
+                int modelYear = GetModelYear(report.Vin);
+                VehicleInfo info = VinDecoder.Decode(report.Vin);
                 // The model part appears only when both Series and Model are decoded.
-                string l5 = l4 == null || l4.Series == null || l4.Model == null ? Resources.UiText.Empty2() : Resources.UiText.Ov() + l4.Model + Resources.UiText.w();
-                l1 = l2 + l5 + (l3 > 0 ? Localization.Translate(Resources.UiText.apJ(), Resources.UiText.apj()) + l3.ToString() : Resources.UiText.Empty2());
+                string modelPart = info == null || info.Series == null || info.Model == null ? Resources.UiText.Empty2() : Resources.UiText.Ov() + info.Model + Resources.UiText.w();
+                vehicleText = vinDescription + modelPart + (modelYear > 0 ? Localization.Translate(Resources.UiText.apJ(), Resources.UiText.apj()) + modelYear.ToString() : Resources.UiText.Empty2());
             }
 
-            string l6 = GetCalibrationText(c);
-            string l7 = null;
-            string l8 = null;
-            if (c.Gt.TryGetValue(Resources.UiText.Nb(), out double l9)) {
+            string calibrationText = GetCalibrationText(report);
+            string nbText = null;
+            string naText = null;
+            if (report.Gt.TryGetValue(Resources.UiText.Nb(), out double nbReading)) {
                 // True when Nb is missing from GtHop entry 23 but present in entry 49. An extra
                 // note is then appended to the value.
-                bool ba = (!c.GtHop.TryGetValue(23, out var l10) || !l10.ContainsKey(Resources.UiText.Nb()))
-                    && c.GtHop.TryGetValue(49, out l10)
-                    && l10.ContainsKey(Resources.UiText.Nb());
-                l7 = UnitConverter.ConvertUnit(l9, Resources.UiText.qR()).ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.aL() + UnitConverter.NormalizeUnit(Resources.UiText.qR()) + (ba
+                bool onlyInEntry49 = (!report.GtHop.TryGetValue(23, out var entryReadings) || !entryReadings.ContainsKey(Resources.UiText.Nb()))
+                    && report.GtHop.TryGetValue(49, out entryReadings)
+                    && entryReadings.ContainsKey(Resources.UiText.Nb());
+                nbText = UnitConverter.ConvertUnit(nbReading, Resources.UiText.qR()).ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.aL() + UnitConverter.NormalizeUnit(Resources.UiText.qR()) + (onlyInEntry49
                     ? Localization.Translate(Resources.UiText.apk(), Resources.UiText.apL())
                     : Resources.UiText.Empty2());
-            } else if (c.Gt.TryGetValue(Resources.UiText.NB(), out l9)) {
-                l7 = UnitConverter.ConvertUnit(l9, Resources.UiText.qR()).ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.aL() + UnitConverter.NormalizeUnit(Resources.UiText.qR()) + Localization.Translate(Resources.UiText.apl(), Resources.UiText.apM());
+            } else if (report.Gt.TryGetValue(Resources.UiText.NB(), out nbReading)) {
+                nbText = UnitConverter.ConvertUnit(nbReading, Resources.UiText.qR()).ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.aL() + UnitConverter.NormalizeUnit(Resources.UiText.qR()) + Localization.Translate(Resources.UiText.apl(), Resources.UiText.apM());
             }
 
-            if (c.Gt.TryGetValue(Resources.UiText.Na(), out double l11)) {
-                l8 = l11.ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.anU();
+            if (report.Gt.TryGetValue(Resources.UiText.Na(), out double naReading)) {
+                naText = naReading.ToString(Resources.UiText.apK(), CultureInfo.InvariantCulture) + Resources.UiText.anU();
             }
 
-            // l12 labels, l13 values and l18 status texts are index-aligned and must each hold
+            // labels, values and reasons (status texts) are index-aligned and must each hold
             // SO_DONG entries. Index 6 is the calibration row.
-            string[] l12 = new[] {
+            string[] labels = new[] {
                 Localization.Translate(Resources.UiText.apm(), Resources.UiText.aPp()),
                 Resources.UiText.Cx(),
                 Localization.Translate(Resources.UiText.apN(), Resources.UiText.hP()),
@@ -328,51 +328,51 @@ namespace App.Session {
                 Localization.Translate(Resources.UiText.app(), Resources.UiText.apQ()),
                 Localization.Translate(Resources.UiText.apq(), Resources.UiText.apR())
             };
-            string[] l13 = new[] {
-                l1,
-                c.Vin,
-                GetVehicleCategory(c.DauXuong) ?? GetEngineDescription(c.Vin),
-                c.SoMay,
-                c.MaEcm,
-                GetSoftwareCalibrationId(c),
-                l6,
-                c.HopSo,
-                l7,
-                l8
+            string[] values = new[] {
+                vehicleText,
+                report.Vin,
+                GetVehicleCategory(report.DauXuong) ?? GetEngineDescription(report.Vin),
+                report.SoMay,
+                report.MaEcm,
+                GetSoftwareCalibrationId(report),
+                calibrationText,
+                report.HopSo,
+                nbText,
+                naText
             };
-            string l14 = Resources.UiText.Gy();
-            string l15 = Localization.Translate(Resources.UiText.apr(), Resources.UiText.apS());
-            string l16 = GetStatusMessage(c, 0, 65259, l14, d);
-            string l17 = d
+            string address0Name = Resources.UiText.Gy();
+            string address3Name = Localization.Translate(Resources.UiText.apr(), Resources.UiText.apS());
+            string address0Status = GetStatusMessage(report, 0, 65259, address0Name, runnerActive);
+            string runnerText = runnerActive
                 ? Localization.Translate(Resources.UiText.apt(), Resources.UiText.apU())
                 : Localization.Translate(Resources.UiText.aps(), Resources.UiText.apT());
             // Rows 2, 3, 4 and 6 share one status message. Rows 5, 7 and 9 each query a different
             // number or address.
-            string[] l18 = new[] {
-                l17,
-                l17,
-                l16,
-                l16,
-                l16,
-                GetStatusMessage(c, 0, 65242, l14, d),
-                l16,
-                GetStatusMessage(c, 3, 65259, l15, d),
-                d
+            string[] reasons = new[] {
+                runnerText,
+                runnerText,
+                address0Status,
+                address0Status,
+                address0Status,
+                GetStatusMessage(report, 0, 65242, address0Name, runnerActive),
+                address0Status,
+                GetStatusMessage(report, 3, 65259, address3Name, runnerActive),
+                runnerActive
                     ? Localization.Translate(Resources.UiText.apv(), Resources.UiText.apW())
                     : Localization.Translate(Resources.UiText.apu(), Resources.UiText.apV()),
-                GetStatusMessage(c, 0, 65253, l14, d)
+                GetStatusMessage(report, 0, 65253, address0Name, runnerActive)
             };
-            ReportRow[] l19 = new ReportRow[SO_DONG];
-            for (int z = 0; z < SO_DONG; z++) {
-                l19[z] = new ReportRow {
-                    Nhan = l12[z],
-                    GiaTri = l13[z],
-                    LyDo = l18[z],
-                    LaMelviRo = z == 6 && DiagnosticTextReader.ContainsStandaloneToken(c.CalibrationDescription)
+            ReportRow[] rows = new ReportRow[SO_DONG];
+            for (int i = 0; i < SO_DONG; i++) {
+                rows[i] = new ReportRow {
+                    Nhan = labels[i],
+                    GiaTri = values[i],
+                    LyDo = reasons[i],
+                    LaMelviRo = i == 6 && DiagnosticTextReader.ContainsStandaloneToken(report.CalibrationDescription)
                 };
             }
 
-            return l19;
+            return rows;
         }
     }
 }

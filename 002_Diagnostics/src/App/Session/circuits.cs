@@ -86,48 +86,48 @@ namespace Rendering
     {
         public const int MIN_CAT = 4;
 
-        public static List<LoadoutSlot> BuildEntries(BattleReport c)
+        public static List<LoadoutSlot> BuildEntries(BattleReport report)
         {
             System.Collections.Generic.Dictionary<int, int> hop = new System.Collections.Generic.Dictionary<int, int>();
             System.Collections.Generic.Dictionary<int, int> hopCu = new System.Collections.Generic.Dictionary<int, int>();
             System.Collections.Generic.HashSet<int> baDerate = new System.Collections.Generic.HashSet<int>();
-            foreach (FaultCode n in c.DsLoi)
+            foreach (FaultCode fault in report.DsLoi)
             {
                 int soCu;
-                hop.TryGetValue(n.SourceAddress, out soCu);
-                hop[n.SourceAddress] = soCu + 1;
+                hop.TryGetValue(fault.SourceAddress, out soCu);
+                hop[fault.SourceAddress] = soCu + 1;
                 // Derate marks come only from non-SID active faults. Stored faults never set them.
-                if (!n.IsSidBased && DiagnosticsRecorder.IsDerateSpn(n.SuspectParameterNumber)) baDerate.Add(n.SourceAddress);
+                if (!fault.IsSidBased && DiagnosticsRecorder.IsDerateSpn(fault.SuspectParameterNumber)) baDerate.Add(fault.SourceAddress);
             }
-            foreach (FaultCode n2 in c.DsLoiCu)
+            foreach (FaultCode storedFault in report.DsLoiCu)
             {
                 int soCu;
-                hopCu.TryGetValue(n2.SourceAddress, out soCu);
-                hopCu[n2.SourceAddress] = soCu + 1;
+                hopCu.TryGetValue(storedFault.SourceAddress, out soCu);
+                hopCu[storedFault.SourceAddress] = soCu + 1;
             }
             Dictionary<int, long> khung = new Dictionary<int, long>();
             List<LoadoutSlot> ketQua = new List<LoadoutSlot>();
-            foreach (EcuSummary m in c.Hop)
+            foreach (EcuSummary ecu in report.Hop)
             {
                 // Addresses 248 to 255 get no slot from Hop. Because khung then lacks them, any
                 // active faults from them still produce a placeholder below.
-                if (m.SourceAddress >= 248 && m.SourceAddress <= 255) continue;
-                khung[m.SourceAddress] = m.Khung;
-                bool suy = (m.DisplayName ?? "").StartsWith("[");
-                LoadoutSlot k = new LoadoutSlot();
-                k.Position = m.SourceAddress;
-                k.Name = LabelFormatter.GetDisplayName(m);
-                k.Hang = m.Hang;
-                k.IsBracketed = suy;
+                if (ecu.SourceAddress >= 248 && ecu.SourceAddress <= 255) continue;
+                khung[ecu.SourceAddress] = ecu.Khung;
+                bool suy = (ecu.DisplayName ?? "").StartsWith("[");
+                LoadoutSlot slot = new LoadoutSlot();
+                slot.Position = ecu.SourceAddress;
+                slot.Name = LabelFormatter.GetDisplayName(ecu);
+                slot.Hang = ecu.Hang;
+                slot.IsBracketed = suy;
                 // The DM1 status is used when it is not negative; otherwise Source1587 is taken as
                 // it stands.
-                k.Flags = m.Dm1Source >= 0 ? m.Dm1Source : m.Source1587;
-                k.Derate = baDerate.Contains(m.SourceAddress);
-                k.Role = suy ? Localization.Translate(Resources.UiText.InferredRoleVi(), Resources.UiText.InferredRoleEn()) : LabelFormatter.GetFallbackText(m);
+                slot.Flags = ecu.Dm1Source >= 0 ? ecu.Dm1Source : ecu.Source1587;
+                slot.Derate = baDerate.Contains(ecu.SourceAddress);
+                slot.Role = suy ? Localization.Translate(Resources.UiText.InferredRoleVi(), Resources.UiText.InferredRoleEn()) : LabelFormatter.GetFallbackText(ecu);
                 int mem;
-                if (hop.TryGetValue(m.SourceAddress, out mem)) k.SoDang = mem;
-                if (hopCu.TryGetValue(m.SourceAddress, out mem)) k.SavedCount = mem;
-                ketQua.Add(k);
+                if (hop.TryGetValue(ecu.SourceAddress, out mem)) slot.SoDang = mem;
+                if (hopCu.TryGetValue(ecu.SourceAddress, out mem)) slot.SavedCount = mem;
+                ketQua.Add(slot);
             }
             // Placeholders are made only for addresses with active faults. An address seen only
             // among stored faults, and absent from Hop, gets no slot.
@@ -160,89 +160,89 @@ namespace Rendering
         public static List<LoadoutSlot> TruncateEntries(List<LoadoutSlot> ds, int gioiHan)
         {
             // Works on a copy, so the caller's list is never changed.
-            List<LoadoutSlot> r = new List<LoadoutSlot>(ds);
-            if (r.Count > gioiHan)
+            List<LoadoutSlot> result = new List<LoadoutSlot>(ds);
+            if (result.Count > gioiHan)
             {
                 // Keeps gioiHan - 1 slots plus one summary slot, so the result has exactly
                 // gioiHan. For example, 10 slots with limit 6 give 5 slots plus one with SoThem 5.
                 // gioiHan must be at least 1 whenever the list is longer.
-                int an = r.Count - (gioiHan - 1);
-                r = r.GetRange(0, gioiHan - 1);
-                r.Add(new LoadoutSlot { Them = true, SoThem = an, Role = Localization.Translate(Resources.UiText.MoreEntriesVi(), Resources.UiText.MoreEntriesEn()) /* mạch khác */ });
+                int an = result.Count - (gioiHan - 1);
+                result = result.GetRange(0, gioiHan - 1);
+                result.Add(new LoadoutSlot { Them = true, SoThem = an, Role = Localization.Translate(Resources.UiText.MoreEntriesVi(), Resources.UiText.MoreEntriesEn()) /* mạch khác */ });
             }
-            return r;
+            return result;
         }
 
         // Chú giải một mã lỗi trong ô: "2 đang · 1 lưu · đã derate".
-        public static string DescribeEntry(LoadoutSlot m, out AlertLevel mau)
+        public static string DescribeEntry(LoadoutSlot slot, out AlertLevel mau)
         {
             // Priority is active faults, then stored faults, then missing DM1. The result is null
             // when none apply and there is no derate.
             string chu = null; mau = AlertLevel.Mo;
-            if (m.SoDang > 0)
+            if (slot.SoDang > 0)
             {
-                chu = m.SoDang + Localization.Translate(Resources.UiText.ActiveFaultsVi(), m.SoDang == 1 ? Resources.UiText.ActiveFaultEn() : Resources.UiText.ActiveFaultsEn());
+                chu = slot.SoDang + Localization.Translate(Resources.UiText.ActiveFaultsVi(), slot.SoDang == 1 ? Resources.UiText.ActiveFaultEn() : Resources.UiText.ActiveFaultsEn());
                 mau = AlertLevel.Vang;
             }
-            else if (m.SavedCount > 0)
-                chu = m.SavedCount + Localization.Translate(Resources.UiText.StoredFaultsVi(), Resources.UiText.StoredFaultsEn());
-            else if (m.Flags < 0)
+            else if (slot.SavedCount > 0)
+                chu = slot.SavedCount + Localization.Translate(Resources.UiText.StoredFaultsVi(), Resources.UiText.StoredFaultsEn());
+            else if (slot.Flags < 0)
                 chu = Localization.Translate(Resources.UiText.NoDm1Vi(), Resources.UiText.NoDm1En());
             // Derate always sets Cam, overriding Vang, and its text is appended after any other
             // text.
-            if (m.Derate)
+            if (slot.Derate)
             {
                 chu = (chu != null ? chu + Resources.UiText.ListSeparator() : Resources.UiText.Empty2()) + Resources.UiText.DeratedText();
                 mau = AlertLevel.Cam;
             }
             return chu;
         }
-        public static string GetDisplayName(LoadoutSlot m)
+        public static string GetDisplayName(LoadoutSlot slot)
         {
             // Trim removes every leading and trailing bracket, not just one pair.
-            if (!m.IsBracketed) return m.Name ?? Resources.UiText.Empty2();
-            return (m.Name ?? Resources.UiText.Empty2()).Trim('[', ']');
+            if (!slot.IsBracketed) return slot.Name ?? Resources.UiText.Empty2();
+            return (slot.Name ?? Resources.UiText.Empty2()).Trim('[', ']');
         }
-        public static string FormatSlotId(LoadoutSlot m)
+        public static string FormatSlotId(LoadoutSlot slot)
         {
-            if (m.Position < 256) return m.Position.ToString(Resources.UiText.AddressFormat());
+            if (slot.Position < 256) return slot.Position.ToString(Resources.UiText.AddressFormat());
             // Positions from 256 up are shown as the prefix plus the offset, so 258 becomes the
             // prefix followed by 2.
-            return Resources.UiText.ExtendedAddressPrefix() + (m.Position - 256);
+            return Resources.UiText.ExtendedAddressPrefix() + (slot.Position - 256);
         }
-        public static CellColor GetCellColor(LoadoutSlot m)
+        public static CellColor GetCellColor(LoadoutSlot slot)
         {
             // Negative Flags means the status was never read, and this wins even over active
             // faults.
-            if (m.Flags < 0) return CellColor.ChuaDm1;
+            if (slot.Flags < 0) return CellColor.ChuaDm1;
             // Flags packs four 2-bit fields: bits 7-6, 5-4, 3-2 and 1-0. Only the value 1 in a
             // field raises the colour; 0, 2 and 3 do not.
-            int thietBi = (m.Flags >> 6) & 3, noi = (m.Flags >> 4) & 3, buong = (m.Flags >> 2) & 3, dam = m.Flags & 3;
+            int thietBi = (slot.Flags >> 6) & 3, noi = (slot.Flags >> 4) & 3, buong = (slot.Flags >> 2) & 3, dam = slot.Flags & 3;
             // Bits 5-4 equal to 1 win over everything, so 0x10 gives Do. 0x44 gives Vang through
             // bits 7-6 and 3-2.
             if (noi == 1) return CellColor.Do;
-            if (thietBi == 1 || buong == 1 || dam == 1 || m.SoDang > 0) return CellColor.Vang;
+            if (thietBi == 1 || buong == 1 || dam == 1 || slot.SoDang > 0) return CellColor.Vang;
             return CellColor.Xanh;
         }
 
         // Lấy bản mô tả và các thông số của mạch.
-        public static void FindHop(BattleReport c, int sa, out EcuSummary hop, out Dictionary<string, double> goi, out Dictionary<string, string> chu)
+        public static void FindHop(BattleReport report, int sa, out EcuSummary hop, out Dictionary<string, double> goi, out Dictionary<string, string> chu)
         {
             hop = null;
-            foreach (EcuSummary x in c.Hop) if (x.SourceAddress == sa) { hop = x; break; }
+            foreach (EcuSummary ecu in report.Hop) if (ecu.SourceAddress == sa) { hop = ecu; break; }
             goi = null; chu = null;
             // Outputs stay null when the address or the dictionaries are missing. The first
             // matching Hop entry wins.
-            if (c.GtHop != null) c.GtHop.TryGetValue(sa, out goi);
-            if (c.ChuHop != null) c.ChuHop.TryGetValue(sa, out chu);
+            if (report.GtHop != null) report.GtHop.TryGetValue(sa, out goi);
+            if (report.ChuHop != null) report.ChuHop.TryGetValue(sa, out chu);
         }
-        public static ItemSummary BuildSummary(LoadoutSlot m, EcuSummary hop, Dictionary<string, double> goi, Dictionary<string, string> chu, bool adBlue)
+        public static ItemSummary BuildSummary(LoadoutSlot slot, EcuSummary hop, Dictionary<string, double> goi, Dictionary<string, string> chu, bool adBlue)
         {
             System.Text.StringBuilder kh = new System.Text.StringBuilder();
             // Anything shown in the summary must also go into this key, otherwise two different
             // summaries can share a key. Language, unit system and adBlue are included for that
             // reason.
-            kh.Append(m.Key).Append('|').Append(Localization.Bilingual).Append('|').Append(UnitConverter.IsMetric).Append('|').Append(adBlue ? 1 : 0).Append('|');
+            kh.Append(slot.Key).Append('|').Append(Localization.Bilingual).Append('|').Append(UnitConverter.IsMetric).Append('|').Append(adBlue ? 1 : 0).Append('|');
             List<string[]> dong = new List<string[]>();
             if (goi != null)
             {
@@ -317,7 +317,7 @@ namespace Rendering
             if (hop != null) kh.Append('|').Append(hop.Comp).Append('|').Append(hop.Soft)
               .Append('|').Append(hop.Cal).Append('|').Append(hop.Kenh);
 
-            ItemSummary cau = new ItemSummary { Key = kh.ToString(), Source = m, Item = hop, PgnChua = dac.ToString(), PageCount = so };
+            ItemSummary cau = new ItemSummary { Key = kh.ToString(), Source = slot, Item = hop, PgnChua = dac.ToString(), PageCount = so };
             cau.Dong.AddRange(dong);
             return cau;
         }
@@ -352,9 +352,9 @@ namespace Rendering
         {
             // The first name match across all groups wins, and the result is empty when none
             // match.
-            foreach (SignalDefinition[] a in ParameterTables.ParameterGroups.Values)
-                foreach (SignalDefinition g in a)
-                    if (g.Name == ten) return g.Unit;
+            foreach (SignalDefinition[] signals in ParameterTables.ParameterGroups.Values)
+                foreach (SignalDefinition signal in signals)
+                    if (signal.Name == ten) return signal.Unit;
             return Resources.UiText.Empty2();
         }
 
@@ -394,23 +394,23 @@ namespace Rendering
             {
                 // When the primary group is absent, the largest group other than NhomKhac moves to
                 // the front, and on equal counts the earlier group wins. If every group is
-                // NhomKhac, v stays -1 and the order is kept.
-                int v = -1;
+                // NhomKhac, largest stays -1 and the order is kept.
+                int largest = -1;
                 for (int i = 0; i < ds.Count; i++)
-                    if (ds[i].GroupId != Localizer.NhomKhac && (v < 0 || ds[i].Dong.Count > ds[v].Dong.Count)) v = i;
-                if (v > 0) { ResultGroup an = ds[v]; ds.RemoveAt(v); ds.Insert(0, an); }
+                    if (ds[i].GroupId != Localizer.NhomKhac && (largest < 0 || ds[i].Dong.Count > ds[largest].Dong.Count)) largest = i;
+                if (largest > 0) { ResultGroup an = ds[largest]; ds.RemoveAt(largest); ds.Insert(0, an); }
             }
             return ds;
         }
         static ResultGroup Nhom(Dictionary<int, ResultGroup> nhom, int id)
         {
-            ResultGroup n;
-            if (!nhom.TryGetValue(id, out n))
+            ResultGroup group;
+            if (!nhom.TryGetValue(id, out group))
             {
-                n = new ResultGroup { GroupId = id, GroupName = Localizer.GroupName(id) };
-                nhom[id] = n;
+                group = new ResultGroup { GroupId = id, GroupName = Localizer.GroupName(id) };
+                nhom[id] = group;
             }
-            return n;
+            return group;
         }
 
         public static float LayoutBest(int[] nhanhMoiNhom, int soCotToiDa, float neo, float khe, float cot, List<LineSegment> oCot)
@@ -461,7 +461,7 @@ namespace Rendering
         static bool Tach(int[] nhanhMoiNhom, int soCotToiDa, float chieuCao, float neo, float khe, float cot, bool daTaoTach, List<LineSegment> oCot)
         {
             if (oCot != null) oCot.Clear();
-            int dd = 0; float y = 0;
+            int columnIndex = 0; float y = 0;
             for (int g = 0; g < nhanhMoiNhom.Length; g++)
             {
                 int nhanh = 0, con = nhanhMoiNhom[g];
@@ -494,51 +494,51 @@ namespace Rendering
                         // If nothing fits at the top of an empty column, no later column can do
                         // better, so this height fails.
                         if (y == 0) return false;
-                        dd++; y = 0;
-                        if (dd >= soCotToiDa) return false;
+                        columnIndex++; y = 0;
+                        if (columnIndex >= soCotToiDa) return false;
                         continue;
                     }
                     // YOffset already includes the gap, so a segment's bottom is YOffset + neo +
                     // rows * khe. Every piece after the first is marked Tiep and repeats the
                     // header height.
-                    if (oCot != null) oCot.Add(new LineSegment { Nhom = g, StartIndex = nhanh, EndIndex = nhanh + n, Column = dd, YOffset = y + qg, Tiep = tiep });
+                    if (oCot != null) oCot.Add(new LineSegment { Nhom = g, StartIndex = nhanh, EndIndex = nhanh + n, Column = columnIndex, YOffset = y + qg, Tiep = tiep });
                     y += qg + neo + n * khe;
                     nhanh += n; con -= n; tiep = true;
                     // The rest of a split group always starts a new column.
                     if (con > 0)
                     {
-                        dd++; y = 0;
-                        if (dd >= soCotToiDa) return false;
+                        columnIndex++; y = 0;
+                        if (columnIndex >= soCotToiDa) return false;
                     }
                 }
             }
             return true;
         }
 
-        public static bool IsEmptySlot(LoadoutSlot m, int soSo)
+        public static bool IsEmptySlot(LoadoutSlot slot, int soSo)
         {
-            return m.Flags < 0 && m.SoDang == 0 && soSo == 0;
+            return slot.Flags < 0 && slot.SoDang == 0 && soSo == 0;
         }
 
         // Vai trò kèm hãng sản xuất.
-        public static string BuildTitle(LoadoutSlot m, EcuSummary hop)
+        public static string BuildTitle(LoadoutSlot slot, EcuSummary hop)
         {
-            string d = CapitalizeFirst(m.Role);
+            string title = CapitalizeFirst(slot.Role);
             if (hop != null)
             {
-                string h = LevelCatalog.GetLevelLabel(hop.Hang);
+                string maker = LevelCatalog.GetLevelLabel(hop.Hang);
                 // The separator is added only when the role text is not empty.
-                if (h.Length > 0) d = d + (d.Length > 0 ? Resources.UiText.ListSeparator() : Resources.UiText.Empty2()) + h;
+                if (maker.Length > 0) title = title + (title.Length > 0 ? Resources.UiText.ListSeparator() : Resources.UiText.Empty2()) + maker;
             }
-            return d;
+            return title;
         }
-        public static string BuildDetail(LoadoutSlot m, EcuSummary hop)
+        public static string BuildDetail(LoadoutSlot slot, EcuSummary hop)
         {
             // The channel is shown only for positions below 256. The frame count uses the
             // invariant culture, so it does not follow the system locale.
-            return (m.Position < 256 ? Resources.UiText.AddressPrefix() + m.Position.ToString(Resources.UiText.AddressFormat()) : PacketCodec.DescribeSlot(m.Position))
+            return (slot.Position < 256 ? Resources.UiText.AddressPrefix() + slot.Position.ToString(Resources.UiText.AddressFormat()) : PacketCodec.DescribeSlot(slot.Position))
                 + (hop != null && hop.Uses1708 ? Resources.UiText.J1708Tag() : Resources.UiText.Empty2())
-                + (hop != null ? (m.Position < 256 ? Resources.UiText.DetailSeparator() + Localization.Translate(Resources.UiText.ChannelLabelVi(), Resources.UiText.ChannelLabelEn()) + hop.Kenh : Resources.UiText.Empty2())
+                + (hop != null ? (slot.Position < 256 ? Resources.UiText.DetailSeparator() + Localization.Translate(Resources.UiText.ChannelLabelVi(), Resources.UiText.ChannelLabelEn()) + hop.Kenh : Resources.UiText.Empty2())
                  + Resources.UiText.DetailSeparator() + hop.Khung.ToString(Resources.UiText.FrameCountFormat(), System.Globalization.CultureInfo.InvariantCulture)
                  + Localization.Translate(Resources.UiText.FramesSuffixVi(), Resources.UiText.FramesSuffixEn()) : Resources.UiText.Empty2());
         }
@@ -562,13 +562,13 @@ namespace Rendering
 
         public static string ChuTiep { get { return Localization.Translate(Resources.UiText.ContinueVi(), Resources.UiText.ContinueEn()); } }
 
-        public static SlotLabels BuildActionCell(LoadoutSlot m, int phang, int so, bool adBlue, string tat, int ignis)
+        public static SlotLabels BuildActionCell(LoadoutSlot slot, int phang, int so, bool adBlue, string tat, int ignis)
         {
             SlotLabels tp = new SlotLabels();
             // The "not checked" text shows only when there is no status read and no active fault.
             // Otherwise the active count shows even when it is 0, and the stored count only when
             // it is above 0.
-            tp.Headline = m.Flags < 0 && m.SoDang == 0 ? Localization.Translate(Resources.UiText.NotCheckedVi(), Resources.UiText.NoDm1En()) : m.SoDang + Localization.Translate(Resources.UiText.ActiveCountVi(), Resources.UiText.ActiveCountEn()) + (m.SavedCount > 0 ? Resources.UiText.ListSeparator() + m.SavedCount + Localization.Translate(Resources.UiText.StoredCountVi(), Resources.UiText.StoredFaultsEn()) : Resources.UiText.Empty2()) + (m.Derate ? Resources.UiText.DeratedTag() : Resources.UiText.Empty2());
+            tp.Headline = slot.Flags < 0 && slot.SoDang == 0 ? Localization.Translate(Resources.UiText.NotCheckedVi(), Resources.UiText.NoDm1En()) : slot.SoDang + Localization.Translate(Resources.UiText.ActiveCountVi(), Resources.UiText.ActiveCountEn()) + (slot.SavedCount > 0 ? Resources.UiText.ListSeparator() + slot.SavedCount + Localization.Translate(Resources.UiText.StoredCountVi(), Resources.UiText.StoredFaultsEn()) : Resources.UiText.Empty2()) + (slot.Derate ? Resources.UiText.DeratedTag() : Resources.UiText.Empty2());
             string an = Resources.UiText.Empty2(), bam = Resources.UiText.Empty2();
             string qd = phang == 1 ? Resources.UiText.ComponentSingularEn() : Resources.UiText.ComponentPluralEn();
             if (!adBlue)
