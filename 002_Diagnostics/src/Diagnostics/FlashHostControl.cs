@@ -29,9 +29,9 @@ namespace Diagnostics
         [DllImport("user32.dll")]
         private static extern bool ShowScrollBar(nint hWnd, int nBar, bool bShow);
 
-        internal FlashHostControl(Avalonia.Controls.Control c)
+        internal FlashHostControl(Avalonia.Controls.Control themeSource)
         {
-            ColorThemeHelper.GetThemeColors(c);
+            ColorThemeHelper.GetThemeColors(themeSource);
             _goc = new MelviRo.FlashUi.BufferedPanel { AutoScroll = false, BackColor = ThemeHelper.Background };
             // TopLevel off lets the form live inside the panel. No border and Fill docking make it
             // cover the host. An empty MinimumSize lets it shrink with the Avalonia layout.
@@ -70,9 +70,9 @@ namespace Diagnostics
 
         internal bool DaDong => _daDong;
 
-        internal void AddClosedHandler(Action c) => Dong += c;
+        internal void AddClosedHandler(Action handler) => Dong += handler;
 
-        internal void RemoveClosedHandler(Action c) => Dong -= c;
+        internal void RemoveClosedHandler(Action handler) => Dong -= handler;
 
         /// <summary>Đóng hộp thoại nhúng; trả về true nếu hộp thoại đã đóng.</summary>
         internal bool TryClose()
@@ -86,34 +86,34 @@ namespace Diagnostics
             return _daDong;
         }
 
-        private static ScrollablePanel? FindScrollablePanel(Control c)
+        private static ScrollablePanel? FindScrollablePanel(Control parent)
         {
-            foreach (Control e in c.Controls)
+            foreach (Control child in parent.Controls)
             {
-                var f = e as ScrollablePanel ?? FindScrollablePanel(e);
-                if (f != null)
+                var found = child as ScrollablePanel ?? FindScrollablePanel(child);
+                if (found != null)
                 {
-                    return f;
+                    return found;
                 }
             }
             return null;
         }
 
-        private static void HideHorizontalScrollBar(ScrollableControl? c)
+        private static void HideHorizontalScrollBar(ScrollableControl? control)
         {
             // A bar that WinForms itself reports visible stays, because content is wider than the
             // view. Without a handle there is no window to change.
-            if (c == null || c.IsDisposed || !c.IsHandleCreated || c.HorizontalScroll.Visible)
+            if (control == null || control.IsDisposed || !control.IsHandleCreated || control.HorizontalScroll.Visible)
             {
                 return;
             }
-            if ((GetWindowLong(c.Handle, GWL_STYLE) & WS_HSCROLL) != 0)
+            if ((GetWindowLong(control.Handle, GWL_STYLE) & WS_HSCROLL) != 0)
             {
-                ShowScrollBar(c.Handle, SB_HORZ, false);
+                ShowScrollBar(control.Handle, SB_HORZ, false);
             }
         }
 
-        private void OnDialogClosed(object? c, FormClosedEventArgs d)
+        private void OnDialogClosed(object? sender, FormClosedEventArgs e)
         {
             // Makes Dong fire only once per dialog.
             if (_daDong)
@@ -127,13 +127,13 @@ namespace Diagnostics
             Dong.Invoke();
         }
 
-        private void OnThemeVariantChanged(object? c, EventArgs d)
+        private void OnThemeVariantChanged(object? sender, EventArgs e)
         {
-            var e = ColorThemeHelper.GetThemeColors(this);
+            var colors = ColorThemeHelper.GetThemeColors(this);
             // After the dialog is closed and disposed, recoloring is skipped.
-            if (e != null && !_daDong)
+            if (colors != null && !_daDong)
             {
-                ThemeHelper.RecolorControl(_goc, e);
+                ThemeHelper.RecolorControl(_goc, colors);
                 _goc.Invalidate(true);
             }
         }

@@ -18,10 +18,10 @@ internal static class KeyMessageHook
     private const uint WM_NULL = 0;
 
     [DllImport("user32.dll")]
-    private static extern nint SetWindowsHookEx(int p0, NativeHookProc p1, nint p2, uint p3);
+    private static extern nint SetWindowsHookEx(int idHook, NativeHookProc lpfn, nint hMod, uint dwThreadId);
 
     [DllImport("user32.dll")]
-    private static extern nint CallNextHookEx(nint p0, int p1, nint p2, nint p3);
+    private static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
 
     [DllImport("kernel32.dll")]
     private static extern uint GetCurrentThreadId();
@@ -45,28 +45,28 @@ internal static class KeyMessageHook
         _moc = SetWindowsHookEx(3, _proc, 0, GetCurrentThreadId());
     }
 
-    private static nint HookProc(int c, nint d, nint e)
+    private static nint HookProc(int code, nint wParam, nint lParam)
     {
         // 1 is PM_REMOVE. Peeked messages that stay queued are skipped, so one key is not handled
         // twice.
-        if (c >= 0 && d == 1)
+        if (code >= 0 && wParam == 1)
         {
-            var f = Marshal.PtrToStructure<NativeMessage>(e);
-            if (f.message is >= 0x0100 and <= 0x0109)
+            var msg = Marshal.PtrToStructure<NativeMessage>(lParam);
+            if (msg.message is >= 0x0100 and <= 0x0109)
             {
                 try
                 {
-                    var g = Control.FromChildHandle(f.hwnd);
-                    if (g != null)
+                    var control = Control.FromChildHandle(msg.hwnd);
+                    if (control != null)
                     {
-                        var h = Message.Create(f.hwnd, (int)f.message, f.wParam, f.lParam);
-                        if (g.PreProcessControlMessage(ref h) == PreProcessControlState.MessageProcessed)
+                        var message = Message.Create(msg.hwnd, (int)msg.message, msg.wParam, msg.lParam);
+                        if (control.PreProcessControlMessage(ref message) == PreProcessControlState.MessageProcessed)
                         {
                             HandledCount++;
                             // Rewritten to WM_NULL so the message loop dispatches nothing for a
                             // key WinForms already consumed.
-                            f.message = 0;
-                            Marshal.StructureToPtr(f, e, false);
+                            msg.message = 0;
+                            Marshal.StructureToPtr(msg, lParam, false);
                         }
                     }
                 }
@@ -75,7 +75,7 @@ internal static class KeyMessageHook
                 }
             }
         }
-        return CallNextHookEx(_moc, c, d, e);
+        return CallNextHookEx(_moc, code, wParam, lParam);
     }
 
     /// <summary>

@@ -21,26 +21,26 @@ internal static class LayoutFactory
     /// Removes VerticalPadding from both sides, caps at RONG_TOI_DA, never goes below 1, and rounds
     /// down. For example, 500 gives 472, 2000 gives 1412 and 10 gives 1.
     /// </summary>
-    public static double ClampWidth(double c) => Math.Floor( Math.Max(1,Math.Min(RONG_TOI_DA,c-VerticalPadding*2)));
+    public static double ClampWidth(double availableWidth) => Math.Floor( Math.Max(1,Math.Min(RONG_TOI_DA,availableWidth-VerticalPadding*2)));
 
-    public static TextBlock CreateLabel (string c, string d="Rg.MoChu") {
+    public static TextBlock CreateLabel (string text, string foregroundKey="Rg.MoChu") {
         // Null text falls back to UiText.Empty2() before it is uppercased with invariant rules.
-        var e = new TextBlock { Text = ( (c??UiText.Empty2()).ToUpperInvariant() ), FontSize = SecondaryFontSize, FontWeight = FontWeight.Bold, 
+        var label = new TextBlock { Text = ( (text??UiText.Empty2()).ToUpperInvariant() ), FontSize = SecondaryFontSize, FontWeight = FontWeight.Bold, 
             LetterSpacing = .4, TextWrapping = TextWrapping.Wrap};
         // Binding to the resource observable, rather than reading the brush once, lets the colour
-        // follow theme changes; d names the resource key.
-        e.Bind(TextBlock.ForegroundProperty, e.GetResourceObservable(d));
-        return e;
+        // follow theme changes; foregroundKey names the resource key.
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable(foregroundKey));
+        return label;
     }
 
-    public static TextBlock CreateCaption (string c) {
-        var d = new TextBlock { Text = (c??UiText.Empty2()), FontSize = SecondaryFontSize, TextWrapping = TextWrapping.Wrap};
-        d.Bind(TextBlock.ForegroundProperty, d.GetResourceObservable(UiText.BDa()));
-        return d;
+    public static TextBlock CreateCaption (string text) {
+        var caption = new TextBlock { Text = (text??UiText.Empty2()), FontSize = SecondaryFontSize, TextWrapping = TextWrapping.Wrap};
+        caption.Bind(TextBlock.ForegroundProperty, caption.GetResourceObservable(UiText.BDa()));
+        return caption;
     }
 
-    public static Border WrapInBorder(Control c ) {
-        var b = new Border { Child = c, Padding = new Avalonia.Thickness(Gap,VerticalPadding) };
+    public static Border WrapInBorder(Control content ) {
+        var b = new Border { Child = content, Padding = new Avalonia.Thickness(Gap,VerticalPadding) };
         b.Classes.Add(UiText.BDo());
         b.Padding = new Avalonia.Thickness(Gap,VerticalPadding);
         return b;

@@ -32,28 +32,28 @@ internal static class RenderChecks
 
         // In both themes, cached and uncached text must render byte-identical. The cached image is
         // kept in the output folder.
-        foreach (var demo in new[] { false, true })
+        foreach (var dark in new[] { false, true })
         {
-            var uWM = RenderProbe(false, demo);
-            var bytesWM = RenderProbe(true, demo);
-            File.WriteAllBytes(Path.Combine(dir, demo ? Resources.UiText.BeU() : Resources.UiText.Bet()), bytesWM);
-            Check(uWM.SequenceEqual(bytesWM), Resources.UiText.Beu() + (demo ? Resources.UiText.aMd() : Resources.UiText.Bcv()));
+            var uncached = RenderProbe(false, dark);
+            var cached = RenderProbe(true, dark);
+            File.WriteAllBytes(Path.Combine(dir, dark ? Resources.UiText.BeU() : Resources.UiText.Bet()), cached);
+            Check(uncached.SequenceEqual(cached), Resources.UiText.Beu() + (dark ? Resources.UiText.aMd() : Resources.UiText.Bcv()));
         }
 
         // The same text with width 25 and width 0 must be separate cache entries, and the width-0
         // one must be wider.
-        var hetbat = RenderHelpers.GetCachedFormattedText(Resources.UiText.BeV(), 18, Brushes.Black, FontWeight.Normal, null, 25);
-        var xepszd = RenderHelpers.GetCachedFormattedText(Resources.UiText.BeV(), 18, Brushes.Black, FontWeight.Normal, null, 0);
-        Check(xepszd.MaxTextWidth != hetbat.MaxTextWidth && xepszd.Width > hetbat.Width, Resources.UiText.Bev());
+        var narrow = RenderHelpers.GetCachedFormattedText(Resources.UiText.BeV(), 18, Brushes.Black, FontWeight.Normal, null, 25);
+        var unbounded = RenderHelpers.GetCachedFormattedText(Resources.UiText.BeV(), 18, Brushes.Black, FontWeight.Normal, null, 0);
+        Check(unbounded.MaxTextWidth != narrow.MaxTextWidth && unbounded.Width > narrow.Width, Resources.UiText.Bev());
 
         // The brush must be part of the cache key.
-        var gapXanh = RenderHelpers.GetCachedFormattedText(Resources.UiText.tr(), 18, Brushes.Red, FontWeight.Normal, null, 0);
-        var gapMo = RenderHelpers.GetCachedFormattedText(Resources.UiText.tr(), 18, Brushes.Blue, FontWeight.Normal, null, 0);
-        Check(!ReferenceEquals(gapXanh, gapMo), Resources.UiText.BeW());
+        var redText = RenderHelpers.GetCachedFormattedText(Resources.UiText.tr(), 18, Brushes.Red, FontWeight.Normal, null, 0);
+        var blueText = RenderHelpers.GetCachedFormattedText(Resources.UiText.tr(), 18, Brushes.Blue, FontWeight.Normal, null, 0);
+        Check(!ReferenceEquals(redText, blueText), Resources.UiText.BeW());
 
         // 1400 distinct strings exceed 1024, so the cache must hold its count at or below 1024.
-        for (int thuk = 0; thuk < 1400; thuk++)
-            RenderHelpers.GetCachedFormattedText(Resources.UiText.Bew() + thuk.ToString(), 14, Brushes.Black, FontWeight.Normal, null, 0);
+        for (int i = 0; i < 1400; i++)
+            RenderHelpers.GetCachedFormattedText(Resources.UiText.Bew() + i.ToString(), 14, Brushes.Black, FontWeight.Normal, null, 0);
         Check(RenderHelpers.CachedTextCount <= 1024, Resources.UiText.BeX());
 
         // After that churn, cached rendering must still match uncached.
@@ -65,10 +65,10 @@ internal static class RenderChecks
         var ho = new DongHoX() { Source = hop, TuKiemVeTrucTiep = true };
         var ru = new DongHoX() { Source = hop };
 
-        var hwart = new StackPanel();
-        hwart.Children.Add(ho);
-        hwart.Children.Add(ru);
-        w.Content = hwart;
+        var panel = new StackPanel();
+        panel.Children.Add(ho);
+        panel.Children.Add(ru);
+        w.Content = panel;
         // 2 themes × 2 sizes × 4 cases = 16 comparisons. Case 3 is an invalid reading, alarm
         // levels run 0,1,2,0, the lower bound is 2400 only in case 1 and a range is set only in
         // case 2.
@@ -76,32 +76,32 @@ internal static class RenderChecks
         {
             w.SetTheme(khac);
             foreach (var canh in new[] { 180, 300 })
-                foreach (int tuJ in new[] { 0, 1, 2, 3 })
+                foreach (int caseIndex in new[] { 0, 1, 2, 3 })
                 {
-                    hop.SetReading(1350 + tuJ * 100, tuJ != 3);
-                    hop.SetAlarm(tuJ % 3, Resources.UiText.BeY());
-                    hop.SetLowerBoundValue(tuJ == 1 ? 2400 : 2600);
-                    hop.SetRange(tuJ == 2 ? 1000 : double.NaN, tuJ == 2 ? 1800 : double.NaN);
+                    hop.SetReading(1350 + caseIndex * 100, caseIndex != 3);
+                    hop.SetAlarm(caseIndex % 3, Resources.UiText.BeY());
+                    hop.SetLowerBoundValue(caseIndex == 1 ? 2400 : 2600);
+                    hop.SetRange(caseIndex == 2 ? 1000 : double.NaN, caseIndex == 2 ? 1800 : double.NaN);
                     ho.ChuMin = ru.ChuMin = canh == 180 ? 11 : 10.2;
-                    foreach (var d in new DongHoX[] { ho, ru })
+                    foreach (var gauge in new DongHoX[] { ho, ru })
                     {
-                        d.Measure(new Size(canh, canh));
-                        d.Arrange(new Rect(0, 0, canh, canh));
+                        gauge.Measure(new Size(canh, canh));
+                        gauge.Arrange(new Rect(0, 0, canh, canh));
                         // Set after layout so both gauges start from the same displayed value.
-                        d.SetDisplayValue(1300);
+                        gauge.SetDisplayValue(1300);
                     }
-                    Check(RenderControl(ho, canh).SequenceEqual(RenderControl(ru, canh)), Resources.UiText.Bey() + khac.ToString() + Resources.UiText.BeZ() + canh.ToString() + Resources.UiText.Bez() + tuJ.ToString());
+                    Check(RenderControl(ho, canh).SequenceEqual(RenderControl(ru, canh)), Resources.UiText.Bey() + khac.ToString() + Resources.UiText.BeZ() + canh.ToString() + Resources.UiText.Bez() + caseIndex.ToString());
                 }
         }
         // Reached only when every check passed, and records how many there were.
         File.AppendAllText(Path.Combine(dir, Resources.UiText.BFA()), Resources.UiText.BFa() + checks.ToString() + Environment.NewLine);
     }
 
-    private static byte[] RenderControl(Control c, int canh)
+    private static byte[] RenderControl(Control control, int canh)
     {
         // At 96 DPI, pixel size equals layout size.
         using var rb = new RenderTargetBitmap(new PixelSize(canh, canh), new Vector(96, 96));
-        rb.Render(c);
+        rb.Render(control);
         using var ms = new MemoryStream();
         rb.Save(ms);
         return ms.ToArray();

@@ -9,9 +9,9 @@ namespace Diagnostics
     internal sealed class RenderHostControl : Control
     {
         private readonly Action<DrawingContext, Size> _ve;
-        public RenderHostControl(Action<DrawingContext, Size> c)
+        public RenderHostControl(Action<DrawingContext, Size> draw)
         {
-            _ve = c;
+            _ve = draw;
             // Pointer input passes through to the controls above.
             IsHitTestVisible = false;
             // Colours are looked up at draw time, so a theme switch needs a redraw.
@@ -20,6 +20,6 @@ namespace Diagnostics
 
         public override void Render(DrawingContext g) => _ve(g, Bounds.Size);
 
-        private void OnThemeChanged(object c, EventArgs d) => InvalidateVisual();
+        private void OnThemeChanged(object sender, EventArgs e) => InvalidateVisual();
     }
 }

@@ -27,16 +27,16 @@ internal sealed class WinFormsNativeHost : NativeControlHost
     private static extern nint GetFocus();
 
     [DllImport("user32.dll", EntryPoint = "SetFocus")]
-    private static extern nint SetFocus(nint p0);
+    private static extern nint SetFocus(nint hWnd);
 
     [DllImport("user32.dll", EntryPoint = "SetParent")]
-    private static extern nint SetParent(nint p0, nint p1);
+    private static extern nint SetParent(nint hWndChild, nint hWndNewParent);
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
-    private static extern int GetWindowLong(nint p0, int p1);
+    private static extern int GetWindowLong(nint hWnd, int nIndex);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
-    private static extern int SetWindowLong(nint p0, int p1, int p2);
+    private static extern int SetWindowLong(nint hWnd, int nIndex, int dwNewLong);
 
     private const int GWL_STYLE = -16;
     private const int WS_CHILD = 0x40000000;
@@ -44,9 +44,9 @@ internal sealed class WinFormsNativeHost : NativeControlHost
     private const int WS_CLIPCHILDREN = 0x02000000;
     private const int WS_CLIPSIBLINGS = 0x04000000;
 
-    public WinFormsNativeHost(System.Windows.Forms.Control c)
+    public WinFormsNativeHost(System.Windows.Forms.Control control)
     {
-        _c = c;
+        _c = control;
         _bomWinForms ??= new Avalonia.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(30), Avalonia.Threading.DispatcherPriority.Background, (s, e) => System.Windows.Forms.Application.DoEvents());
         base.AttachedToVisualTree += this.OnAttachedToVisualTree;
     }
@@ -104,7 +104,7 @@ internal sealed class WinFormsNativeHost : NativeControlHost
         _ = SetParent(control.Handle, GetParkingHandle());
     }
 
-    private void OnAttachedToVisualTree(object? c, VisualTreeAttachmentEventArgs d)
+    private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs args)
     {
         var top = TopLevel.GetTopLevel(this);
         // _gocFocus keeps the focus handler to one per host across reattachments.
@@ -117,13 +117,13 @@ internal sealed class WinFormsNativeHost : NativeControlHost
         // handled.
         top.AddHandler(InputElement.GotFocusEvent, (s, e) =>
         {
-            var h = top.TryGetPlatformHandle();
-            var f = GetFocus();
+            var topHandle = top.TryGetPlatformHandle();
+            var focused = GetFocus();
             // Avalonia has focus but Win32 focus is still in an embedded WinForms window. Moving
             // native focus back to the top level sends keys to Avalonia.
-            if (h != null && f != 0 && f != h.Handle && System.Windows.Forms.Control.FromChildHandle(f) != null)
+            if (topHandle != null && focused != 0 && focused != topHandle.Handle && System.Windows.Forms.Control.FromChildHandle(focused) != null)
             {
-                _ = SetFocus(h.Handle);
+                _ = SetFocus(topHandle.Handle);
             }
         }, RoutingStrategies.Bubble, handledEventsToo: true);
     }

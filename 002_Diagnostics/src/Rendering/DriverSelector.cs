@@ -10,54 +10,54 @@ namespace Rendering
     internal static class DriverSelector
     {
         /// <summary>
-        /// True only when c is non-null, DangChay is set and ChayThu is not; a null recorder never
+        /// True only when recorder is non-null, DangChay is set and ChayThu is not; a null recorder never
         /// counts as live.
         /// </summary>
-        public static bool IsLiveRun(SessionRecorder c)
+        public static bool IsLiveRun(SessionRecorder recorder)
         {
-            return c != null && c.DangChay && !c.ChayThu;
+            return recorder != null && recorder.DangChay && !recorder.ChayThu;
         }
 
         /// <summary>
         /// A null recorder counts as not running.
         /// </summary>
-        public static bool IsRunning(SessionRecorder c)
+        public static bool IsRunning(SessionRecorder recorder)
         {
-            return c != null && c.DangChay;
+            return recorder != null && recorder.DangChay;
         }
 
         public static AdapterSelection BuildDeviceState()
         {
             string api0, dev0;
-            List<ConnectionSettings> arr;
+            List<ConnectionSettings> configs;
             try
             {
                 // The api0 and dev0 outputs are discarded. Any exception leaves an empty driver
                 // list, so the device list is still built.
-                arr = DriverLibrary.LoadDriverConfigs(out api0, out dev0);
+                configs = DriverLibrary.LoadDriverConfigs(out api0, out dev0);
             }
             catch
             {
-                arr = new List<ConnectionSettings>();
+                configs = new List<ConnectionSettings>();
             }
-            AdapterSelection k = new AdapterSelection { Items = AdapterTools.BuildDeviceList(arr) };
+            AdapterSelection selection = new AdapterSelection { Items = AdapterTools.BuildDeviceList(configs) };
 
             string api;
             int dev;
             if (AdapterTools.TryReadSelectedAdapter(out api, out dev))
             {
                 // Api matches case-insensitively, Dev must match exactly.
-                k.Chon = k.Items.FindIndex(v => string.Equals(v.Api, api, StringComparison.OrdinalIgnoreCase) && v.Dev == dev);
-                if (k.Chon < 0)
+                selection.Chon = selection.Items.FindIndex(row => string.Equals(row.Api, api, StringComparison.OrdinalIgnoreCase) && row.Dev == dev);
+                if (selection.Chon < 0)
                 {
                     // The saved adapter has no installed driver, so a placeholder row is appended
                     // and the selection points at it, with ThieuDriver set.
-                    k.Items.Add(new AdapterTools.DeviceRow { Api = api, TenDriver = api, Dev = dev, Description = Localization.Translate(UiText.MissingDriverVi(), UiText.MissingDriverEn()) });
-                    k.Chon = k.Items.Count - 1;
-                    k.ThieuDriver = true;
+                    selection.Items.Add(new AdapterTools.DeviceRow { Api = api, TenDriver = api, Dev = dev, Description = Localization.Translate(UiText.MissingDriverVi(), UiText.MissingDriverEn()) });
+                    selection.Chon = selection.Items.Count - 1;
+                    selection.ThieuDriver = true;
                 }
             }
-            return k;
+            return selection;
         }
 
         public static bool IsSameDevice(AdapterTools.DeviceRow row)

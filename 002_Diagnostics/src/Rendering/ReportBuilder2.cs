@@ -14,10 +14,10 @@ namespace Rendering;
 /// </summary>
 internal static class ReportBuilder2
 {
-    public static string GetLicenseText(ReportResult c)
+    public static string GetLicenseText(ReportResult result)
     {
         // Only the ChayThu flag decides which of the two licence texts is shown.
-        return c.ChayThu ? Localization.Translate(UiText.avl(), UiText.avM()) : Localization.Translate(UiText.avL(), UiText.aqf());
+        return result.ChayThu ? Localization.Translate(UiText.avl(), UiText.avM()) : Localization.Translate(UiText.avL(), UiText.aqf());
     }
 
     public static string TieuDeTrong => Localization.Translate(UiText.avm(), UiText.avN());
@@ -25,59 +25,59 @@ internal static class ReportBuilder2
     public static string TomTatTrong => Localization.Translate(UiText.avn(), UiText.avO());
 
     public static string BuildReport(
-        ReportResult c, int d, int e, PowerCurve f)
+        ReportResult result, int d, int e, PowerCurve curve)
     {
         StringBuilder b = new StringBuilder();
         // Each identity field is written only when present, so a read without a VIN or engine
         // number simply has no such segment.
-        if (c.Vin != null) { b.Append(UiText.avo()).Append(c.Vin).Append(UiText.aad()); }
-        if (c.SoMay != null) { b.Append(Localization.Translate(UiText.avP(), UiText.avp())).Append(c.SoMay).Append(UiText.aad()); }
-        if (c.DauXuong != null) { b.Append(Localization.Translate(UiText.avQ(), UiText.avq())).Append(c.DauXuong); }
-        b.AppendLine().Append(UiText.JG()).Append(DiagnosticTextReader.GetStatusMessage(c.CalibrationDescription));
+        if (result.Vin != null) { b.Append(UiText.avo()).Append(result.Vin).Append(UiText.aad()); }
+        if (result.SoMay != null) { b.Append(Localization.Translate(UiText.avP(), UiText.avp())).Append(result.SoMay).Append(UiText.aad()); }
+        if (result.DauXuong != null) { b.Append(Localization.Translate(UiText.avQ(), UiText.avq())).Append(result.DauXuong); }
+        b.AppendLine().Append(UiText.JG()).Append(DiagnosticTextReader.GetStatusMessage(result.CalibrationDescription));
         // The cast to long drops the fraction of GiayGhi, so 12.9 is shown as 12; SoKhung is
         // formatted invariantly so the separator does not follow the user's culture.
-        b.Append(Localization.Translate(UiText.avR(), UiText.avr())).Append(((long)c.GiayGhi).ToString()).Append(Localization.Translate(UiText.avS(), UiText.avs())).Append(c.SoKhung.ToString(UiText.HG(), CultureInfo.InvariantCulture));
-        b.Append(Localization.Translate(UiText.avT(), UiText.avt())).Append(c.SoLoi).Append(Localization.Translate(UiText.avU(), UiText.avu()));
+        b.Append(Localization.Translate(UiText.avR(), UiText.avr())).Append(((long)result.GiayGhi).ToString()).Append(Localization.Translate(UiText.avS(), UiText.avs())).Append(result.SoKhung.ToString(UiText.HG(), CultureInfo.InvariantCulture));
+        b.Append(Localization.Translate(UiText.avT(), UiText.avt())).Append(result.SoLoi).Append(Localization.Translate(UiText.avU(), UiText.avu()));
         b.Append(Localization.Translate(UiText.avV(), UiText.avv())).Append(d).Append(UiText.bG()).Append(e);
         // The power line needs both a curve and a peak bucket; without either, the report ends
         // after the counts.
-        if (f != null)
+        if (curve != null)
         {
-          RpmBucket az = f.FindPeak();
-          if (az != null)
+          RpmBucket peak = curve.FindPeak();
+          if (peak != null)
             {
             // Power is taken at the peak bucket's own rpm and MaxPc, not at a curve-wide maximum.
-            double pphr = f.ComputePowerKw(az.MaxPc, (double)az.Rpm);
+            double powerKw = curve.ComputePowerKw(peak.MaxPc, (double)peak.Rpm);
             // The second figure is the kW value times 1.341 to give horsepower, e.g. 100 kW is
             // shown as 134.1.
-            b.Append(Localization.Translate(UiText.avW(), UiText.avw())).Append(pphr.ToString(UiText.HO()))
-             .Append(UiText.aRR()).Append((pphr * 1.341).ToString(UiText.nP()))
-             .Append(UiText.aRr()).Append(az.Rpm).Append(Localization.Translate(UiText.Ok(), UiText.uF()));
+            b.Append(Localization.Translate(UiText.avW(), UiText.avw())).Append(powerKw.ToString(UiText.HO()))
+             .Append(UiText.aRR()).Append((powerKw * 1.341).ToString(UiText.nP()))
+             .Append(UiText.aRr()).Append(peak.Rpm).Append(Localization.Translate(UiText.Ok(), UiText.uF()));
            }
         }
-        if (c.NghienCuu)
+        if (result.NghienCuu)
         {
           b.Append(Localization.Translate(UiText.avX(), UiText.avx()));
         }
         return b.ToString();
     }
-    public static string FormatErrorCode(int c)
+    public static string FormatErrorCode(int errorCode)
     {
-        return Localization.Translate(UiText.avY(), UiText.avy()) + UiText.Ov() + c.ToString() + UiText.w();
+        return Localization.Translate(UiText.avY(), UiText.avy()) + UiText.Ov() + errorCode.ToString() + UiText.w();
     }
 
-    public static string ReadTextFile(string c)
+    public static string ReadTextFile(string folder)
     {
         // A null folder is combined with an empty string, so the file is then looked up relative
         // to the working directory.
-        string text = Path.Combine(c ?? UiText.Empty2(), UiText.aqM());
+        string filePath = Path.Combine(folder ?? UiText.Empty2(), UiText.aqM());
         // Any read failure yields an empty string rather than an exception, so callers can show
         // the text directly.
         try
         {
-            if (File.Exists(text))
+            if (File.Exists(filePath))
             {
-                return File.ReadAllText(text, Encoding.UTF8);
+                return File.ReadAllText(filePath, Encoding.UTF8);
             }
             return UiText.Empty2();
         }
@@ -87,19 +87,19 @@ internal static class ReportBuilder2
         }
     }
 
-    public static string BuildNote(ReportResult c, string d, int e)
+    public static string BuildNote(ReportResult result, string uploadStatus, int pendingCount)
     {
         // A null result starts the note from an empty string instead of throwing.
-        string text = (c != null) ? c.GhiChuGui : UiText.Empty2();
-        if (!string.IsNullOrEmpty(d))
+        string text = (result != null) ? result.GhiChuGui : UiText.Empty2();
+        if (!string.IsNullOrEmpty(uploadStatus))
         {
-            text = text + UiText.al() + d;
+            text = text + UiText.al() + uploadStatus;
         }
         // The count suffix is added only for positive values; zero and negatives leave the note
         // unchanged.
-        if (e > 0)
+        if (pendingCount > 0)
         {
-            text = text + UiText.avZ() + e.ToString() + Localization.Translate(UiText.avz(), UiText.aWA());
+            text = text + UiText.avZ() + pendingCount.ToString() + Localization.Translate(UiText.avz(), UiText.aWA());
         }
         return text;
     }
