@@ -336,7 +336,7 @@ namespace FlashTool
         /// </summary>
         private Palette CreatePalette()
         {
-            string key = string.Join(Resources.UiText.ah(), new[] { rBackground, rCard, rInput, rText, rMuted, rAccent, rButton, rBorder, rWarn, rLine }.Select(c => c.ToArgb().ToString()));
+            string key = string.Join(Resources.UiText.ah(), new[] { rBackground, rCard, rInput, rText, rMuted, rAccent, rButton, rBorder, rWarn, rLine }.Select(color => color.ToArgb().ToString()));
             if (rPal != null && rPalKey == key) return rPal;
             Palette palette = Palette.Build(rBackground, rCard, rInput, rText, rMuted, rAccent, rBorder, rWarn);
             palette.Soft = RHover;
@@ -437,13 +437,13 @@ namespace FlashTool
             public void PaintTab(object sender, PaintEventArgs e)
             {
                 bool on = owner.rSideTab == index;
-                Palette c = owner.CreatePalette();
-                e.Graphics.Clear(tab.Parent != null && tab.Parent.BackColor.A == 255 ? tab.Parent.BackColor : c.Card);
-                TextRenderer.DrawText(e.Graphics, tab.Text, tab.Font, tab.ClientRectangle, on ? c.Text : c.Muted,
+                Palette palette = owner.CreatePalette();
+                e.Graphics.Clear(tab.Parent != null && tab.Parent.BackColor.A == 255 ? tab.Parent.BackColor : palette.Card);
+                TextRenderer.DrawText(e.Graphics, tab.Text, tab.Font, tab.ClientRectangle, on ? palette.Text : palette.Muted,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
                 // The chosen tab is underlined in the accent colour.
                 if (on)
-                    using (SolidBrush bar = new SolidBrush(c.Accent))
+                    using (SolidBrush bar = new SolidBrush(palette.Accent))
                         e.Graphics.FillRectangle(bar, 0, tab.Height - Math.Max(2, (int)(3 * owner.rModern.Scale)), tab.Width, Math.Max(2, (int)(3 * owner.rModern.Scale)));
             }
         }
@@ -463,12 +463,12 @@ namespace FlashTool
             public void PaintPageTab(object sender, PaintEventArgs e)
             {
                 bool on = owner.rTrang == index;
-                Palette c = owner.CreatePalette();
+                Palette palette = owner.CreatePalette();
                 using (SolidBrush back = new SolidBrush(tab.BackColor)) e.Graphics.FillRectangle(back, tab.ClientRectangle);
                 TextRenderer.DrawText(e.Graphics, tab.Text, tab.Font, tab.ClientRectangle, tab.ForeColor,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
                 if (on)
-                    using (SolidBrush bar = new SolidBrush(c.Accent))
+                    using (SolidBrush bar = new SolidBrush(palette.Accent))
                         e.Graphics.FillRectangle(bar, 0, tab.Height - 2, tab.Width, 2);
             }
         }
@@ -548,14 +548,14 @@ namespace FlashTool
 
             public void BuildMenu(object sender, System.ComponentModel.CancelEventArgs e)
             {
-                FlashPanel p = owner;
+                FlashPanel panel = owner;
                 menu.Items.Clear();
-                menu.Font = p.rModern.Font(13f);
-                Add(Resources.UiText.SessionFolder(), !string.IsNullOrEmpty(p.lastFolder) && Directory.Exists(p.lastFolder), p.OpenLastFolder);
-                bool free = !p.working && !p.session.HasConnection;
-                Add(Resources.UiText.Library(), free, p.OpenSessionHistory);
-                Add(Resources.UiText.Capture(), free, p.OpenSessionArchive);
-                FlashViewModel classic = p.rClassic ? p.classicEngine : null;
+                menu.Font = panel.rModern.Font(13f);
+                Add(Resources.UiText.SessionFolder(), !string.IsNullOrEmpty(panel.lastFolder) && Directory.Exists(panel.lastFolder), panel.OpenLastFolder);
+                bool free = !panel.working && !panel.session.HasConnection;
+                Add(Resources.UiText.Library(), free, panel.OpenSessionHistory);
+                Add(Resources.UiText.Capture(), free, panel.OpenSessionArchive);
+                FlashViewModel classic = panel.rClassic ? panel.classicEngine : null;
                 if (classic != null)
                 {
                     menu.Items.Add(new ToolStripSeparator());

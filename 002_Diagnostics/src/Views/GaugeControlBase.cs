@@ -23,19 +23,19 @@ internal abstract class GaugeControlBase : Control, IDashboardSlot
     /// Subclasses reset it to double.MaxValue at the start of Render, so it holds the minimum for
     /// one pass.
     /// </summary>
-    protected double FitFontSize(double c)
+    protected double FitFontSize(double size)
     {
-        double d = Math.Max(ChuMin, c);
-        if (d < SmallestFontUsed) SmallestFontUsed = d;
-        return d;
+        double fitted = Math.Max(ChuMin, size);
+        if (fitted < SmallestFontUsed) SmallestFontUsed = fitted;
+        return fitted;
     }
 
-    protected Color ThemeColor(string c) => RenderHelpers.FindColorResource(this, c);
+    protected Color ThemeColor(string key) => RenderHelpers.FindColorResource(this, key);
 
-    protected override Size MeasureOverride(Size s)
+    protected override Size MeasureOverride(Size availableSize)
     {
         // A control cannot report an infinite size, so unbounded space falls back to 160×64.
-        return new Size(double.IsInfinity(s.Width) ? 160 : s.Width, double.IsInfinity(s.Height) ? 64 : s.Height);
+        return new Size(double.IsInfinity(availableSize.Width) ? 160 : availableSize.Width, double.IsInfinity(availableSize.Height) ? 64 : availableSize.Height);
     }
 
     private void OnThemeChanged(object? sender, EventArgs e) => InvalidateVisual();

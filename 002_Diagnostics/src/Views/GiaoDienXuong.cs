@@ -21,40 +21,40 @@ namespace Views
         private int _soHien;
         private double _cao;
 
-        public void SetItems(IList<StepInfo> c, int d) { _ds = c; _viTri = d; InvalidateVisual(); }
+        public void SetItems(IList<StepInfo> steps, int runningIndex) { _ds = steps; _viTri = runningIndex; InvalidateVisual(); }
 
-        /// <summary>Chiều cao cần để hiện c việc.</summary>
-        public static double ContentHeight(int c) => 32 + System.Math.Max(1, c) * 28 + 10;
+        /// <summary>Chiều cao cần để hiện <paramref name="count"/> việc.</summary>
+        public static double ContentHeight(int count) => 32 + System.Math.Max(1, count) * 28 + 10;
 
         /// <summary>
-        /// Fits rows into height c: 32 for the header, 4 to 10 below. Row height is the space
-        /// shared over all steps, kept within 28..54. Example: c=182 with 5 steps gives 28 per row
+        /// Fits rows into height: 32 for the header, 4 to 10 below. Row height is the space
+        /// shared over all steps, kept within 28..54. Example: height=182 with 5 steps gives 28 per row
         /// and 5 rows shown.
         /// </summary>
-        private void ComputeRows(double c)
+        private void ComputeRows(double height)
         {
-            int d = _ds == null ? 0 : _ds.Count;
+            int stepCount = _ds == null ? 0 : _ds.Count;
             // With no steps nothing is shown and the row height falls back to 28.
-            if (d == 0) { _dau = 0; _soHien = 0; _cao = 28; return; }
-            double e = System.Math.Max(0, c - 32 - 10);
-            double f = System.Math.Min(54, System.Math.Max(28, e / d));
-            int g = System.Math.Max(0, System.Math.Min(d, (int)System.Math.Floor((c - 32 - 4 + 0.5) / f)));
-            int h = 0;
+            if (stepCount == 0) { _dau = 0; _soHien = 0; _cao = 28; return; }
+            double available = System.Math.Max(0, height - 32 - 10);
+            double rowHeight = System.Math.Min(54, System.Math.Max(28, available / stepCount));
+            int rowsShown = System.Math.Max(0, System.Math.Min(stepCount, (int)System.Math.Floor((height - 32 - 4 + 0.5) / rowHeight)));
+            int firstRow = 0;
             // When not every step fits, the window scrolls to the running step and keeps one step
             // before it once 3 or more rows fit. It never scrolls past the last step.
-            if (g < d && _viTri >= 0)
+            if (rowsShown < stepCount && _viTri >= 0)
             {
-                h = _viTri - (g >= 3 ? 1 : 0);
-                h = System.Math.Max(0, System.Math.Min(d - g, h));
+                firstRow = _viTri - (rowsShown >= 3 ? 1 : 0);
+                firstRow = System.Math.Max(0, System.Math.Min(stepCount - rowsShown, firstRow));
             }
-            _dau = h; _soHien = g; _cao = f;
+            _dau = firstRow; _soHien = rowsShown; _cao = rowHeight;
         }
 
         /// <summary>Việc đang chạy có nằm trong các dòng đang hiện hay không.</summary>
         public bool BuocHienThay { get { ComputeRows(Bounds.Height); return _viTri < 0 || _viTri >= _ds.Count || _viTri >= _dau && _viTri < _dau + _soHien; } }
 
-        /// <summary>Ô của dòng việc thứ c.</summary>
-        public Rect GetRowRect(int c) { ComputeRows(Bounds.Height); return new Rect(4, 32 + (c - _dau) * _cao, Bounds.Width - 9, _cao - 2); }
+        /// <summary>Ô của dòng việc thứ <paramref name="index"/>.</summary>
+        public Rect GetRowRect(int index) { ComputeRows(Bounds.Height); return new Rect(4, 32 + (index - _dau) * _cao, Bounds.Width - 9, _cao - 2); }
 
         public override void Render(DrawingContext g)
         {
@@ -66,8 +66,8 @@ namespace Views
             RenderHelpers.DrawFilledBorder(g, new Rect(0, 0, rong, cao), ThemeColor(UiText.BcY()), ThemeColor(UiText.BcZ()), 7);
             if (_ds.Count == 0) return;
 
-            double e = 13;
-            double f = 32;        // y của dòng đầu — phải khớp với ComputeRows
+            double leftPad = 13;
+            double firstRowY = 32;        // y của dòng đầu — phải khớp với ComputeRows
             ComputeRows(cao);
             double cH = _cao;
             string dau = TieuDe;
@@ -75,28 +75,28 @@ namespace Views
             // valid) and the total.
             if (_soHien < _ds.Count) dau = dau + UiText.aad() + (_viTri >= 0 && _viTri < _ds.Count ? (_viTri + 1) + UiText.aC() : UiText.Empty2()) + _ds.Count;
             var fd = RenderHelpers.GetCachedFormattedText(dau, FitFontSize(12), RenderHelpers.ToBrush(ThemeColor(UiText.BDB())), FontWeight.Bold, null, 0);
-            g.DrawText(fd, new Point(e, 11));
+            g.DrawText(fd, new Point(leftPad, 11));
 
             // Circle radius is 29% of row height. Example: 28-pixel rows give about 8.1.
             double r = cH * 0.29;
             for (int i = _dau; i < _dau + _soHien && i < _ds.Count; i++)
             {
-                var c = _ds[i];
-                double y = f + (i - _dau) * cH;
+                var step = _ds[i];
+                double y = firstRowY + (i - _dau) * cH;
                 // A row is highlighted only when it is the running index and its status is
                 // DangLam.
-                bool dh = i == _viTri && c.Trang == StepState.DangLam;
+                bool dh = i == _viTri && step.Trang == StepState.DangLam;
 
                 // Tô nền cho việc đang làm
                 if (dh)
                     g.DrawRectangle(RenderHelpers.ToBrush(RenderHelpers.WithAlpha(ThemeColor(UiText.BDC()), 34)), null, new Rect(4, y, rong - 9, cH - 2), 5, 5);
 
                 // Biểu tượng: vòng tròn + ký hiệu trạng thái
-                double tamX = e + r, tamY = y + cH / 2;
+                double tamX = leftPad + r, tamY = y + cH / 2;
                 // Dat and BoQua get a filled circle with a glyph. Other statuses get an outline
                 // around the 1-based step number.
                 Color cVong; string glyph; bool doNen = false;
-                switch (c.Trang)
+                switch (step.Trang)
                 {
                     case StepState.Dat: cVong = ThemeColor(UiText.BDD()); glyph = UiText.aG(); doNen = true; break;
                     case StepState.BoQua: cVong = ThemeColor(UiText.BDB()); glyph = UiText.Vi(); doNen = true; break;
@@ -110,18 +110,18 @@ namespace Views
 
                 // Nhãn
                 double xc = tamX + r + 9;
-                RenderHelpers.DrawAlignedText(g, c.Name, FitFontSize(12.7), RenderHelpers.ToBrush(ThemeColor(dh ? UiText.BDA() : UiText.BDa())), new Rect(xc, y, rong - xc - 10, cH), RenderHelpers.HorizontalAlign.Trai, dh ? FontWeight.Bold : FontWeight.Normal, null);
+                RenderHelpers.DrawAlignedText(g, step.Name, FitFontSize(12.7), RenderHelpers.ToBrush(ThemeColor(dh ? UiText.BDA() : UiText.BDa())), new Rect(xc, y, rong - xc - 10, cH), RenderHelpers.HorizontalAlign.Trai, dh ? FontWeight.Bold : FontWeight.Normal, null);
 
                 // Thanh thời gian trong dòng
-                if (dh && c.GiuGiay > 0)
+                if (dh && step.GiuGiay > 0)
                 {
                     double dt = rong - xc - 14;
-                    double h3 = System.Math.Max(2.5, cH * 0.075);
-                    double ly = y + cH - h3 - 5;
-                    g.DrawRectangle(RenderHelpers.ToBrush(ThemeColor(RenderHelpers.IsLightTheme(this) ? UiText.Bcz() : UiText.BcZ())), null, new Rect(xc, ly, dt, h3), h3 / 2, h3 / 2);
+                    double barHeight = System.Math.Max(2.5, cH * 0.075);
+                    double ly = y + cH - barHeight - 5;
+                    g.DrawRectangle(RenderHelpers.ToBrush(ThemeColor(RenderHelpers.IsLightTheme(this) ? UiText.Bcz() : UiText.BcZ())), null, new Rect(xc, ly, dt, barHeight), barHeight / 2, barHeight / 2);
                     // Fill is capped at full length once TichGiay reaches GiuGiay.
-                    double d2 = dt * System.Math.Min(1, c.TichGiay / c.GiuGiay);
-                    if (d2 > 1) g.DrawRectangle(RenderHelpers.ToBrush(ThemeColor(UiText.BDD())), null, new Rect(xc, ly, d2, h3), h3 / 2, h3 / 2);
+                    double fillWidth = dt * System.Math.Min(1, step.TichGiay / step.GiuGiay);
+                    if (fillWidth > 1) g.DrawRectangle(RenderHelpers.ToBrush(ThemeColor(UiText.BDD())), null, new Rect(xc, ly, fillWidth, barHeight), barHeight / 2, barHeight / 2);
                 }
             }
         }
@@ -133,15 +133,15 @@ namespace Views
         private double _phan;
         private string _chu = UiText.Empty2();
 
-        public void SetProgress(double c, string d)
+        public void SetProgress(double fraction, string text)
         {
             // Progress is clamped to 0..1.
-            c = System.Math.Max(0, System.Math.Min(1, c));
+            fraction = System.Math.Max(0, System.Math.Min(1, fraction));
             // Changes under 0.002 with the same text skip the redraw. Example: 0.500 to 0.501 is
             // not redrawn.
-            if (System.Math.Abs(c - _phan) < 0.002 && d == _chu) return;
+            if (System.Math.Abs(fraction - _phan) < 0.002 && text == _chu) return;
             // Null text is stored as UiText.Empty2().
-            _phan = c; _chu = d ?? UiText.Empty2();
+            _phan = fraction; _chu = text ?? UiText.Empty2();
             InvalidateVisual();
         }
 

@@ -40,53 +40,53 @@ internal sealed class SeatTile : GaugeControlBase
     }
 
     /// <summary>Tính ô với cỡ chữ đã kẹp; trả bề rộng còn lại cho chữ chính.</summary>
-    private double LayoutText(double c, double d, string? e, out double f, out double g, out double h)
+    private double LayoutText(double width, double height, string? alert, out double baseSize, out double leftMargin, out double idSize)
     {
         // Must stay equal to stamMienMo in Render, which sizes the same text. For example, 200×60
         // gives 60 and 100×60 gives 42.
-        f = Math.Min(d, c * 0.42);                       // kẹp: hộp hàng không được to bằng hộp gói
+        baseSize = Math.Min(height, width * 0.42);                       // kẹp: hộp hàng không được to bằng hộp gói
         // The left margin is the 10 px inset, the light's diameter and an 8 px gap. The radius
-        // must match chamTron in Render. For example, d = 60 gives radius 6 and a margin of 30.
-        double i = Math.Max(2.5, d * 0.1);
-        g = 10d + i * 2d + 8d;
-        h = Math.Max(ChuMin, f * 0.15);
-        double j = RenderHelpers.MeasureTextWidth(ReportBuilder.FormatSlotId(_h!), h, FontWeight.Normal, null);
+        // must match chamTron in Render. For example, height = 60 gives radius 6 and a margin of 30.
+        double lampRadius = Math.Max(2.5, height * 0.1);
+        leftMargin = 10d + lampRadius * 2d + 8d;
+        idSize = Math.Max(ChuMin, baseSize * 0.15);
+        double rightWidth = RenderHelpers.MeasureTextWidth(ReportBuilder.FormatSlotId(_h!), idSize, FontWeight.Normal, null);
         // The id and the alert share the right column, so the wider of the two is reserved.
-        if (e != null) j = Math.Max(j, RenderHelpers.GetCachedFormattedText(e, Math.Max(ChuMin, f * 0.14), Brushes.Black, FontWeight.Normal, null, 0).Width);
+        if (alert != null) rightWidth = Math.Max(rightWidth, RenderHelpers.GetCachedFormattedText(alert, Math.Max(ChuMin, baseSize * 0.14), Brushes.Black, FontWeight.Normal, null, 0).Width);
         // For example, width 200, margin 30 and a right column of 40 leave 116 for the name.
-        return c - g - j - 14d;
+        return width - leftMargin - rightWidth - 14d;
     }
 
     /// <summary>Hệ số thu nhỏ hàng để mọi hộp khẩu lệnh cùng cỡ chữ; 1 nếu hộp rộng/không cần.</summary>
     public double FitScale()
     {
-        double c = Bounds.Width, d = Bounds.Height;
+        double width = Bounds.Width, height = Bounds.Height;
         // Add-tiles and bracketed tiles draw their name without TextScale, so they never pull the
         // shared scale down.
-        if (_h == null || _h.Them || c < 30 || d < 18 || _h.IsBracketed) return 1;
-        var e = ReportBuilder.DescribeEntry(_h, out _);
-        double f, g, h;
-        double i = LayoutText(c, d, e, out f, out g, out h);
+        if (_h == null || _h.Them || width < 30 || height < 18 || _h.IsBracketed) return 1;
+        var alert = ReportBuilder.DescribeEntry(_h, out _);
+        double baseSize, leftMargin, idSize;
+        double room = LayoutText(width, height, alert, out baseSize, out leftMargin, out idSize);
         // With 10 px or less there is nothing to fit against, so no shrink is requested.
-        if (i <= 10) return 1;
-        double j = RenderHelpers.GetCachedFormattedText(ReportBuilder.GetDisplayName(_h), Math.Max(ChuMin, f * TL_TEN), Brushes.Black, FontWeight.Bold, null, 0).Width;
+        if (room <= 10) return 1;
+        double nameWidth = RenderHelpers.GetCachedFormattedText(ReportBuilder.GetDisplayName(_h), Math.Max(ChuMin, baseSize * TL_TEN), Brushes.Black, FontWeight.Bold, null, 0).Width;
         // The scale leaves 3% slack and never drops below 0.72. For example, room 100 and name 125
         // give 0.776. Name 200 would give 0.485, which is clamped to 0.72.
-        return i > 10 && j > i ? Math.Max(0.72, i / j * 0.97) : 1;
+        return room > 10 && nameWidth > room ? Math.Max(0.72, room / nameWidth * 0.97) : 1;
     }
 
     public override void Render(DrawingContext g)
     {
         if (_h == null) return;
-        double c = Bounds.Width, d = Bounds.Height;   // kích thước khả dụng
-        if (c < 30 || d < 18) return;                 // bề rộng quá hẹp
+        double w = Bounds.Width, h = Bounds.Height;   // kích thước khả dụng
+        if (w < 30 || h < 18) return;                 // bề rộng quá hẹp
 
         SmallestFontUsed = double.MaxValue;
-        Rect viewBounds = new(0, 0, c, d);
-        double bk = Math.Min(d * 0.12, 7);
+        Rect viewBounds = new(0, 0, w, h);
+        double bk = Math.Min(h * 0.12, 7);
         double geIn = 10;
         // Must stay equal to the clamp in LayoutText, which measures the same name.
-        double stamMienMo = Math.Min(d, c * 0.42);   // kẹp: hộp hàng không được to bằng hộp gói
+        double stamMienMo = Math.Min(h, w * 0.42);   // kẹp: hộp hàng không được to bằng hộp gói
 
         // A placeholder tile draws only its number and role. It returns before the status light,
         // so StatusColor is never read for it.
@@ -94,9 +94,9 @@ internal sealed class SeatTile : GaugeControlBase
         {
             RenderHelpers.DrawDashedBorder(g, viewBounds, ThemeColor(UiText.BcY()), ThemeColor(UiText.Bcz()), bk);
             var soDau = RenderHelpers.GetCachedFormattedText(UiText.BQx() + _h.SoThem.ToString(), FitFontSize(stamMienMo * 0.3), RenderHelpers.ToBrush(ThemeColor(UiText.BDa())), FontWeight.Bold, null, 0);
-            g.DrawText(soDau, new Point(geIn, (d - soDau.Height) / 2));
-            var ten = RenderHelpers.CreateFormattedTextAtWidth(_h.Role, FitFontSize(stamMienMo * 0.17), RenderHelpers.ToBrush(ThemeColor(UiText.BDB())), c - geIn * 2 - soDau.Width - 6, FontWeight.Normal, null);
-            g.DrawText(ten, new Point(geIn + soDau.Width + 6, (d - ten.Height) / 2));
+            g.DrawText(soDau, new Point(geIn, (h - soDau.Height) / 2));
+            var ten = RenderHelpers.CreateFormattedTextAtWidth(_h.Role, FitFontSize(stamMienMo * 0.17), RenderHelpers.ToBrush(ThemeColor(UiText.BDB())), w - geIn * 2 - soDau.Width - 6, FontWeight.Normal, null);
+            g.DrawText(ten, new Point(geIn + soDau.Width + 6, (h - ten.Height) / 2));
             return;
         }
 
@@ -104,9 +104,9 @@ internal sealed class SeatTile : GaugeControlBase
         else RenderHelpers.DrawFilledBorder(g, viewBounds, ThemeColor(UiText.Bcx()), ThemeColor(UiText.BcZ()), bk);
 
         // Same radius as the left margin in LayoutText, so the text starts clear of the light.
-        double chamTron = Math.Max(2.5, d * 0.1);
+        double chamTron = Math.Max(2.5, h * 0.1);
         Color trangThai = StatusColor();
-        double giua = d / 2;
+        double giua = h / 2;
         Color maNen = RenderHelpers.AdaptForTheme(this, trangThai);   // đèn riêng hàng: khác màu trạng thái
         // The glow is drawn first, at twice the radius and alpha 55, so the light sits on top of
         // it.
@@ -120,7 +120,7 @@ internal sealed class SeatTile : GaugeControlBase
         var moTa = ReportBuilder.DescribeEntry(_h, out var mucDo);
         Color mauMoTa = mucDo == AlertLevel.Cam ? ThemeColor(UiText.BDE()) : mucDo == AlertLevel.Vang ? ThemeColor(UiText.BDd()) : ThemeColor(UiText.BDb());
 
-        double chieuRong = LayoutText(c, d, moTa, out double tenMien, out double leTrai, out double coChuMa);
+        double chieuRong = LayoutText(w, h, moTa, out double tenMien, out double leTrai, out double coChuMa);
         FitFontSize(coChuMa);
 
         string vaiTro = _h.Role ?? UiText.Empty2();
@@ -134,12 +134,12 @@ internal sealed class SeatTile : GaugeControlBase
         else { chuDoTen = UiText.Empty2(); chuDai = ReportBuilder.GetDisplayName(_h); daiTiep = ReportBuilder.IsEmptySlot(_h, 0); }
         if (chuDoTen.Length > 0)
             RenderHelpers.DrawAlignedText(g, chuDoTen.ToUpperInvariant(), FitFontSize(tenMien * 0.125), RenderHelpers.ToBrush(ThemeColor(UiText.BDa())),
-                 new Rect(leTrai, d * 0.10, chieuRong, d * 0.38), RenderHelpers.HorizontalAlign.Trai, FontWeight.Bold, null);
+                 new Rect(leTrai, h * 0.10, chieuRong, h * 0.38), RenderHelpers.HorizontalAlign.Trai, FontWeight.Bold, null);
         // TextScale applies only to the bold name, which is the text FitScale measures.
         double chamMien = daiTiep && _h.IsBracketed ? FitFontSize(tenMien * 0.15) : FitFontSize(tenMien * TL_TEN * TextScale);
         RenderHelpers.DrawAlignedText(g, chuDai, chamMien, RenderHelpers.ToBrush(ThemeColor(daiTiep ? UiText.BDa() : UiText.BDA())),
-             chuDoTen.Length > 0 ? new Rect(leTrai, d * 0.44, chieuRong, d * 0.46)
-                                 : new Rect(leTrai, 0, chieuRong, d),
+             chuDoTen.Length > 0 ? new Rect(leTrai, h * 0.44, chieuRong, h * 0.46)
+                                 : new Rect(leTrai, 0, chieuRong, h),
              RenderHelpers.HorizontalAlign.Trai, daiTiep && _h.IsBracketed ? FontWeight.Normal : FontWeight.Bold, null);
 
         string chuTrai = ReportBuilder.FormatSlotId(_h);
@@ -147,14 +147,14 @@ internal sealed class SeatTile : GaugeControlBase
         double cap = RenderHelpers.MeasureLineHeight(coChuMa, FontWeight.Normal, null);   // chiều cao 1 dòng, để căn giữa theo dòng
         // The id is right-aligned 8 px from the edge and centred on one line inside the top band,
         // 10% to 48% of the height.
-        RenderHelpers.DrawSpacedText(g, chuTrai, coChuMa, RenderHelpers.ToBrush(ThemeColor(UiText.BDb())), c - chamTrai - 8,
-             d * 0.10 + (d * 0.38 - cap) / 2, FontWeight.Normal, null);
+        RenderHelpers.DrawSpacedText(g, chuTrai, coChuMa, RenderHelpers.ToBrush(ThemeColor(UiText.BDb())), w - chamTrai - 8,
+             h * 0.10 + (h * 0.38 - cap) / 2, FontWeight.Normal, null);
 
         if (moTa != null)
         {
             // The alert is right-aligned in the lower band, from 4 px after the name column to 6
             // px before the right edge.
-            RenderHelpers.DrawAlignedText(g, moTa, FitFontSize(tenMien * 0.14), RenderHelpers.ToBrush(mauMoTa), new Rect(leTrai + chieuRong + 4, d * 0.46, c - leTrai - chieuRong - 10, d * 0.44), RenderHelpers.HorizontalAlign.Phai, FontWeight.Normal, null);
+            RenderHelpers.DrawAlignedText(g, moTa, FitFontSize(tenMien * 0.14), RenderHelpers.ToBrush(mauMoTa), new Rect(leTrai + chieuRong + 4, h * 0.46, w - leTrai - chieuRong - 10, h * 0.44), RenderHelpers.HorizontalAlign.Phai, FontWeight.Normal, null);
         }
     }
 }

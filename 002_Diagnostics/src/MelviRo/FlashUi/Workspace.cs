@@ -27,7 +27,7 @@ public sealed class Workspace : IDisposable
         size = Math.Max(11 * Scale, size);
         // Fonts are cached by size (within 0.01), weight and face, and shared between controls.
         // The workspace owns them and disposes them, so callers must not.
-        var found = fonts.Find(f => Math.Abs(f.Size - size) < 0.01 && f.Bold == bold && (f.OriginalFontName ?? f.FontFamily.Name) == (mono ? Resources.UiText.Mono() : Resources.UiText.UiName()));
+        var found = fonts.Find(font => Math.Abs(font.Size - size) < 0.01 && font.Bold == bold && (font.OriginalFontName ?? font.FontFamily.Name) == (mono ? Resources.UiText.Mono() : Resources.UiText.UiName()));
         if (found == null)
         {
             found = new Font(mono ? Resources.UiText.Mono() : Resources.UiText.UiName(), size, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
@@ -42,7 +42,7 @@ public sealed class Workspace : IDisposable
     {
         // Unlike Font, this ignores TextScale and applies neither rounding nor a minimum size.
         var size = px * Scale;
-        var found = fonts.Find(f => (f.OriginalFontName ?? f.FontFamily.Name) == Resources.UiText.Display() && Math.Abs(f.Size - size) < 0.01);
+        var found = fonts.Find(font => (font.OriginalFontName ?? font.FontFamily.Name) == Resources.UiText.Display() && Math.Abs(font.Size - size) < 0.01);
         if (found == null)
         {
             found = new Font(Resources.UiText.Display(), size, FontStyle.Regular, GraphicsUnit.Pixel);
@@ -54,12 +54,12 @@ public sealed class Workspace : IDisposable
 
     public Label Label(string text, bool bold)
     {
-        var l = new Label { Text = text, AutoSize = false, Dock = DockStyle.Fill, Margin = Padding.Empty, UseMnemonic = false };
+        var label = new Label { Text = text, AutoSize = false, Dock = DockStyle.Fill, Margin = Padding.Empty, UseMnemonic = false };
         // The palette is read each time the action runs, so a theme switch reaches existing labels
         // on the next Update or Refresh.
-        theme.Add(() => { l.ForeColor = bold ? Colors().Text : Colors().Muted; l.BackColor = Colors().Card; });
-        sizing.Add(() => l.Font = Font(13, bold, false));
-        return l;
+        theme.Add(() => { label.ForeColor = bold ? Colors().Text : Colors().Muted; label.BackColor = Colors().Card; });
+        sizing.Add(() => label.Font = Font(13, bold, false));
+        return label;
     }
 
     /// <summary>A bordered section, the rounded block that holds each group of controls.</summary>
@@ -67,27 +67,27 @@ public sealed class Workspace : IDisposable
     {
         // A null or empty heading makes the card headerless, which shrinks the top padding from 61
         // to 17 unscaled pixels.
-        var c = new Card { Heading = heading, Hint = hint, Headerless = string.IsNullOrEmpty(heading), Colors = Colors, Dock = DockStyle.Fill };
-        theme.Add(() => { c.BackColor = Colors().Card; c.ForeColor = Colors().Text; c.Invalidate(); });
+        var card = new Card { Heading = heading, Hint = hint, Headerless = string.IsNullOrEmpty(heading), Colors = Colors, Dock = DockStyle.Fill };
+        theme.Add(() => { card.BackColor = Colors().Card; card.ForeColor = Colors().Text; card.Invalidate(); });
         sizing.Add(() =>
         {
-            c.Scale = Scale;
-            c.Radius = CardRadius;
-            c.Font = Font(11, false, false);
-            c.HeadingFont = Font(15, true, false);
-            c.Padding = new Padding((int)(18 * Scale), (int)((c.Headerless ? 17 : 61) * Scale), (int)(18 * Scale), (int)(17 * Scale));
-            c.Invalidate();
+            card.Scale = Scale;
+            card.Radius = CardRadius;
+            card.Font = Font(11, false, false);
+            card.HeadingFont = Font(15, true, false);
+            card.Padding = new Padding((int)(18 * Scale), (int)((card.Headerless ? 17 : 61) * Scale), (int)(18 * Scale), (int)(17 * Scale));
+            card.Invalidate();
         });
-        return c;
+        return card;
     }
 
     /// <summary>A borderless grid on the card colour.</summary>
     public TableLayoutPanel Grid(int columns)
     {
-        var g = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = 1, Margin = Padding.Empty, Padding = Padding.Empty };
-        g.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        theme.Add(() => g.BackColor = Colors().Card);
-        return g;
+        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = 1, Margin = Padding.Empty, Padding = Padding.Empty };
+        grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        theme.Add(() => grid.BackColor = Colors().Card);
+        return grid;
     }
 
     /// <summary>The rounded field that wraps an input, so a box is never the flat bar Windows would draw.</summary>
@@ -105,7 +105,7 @@ public sealed class Workspace : IDisposable
             frame.Scale = Scale;
             frame.Radius = InputRadius;
             // The monospaced face is used only for a TextBox whose Name matches the mono name.
-            input.Font = Font(14, false, input is TextBox t && t.Name == Resources.UiText.MonoName());
+            input.Font = Font(14, false, input is TextBox textBox && textBox.Name == Resources.UiText.MonoName());
             if (input is ComboBox combo)
                 combo.ItemHeight = (int)(23 * TextScale * Scale);
             frame.Margin = new Padding(0, (int)(6 * Scale), 0, (int)(6 * Scale));
@@ -117,146 +117,146 @@ public sealed class Workspace : IDisposable
     }
 
     /// <summary>Widens a combo's pop-down to its longest item, within the screen.</summary>
-    public static void FitDropDown(ComboBox c)
+    public static void FitDropDown(ComboBox combo)
     {
         var widest = 0;
-        foreach (var item in c.Items)
-            widest = Math.Max(widest, TextMeasure.Measure(c.GetItemText(item), c.Font, Size.Empty,
+        foreach (var item in combo.Items)
+            widest = Math.Max(widest, TextMeasure.Measure(combo.GetItemText(item), combo.Font, Size.Empty,
                 TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine).Width);
         // Room for the scroll bar is added only when the list exceeds MaxDropDownItems and so will
         // scroll.
-        var scroll = c.Items.Count > c.MaxDropDownItems ? SystemInformation.VerticalScrollBarWidth : 0;
+        var scroll = combo.Items.Count > combo.MaxDropDownItems ? SystemInformation.VerticalScrollBarWidth : 0;
         // For example, a widest item of 200 px with a 16 px font and no scroll bar gives 200 + 8 +
         // 8 = 216.
-        var fit = widest + scroll + 8 + c.Font.Height / 2;
-        var screen = Screen.FromControl(c).WorkingArea.Width - 16;
+        var fit = widest + scroll + 8 + combo.Font.Height / 2;
+        var screen = Screen.FromControl(combo).WorkingArea.Width - 16;
         // The pop-down is never narrower than the combo itself, and otherwise stops 16 px short of
         // the working area's width.
-        c.DropDownWidth = Math.Max(c.Width, Math.Min(screen, fit));
+        combo.DropDownWidth = Math.Max(combo.Width, Math.Min(screen, fit));
     }
 
-    public Control Field(TableLayoutPanel g, int row, string caption, Control input)
+    public Control Field(TableLayoutPanel grid, int row, string caption, Control input)
     {
         // The column styles are set up only on the first field, so later fields on the same grid
         // reuse them.
-        if (g.ColumnStyles.Count == 0)
+        if (grid.ColumnStyles.Count == 0)
         {
-            g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 136));
-            g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 136));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         }
 
-        g.Controls.Add(Label(caption, false), 0, row);
+        grid.Controls.Add(Label(caption, false), 0, row);
         var frame = Input(input);
-        g.Controls.Add(frame, 1, row);
+        grid.Controls.Add(frame, 1, row);
         // The caption column is 136 px at scale 1, e.g. 170 at 1.25.
-        sizing.Add(() => g.ColumnStyles[0].Width = 136 * Scale);
+        sizing.Add(() => grid.ColumnStyles[0].Width = 136 * Scale);
         return frame;
     }
 
-    public void Button(Button b, bool primary)
+    public void Button(Button button, bool primary)
     {
-        Button(b, () => primary);
+        Button(button, () => primary);
     }
 
     /// <summary>A hand-painted rounded button, filled with the accent colour while it is the primary action.</summary>
-    public void Button(Button b, Func<bool> primaryNow)
+    public void Button(Button button, Func<bool> primaryNow)
     {
-        if (b.Parent is TableLayoutPanel grid)
+        if (button.Parent is TableLayoutPanel grid)
         {
-            grid.SetColumnSpan(b, 1);
-            grid.SetRowSpan(b, 1);
+            grid.SetColumnSpan(button, 1);
+            grid.SetRowSpan(button, 1);
         }
 
-        b.AutoSize = false;
-        b.Dock = DockStyle.Fill;
+        button.AutoSize = false;
+        button.Dock = DockStyle.Fill;
         // With the stock face and border turned off, the Paint handler below draws the whole
         // button.
-        b.UseVisualStyleBackColor = false;
-        b.FlatStyle = FlatStyle.Flat;
-        b.FlatAppearance.BorderSize = 0;
+        button.UseVisualStyleBackColor = false;
+        button.FlatStyle = FlatStyle.Flat;
+        button.FlatAppearance.BorderSize = 0;
         var hover = false;
-        b.MouseEnter += (_, _) => { hover = true; b.Invalidate(); };
-        b.MouseLeave += (_, _) => { hover = false; b.Invalidate(); };
-        b.Paint += (_, e) =>
+        button.MouseEnter += (_, _) => { hover = true; button.Invalidate(); };
+        button.MouseLeave += (_, _) => { hover = false; button.Invalidate(); };
+        button.Paint += (_, e) =>
         {
             var palette = Colors();
             // This is evaluated on every paint, so a button can change to or from primary without
             // re-registering. It shows after the next Invalidate.
             var primary = primaryNow();
-            var fill = !b.Enabled ? palette.Disabled : primary ? palette.Accent : hover ? palette.Soft : palette.Card;
+            var fill = !button.Enabled ? palette.Disabled : primary ? palette.Accent : hover ? palette.Soft : palette.Card;
             // Text on the accent fill is white on a light background and takes the background
             // colour on a dark one.
-            var label = !b.Enabled ? palette.Muted : primary ? palette.Background.GetBrightness() > 0.5 ? Color.White : palette.Background : palette.Text;
+            var label = !button.Enabled ? palette.Muted : primary ? palette.Background.GetBrightness() > 0.5 ? Color.White : palette.Background : palette.Text;
 
             // The corners outside the rounded face take the parent's colour
-            using (var parent = new SolidBrush(b.Parent == null || b.Parent.BackColor.A != 255 ? palette.Card : b.Parent.BackColor))
-                e.Graphics.FillRectangle(parent, b.ClientRectangle);
+            using (var parent = new SolidBrush(button.Parent == null || button.Parent.BackColor.A != 255 ? palette.Card : button.Parent.BackColor))
+                e.Graphics.FillRectangle(parent, button.ClientRectangle);
 
             e.Graphics.SmoothingMode = ButtonRadius > 0 ? SmoothingMode.AntiAlias : SmoothingMode.None;
             // The half-pixel inset keeps the one-pixel border inside the client area.
-            using (var path = Drawing.Round(new RectangleF(0.5f, 0.5f, b.Width - 1, b.Height - 1), ButtonRadius * Scale))
+            using (var path = Drawing.Round(new RectangleF(0.5f, 0.5f, button.Width - 1, button.Height - 1), ButtonRadius * Scale))
             {
                 using (Brush brush = new SolidBrush(fill)) e.Graphics.FillPath(brush, path);
-                using Pen border = new(primary && b.Enabled ? palette.Accent : palette.Border);
+                using Pen border = new(primary && button.Enabled ? palette.Accent : palette.Border);
                 e.Graphics.DrawPath(border, path);
             }
 
-            TextRenderer.DrawText(e.Graphics, b.Text, b.Font, b.ClientRectangle, label, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
-            if (b.Focused)
-                ControlPaint.DrawFocusRectangle(e.Graphics, Rectangle.Inflate(b.ClientRectangle, -4, -4), palette.Accent, fill);
+            TextRenderer.DrawText(e.Graphics, button.Text, button.Font, button.ClientRectangle, label, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+            if (button.Focused)
+                ControlPaint.DrawFocusRectangle(e.Graphics, Rectangle.Inflate(button.ClientRectangle, -4, -4), palette.Accent, fill);
         };
-        theme.Add(() => { b.BackColor = Colors().Card; b.ForeColor = Colors().Text; b.Invalidate(); });
+        theme.Add(() => { button.BackColor = Colors().Card; button.ForeColor = Colors().Text; button.Invalidate(); });
         // ButtonPx and ButtonBold are read on each sizing pass, so changes to them take effect at
         // the next Update.
-        sizing.Add(() => { b.Font = Font(ButtonPx, ButtonBold, false); b.Margin = new Padding(0, 3, (int)(8 * Scale), 3); });
+        sizing.Add(() => { button.Font = Font(ButtonPx, ButtonBold, false); button.Margin = new Padding(0, 3, (int)(8 * Scale), 3); });
     }
 
     /// <summary>A caption above an input, rather than beside it.</summary>
     public TableLayoutPanel Stack(string caption, Control input, out Label label)
     {
-        var g = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = Padding.Empty, Padding = Padding.Empty };
-        g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        g.RowStyles.Add(new RowStyle(SizeType.Absolute, 20));
-        g.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        var l = new Label { Text = caption, AutoSize = false, Dock = DockStyle.Fill, Margin = Padding.Empty, UseMnemonic = false, TextAlign = ContentAlignment.BottomLeft, AutoEllipsis = true };
+        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = Padding.Empty, Padding = Padding.Empty };
+        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 20));
+        grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        var captionLabel = new Label { Text = caption, AutoSize = false, Dock = DockStyle.Fill, Margin = Padding.Empty, UseMnemonic = false, TextAlign = ContentAlignment.BottomLeft, AutoEllipsis = true };
         InputFrame frame = Input(input);
-        g.Controls.Add(l, 0, 0);
-        g.Controls.Add(frame, 0, 1);
-        theme.Add(() => g.BackColor = l.BackColor = Colors().Card);
-        theme.Add(() => l.ForeColor = Colors().Muted);
+        grid.Controls.Add(captionLabel, 0, 0);
+        grid.Controls.Add(frame, 0, 1);
+        theme.Add(() => grid.BackColor = captionLabel.BackColor = Colors().Card);
+        theme.Add(() => captionLabel.ForeColor = Colors().Muted);
         sizing.Add(() =>
         {
-            l.Font = Font(11, true, false);
-            g.RowStyles[0].Height = 20 * Scale;
+            captionLabel.Font = Font(11, true, false);
+            grid.RowStyles[0].Height = 20 * Scale;
             frame.Margin = new Padding(0, (int)(3 * Scale), 0, 0);
         });
-        label = l;
-        return g;
+        label = captionLabel;
+        return grid;
     }
 
     /// <summary>A drawn checkbox, its label in the warning colour while <paramref name="warning"/> holds.</summary>
-    public void Check(CheckBox c, Func<string>? text, Func<bool>? warning)
+    public void Check(CheckBox check, Func<string>? text, Func<bool>? warning)
     {
         // Checkboxes register no theme or sizing action, so they pick up changes only when they
         // repaint.
-        c.Paint += (_, e) =>
+        check.Paint += (_, e) =>
         {
             var palette = Colors();
             // The whole client area is filled first to cover the stock drawing. A parent colour
             // that is not fully opaque falls back to the card colour.
-            using (var back = new SolidBrush(c.Parent?.BackColor.A == 255 ? c.Parent.BackColor : palette.Card)) e.Graphics.FillRectangle(back, c.ClientRectangle);
+            using (var back = new SolidBrush(check.Parent?.BackColor.A == 255 ? check.Parent.BackColor : palette.Card)) e.Graphics.FillRectangle(back, check.ClientRectangle);
             // For example, 17 px at scale 1 and 21 px at scale 1.25.
             var box = (int)(17 * Scale);
-            var rect = new Rectangle(2, (c.Height - box) / 2, box, box);
-            using (var fill = new SolidBrush(c.Checked && c.Enabled ? palette.Accent : palette.Input)) e.Graphics.FillRectangle(fill, rect);
-            using (var border = new Pen(!c.Enabled ? palette.Disabled : c.Checked ? palette.Accent : palette.Border)) e.Graphics.DrawRectangle(border, rect);
-            if (c.Checked)
-                TextRenderer.DrawText(e.Graphics, Resources.UiText.Dash(), c.Font, rect, c.Enabled ? palette.Background.GetBrightness() > 0.5 ? Color.White : palette.Background : palette.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            var rect = new Rectangle(2, (check.Height - box) / 2, box, box);
+            using (var fill = new SolidBrush(check.Checked && check.Enabled ? palette.Accent : palette.Input)) e.Graphics.FillRectangle(fill, rect);
+            using (var border = new Pen(!check.Enabled ? palette.Disabled : check.Checked ? palette.Accent : palette.Border)) e.Graphics.DrawRectangle(border, rect);
+            if (check.Checked)
+                TextRenderer.DrawText(e.Graphics, Resources.UiText.Dash(), check.Font, rect, check.Enabled ? palette.Background.GetBrightness() > 0.5 ? Color.White : palette.Background : palette.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             // A text delegate, when given, replaces the control's own Text at every paint.
-            var label = text != null ? text() : c.Text;
+            var label = text != null ? text() : check.Text;
             // The width is kept at least 1 when the control is narrower than the box plus its gap.
-            TextRenderer.DrawText(e.Graphics, label, c.Font, new Rectangle(box + (int)(10 * Scale), 0, Math.Max(1, c.Width - box - (int)(10 * Scale)), c.Height),
-                !c.Enabled ? palette.Muted : warning != null && warning() ? palette.Warning : palette.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(e.Graphics, label, check.Font, new Rectangle(box + (int)(10 * Scale), 0, Math.Max(1, check.Width - box - (int)(10 * Scale)), check.Height),
+                !check.Enabled ? palette.Muted : warning != null && warning() ? palette.Warning : palette.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         };
     }
 
@@ -275,11 +275,11 @@ public sealed class Workspace : IDisposable
     private static extern nint SendMessage(nint hWnd, int msg, nint wParam, string lParam);
 
     /// <summary>Opens a menu under a button, with each entry enabled or not as it opens.</summary>
-    public void Menu(Button b, params MenuEntry[] entries)
+    public void Menu(Button button, params MenuEntry[] entries)
     {
         var menu = new ContextMenuStrip();
         // The menu lives exactly as long as its button.
-        b.Disposed += (_, _) => menu.Dispose();
+        button.Disposed += (_, _) => menu.Dispose();
         foreach (var entry in entries)
         {
             var current = entry;
@@ -297,35 +297,35 @@ public sealed class Workspace : IDisposable
             for (var i = 0; i < entries.Length; i++)
                 menu.Items[i].Enabled = entries[i].Enabled == null || entries[i].Enabled!();
         };
-        b.Click += (_, _) => menu.Show(b, new Point(0, b.Height));
+        button.Click += (_, _) => menu.Show(button, new Point(0, button.Height));
     }
 
     /// <summary>The colour strip a warning panel keeps down its left edge, at any scale.</summary>
-    public void Notice(Control l)
+    public void Notice(Control panel)
     {
-        l.Paint += (_, e) =>
+        panel.Paint += (_, e) =>
         {
             using Brush bar = new SolidBrush(Colors().Warning);
             // The bar is never narrower than 3 px.
-            e.Graphics.FillRectangle(bar, 0, 0, Math.Max(3, (int)(3 * Scale)), l.Height);
+            e.Graphics.FillRectangle(bar, 0, 0, Math.Max(3, (int)(3 * Scale)), panel.Height);
         };
-        theme.Add(() => { l.BackColor = Colors().WarningFill; l.ForeColor = Colors().Warning; if (l is Label text) text.TextAlign = ContentAlignment.MiddleLeft; });
-        sizing.Add(() => { l.Font = Font(12, false, false); l.Padding = new Padding((int)(12 * Scale), 0, (int)(12 * Scale), 0); });
+        theme.Add(() => { panel.BackColor = Colors().WarningFill; panel.ForeColor = Colors().Warning; if (panel is Label text) text.TextAlign = ContentAlignment.MiddleLeft; });
+        sizing.Add(() => { panel.Font = Font(12, false, false); panel.Padding = new Padding((int)(12 * Scale), 0, (int)(12 * Scale), 0); });
     }
 
     /// <summary>Caption and value pairs in two columns, filled again on each data refresh.</summary>
     public TableLayoutPanel Data(string[] captions, Func<string[]> values)
     {
-        var g = Grid(2);
-        g.RowCount = captions.Length;
-        g.RowStyles.Clear();
-        g.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 126));
-        g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        var grid = Grid(2);
+        grid.RowCount = captions.Length;
+        grid.RowStyles.Clear();
+        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 126));
+        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         var labels = new List<Label>();
         for (var i = 0; i < captions.Length; i++)
         {
             // Rows share the height equally. Empty captions add no rows.
-            g.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / captions.Length));
+            grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / captions.Length));
             var caption = Label(captions[i], false);
             caption.TextAlign = ContentAlignment.MiddleLeft;
             caption.Margin = new Padding(0, 0, 0, 1);
@@ -333,19 +333,19 @@ public sealed class Workspace : IDisposable
             var value = Label(Resources.UiText.None(), true);
             value.Margin = new Padding(0, 0, 0, 1);
             value.TextAlign = ContentAlignment.MiddleLeft;
-            g.Controls.Add(caption, 0, i);
-            g.Controls.Add(value, 1, i);
+            grid.Controls.Add(caption, 0, i);
+            grid.Controls.Add(value, 1, i);
             labels.Add(value);
         }
 
         // A rule under every row but the last
-        g.CellPaint += (_, c) =>
+        grid.CellPaint += (_, e) =>
         {
             // Only the column 0 cell draws the rule, but across the full grid width, so each row
             // gets one line.
-            if (c.Column == 0 && c.Row < captions.Length - 1)
+            if (e.Column == 0 && e.Row < captions.Length - 1)
                 using (Pen line = new(Colors().Border))
-                    c.Graphics.DrawLine(line, 0, c.CellBounds.Bottom - 1, g.Width, c.CellBounds.Bottom - 1);
+                    e.Graphics.DrawLine(line, 0, e.CellBounds.Bottom - 1, grid.Width, e.CellBounds.Bottom - 1);
         };
 
         void Fill()
@@ -356,27 +356,27 @@ public sealed class Workspace : IDisposable
         }
 
         dataUpdates.Add(Fill);
-        sizing.Add(() => g.ColumnStyles[0].Width = 126 * Scale);
+        sizing.Add(() => grid.ColumnStyles[0].Width = 126 * Scale);
         // Filling immediately means the table shows data before the first RefreshData.
         Fill();
-        return g;
+        return grid;
     }
 
     public void Update()
     {
         // Sizing runs before theme, so the Invalidate calls in the theme pass repaint with the new
         // fonts and radii.
-        foreach (var a in sizing)
-            a();
-        foreach (var a in theme)
-            a();
+        foreach (var action in sizing)
+            action();
+        foreach (var action in theme)
+            action();
     }
 
     /// <summary>Refreshes only the items a view's data drives.</summary>
     public void RefreshData()
     {
-        foreach (var a in dataUpdates)
-            a();
+        foreach (var action in dataUpdates)
+            action();
     }
 
     /// <summary>
@@ -384,14 +384,14 @@ public sealed class Workspace : IDisposable
     /// </summary>
     public void Refresh()
     {
-        foreach (var a in theme)
-            a();
+        foreach (var action in theme)
+            action();
         RefreshData();
     }
 
     public void Dispose()
     {
-        foreach (var f in fonts)
-            f.Dispose();
+        foreach (var font in fonts)
+            font.Dispose();
     }
 }

@@ -13,27 +13,27 @@ internal static class PartsMapper
 {
     public static FlashViewModel BuildPartsFromHost(MiroviaMaxxforceHost host)
     {
-        var m = new FlashViewModel();
-        Button Button(string name) { var b = new Button { Name = name, Text = name, AutoSize = true }; b.Click += (_, _) => host.Send("click " + name); return b; }
-        T Edit<T>(T c, string name) where T : Control { c.Name = name; c.TextChanged += (_, _) => host.Send("set " + name + " " + c.Text.Replace('\n', ' ')); return c; }
-        CheckBox Check(string name) { var c = new CheckBox { Name = name, Text = name, AutoSize = true }; c.CheckedChanged += (_, _) => host.Send("set " + name + " " + (c.Checked ? "1" : "0")); return c; }
-        m.Adapter = Edit(new ComboBox(), nameof(m.Adapter)); m.Protocol = Edit(new ComboBox(), nameof(m.Protocol)); m.EcmType = Edit(new ComboBox(), nameof(m.EcmType));
-        m.Rescan = Button(nameof(m.Rescan)); m.CheckAdapter = Button(nameof(m.CheckAdapter)); m.LoadFile = Button(nameof(m.LoadFile));
-        m.OpenZip = Button(nameof(m.OpenZip)); m.Identify = Button(nameof(m.Identify)); m.Flash = Button(nameof(m.Flash));
-        m.File = Edit(new TextBox(), nameof(m.File)); m.ZipPassword = Edit(new TextBox { UseSystemPasswordChar = true }, nameof(m.ZipPassword));
-        m.Log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
-        m.PaccarVariantBox = Check(nameof(m.PaccarVariantBox)); m.Str = Check(nameof(m.Str)); m.CalibrationCheck = Check(nameof(m.CalibrationCheck));
-        m.Recovery = Check(nameof(m.Recovery)); m.Ready = Check(nameof(m.Ready)); m.Parse = Check(nameof(m.Parse));
-        m.State = new Label { AutoSize = true };
-        host.StatusChanged += s => m.State.Text = s;
-        host.LogLine += s => m.Log.AppendText(s + System.Environment.NewLine);
-        m.Progress = () => 0; m.MessageTone = () => 0; m.StatusTone = () => host.Busy ? 1 : 0;
-        m.Message = () => host.Status; m.FlashStatus = () => host.Status; m.StatusText = () => host.Status;
-        m.PlanNote = () => ""; m.EcmEmpty = () => ""; m.FileMeta = () => m.File.Text;
-        m.Busy = () => host.Busy; m.ShowRecovery = () => m.Recovery.Checked; m.CanCorrect = () => false; m.CanExport = () => false;
-        m.Ecm = () => new List<KeyValuePair<string, string>>(); m.Plan = () => new List<KeyValuePair<string, string>>();
-        m.CorrectChecksum = () => host.Send("click CorrectChecksum"); m.ExportLogs = () => host.Send("click ExportLogs");
-        m.ShowModules = () => host.Send("click ShowModules"); m.ShowCodeLibrary = () => host.Send("click ShowCodeLibrary");
-        return m;
+        var model = new FlashViewModel();
+        Button Button(string name) { var button = new Button { Name = name, Text = name, AutoSize = true }; button.Click += (_, _) => host.Send("click " + name); return button; }
+        T Edit<T>(T control, string name) where T : Control { control.Name = name; control.TextChanged += (_, _) => host.Send("set " + name + " " + control.Text.Replace('\n', ' ')); return control; }
+        CheckBox Check(string name) { var box = new CheckBox { Name = name, Text = name, AutoSize = true }; box.CheckedChanged += (_, _) => host.Send("set " + name + " " + (box.Checked ? "1" : "0")); return box; }
+        model.Adapter = Edit(new ComboBox(), nameof(model.Adapter)); model.Protocol = Edit(new ComboBox(), nameof(model.Protocol)); model.EcmType = Edit(new ComboBox(), nameof(model.EcmType));
+        model.Rescan = Button(nameof(model.Rescan)); model.CheckAdapter = Button(nameof(model.CheckAdapter)); model.LoadFile = Button(nameof(model.LoadFile));
+        model.OpenZip = Button(nameof(model.OpenZip)); model.Identify = Button(nameof(model.Identify)); model.Flash = Button(nameof(model.Flash));
+        model.File = Edit(new TextBox(), nameof(model.File)); model.ZipPassword = Edit(new TextBox { UseSystemPasswordChar = true }, nameof(model.ZipPassword));
+        model.Log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        model.PaccarVariantBox = Check(nameof(model.PaccarVariantBox)); model.Str = Check(nameof(model.Str)); model.CalibrationCheck = Check(nameof(model.CalibrationCheck));
+        model.Recovery = Check(nameof(model.Recovery)); model.Ready = Check(nameof(model.Ready)); model.Parse = Check(nameof(model.Parse));
+        model.State = new Label { AutoSize = true };
+        host.StatusChanged += s => model.State.Text = s;
+        host.LogLine += s => model.Log.AppendText(s + System.Environment.NewLine);
+        model.Progress = () => 0; model.MessageTone = () => 0; model.StatusTone = () => host.Busy ? 1 : 0;
+        model.Message = () => host.Status; model.FlashStatus = () => host.Status; model.StatusText = () => host.Status;
+        model.PlanNote = () => ""; model.EcmEmpty = () => ""; model.FileMeta = () => model.File.Text;
+        model.Busy = () => host.Busy; model.ShowRecovery = () => model.Recovery.Checked; model.CanCorrect = () => false; model.CanExport = () => false;
+        model.Ecm = () => new List<KeyValuePair<string, string>>(); model.Plan = () => new List<KeyValuePair<string, string>>();
+        model.CorrectChecksum = () => host.Send("click CorrectChecksum"); model.ExportLogs = () => host.Send("click ExportLogs");
+        model.ShowModules = () => host.Send("click ShowModules"); model.ShowCodeLibrary = () => host.Send("click ShowCodeLibrary");
+        return model;
     }
 }

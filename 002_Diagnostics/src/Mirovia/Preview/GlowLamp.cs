@@ -56,10 +56,10 @@ public sealed class GlowLamp : Control, IDashboardSlot
     /// <summary>
     /// An unbounded axis falls back to 110 by 72.
     /// </summary>
-    protected override Size MeasureOverride(Size s) =>
-        new(double.IsInfinity(s.Width) ? 110 : s.Width, double.IsInfinity(s.Height) ? 72 : s.Height);
+    protected override Size MeasureOverride(Size availableSize) =>
+        new(double.IsInfinity(availableSize.Width) ? 110 : availableSize.Width, double.IsInfinity(availableSize.Height) ? 72 : availableSize.Height);
 
-    private static string Fill(ItemColor c) => c switch
+    private static string Fill(ItemColor color) => color switch
     {
         ItemColor.Vang => UiText.LampYellow(),
         ItemColor.Cam => UiText.LampOrange(),
@@ -68,21 +68,21 @@ public sealed class GlowLamp : Control, IDashboardSlot
     };
 
     // Thu nho co chu tung buoc 0.25 cho vua khung, khong nho hon ChuMin.
-    private FormattedText Fit(string text, double want, double maxW, FontWeight w, IBrush brush)
+    private FormattedText Fit(string text, double want, double maxW, FontWeight weight, IBrush brush)
     {
         // For example, with want 15 and ChuMin 10.2 the loop tries 15, 14.75, and so on down to
         // 10.25, then clamps to 10.2.
         double size = Math.Max(ChuMin, want);
-        var t = RenderHelpers.GetCachedFormattedText(text, size, brush, w, null, 0);
-        while (size > ChuMin && t.Width > maxW)
+        var formatted = RenderHelpers.GetCachedFormattedText(text, size, brush, weight, null, 0);
+        while (size > ChuMin && formatted.Width > maxW)
         {
             size = Math.Max(ChuMin, size - 0.25);
-            t = RenderHelpers.GetCachedFormattedText(text, size, brush, w, null, 0);
+            formatted = RenderHelpers.GetCachedFormattedText(text, size, brush, weight, null, 0);
         }
         // At ChuMin the text can still be too wide, so it is laid out against maxW.
-        if (t.Width > maxW) t = RenderHelpers.CreateFormattedTextAtWidth(text, size, brush, maxW, w, null);
+        if (formatted.Width > maxW) formatted = RenderHelpers.CreateFormattedTextAtWidth(text, size, brush, maxW, weight, null);
         FittedTextSize = Math.Min(FittedTextSize, size);
-        return t;
+        return formatted;
     }
 
     public override void Render(DrawingContext g)
@@ -117,8 +117,8 @@ public sealed class GlowLamp : Control, IDashboardSlot
         var chuMo = RenderHelpers.FindColorResource(this, UiText.LampTextKey());
         var nenNhan = RenderHelpers.FindColorResource(this, UiText.IconBackgroundKey());
 
-        IBrush Cart(Avalonia.Media.Color c) =>
-            new RadialGradientBrush { Center = new RelativePoint(0.5, 0.5, RelativeUnit.Relative), GradientOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative), RadiusX = new RelativeScalar(0.6, RelativeUnit.Relative), RadiusY = new RelativeScalar(0.95, RelativeUnit.Relative), GradientStops = { new GradientStop(RenderHelpers.WithAlpha(c, 64), 0), new GradientStop(RenderHelpers.WithAlpha(c, 0), 1) } };
+        IBrush Cart(Avalonia.Media.Color color) =>
+            new RadialGradientBrush { Center = new RelativePoint(0.5, 0.5, RelativeUnit.Relative), GradientOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative), RadiusX = new RelativeScalar(0.6, RelativeUnit.Relative), RadiusY = new RelativeScalar(0.95, RelativeUnit.Relative), GradientStops = { new GradientStop(RenderHelpers.WithAlpha(color, 64), 0), new GradientStop(RenderHelpers.WithAlpha(color, 0), 1) } };
         Avalonia.Media.Color pir, mauTen, mauChu;
         Avalonia.Media.Color? hao = null;
         if (!lightTheme)
@@ -242,24 +242,24 @@ public sealed class GlowLamp : Control, IDashboardSlot
     private static void NgoaiHinh(DrawingContext g, SystemKind key, Rect inset, IBrush brush, Avalonia.Media.Color? glow)
     {
         // Maps the 64-unit grid to 1.04 times the inset height, so the art slightly overflows the
-        // inset. For example, a 30 px inset gives z = 0.4875.
-        double z = inset.Height * 1.04 / 64;
-        using var t = g.PushTransform(Matrix.CreateScale(z, z) * Matrix.CreateTranslation(inset.Center.X - 32 * z, inset.Center.Y - 32 * z));
+        // inset. For example, a 30 px inset gives scale = 0.4875.
+        double scale = inset.Height * 1.04 / 64;
+        using var transform = g.PushTransform(Matrix.CreateScale(scale, scale) * Matrix.CreateTranslation(inset.Center.X - 32 * scale, inset.Center.Y - 32 * scale));
         var list = LayHinh(key);
         if (glow != null)
         {
-            foreach (var s in list) Net(g, s, RenderHelpers.ToBrush(RenderHelpers.WithAlpha(glow.Value, 36)), 8);
-            foreach (var s in list) Net(g, s, RenderHelpers.ToBrush(RenderHelpers.WithAlpha(glow.Value, 76)), 3.6);
+            foreach (var item in list) Net(g, item, RenderHelpers.ToBrush(RenderHelpers.WithAlpha(glow.Value, 36)), 8);
+            foreach (var item in list) Net(g, item, RenderHelpers.ToBrush(RenderHelpers.WithAlpha(glow.Value, 76)), 3.6);
         }
-        foreach (var s in list) Net(g, s, brush, 0);
+        foreach (var item in list) Net(g, item, brush, 0);
     }
-    private static void Net(DrawingContext g, PathItem s, IBrush brush, double them)
+    private static void Net(DrawingContext g, PathItem item, IBrush brush, double them)
     {
         // Filled shapes get an outline only on glow passes, which have a width above 0.
-        if (s.IsFilled) { g.DrawGeometry(brush, them > 0 ? new Pen(brush, them, null, PenLineCap.Flat, PenLineJoin.Round) : null, s.Path); return; }
+        if (item.IsFilled) { g.DrawGeometry(brush, them > 0 ? new Pen(brush, them, null, PenLineCap.Flat, PenLineJoin.Round) : null, item.Path); return; }
         // Glow passes always use round caps so the halo has no square ends.
-        var dt = (s.DauTron || them > 0) ? PenLineCap.Round : PenLineCap.Flat;
-        g.DrawGeometry(null, new Pen(brush, s.Day + them, null, dt, them > 0 ? PenLineJoin.Round : PenLineJoin.Miter, 3), s.Path);
+        var cap = (item.DauTron || them > 0) ? PenLineCap.Round : PenLineCap.Flat;
+        g.DrawGeometry(null, new Pen(brush, item.Day + them, null, cap, them > 0 ? PenLineJoin.Round : PenLineJoin.Miter, 3), item.Path);
     }
 
     private sealed class PathItem { public Geometry Path = null!; public bool IsFilled; public double Day; public bool DauTron = true; }
@@ -288,5 +288,5 @@ public sealed class GlowLamp : Control, IDashboardSlot
         _hinh[key] = ds;
         return ds;
     }
-    private void OnThemeDoi(object? o, EventArgs e) => InvalidateVisual();
+    private void OnThemeDoi(object? sender, EventArgs e) => InvalidateVisual();
 }

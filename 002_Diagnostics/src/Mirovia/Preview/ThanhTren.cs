@@ -29,34 +29,34 @@ namespace Mirovia.Preview
         }
 
         /// <summary>
-        /// Child 0 is always the background host added in the constructor, so index c maps to
-        /// Children[c + 1].
+        /// Child 0 is always the background host added in the constructor, so index maps to
+        /// Children[index + 1].
         /// </summary>
-        private Control ChildAt(int c) => Children[c + 1];
+        private Control ChildAt(int index) => Children[index + 1];
 
-        private void ComputeLayout(double c)
+        private void ComputeLayout(double width)
         {
             // Needs the background plus five children. Child 5 is optional.
             if (Children.Count < 6) return;
             // Không rộng hơn cửa sổ chứa
             var dinh = TopLevel.GetTopLevel(this);
-            if (dinh != null && dinh.ClientSize.Width > 0) c = Math.Min(c, dinh.ClientSize.Width);
+            if (dinh != null && dinh.ClientSize.Width > 0) width = Math.Min(width, dinh.ClientSize.Width);
             // Unconstrained measure, so DesiredSize is each child's natural size.
             foreach (Control con in Children) con.Measure(Size.Infinity);
             // Square button at the right edge, centred in the first row: y = (46 - 32) / 2 = 7.
-            _gd = new Rect(c - LE - NUT, (HANG - NUT) / 2, NUT, NUT);
+            _gd = new Rect(width - LE - NUT, (HANG - NUT) / 2, NUT, NUT);
             double trPhai = _gd.X - KHE;
             _ngat = default;
             if (Children.Count >= 7 && ChildAt(5).IsVisible)
             {
-                double r = ChildAt(5).DesiredSize.Width;
-                _ngat = new Rect(trPhai - r, (HANG - NUT) / 2, r, NUT);
+                double ngatWidth = ChildAt(5).DesiredSize.Width;
+                _ngat = new Rect(trPhai - ngatWidth, (HANG - NUT) / 2, ngatWidth, NUT);
                 trPhai = _ngat.X - KHE;
             }
-            double w2 = c * 0.30;
+            double w2 = width * 0.30;
             double w3 = Math.Min(w2, ChildAt(3).DesiredSize.Width);
             _kn = new Rect(Math.Max(LE, trPhai - w3), (HANG - 30) / 2, w3, 30);
-            double wl = c * 0.30;
+            double wl = width * 0.30;
             double wHieu = Math.Min(wl, ChildAt(0).DesiredSize.Width + 8);
             _hieu = new Rect(LE, 0, wHieu, HANG);
             double x0 = _hieu.Right + 18;
@@ -66,7 +66,7 @@ namespace Mirovia.Preview
             double tongRongTab = 0;
             foreach (Control tab in mem.Children)
             {
-                double w = Math.Min(tab.DesiredSize.Width, Math.Max(1, c - LE * 2));
+                double w = Math.Min(tab.DesiredSize.Width, Math.Max(1, width - LE * 2));
                 rongTab.Add(w);
                 tongRongTab += w + KHE;
             }
@@ -83,7 +83,7 @@ namespace Mirovia.Preview
             {
                 // A tab that is already first on its row never wraps, so an over-wide tab is still
                 // placed.
-                if (!oMot && x > LE && x + rongTab[i] > c - LE) { x = LE; y += HANG_TAB; }
+                if (!oMot && x > LE && x + rongTab[i] > width - LE) { x = LE; y += HANG_TAB; }
                 moi.Add(new Rect(x, y, rongTab[i], oMot ? HANG : HANG_TAB));
                 x += rongTab[i] + KHE;
             }
@@ -95,26 +95,26 @@ namespace Mirovia.Preview
             // Arrange is requested only when some tab rect changed.
             if (doi) mem.InvalidateArrange();
             // The tab panel spans the whole bar, so TabRects are in bar coordinates.
-            _tab = new Rect(0, 0, c, _cao);
+            _tab = new Rect(0, 0, width, _cao);
             MotHang = oMot;
             // Measured again with the width it will actually get.
             ChildAt(1).Measure(new Size(_xe.Width, HANG));
         }
 
-        protected override Size MeasureOverride(Size s)
+        protected override Size MeasureOverride(Size availableSize)
         {
             // An unbounded width falls back to 1366.
-            double c = double.IsInfinity(s.Width) ? 1366 : s.Width;
-            ComputeLayout(c);
-            return new Size(c, _cao);
+            double width = double.IsInfinity(availableSize.Width) ? 1366 : availableSize.Width;
+            ComputeLayout(width);
+            return new Size(width, _cao);
         }
 
-        protected override Size ArrangeOverride(Size s)
+        protected override Size ArrangeOverride(Size finalSize)
         {
             // Recomputed because the final width may differ from the measured one.
-            ComputeLayout(s.Width);
-            if (Children.Count < 6) return s;
-            _nen.Arrange(new Rect(0, 0, s.Width, _cao));
+            ComputeLayout(finalSize.Width);
+            if (Children.Count < 6) return finalSize;
+            _nen.Arrange(new Rect(0, 0, finalSize.Width, _cao));
             double hHieu = ChildAt(0).DesiredSize.Height;
             ChildAt(0).Arrange(new Rect(_hieu.X, (HANG - hHieu) / 2, _hieu.Width, hHieu));
             ChildAt(1).Arrange(new Rect(_xe.X, (HANG - ChildAt(1).DesiredSize.Height) / 2, _xe.Width, Math.Min(HANG, ChildAt(1).DesiredSize.Height)));
@@ -122,14 +122,14 @@ namespace Mirovia.Preview
             ChildAt(3).Arrange(_kn);
             ChildAt(4).Arrange(_gd);
             if (Children.Count >= 7) ChildAt(5).Arrange(_ngat);
-            return new Size(s.Width, _cao);
+            return new Size(finalSize.Width, _cao);
         }
 
-        private void DrawBackground(DrawingContext c, Size d)
+        private void DrawBackground(DrawingContext g, Size size)
         {
-            c.DrawRectangle(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcY())), null, new Rect(d));
+            g.DrawRectangle(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcY())), null, new Rect(size));
             // Drawn at height - 0.5 so the 1-pixel line covers exactly the bottom pixel row.
-            c.DrawLine(new Pen(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcZ())), 1), new Point(0, d.Height - 0.5), new Point(d.Width, d.Height - 0.5));
+            g.DrawLine(new Pen(RenderHelpers.ToBrush(RenderHelpers.FindColorResource(this, UiText.BcZ())), 1), new Point(0, size.Height - 0.5), new Point(size.Width, size.Height - 0.5));
         }
     }
 
@@ -140,15 +140,15 @@ namespace Mirovia.Preview
     public sealed class HangTabPanel : Panel
     {
         internal List<Rect> TabRects = new List<Rect>();
-        protected override Size MeasureOverride(Size s)
+        protected override Size MeasureOverride(Size availableSize)
         {
-            foreach (Control c in Children) c.Measure(Size.Infinity);
+            foreach (Control child in Children) child.Measure(Size.Infinity);
             return new Size(0, 0);
         }
-        protected override Size ArrangeOverride(Size s)
+        protected override Size ArrangeOverride(Size finalSize)
         {
             for (int i = 0; i < Children.Count; i++) Children[i].Arrange(i < TabRects.Count ? TabRects[i] : new Rect(0, 0, 0, 0));
-            return s;
+            return finalSize;
         }
     }
 }
