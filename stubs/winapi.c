@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows API under Mono on Linux (Mono provides no kernel32, user32, uxtheme or
  * dwmapi). One small library holds just the functions the program DllImports; the program's
- * config file maps those DLL names onto it with <dllmap>. Built by 002_Diagnostics/Diagnostics.csproj
+ * config file maps those DLL names onto it with <dllmap>. Built by Diagnostics/Diagnostics.csproj
  * (target BuildNativeStubs) with gcc into the output folder as libwinapi.so.
  */
 #define _GNU_SOURCE

@@ -1,7 +1,7 @@
 /*
  * Stand-in, part of the RP1210 stand-in driver STUB1939 (stubs/rp1210/stub1939.c, which calls the
  * two functions below): the simulated engine's (address 00) parked diesel particulate filter
- * regeneration, as the regeneration tool (002_Diagnostics Views/EngineController.cs) drives it.
+ * regeneration, as the regeneration tool (Diagnostics Views/EngineController.cs) drives it.
  * Everything is computed per request from the time and the cycle's state:
  *  - DPFC1 (PGN 64892): byte 1 bits 1-2 give the active regeneration status, 0 off, 1 active;
  *  - component identification (PGN 65259) of the engine from the setting STUB1939_ENGINE when it

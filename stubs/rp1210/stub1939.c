@@ -7,7 +7,7 @@
  * DM3 requests), a few parameter values that move with time, and the engine's time and date from
  * the machine's clock. Frames use the RP1210 J1939 formats: sent = PGN(3, LSB first),
  * how/priority, SA, DA, data; read = timestamp(4, MSB first), PGN(3), how/priority, SA, DA, data.
- * Built by 002_Diagnostics/Diagnostics.csproj with gcc into the output folder as STUB1939.dll (an
+ * Built by Diagnostics/Diagnostics.csproj with gcc into the output folder as STUB1939.dll (an
  * ELF shared object under the name Windows would load).
  */
 #define _GNU_SOURCE
