@@ -548,14 +548,13 @@ namespace FlashTool
 
             public void BuildMenu(object sender, System.ComponentModel.CancelEventArgs e)
             {
-                FlashPanel panel = owner;
                 menu.Items.Clear();
-                menu.Font = panel.rModern.Font(13f);
-                Add(Resources.UiText.SessionFolder(), !string.IsNullOrEmpty(panel.lastFolder) && Directory.Exists(panel.lastFolder), panel.OpenLastFolder);
-                bool free = !panel.working && !panel.session.HasConnection;
-                Add(Resources.UiText.Library(), free, panel.OpenSessionHistory);
-                Add(Resources.UiText.Capture(), free, panel.OpenSessionArchive);
-                FlashViewModel classic = panel.rClassic ? panel.classicEngine : null;
+                menu.Font = owner.rModern.Font(13f);
+                Add(Resources.UiText.SessionFolder(), !string.IsNullOrEmpty(owner.lastFolder) && Directory.Exists(owner.lastFolder), owner.OpenLastFolder);
+                bool free = !owner.working && !owner.session.HasConnection;
+                Add(Resources.UiText.Library(), free, owner.OpenSessionHistory);
+                Add(Resources.UiText.Capture(), free, owner.OpenSessionArchive);
+                FlashViewModel classic = owner.rClassic ? owner.classicEngine : null;
                 if (classic != null)
                 {
                     menu.Items.Add(new ToolStripSeparator());
