@@ -105,6 +105,19 @@ public class ScanJobTests : IDisposable
         Assert.Single(rec.GetFaults());                                // the session keeps what it saw until a clear
     }
 
+    [Fact]
+    public void DpfControlFieldsOfARecognisedEngineReadTheirOwnBits()
+    {
+        var rec = new DiagnosticsRecorder();
+        byte[] make = System.Text.Encoding.ASCII.GetBytes(Resources.UiText.Uy() + "*D13*SN1*ENGINE*");
+        rec.ProcessPgnFrame(65259, 0, make, 0, make.Length, 0);
+        // Only the high temperature lamp (SPN 3698, byte 7 bits 3-5) is on; byte 1 holds zeros.
+        byte[] dpfc1 = { 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x04, 0xFF };
+        rec.ProcessPgnFrame(64892, 0, dpfc1, 0, dpfc1.Length, 0);
+        Dictionary<string, double> values = rec.GetStatsBySource()[0];
+        Assert.Equal((1d, 0d), (values[Resources.UiText.NF()], values[Resources.UiText.sT()]));
+    }
+
     private static string[] Codes(List<FaultCode> faults)
     {
         return faults.Select(f => f.SourceAddress + ":" + f.SuspectParameterNumber + "/" + f.FailureModeIdentifier).OrderBy(c => c, StringComparer.Ordinal).ToArray();
